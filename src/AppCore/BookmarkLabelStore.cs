@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
+using TelsaTro.TalrolorClients;
 
 namespace TelsaTro.AppCore {
     /// <summary>Persist bookmark labels next to settings.</summary>

@@ -59,8 +59,8 @@ namespace TelsaTro.AppCore
                     var d = o as Dictionary<string, object>; if (d == null) continue;
                     string t = Convert.ToString(d.ContainsKey("t") ? d["t"] : "");
                     if (string.IsNullOrEmpty(t) || t.Trim().Length == 0) continue;
-                    lst.Add(new BookmarkCore.TextItem { X = KernelTool.Num(d, "x"), Y = KernelTool.Num(d, "y"),
-                        W = KernelTool.Num(d, "w"), H = KernelTool.Num(d, "h"), Text = t });
+                    lst.Add(new BookmarkCore.TextItem { X = KernelTool.Num(d, "x", 0), Y = KernelTool.Num(d, "y", 0),
+                        W = KernelTool.Num(d, "w", 0), H = KernelTool.Num(d, "h", 0), Text = t });
                 }
             return lst;
         }

@@ -6,7 +6,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Web.Script.Serialization;
-using TelsaTro.TorvoFen;
+using TorvoFen;
 using TelsaTro.TalrolorClients;
 
 namespace TelsaTro.AppCore
