@@ -1,0 +1,39 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Text;
+
+namespace TelsaTro.Tests
+{
+    /// Writes small valid PDFs (classic xref table) for the tests.
+    static class TestPdf
+    {
+        /// pages of w×h points; extraPageKeys is added to every page dictionary (e.g. "/Rotate 90").
+        public static string Write(string path, int pages, double w = 595, double h = 842, string extraPageKeys = "", string extraObjects = null)
+        {
+            var objs = new List<string> { "<< /Type /Catalog /Pages 2 0 R >>" };
+            var kids = new StringBuilder();
+            for (int i = 0; i < pages; i++) kids.Append(3 + i * 2).Append(" 0 R ");
+            objs.Add("<< /Type /Pages /Kids [" + kids + "] /Count " + pages + " >>");
+            for (int i = 0; i < pages; i++)
+            {
+                objs.Add("<< /Type /Page /Parent 2 0 R /MediaBox [0 0 " + w + " " + h + "] /Contents " + (4 + i * 2) + " 0 R " + extraPageKeys + " >>");
+                string content = "BT /F1 12 Tf 72 720 Td (page " + (i + 1) + ") Tj ET";
+                objs.Add("<< /Length " + content.Length + " >>\nstream\n" + content + "\nendstream");
+            }
+            if (extraObjects != null) objs.Add(extraObjects);
+            var sb = new StringBuilder("%PDF-1.4\n");
+            var offsets = new List<int>();
+            for (int i = 0; i < objs.Count; i++)
+            {
+                offsets.Add(Encoding.ASCII.GetByteCount(sb.ToString()));
+                sb.Append(i + 1).Append(" 0 obj\n").Append(objs[i]).Append("\nendobj\n");
+            }
+            int xref = Encoding.ASCII.GetByteCount(sb.ToString());
+            sb.Append("xref\n0 ").Append(objs.Count + 1).Append("\n0000000000 65535 f \n");
+            foreach (int o in offsets) sb.Append(o.ToString("D10")).Append(" 00000 n \n");
+            sb.Append("trailer\n<< /Size ").Append(objs.Count + 1).Append(" /Root 1 0 R >>\nstartxref\n").Append(xref).Append("\n%%EOF\n");
+            File.WriteAllBytes(path, Encoding.ASCII.GetBytes(sb.ToString()));
+            return path;
+        }
+    }
+}
