@@ -955,9 +955,9 @@ namespace TelsaTro.AppCore
         private static string NormalizeId(string nm)
         {
             if (nm.StartsWith("CPXSTK_", StringComparison.Ordinal)) return ""; // 贴图图章不属于焊口（由 stickers marker 承载）
-            if (nm.StartsWith("TALROLOR_N_", StringComparison.Ordinal)) return nm.Substring(6);
-            if (nm.StartsWith("TALROLOR_LN_", StringComparison.Ordinal)) return nm.Substring(7);
-            if (nm.StartsWith("TALROLOR_", StringComparison.Ordinal)) return nm.Substring(4);
+            if (nm.StartsWith("TALROLOR_N_", StringComparison.Ordinal)) return nm.Substring("TALROLOR_N_".Length);
+            if (nm.StartsWith("TALROLOR_LN_", StringComparison.Ordinal)) return nm.Substring("TALROLOR_LN_".Length);
+            if (nm.StartsWith("TALROLOR_", StringComparison.Ordinal)) return nm.Substring("TALROLOR_".Length);
             return "";
         }
         /// <summary>TALROLORData 缺失（标准套件写回会剔除，它只写官方字段）时，按页扫 TALROLOR_ 标注 → 还原焊口对象。</summary>

@@ -279,7 +279,8 @@ namespace TelsaTro.AppCore
                 {
                     WorkingDirectory = kernelBinDir,
                     UseShellExecute = false,
-                    CreateNoWindow = true
+                    CreateNoWindow = true,
+                    RedirectStandardOutput = true
                 };
                 using (var pr = Process.Start(psi))
                 {

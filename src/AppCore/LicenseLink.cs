@@ -44,7 +44,8 @@ namespace TelsaTro.AppCore
         {
             try
             {
-                string licFile = System.IO.Path.Combine(UserDataDir, "license.dat");
+                string env = Environment.GetEnvironmentVariable("TALROLOR_LICENSE_DAT");
+                string licFile = string.IsNullOrEmpty(env) ? System.IO.Path.Combine(UserDataDir, "license.dat") : env;
                 if (!System.IO.File.Exists(licFile)) return "";
                 string raw = System.IO.File.ReadAllText(licFile, Encoding.UTF8).Trim();
                 if (raw.StartsWith(DpMagic, StringComparison.Ordinal))

@@ -134,7 +134,7 @@ namespace TelsaTro.AppCore
             int cpdPos = B.IndexOf("/TALROLORData", StringComparison.Ordinal);
             while (cpdPos >= 0 && !nativeDoc)
             {
-                int e = cpdPos + 8;
+                int e = cpdPos + "/TALROLORData".Length;
                 while (e < B.Length && (B[e] == ' ' || B[e] == '\t' || B[e] == '\r' || B[e] == '\n')) e++;
                 if (e < B.Length && (B[e] == '(' || B[e] == '<' || B[e] == '/')) nativeDoc = true;
                 cpdPos = B.IndexOf("/TALROLORData", cpdPos + 1, StringComparison.Ordinal);
@@ -525,6 +525,64 @@ namespace TelsaTro.AppCore
         }
 
         /// <summary>
+        /// Carries the source's marker tail onto the converted output and appends the converted
+        /// entries, so the output keeps both. Returns the number of entries written.
+        /// </summary>
+        private static int CarryMarker(string srcPath, string outPath, List<Dictionary<string, object>> annots)
+        {
+            int carried = 0;
+            try
+            {
+                // After a successful save, the source's marker tail is carried over and the
+                // converted entries are appended, so the output keeps both.
+                var ex0 = MarkerTail.Read(srcPath);
+                var annos = new List<object>();
+                var seenC = new HashSet<string>(StringComparer.Ordinal);
+                // The tail stores coordinates multiplied by its scale, 1.6 when absent or
+                // non-positive. Entries here are at scale 1, so they are multiplied. Example:
+                // bubbleX 100 becomes 160.
+                double cScale = 1.6;
+                if (ex0 != null)
+                {
+                    try { if (ex0.ContainsKey("scale")) cScale = System.Convert.ToDouble(ex0["scale"], CultureInfo.InvariantCulture); } catch { }
+                    if (cScale <= 0) cScale = 1.6;
+                    var arr = ex0.ContainsKey("annotations") ? ex0["annotations"] as System.Collections.IEnumerable : null;
+                    if (arr != null) foreach (var item in arr)
+                    {
+                        var a = item as Dictionary<string, object>; if (a == null) continue;
+                        string id = a.ContainsKey("id") ? System.Convert.ToString(a["id"]) : "";
+                        // Entries from the source tail come first, so a converted entry with
+                        // the same id is dropped.
+                        if (id.Length > 0 && !seenC.Add(id)) continue;
+                        annos.Add(a);
+                    }
+                }
+                foreach (var w in annots)
+                {
+                    string id = w.ContainsKey("id") ? System.Convert.ToString(w["id"]) : "";
+                    if (id.Length > 0 && !seenC.Add(id)) continue;
+                    var w2 = new Dictionary<string, object>(w);
+                    if (Math.Abs(cScale - 1.0) > 1e-9)
+                        foreach (string fk in new[] { "leaderX", "leaderY", "bubbleX", "bubbleY", "size", "lineWidth" })
+                            if (w2.ContainsKey(fk) && w2[fk] != null)
+                                try { w2[fk] = System.Convert.ToDouble(w2[fk], CultureInfo.InvariantCulture) * cScale; } catch { }
+                    annos.Add(w2);
+                }
+                var env = ex0 != null ? new Dictionary<string, object>(ex0) : new Dictionary<string, object>();
+                env["annotations"] = annos; env["schemaVersion"] = 2;
+                if (!env.ContainsKey("scale")) env["scale"] = cScale;
+                if (!env.ContainsKey("weldParams")) env["weldParams"] = new List<object>();
+                if (!env.ContainsKey("settings")) env["settings"] = new Dictionary<string, object>();
+                // carried stays 0 when the tail write reports nothing written. The conversion
+                // still counts as successful.
+                if (MarkerTail.Write(outPath, env) > 0) carried = annos.Count;
+            }
+            catch { }
+            try { SaveLog.Write(new Dictionary<string, object> { ["ev"] = "wc-marker-carried", ["annos"] = carried, ["converted"] = annots.Count }, null); } catch { }
+            return carried;
+        }
+
+        /// <summary>
         /// When preScan is given it is used as is and the file is not rescanned. It must carry the
         /// keys Scan produces.
         /// </summary>
@@ -600,55 +658,7 @@ namespace TelsaTro.AppCore
             try { if (tmp != null && File.Exists(tmp)) File.Delete(tmp); } catch { }
             if (r != null && Truthy(r, "ok"))
             {
-                int carried = 0;
-                try
-                {
-                    // After a successful save, the source's marker tail is carried over and the
-                    // converted entries are appended, so the output keeps both.
-                    var ex0 = MarkerTail.Read(srcPath);
-                    var annos = new List<object>();
-                    var seenC = new HashSet<string>(StringComparer.Ordinal);
-                    // The tail stores coordinates multiplied by its scale, 1.6 when absent or
-                    // non-positive. Entries here are at scale 1, so they are multiplied. Example:
-                    // bubbleX 100 becomes 160.
-                    double cScale = 1.6;
-                    if (ex0 != null)
-                    {
-                        try { if (ex0.ContainsKey("scale")) cScale = System.Convert.ToDouble(ex0["scale"], CultureInfo.InvariantCulture); } catch { }
-                        if (cScale <= 0) cScale = 1.6;
-                        var arr = ex0.ContainsKey("annotations") ? ex0["annotations"] as System.Collections.IEnumerable : null;
-                        if (arr != null) foreach (var item in arr)
-                        {
-                            var a = item as Dictionary<string, object>; if (a == null) continue;
-                            string id = a.ContainsKey("id") ? System.Convert.ToString(a["id"]) : "";
-                            // Entries from the source tail come first, so a converted entry with
-                            // the same id is dropped.
-                            if (id.Length > 0 && !seenC.Add(id)) continue;
-                            annos.Add(a);
-                        }
-                    }
-                    foreach (var w in annots)
-                    {
-                        string id = w.ContainsKey("id") ? System.Convert.ToString(w["id"]) : "";
-                        if (id.Length > 0 && !seenC.Add(id)) continue;
-                        var w2 = new Dictionary<string, object>(w);
-                        if (Math.Abs(cScale - 1.0) > 1e-9)
-                            foreach (string fk in new[] { "leaderX", "leaderY", "bubbleX", "bubbleY", "size", "lineWidth" })
-                                if (w2.ContainsKey(fk) && w2[fk] != null)
-                                    try { w2[fk] = System.Convert.ToDouble(w2[fk], CultureInfo.InvariantCulture) * cScale; } catch { }
-                        annos.Add(w2);
-                    }
-                    var env = ex0 != null ? new Dictionary<string, object>(ex0) : new Dictionary<string, object>();
-                    env["annotations"] = annos; env["schemaVersion"] = 2;
-                    if (!env.ContainsKey("scale")) env["scale"] = cScale;
-                    if (!env.ContainsKey("weldParams")) env["weldParams"] = new List<object>();
-                    if (!env.ContainsKey("settings")) env["settings"] = new Dictionary<string, object>();
-                    // carried stays 0 when the tail write reports nothing written. The conversion
-                    // still counts as successful.
-                    if (MarkerTail.Write(outPath, env) > 0) carried = annos.Count;
-                }
-                catch { }
-                try { SaveLog.Write(new Dictionary<string, object> { ["ev"] = "wc-marker-carried", ["annos"] = carried, ["converted"] = annots.Count }, null); } catch { }
+                int carried = CarryMarker(srcPath, outPath, annots);
                 res["carriedAnnos"] = carried;
                 res["ok"] = true; res["welds"] = welds.Count; res["kept"] = scan["kept"]; res["out"] = outPath;
                 if (progress != null) progress(100, "转换完成");
@@ -695,6 +705,7 @@ namespace TelsaTro.AppCore
                             try { if (File.Exists(tmp2)) File.Delete(tmp2); } catch { }
                             if (r != null && Truthy(r, "ok"))
                             {
+                                res["carriedAnnos"] = CarryMarker(srcPath, outPath, annots);
                                 res["ok"] = true; res["welds"] = welds.Count; res["kept"] = scan["kept"]; res["out"] = outPath;
                                 if (progress != null) progress(100, "转换完成");
                                 try { SaveLog.Write(new Dictionary<string, object> { ["ev"] = "wc-convert-authdeny-renew-ok", ["file"] = srcPath }, null); } catch { }

@@ -79,7 +79,9 @@ namespace TelsaTro.TalrolorClients
             if (r == null || !Truthy(r, "ok"))
                 return new Dictionary<string, object> { { "ok", false }, { "error", LastError ?? "pagesize-fail" } };
             // Missing w, h or rot come back as 0.0.
-            return new Dictionary<string, object> { { "ok", true }, { "size", new Dictionary<string, object> { { "w", Num(r, "w") }, { "h", Num(r, "h") }, { "rot", Num(r, "rot") } } } };
+            var res = new Dictionary<string, object> { { "ok", true }, { "size", new Dictionary<string, object> { { "w", Num(r, "w") }, { "h", Num(r, "h") }, { "rot", Num(r, "rot") } } }, { "rot", Num(r, "rot") } };
+            if (r.ContainsKey("cropBox")) res["cropBox"] = r["cropBox"];
+            return res;
         }
 
         public Dictionary<string, object> Tile(string path, int pageOneBased, double scale, int x, int y, int w, int h, int quality)

@@ -102,7 +102,7 @@ namespace TelsaTro.TalrolorClients
             if (i >= 0 && i < pages && i < sizes.Count && sizes[i] != null)
             {
                 var s0 = sizes[i] as Dictionary<string, object>;
-                if (s0 != null && s0.ContainsKey("rot")) return new Dictionary<string, object> { { "ok", true }, { "size", s0 }, { "rot", s0["rot"] } };
+                if (s0 != null && s0.ContainsKey("rot")) return PageSizeResult(s0);
             }
             // 这页还没取过带 rot 的尺寸——按需补拉一次，并回写缓存
             var r = Request(new Dictionary<string, object> { { "cmd", "pagesize" }, { "id", info["id"] }, { "page", pageOneBased } }, 30000);
@@ -110,10 +110,18 @@ namespace TelsaTro.TalrolorClients
             // Rotation defaults to 0 when the helper omits it. All three values are boxed doubles
             // from Num.
             var ss = new Dictionary<string, object> { { "w", Num(r, "w") }, { "h", Num(r, "h") }, { "rot", r.ContainsKey("rot") ? Num(r, "rot") : 0 } };
+            if (r.ContainsKey("cropBox")) ss["cropBox"] = r["cropBox"];
             while (sizes.Count < pages) sizes.Add(null);
             // An out-of-range page still returns the helper's answer but is not cached.
             if (i >= 0 && i < pages) sizes[i] = ss;
-            return new Dictionary<string, object> { { "ok", true }, { "size", ss }, { "rot", ss["rot"] } };
+            return PageSizeResult(ss);
+        }
+
+        private static Dictionary<string, object> PageSizeResult(Dictionary<string, object> ss)
+        {
+            var res = new Dictionary<string, object> { { "ok", true }, { "size", ss }, { "rot", ss["rot"] } };
+            if (ss.ContainsKey("cropBox")) res["cropBox"] = ss["cropBox"];
+            return res;
         }
 
         public Dictionary<string, object> Tile(string path, int pageOneBased, double scale, int x, int y, int w, int h, int quality)
