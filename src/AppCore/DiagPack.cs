@@ -105,8 +105,10 @@ namespace TelsaTro.AppCore {
                         // Contains is a plain ordinal comparison, so the same file spelled with
                         // different case could be listed twice.
                         foreach (string f in Directory.GetFiles(saveLogDir, "save-*.log")) if (!files.Contains(f)) files.Add(f);
-                        foreach (string f in Directory.GetFiles(saveLogDir, "license-net-*.log")) if (!files.Contains(f)) files.Add(f);
                     }
+                    string netLogDir = Path.Combine(LicenseLink.UserDataDir, "logs");
+                    if (Directory.Exists(netLogDir))
+                        foreach (string f in Directory.GetFiles(netLogDir, "license-net-*.log")) if (!files.Contains(f)) files.Add(f);
                     string selftest = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "selftest.log");
                     // selftest.log is added without a duplicate check. It lives in BaseDirectory,
                     // which is distinct from the other sources unless saveLogDir equals
@@ -121,7 +123,7 @@ namespace TelsaTro.AppCore {
                     string perfLog = Path.Combine(Path.GetTempPath(), "talrolor-ui-perf", "perf-start.log");
                     if (File.Exists(perfLog) && !files.Contains(perfLog)) files.Add(perfLog);
                     // 用户数据目录下的缓存清理/保存流水/业务诊断日志
-                    string[] userLogs = new string[] { Path.Combine(LicenseLink.UserDataDir, "logs", "cache-clean-3.0.1.log"),
+                    string[] userLogs = new string[] { Path.Combine(OcrCacheIsolation.OldAppDir(), "logs", "cache-clean-3.0.7.log"),
                         Path.Combine(LicenseLink.UserDataDir, "logs", "save-journal.log"),
                         Path.Combine(LicenseLink.UserDataDir, "logs", "biz-diagnose.log") };
                     foreach (string u in userLogs) if (File.Exists(u) && !files.Contains(u)) files.Add(u);

@@ -14,6 +14,14 @@ namespace TelsaTro.AppCore {
         public const string LocalStorageDirName = "Local Storage";
         /// <summary>stamp 写回 SettingsStore，主目录写入失败时回退镜像目录。</summary>
         public const string StampKey = "talrolor_cache_clean_ver";
+        /// <summary>Version of the clean-up contract: follows the app version, so an upgrade runs it again.</summary>
+        public static readonly string CacheCleanVer = ThemeState.Version + ".cachecleanv1";
+        /// <summary>Legacy PDF cache purge: kept as a contract flag; the clean-up deletes only the task folder.</summary>
+        public const bool PurgeLegacyPdfCache = true;
+        /// <summary>No PWA shell in this generation.</summary>
+        public const bool PwaDisabled = true;
+        /// <summary>Format version of the old OCR cache.</summary>
+        public const int CacheFormatVer = 1;
 
         public static string OldAppDir() {
             try {

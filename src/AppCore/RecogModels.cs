@@ -20,6 +20,7 @@ namespace TelsaTro.AppCore {
     public class RecogTable {
         public int Page = 0;
         public string[] Header = new string[0];
+        public bool HasHeader { get { return Header != null && Header.Length > 0; } }
         public List<string[]> Rows = new List<string[]>();
         public List<string> Kinds = new List<string>();
         public List<string> Checks = new List<string>();

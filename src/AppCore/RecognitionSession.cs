@@ -25,6 +25,15 @@ namespace TelsaTro.AppCore
         private int inflight;
         public int Inflight { get { return Thread.VolatileRead(ref inflight); } }
 
+        /// <summary>True when row[col] is exactly a whole number (surrounding spaces aside).</summary>
+        public static bool TryReadExactInt(string[] row, int col, out int value)
+        {
+            value = 0;
+            if (row == null || col < 0 || col >= row.Length || row[col] == null) return false;
+            string s = row[col].Trim();
+            return Regex.IsMatch(s, @"^-?\d+$") && int.TryParse(s, out value);
+        }
+
         public Dictionary<string, object> Dict;
         public bool ForceEngine = UiPrefs.OcrForceEngine;
         public bool DigitRecheck = UiPrefs.OcrDigitRecheck;
@@ -663,8 +672,8 @@ namespace TelsaTro.AppCore
             if (pages.Count == 0) return report;
             // Concurrency is clamped to 1..64. For example, 0 becomes 1 and 100 becomes 64.
             concurrency = Math.Max(1, Math.Min(64, concurrency));
-            // This local in-flight count belongs only to this run and feeds PeakConcurrency.
-            int done = 0, lastReported = 0, inflight = 0, peak = 0;
+            // The in-flight count is the session's own field, read by Inflight while the run goes on; it also feeds PeakConcurrency.
+            int done = 0, lastReported = 0, peak = 0;
             System.Threading.SemaphoreSlim sem = new SemaphoreSlim(concurrency);
             object lockObj = new object();
             Action reportProgress = () =>

@@ -7,6 +7,8 @@ namespace TelsaTro.AppCore
     public static class ThemeState
     {
         public const string Key = "theme";
+        /// <summary>The version the user sees.</summary>
+        public const string Version = "3.0.7";
         public const string NativeUiDirName = "chen-galnofen-native-ui";
 
         static string current = "light";
