@@ -1,0 +1,254 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+
+namespace TelsaTro.AppCore
+{
+    /// <summary>
+    /// Row types of the HG/T 21629 tables in ZjBomCore.2.cs, and the rules that turn a support
+    /// model code (family, then dash-separated parameters, e.g. G13-4-C-1880-509) into its bill of
+    /// materials. Each component carries its usage for one support (metres of a section, pieces,
+    /// sets) and, where the tables give it, the weight of that usage. A family the tables don't
+    /// cover gives no components.
+    /// </summary>
+    public static partial class ZjBomCore
+    {
+        public class SubG { public string Spec; public double Kgm; public string Anchor; }
+        /// <summary>Up to three sections (A, B, C) of a built-up member; B and C may be absent.</summary>
+        public class SubI { public string A; public double Ak; public string B; public double Bk; public string C; public double Ck; }
+        public class AnchorG { public double T; public string Anchor; public int AnchorL; public double AnchorKg; }
+        public class Baseplate { public int Up; public int B; public int T; }
+        public class Trunnion { public string Spec; public double Kgm; }
+        public class E6Item { public string Name; public string Spec; public string Mat; public double Qty; public double Weight; public string Formula; }
+        public class F17Row { public double[] D; public string Cap; public int MinL; }
+        public class F3Base { public int Up; public int T; }
+        public class J4Row { public int W; public int T; public double Kgm; public double Off; public string Bolt; public int Bt; }
+        public class K1Row { public string Spec; public double Kgm; public int Len; public string Plate; }
+        public class D15Row { public string A; public double Ak; public string B; public double Bk; public int Off; public int Gh; public double Gw; }
+        public class E1Row { public string Plate; public string Liner; public string Spec; public double Kgm; }
+        public class E2Row { public string Plate; public int H; public string Spec; public double Kgm; }
+        public class T1Row { public string Bolt; public int A; public int T1; public int T2; public int T3; }
+        public class T2Code { public int B; public string Steel; public string Bolt; }
+        public class T2Row { public int N; public string Bolt; public int T1; public int T2; public int T3; }
+        public class A1uRow { public double W; public string Bolt; }
+        public class A2Row { public int DN; public double W; public string Bolt; }
+        public class A3Row { public int DN; public double W; public string Bolt; }
+        public class A4Row { public int DN; public double W; public string Bolt; }
+        public class A5Row { public int DN; public double W; public string Bolt; }
+        public class A6Row { public int DN; public double W; public string Bolt; }
+        public class A7Row { public int DN; public double W; public string Bolt; }
+        public class A8Row { public int DN; public double W; public string Bolt; }
+        public class A9Row { public int DN; public double W; public string Bolt; }
+        public class A18Row { public string Spec; public double Kgm; }
+
+        static SubI Si(string spec, double kgm) { return new SubI { A = spec, Ak = kgm }; }
+        static SubI SiAb(string specA, double kgmA, string specB, double kgmB) { return new SubI { A = specA, Ak = kgmA, B = specB, Bk = kgmB }; }
+        static SubI SiAbc(string specA, double kgmA, string specB, double kgmB, string specC, double kgmC) { return new SubI { A = specA, Ak = kgmA, B = specB, Bk = kgmB, C = specC, Ck = kgmC }; }
+
+        const double SteelKgPerMm3 = 7.85e-6;
+
+        /// <summary>The family (first part, upper case) and the parameters after it.</summary>
+        public static ZjBomResult ParseModel(string model)
+        {
+            var r = new ZjBomResult { Model = (model ?? "").Trim() };
+            var parts = r.Model.ToUpperInvariant().Split(new[] { '-' }, StringSplitOptions.RemoveEmptyEntries).Select(p => p.Trim()).ToList();
+            if (parts.Count == 0) return r;
+            r.Family = parts[0];
+            r.Tokens = parts.Skip(1).ToList();
+            return r;
+        }
+
+        /// <summary>The model with the components its family's tables give; none for a family they don't cover.</summary>
+        public static ZjBomResult ComponentsFor(string model)
+        {
+            var r = ParseModel(model);
+            try
+            {
+                switch (r.Family)
+                {
+                    case "G8": case "G11": case "G12": case "G13": case "G15": ConcreteFrame(r, 1); break;
+                    case "G14": ConcreteFrame(r, 2); break;
+                    case "J1": PipeShoe(r); break;
+                    case "K1": LimitStop(r); break;
+                    case "F2": Trunnion2(r); break;
+                    case "E6": foreach (var it in Lookup(E6Table, r.Tokens)) Add(r, it.Name, it.Spec, it.Mat, it.Qty, "件", it.Weight, it.Formula); break;
+                    case "A2": PipeClamp(r); break;
+                    case "A18": var a18 = Lookup(A18Table, r.Tokens).FirstOrDefault(); if (a18 != null) Section(r, "型钢", a18.Spec, a18.Kgm, Lengths(r.Tokens).Sum(), Mat(r.Tokens)); break;
+                    default:
+                        var byPiece = PieceTable(r.Family);
+                        if (byPiece != null) { int d = Ints(r.Tokens).FirstOrDefault(); double w; if (byPiece.TryGetValue(d, out w)) Add(r, ZjNames.FamilyName(r.Family) ?? r.Family, "Φ" + d, Mat(r.Tokens), 1, "件", w, "查表 " + r.Family + "(" + d + ")=" + w + "kg"); }
+                        else BuiltUp(r);
+                        break;
+                }
+            }
+            catch (Exception) { r.Components.Clear(); }
+            return r;
+        }
+
+        /// <summary>Concrete-rooted frames: [anchors per plate]-g-lengths…: the SubG section over all lengths, the anchor plates and the anchor bolts.</summary>
+        static void ConcreteFrame(ZjBomResult r, int plates)
+        {
+            int gi = r.Tokens.FindIndex(t => SubGTable.ContainsKey(t));
+            if (gi < 0) return;
+            var g = SubGTable[r.Tokens[gi]];
+            var anchor = AnchorGTable[r.Tokens[gi]];
+            int perPlate = Ints(r.Tokens.Take(gi)).FirstOrDefault();
+            if (perPlate <= 0) perPlate = 4;
+            double len = Lengths(r.Tokens.Skip(gi + 1)).Sum();
+            if (len <= 0) return;
+            string mat = Mat(r.Tokens);
+            Section(r, "型钢", g.Spec, g.Kgm, len, mat);
+            int b = BaseplateTable[0].B;
+            Plate(r, "锚板", b, b, anchor.T, plates, MatByCodeS1(MatCode(r.Tokens), "Q235B"));
+            Add(r, "膨胀螺栓", anchor.Anchor + "x" + anchor.AnchorL, "", perPlate * plates, "套", anchor.AnchorKg * perPlate * plates,
+                perPlate * plates + "x" + anchor.AnchorKg.ToString(CultureInfo.InvariantCulture) + "=" + R2(anchor.AnchorKg * perPlate * plates) + "kg");
+        }
+
+        /// <summary>J1 welded pipe shoe DN-H-L[-material]: base plate L×bcln×pl, web L×H×pw, two ribs H×bclg×pht where the table has them.</summary>
+        static void PipeShoe(ZjBomResult r)
+        {
+            var n = Ints(r.Tokens).ToList();
+            double[] row;
+            if (n.Count < 3 || !J1Table.TryGetValue(n[0], out row)) return;
+            int h = n[1], l = n[2];
+            string mat = MatByCodeS1(MatCode(r.Tokens), "Q235B");
+            Plate(r, "底板", l, row[3], row[0], 1, mat);
+            Plate(r, "腹板", l, h, row[1], 1, mat);
+            if (row[2] > 0 && row[4] > 0) Plate(r, "筋板", h, row[4], row[2], 2, mat);
+        }
+
+        /// <summary>K1 limit stop g-DN: two stops of the table's section and length, each on its plate where the table gives one.</summary>
+        static void LimitStop(ZjBomResult r)
+        {
+            var k = Lookup(K1Table, r.Tokens).FirstOrDefault();
+            if (k == null) return;
+            string mat = Mat(r.Tokens);
+            Section(r, "型钢", k.Spec, k.Kgm, 2 * k.Len, mat);
+            var p = Dims(k.Plate);
+            if (p != null) Plate(r, "垫板", p[0], p[1], p[2], 2, MatByCodeS1(MatCode(r.Tokens), "Q235B"));
+        }
+
+        /// <summary>F2 vertical trunnion DN-trunnionDN-material-L[-A]: the trunnion pipe over L, and with A a base plate from the base plate table.</summary>
+        static void Trunnion2(ZjBomResult r)
+        {
+            var n = Ints(r.Tokens).ToList();
+            Trunnion t;
+            if (n.Count < 3 || !TrunnionTable.TryGetValue(n[1], out t)) return;
+            string code = MatCode(r.Tokens);
+            Section(r, "耳轴管", t.Spec, t.Kgm, n[2], MatByCode6(code));
+            if (r.Tokens.Last() == "A")
+            {
+                var bp = BaseplateTable.FirstOrDefault(x => x.Up >= n[1]);
+                if (bp != null) Plate(r, "底板", bp.B, bp.B, bp.T, 1, MatByCodeS1(code, "Q235B"));
+            }
+        }
+
+        /// <summary>A2 two-bolt pipe clamp DN: the clamp by the table's piece weight, two bolts with nuts.</summary>
+        static void PipeClamp(ZjBomResult r)
+        {
+            A2Row a;
+            if (!A2Table.TryGetValue(Ints(r.Tokens).FirstOrDefault(), out a)) return;
+            Add(r, "管夹", "DN" + a.DN, Mat(r.Tokens), 1, "件", a.W, "查表 A2(DN" + a.DN + ")=" + a.W + "kg");
+            Add(r, "螺栓", a.Bolt.Replace('×', 'x'), "", 2, "套", 0, "");
+            Add(r, "螺母", a.Bolt.Split('×')[0], "", 2, "个", 0, "");
+        }
+
+        /// <summary>Built-up members keyed family|code (SubI and SubN tables, D2/D5/D7/D12/D13/D15): the code, then lengths for sections A, B, C in turn.</summary>
+        static void BuiltUp(ZjBomResult r)
+        {
+            SubI s = null;
+            int ci = -1;
+            for (int i = 0; i < r.Tokens.Count && s == null; i++)
+            {
+                string key = r.Family + "|" + r.Tokens[i];
+                if (SubITable.TryGetValue(key, out s) || SubNTable.TryGetValue(key, out s) || FamilyTable(r.Family, r.Tokens[i], out s)) ci = i;
+            }
+            if (s == null) return;
+            var lens = Lengths(r.Tokens.Skip(ci + 1)).ToList();
+            if (lens.Count == 0) return;
+            var secs = new[] { new { S = s.A, K = s.Ak }, new { S = s.B, K = s.Bk }, new { S = s.C, K = s.Ck } }.Where(x => !string.IsNullOrEmpty(x.S)).ToList();
+            string mat = Mat(r.Tokens);
+            for (int i = 0; i < secs.Count; i++)
+            {
+                double len = i < lens.Count ? lens[i] : 0;
+                if (i == secs.Count - 1) len += lens.Skip(secs.Count).Sum();
+                if (len > 0) Section(r, "型钢", secs[i].S, secs[i].K, len, mat);
+            }
+        }
+
+        static bool FamilyTable(string fam, string code, out SubI s)
+        {
+            s = null;
+            D15Row d;
+            switch (fam)
+            {
+                case "D2": return D2Table.TryGetValue(code, out s);
+                case "D5": return D5Table.TryGetValue(code, out s);
+                case "D7": return D7Table.TryGetValue(code, out s);
+                case "D12": return D12Table.TryGetValue(code, out s);
+                case "D13": return D13Table.TryGetValue(code, out s);
+                case "D15": if (!D15Table.TryGetValue(code, out d)) return false; s = SiAb(d.A, d.Ak, d.B, d.Bk); return true;
+                default: return false;
+            }
+        }
+
+        static Dictionary<int, double> PieceTable(string fam)
+        {
+            switch (fam)
+            {
+                case "A11": return A11Table; case "A12": return A12Table; case "A14": return A14Table; case "A15": return A15Table;
+                case "A16": return A16Table; case "A17": return A17Table; case "A19": return A19Table; case "A27": return A27Table;
+                case "A30": return A30Table; default: return null;
+            }
+        }
+
+        // ---------- helpers ----------
+
+        static IEnumerable<T> Lookup<T>(Dictionary<string, T> table, List<string> tokens)
+        {
+            foreach (var t in tokens) { T v; if (table.TryGetValue(t, out v)) yield return v; }
+        }
+
+        static IEnumerable<int> Ints(IEnumerable<string> tokens)
+        {
+            foreach (var t in tokens) { int v; if (int.TryParse(t, NumberStyles.Integer, CultureInfo.InvariantCulture, out v)) yield return v; }
+        }
+
+        /// <summary>Member lengths in mm: the whole numbers from 10 up (smaller ones are counts or grades).</summary>
+        static IEnumerable<double> Lengths(IEnumerable<string> tokens) { return Ints(tokens).Where(v => v >= 10).Select(v => (double)v); }
+
+        static string MatCode(List<string> tokens)
+        {
+            return tokens.FirstOrDefault(t => t == "L" || t == "C1" || t == "C2" || t == "A1" || t == "A2" || t == "S" || t == "S1") ?? "";
+        }
+        static string Mat(List<string> tokens) { return MatByCode6(MatCode(tokens)); }
+
+        static double[] Dims(string spec)
+        {
+            if (string.IsNullOrEmpty(spec)) return null;
+            var p = spec.Split('x');
+            double a, b, c;
+            return p.Length == 3 && double.TryParse(p[0], out a) && double.TryParse(p[1], out b) && double.TryParse(p[2], out c) ? new[] { a, b, c } : null;
+        }
+
+        static void Section(ZjBomResult r, string name, string spec, double kgm, double lenMm, string mat)
+        {
+            double m = lenMm / 1000.0;
+            Add(r, name, spec, mat, m, "m", m * kgm, lenMm + "/1000x" + kgm.ToString(CultureInfo.InvariantCulture) + "=" + R2(m * kgm) + "kg");
+        }
+
+        static void Plate(ZjBomResult r, string name, double l, double w, double t, int n, string mat)
+        {
+            double kg = l * w * t * SteelKgPerMm3 * n;
+            Add(r, name, l + "x" + w + "x" + t, mat, n, "块", kg, n + "x" + l + "x" + w + "x" + t + "x7.85/1000000=" + R2(kg) + "kg");
+        }
+
+        static void Add(ZjBomResult r, string name, string spec, string mat, double qty, string unit, double total, string formula)
+        {
+            r.Components.Add(new ZjComponent { Name = name, Spec = spec, Mat = mat, Qty = qty, Unit = unit, Formula = formula, FixedTotal = total > 0 ? (double?)total : null });
+        }
+
+        static double R2(double v) { return Math.Round(v, 2, MidpointRounding.AwayFromZero); }
+    }
+}

@@ -1,0 +1,64 @@
+using System;
+using System.Globalization;
+using System.Linq;
+using TelsaTro.AppCore;
+using Xunit;
+
+namespace TelsaTro.Tests
+{
+    public class ZjBomTests
+    {
+        static double D(string s) { return double.Parse(s, CultureInfo.InvariantCulture); }
+
+        [Fact]
+        public void CalcOne_ExpandsModelsFromTheTables_AndQuantityScalesTotals()
+        {
+            var p = ZjBomCore.ParseModel(" g13-4-C-1880-509 ");
+            Assert.Equal("G13", p.Family);
+            Assert.Equal(new[] { "4", "C", "1880", "509" }, p.Tokens);
+
+            var g13 = ZjCalcCore.CalcOne("G13-4-C-1880-509", 1);
+            var sec = g13.Rows.First(r => r[1] == "Z100x10");
+            Assert.Equal(2.389, D(sec[3]), 3);
+            Assert.Equal(2.389 * 15.12, D(sec[7]), 2);
+            var bolts = g13.Rows.First(r => r[1] == "M16x140");
+            Assert.Equal(4, D(bolts[3]));
+            Assert.Equal(4 * 0.19, D(bolts[7]), 3);
+            Assert.Equal(Math.Round(2.389 * 15.12 + 200 * 200 * 16 * 7.85e-6 + 0.76, 2), g13.UnitWeight, 2);
+
+            var two = ZjCalcCore.CalcOne("G13-4-C-1880-509", 2);
+            Assert.Equal(g13.UnitWeight, two.UnitWeight);
+            Assert.Equal(2 * D(sec[7]), D(two.Rows.First(r => r[1] == "Z100x10")[7]), 2);
+
+            var j1 = ZjCalcCore.CalcOne("J1-150-100-300-L", 1);
+            Assert.Contains(j1.Rows, r => r[0] == "底板" && r[1] == "300x125x8" && r[2] == "Q345R");
+            Assert.True(j1.UnitWeight > 0);
+            var k1 = ZjCalcCore.CalcOne("K1-B-100", 1);
+            Assert.Contains(k1.Rows, r => r[1] == "H100x100x6x8" && Math.Abs(D(r[7]) - 0.32 * 16.9) < 0.01);
+            var f2 = ZjCalcCore.CalcOne("F2-700-350-C1-856-A", 1);
+            Assert.Contains(f2.Rows, r => r[1] == "355.6x9.53" && Math.Abs(D(r[7]) - 0.856 * 81.33) < 0.01);
+            Assert.Contains(f2.Rows, r => r[0] == "底板" && r[1] == "450x450x20");
+
+            Assert.Empty(ZjCalcCore.CalcOne("BADMODEL-123", 1).Rows);
+            Assert.Empty(ZjBomCore.ComponentsFor("J1-999-100-300").Components);
+            Assert.Equal("角钢", ZjCompClass.TypeOf("型钢", "Z100x10", "m"));
+            Assert.Equal("钢板", ZjCompClass.TypeOf("锚板", "200x200x16", "块"));
+            Assert.Equal("锚栓", ZjCompClass.TypeOf("膨胀螺栓", "M16x140", "套"));
+        }
+
+        [Fact]
+        public void CompWeight_UsesFixedWeightElseFastenerTable()
+        {
+            double usage, unitW; string unit;
+            ZjCalcCore.CompWeight(new ZjComponent { Name = "螺栓", Spec = "M12x100", Qty = 2, Unit = "套" }, out usage, out unit, out unitW);
+            Assert.Equal(2, usage);
+            Assert.Equal(0.0826, unitW, 4);
+            ZjCalcCore.CompWeight(new ZjComponent { Name = "型钢", Spec = "[10", Qty = 0.5, Unit = "m", FixedTotal = 5 }, out usage, out unit, out unitW);
+            Assert.Equal(10, unitW, 6);
+            Assert.Equal("m", unit);
+            ZjCalcCore.CompWeight(new ZjComponent { Name = "管夹", Spec = "DN50", Qty = null }, out usage, out unit, out unitW);
+            Assert.Equal(1, usage);
+            Assert.Equal(0, unitW);
+        }
+    }
+}
