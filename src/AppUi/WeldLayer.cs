@@ -50,6 +50,9 @@ namespace TelsaTro.AppUi
         public bool CutLineArmed;
         public Func<int, double[]> CutLineProvider;
         public Action<string> CloneHint;
+        /// <summary>Style of new straight lines (the line-style card).</summary>
+        public string LineColor = "#E60000";
+        public double LineWidth = 3, LineOpacity = 0.6;
 
         public event Action Mutated;
         public event Action StickerMutated;
@@ -499,7 +502,7 @@ namespace TelsaTro.AppUi
                     RaiseSelection();
                     break;
                 case "line":
-                    if (moved) { s.AddLine(dragPage, a.X, a.Y, b.X, b.Y, "#E60000", 3, 0.6); RaiseMutated(); }
+                    if (moved) { s.AddLine(dragPage, a.X, a.Y, b.X, b.Y, LineColor, LineWidth, LineOpacity); RaiseMutated(); }
                     break;
                 case "shape":
                     if (moved)
