@@ -10,8 +10,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using Microsoft.Win32;
 using TorvoFen;
-using TelsaTro.OcrUi;
-using TelsaTro.Garmetec;
 using TelsaTro.AppCore;
 using TelsaTro.TalrolorClients;
 

@@ -373,7 +373,7 @@ namespace TelsaTro.AppUi
                     {
                         Dictionary<string, object> r = (kernelTool != null && kernelTool.Available) ? kernelTool.AnnotsTalrolorCount(path, new List<int> { page }) : null;
                         if (r == null || !KernelTool.Truthy(r, "ok")) return;
-                        long got = (long)KernelTool.Num(r, "talrolor");
+                        long got = (long)KernelTool.Num(r, "talrolor", 0);
                         // Compares against the count taken on the UI thread before the task
                         // started. monitorWarned makes the warning appear only once per window.
                         if (got == exp) return;
@@ -447,7 +447,7 @@ namespace TelsaTro.AppUi
                         LicenseLink.HttpJson("https://ocr.share-host.example", "/api/ref/link?code=" + Uri.EscapeDataString(code) + "&owner=" + Uri.EscapeDataString(owner), "GET", null, 8000, null);
                         var r = LicenseLink.HttpJson("https://ocr.share-host.example", "/api/ref/stats?code=" + Uri.EscapeDataString(code), "GET", null, 8000, null);
                         // Stats stay 0 when the response is missing or not ok.
-                        int pm = 0, pt = 0; try { if (r != null && KernelTool.Truthy(r, "ok")) { pm = (int)KernelTool.Num(r, "paidMonth"); pt = (int)KernelTool.Num(r, "paidTotal"); } } catch { }
+                        int pm = 0, pt = 0; try { if (r != null && KernelTool.Truthy(r, "ok")) { pm = (int)KernelTool.Num(r, "paidMonth", 0); pt = (int)KernelTool.Num(r, "paidTotal", 0); } } catch { }
                         this.Dispatcher.BeginInvoke(new Action(() => win.SetStats(pm, pt)));
                     }
                     catch { }

@@ -256,7 +256,6 @@ namespace TelsaTro.AppUi
             else if (v.Annos != null && v.Annos.Selection.Count > 0) { v.Annos.Selection.Clear(); v.Annos.SelectedLineId = null; v.Annos.SelectedStickerId = null; v.Annos.InvalidateAll(); status.Text = "已取消选择"; }
             else if (v.Tool != AnnoTool.None) { v.SetTool(AnnoTool.Select); SyncFromActive(); status.Text = "已退出工具"; }
         }
-        private void SetStatus(string s) { status.Text = s; }
 
         // ---------------- 复制 / 粘贴 ----------------
         /// <summary>复制即放置：设置克隆模板并切到放置工具，逐个点位置放置克隆。</summary>

@@ -164,10 +164,10 @@ namespace TelsaTro.AppUi
                     // default of 595×842 is used.
                     var s1 = srcDoc.PageInfo(1);
                     var d1 = dst.Doc.PageInfo(1);
-                    var ssrc = TelsaTro.AppCore.CloneCore.DisplaySize(s1.W, s1.H, s1.CbL, s1.CbB, s1.CbR, s1.CbT, s1.Rot) ?? new TelsaTro.AppCore.CloneSize { W = 595, H = 842 };
-                    var sdst = TelsaTro.AppCore.CloneCore.DisplaySize(d1.W, d1.H, d1.CbL, d1.CbB, d1.CbR, d1.CbT, d1.Rot) ?? new TelsaTro.AppCore.CloneSize { W = 595, H = 842 };
-                    Func<int, TelsaTro.AppCore.CloneSize?> gsrc = (int p) => { var inf = srcDoc.PageInfo(p); return TelsaTro.AppCore.CloneCore.DisplaySize(inf.W, inf.H, inf.CbL, inf.CbB, inf.CbR, inf.CbT, inf.Rot); };
-                    Func<int, TelsaTro.AppCore.CloneSize?> gdst = (int p) => { var inf = dst.Doc.PageInfo(p); return TelsaTro.AppCore.CloneCore.DisplaySize(inf.W, inf.H, inf.CbL, inf.CbB, inf.CbR, inf.CbT, inf.Rot); };
+                    var ssrc = TelsaTro.AppCore.CloneCore.DisplaySize(s1.W, s1.H, s1.CbL, s1.CbB, s1.CbR - s1.CbL, s1.CbT - s1.CbB, s1.Rot) ?? new TelsaTro.AppCore.CloneSize { W = 595, H = 842 };
+                    var sdst = TelsaTro.AppCore.CloneCore.DisplaySize(d1.W, d1.H, d1.CbL, d1.CbB, d1.CbR - d1.CbL, d1.CbT - d1.CbB, d1.Rot) ?? new TelsaTro.AppCore.CloneSize { W = 595, H = 842 };
+                    Func<int, TelsaTro.AppCore.CloneSize?> gsrc = (int p) => { var inf = srcDoc.PageInfo(p); return TelsaTro.AppCore.CloneCore.DisplaySize(inf.W, inf.H, inf.CbL, inf.CbB, inf.CbR - inf.CbL, inf.CbT - inf.CbB, inf.Rot); };
+                    Func<int, TelsaTro.AppCore.CloneSize?> gdst = (int p) => { var inf = dst.Doc.PageInfo(p); return TelsaTro.AppCore.CloneCore.DisplaySize(inf.W, inf.H, inf.CbL, inf.CbB, inf.CbR - inf.CbL, inf.CbT - inf.CbB, inf.Rot); };
                     // Mode 1 means whole-book migration and mode 2 means range migration. The same
                     // mode, page lists and size functions go to both PreviewMigration and
                     // MigrateWelds, so the plan the user confirmed is the plan that gets

@@ -36,12 +36,12 @@ public partial class MainWindow : Window
     /// <summary>
     /// A gesture that KeyGesture rejects is skipped, so one bad binding does not stop startup.
     /// </summary>
-    private void BindKey(RoutedUICommand cmd, Key key, ModifierKeys mod){try{ this.InputBindings.Add(new KeyBinding(cmd, new KeyGesture(key, mod))); }catch{} }
+    private void Bind(RoutedUICommand cmd, Key key, ModifierKeys mod){try{ this.InputBindings.Add(new KeyBinding(cmd, new KeyGesture(key, mod))); }catch{} }
     /// <summary>
     /// A later registration under the same id replaces the stored action, but the earlier command
     /// binding stays in place.
     /// </summary>
-    private void BindCommand(RoutedUICommand cmd, string id, Action act){ shortcutActions[id] = act; this.CommandBindings.Add(new CommandBinding(cmd, (s,e)=>InvokeShortcut(id, act))); }
+    private void Wire(RoutedUICommand cmd, string id, Action act){ shortcutActions[id] = act; this.CommandBindings.Add(new CommandBinding(cmd, (s,e)=>InvokeShortcut(id, act))); }
 
     // ---- 旋转：qpdf 旋转后另存新 PDF；原文件尾部的贴图与参数数据一并携带 ----
     private void RotateFlow(int degrees) {

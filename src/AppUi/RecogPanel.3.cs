@@ -335,7 +335,7 @@ public sealed partial class RecogPanel : DockPanel {
                 // drop happens on mouse-up
             } else if (pvPanning) {
                 var p = e.GetPosition(colCanvas);
-                var dx = p.X - pvPanStart.X, dy = p.Y - pvPanStart.Y;
+                double dx = p.X - pvPanStart.X, dy = p.Y - pvPanStart.Y;
                 // Movement over 3px turns the press into a pan; anything smaller counts as a
                 // click.
                 if (!pvPanMoved && (Math.Abs(dx) > 3 || Math.Abs(dy) > 3)) { pvPanMoved = true; colCanvas.Cursor = Cursors.SizeAll; }

@@ -1,0 +1,303 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
+using System.Windows.Threading;
+using TelsaTro.AppCore;
+using TelsaTro.TalrolorClients;
+using Path = System.IO.Path;
+
+namespace TelsaTro.AppUi
+{
+    // 主窗口：构造与控件字段、侧栏面板的懒创建、功能授权门与会员流程
+    public partial class MainWindow : Window
+    {
+        private readonly ClientFactory clients;
+        private readonly string wsRoot;
+        private readonly KernelTool kernelTool;
+        private readonly string qpdfPath;
+        private readonly AnnoPanel panel;
+        private readonly Grid Root = new Grid();
+        private readonly TabControl tabs = new TabControl();
+        private readonly StatusTextBlock status = new StatusTextBlock { TextWrapping = TextWrapping.Wrap, FontSize = 12.5 };
+        private readonly AnnoListPanel annoList = new AnnoListPanel();
+        private readonly Dictionary<string, Action> shortcutActions = new Dictionary<string, Action>();
+        private readonly List<AppAnno> annoClipboard = new List<AppAnno>();
+        private readonly List<AppAnno> cloneTemplates = new List<AppAnno>();
+        // 工具栏控件（布局在 BuildToolbarRow1/2）
+        private readonly TextBox pageBox = new TextBox { Width = 42, TextAlignment = TextAlignment.Center, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(2, 0, 2, 0) };
+        private readonly TextBlock pageInfo = new TextBlock { Text = "/ 0", VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(2, 0, 6, 0) };
+        private readonly TextBlock zoomLabel = new TextBlock { MinWidth = 40, TextAlignment = TextAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
+        private readonly RadioButton rbSingle = new RadioButton { Content = "单页", GroupName = "viewMode", VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(6, 0, 4, 0) };
+        private readonly RadioButton rbContinuous = new RadioButton { Content = "连续", GroupName = "viewMode", VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(4, 0, 4, 0) };
+        private readonly RadioButton rbSelect = new RadioButton { Content = "选择", GroupName = "tool" };
+        private readonly RadioButton rbPlace = new RadioButton { Content = "标注", GroupName = "tool" };
+        private readonly Button rotFileL = new Button { Content = "⟲文件", ToolTip = "整个文件逆时针旋转 90°（仅显示）" };
+        private readonly Button rotFileR = new Button { Content = "⟳文件", ToolTip = "整个文件顺时针旋转 90°（仅显示）" };
+        private readonly Button rotPageL = new Button { Content = "⟲本页", ToolTip = "本页逆时针旋转 90°（仅显示）" };
+        private readonly Button rotPageR = new Button { Content = "⟳本页", ToolTip = "本页顺时针旋转 90°（仅显示）" };
+        private readonly Button recentBtn = new Button { Content = "最近 ▾", ToolTip = "最近打开的文件" };
+        private readonly Button themeBtn = new Button();
+        private readonly Button annotateBtn = Btn("✏️ 开始标注");
+        private DockPanel bar1, bar2, recogBody;
+        private Border recogFloat, recogHead, lineFloat, hintPill, emptyState, bottomStrip, verPillBox, tabBarBox, pathBarBox, sideBox;
+        private StackPanel tabChips;
+        private TextBlock pathText;
+        private TabControl sideTabs;
+        private Button sideArrow, addTabBtn;
+        private ColumnDefinition panelCol, listCol;
+        private GridSplitter listSplitter;
+        private LicenseChip licChip;
+        private DispatcherTimer hintTimer;
+        private int hintMsOverride;
+        private double verPillNatW, leaseNatW;
+        private bool recogFloatVisible, recogPanelAttached, syncingUi;
+        private bool monitorBusy, monitorWarned;
+        private DateTime monitorLastRun = DateTime.MinValue;
+        private double copySrcW, copySrcH;
+        private int copySrcPage;
+        private RecogPanel recogPanelF;
+        private BookmarkPanel bookmarkPanelF;
+        private TietuPanel tietuPanelF;
+        private GarmetecPanel garmetecPanelF;
+        private LedgerPanel ledgerPanelF;
+        private ZjPanel zjPanelF;
+        /// <summary>最近一次打开失败的原因（成功为空）。</summary>
+        public string LastOpenError = "";
+
+        public MainWindow() : this(new ClientFactory(null)) { }
+
+        public MainWindow(ClientFactory clients)
+        {
+            this.clients = clients;
+            // 内核目录为 <工作区>\weld-project\bin 时，工作区即其上两级
+            string bin = clients.KernelBinDir;
+            if (!string.IsNullOrEmpty(bin) && string.Equals(Path.GetFileName(bin.TrimEnd('\\', '/')), "bin", StringComparison.OrdinalIgnoreCase)
+                && string.Equals(Path.GetFileName(Path.GetDirectoryName(bin.TrimEnd('\\', '/'))), "weld-project", StringComparison.OrdinalIgnoreCase))
+                wsRoot = Path.GetDirectoryName(Path.GetDirectoryName(bin.TrimEnd('\\', '/')));
+            kernelTool = KernelTool.Locate(wsRoot);
+            qpdfPath = PdfFileOps.LocateQpdf(wsRoot);
+            ThemeState.Load();
+            LicenseCenter.Init(clients.Core, bin);
+            KernelHashGate.Init(bin);
+            Title = "TelsaTro 焊口标注 V" + ThemeState.Version;
+            Width = 1440; Height = 900; MinWidth = 960; MinHeight = 600;
+            WindowStartupLocation = WindowStartupLocation.CenterScreen;
+            panel = new AnnoPanel(() => this.clients.Core) { StatusSink = SetStatus };
+            Content = Root;
+            status.Changed += OnStatusHint;
+            BuildUi();
+            BindShortcuts();
+            BindDragDrop();
+            BindSpacePan();
+            var monitor = new DispatcherTimer { Interval = TimeSpan.FromSeconds(30) };
+            monitor.Tick += delegate { MonitorTick(); };
+            monitor.Start();
+            ApplyWorkAreaSafeStartupSize();
+            SizeChanged += delegate { UpdateToolbarOverflow(); };
+            ThemeStyler.Apply(this);
+            ApplyThemeChrome(ThemeState.IsDark);
+        }
+
+        // ---------------- 面板 ----------------
+
+        /// <summary>标注面板（编号设置/批量/编辑/线型）。</summary>
+        public AnnoPanel Panel { get { return panel; } }
+
+        /// <summary>智能识别面板：首次使用时创建并接上当前文档。</summary>
+        public RecogPanel RecogPanel
+        {
+            get
+            {
+                if (recogPanelF == null)
+                {
+                    string dictPath, dictSha;
+                    recogPanelF = new RecogPanel
+                    {
+                        Ocr = clients.Ocr, Annot = clients.Annot, WsRoot = wsRoot,
+                        Dict = OcrDict.Load(wsRoot, out dictPath, out dictSha),
+                        BookmarkLabelsOf = () => { var v = Active(); return v != null ? BookmarkLabelStore.Load(v.Doc.Path) : new Dictionary<int, string>(); },
+                    };
+                    PdfTabView a = Active();
+                    if (a != null) recogPanelF.Attach(a);
+                }
+                return recogPanelF;
+            }
+        }
+
+        public BookmarkPanel BookmarkPanel
+        {
+            get
+            {
+                if (bookmarkPanelF == null)
+                {
+                    bookmarkPanelF = new BookmarkPanel(kernelTool, clients.Ocr);
+                    PdfTabView a = Active();
+                    if (a != null) bookmarkPanelF.Attach(a);
+                }
+                return bookmarkPanelF;
+            }
+        }
+
+        public TietuPanel TietuPanel { get { return tietuPanelF ?? (tietuPanelF = EnsureTietuPanel()); } }
+
+        public ZjPanel ZjPanel { get { return zjPanelF ?? (zjPanelF = EnsureZjPanel()); } }
+
+        public GarmetecPanel GarmetecPanel { get { return garmetecPanelF ?? (garmetecPanelF = EnsureGarmetecPanel()); } }
+
+        // ---------------- 授权门 ----------------
+
+        /// <summary>
+        /// 功能执行前的授权门：内核授权（AuthGate）与账号等级/功能位（LevelAllows）都须通过；
+        /// 不通过时提示原因（需登录则弹登录窗）并返回 false。
+        /// </summary>
+        private bool PassGate(string feature)
+        {
+            Dictionary<string, object> deny = AuthGate.Check();
+            if (deny == null && !LicenseCenter.LevelAllows(feature))
+                deny = new Dictionary<string, object> { { "lic", "no-feature" }, { "body", AuthGate.TextOf("no-feature") }, { "needLogin", string.IsNullOrEmpty(LicenseCenter.State.Token) } };
+            if (deny == null) return true;
+            string body = Convert.ToString(deny["body"]);
+            try { SaveLog.Write(new Dictionary<string, object> { { "ev", "gate-deny" }, { "feature", feature }, { "lic", deny["lic"] } }); } catch { }
+            SetStatus(body);
+            if (Convert.ToBoolean(deny["needLogin"])) ShowLogin("", "wx", body);
+            else { var d = AuthNoticeDialog.FromRes(deny); d.Owner = this; d.ShowDialog(); }
+            return false;
+        }
+
+        private bool RunGated2(string feature) { return PassGate(feature); }
+
+        private void RunGated(string feature, Action act) { if (PassGate(feature)) act(); }
+
+        // ---------------- 会员 ----------------
+
+        public void ShowLogin(string phone, string mode) { ShowLogin(phone, mode, null); }
+
+        private void ShowLogin(string phone, string mode, string reason)
+        {
+            var w = new LoginWindow(this, mode, reason);
+            w.ShowDialog();
+        }
+
+        public void ShowPay() { new PayWindow(this).ShowDialog(); }
+
+        public void ShowRedeem() { new RedeemWindow(this).ShowDialog(); }
+
+        /// <summary>后台刷新会员状态；silent 时不提示结果。</summary>
+        public void RefreshLicenseFlow(bool silent)
+        {
+            if (!silent) SetStatus("正在刷新会员状态…");
+            Task.Run(() =>
+            {
+                Dictionary<string, object> r;
+                try { r = LicenseCenter.Refresh(!silent); } catch (Exception ex) { r = new Dictionary<string, object> { { "ok", false }, { "msg", ex.Message } }; }
+                if (silent) return;
+                string text = LicenseCenter.Truthy(r, "ok") ? LicenseCenter.Str(r, "note") : LicenseCenter.Str(r, "msg");
+                Dispatcher.BeginInvoke(new Action(() => SetStatus(string.IsNullOrEmpty(text) ? "刷新失败" : text)));
+            });
+        }
+
+        public void LogoutFlow()
+        {
+            if (MessageBox.Show(this, "确定退出登录？本机授权将解除。", "退出登录", MessageBoxButton.OKCancel, MessageBoxImage.Question) != MessageBoxResult.OK) return;
+            var r = LicenseCenter.Logout();
+            SetStatus(LicenseCenter.Str(r, "note"));
+        }
+
+        // ---------------- 数据提取（文字层） ----------------
+
+        /// <summary>按页码范围取当前文件的文字层，聚成行后按条件筛选，可导出 Excel。</summary>
+        public class DataExtractWindow : TalrolorToolWindow
+        {
+            readonly MainWindow host;
+            readonly TextBox pagesBox = new TextBox { Text = "全部", Margin = new Thickness(0, 0, 0, 6) };
+            readonly TextBox condBox = new TextBox { AcceptsReturn = true, Height = 60, VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Margin = new Thickness(0, 0, 0, 6) };
+            readonly CheckBox regexBox = new CheckBox { Content = "条件按正则匹配（每行一条，须同时满足）", Margin = new Thickness(0, 0, 0, 6) };
+            readonly ListBox results = new ListBox { FontSize = 12 };
+            readonly TextBlock note = new TextBlock { FontSize = 11.5, Margin = new Thickness(0, 6, 0, 0), TextWrapping = TextWrapping.Wrap };
+            readonly List<string[]> rows = new List<string[]>();
+
+            public DataExtractWindow(MainWindow host) : base("🔎", "数据提取", "从 PDF 文字层按页提取文字行（条件留空 = 全部行）", 720, 600)
+            {
+                this.host = host;
+                var body = new DockPanel { Margin = new Thickness(16, 8, 16, 8) };
+                var top = new StackPanel();
+                top.Children.Add(new TextBlock { Text = "页码（全部 或 1,3-5）" });
+                top.Children.Add(pagesBox);
+                top.Children.Add(new TextBlock { Text = "筛选条件（每行一条，包含即可）" });
+                top.Children.Add(condBox);
+                top.Children.Add(regexBox);
+                DockPanel.SetDock(top, Dock.Top); body.Children.Add(top);
+                DockPanel.SetDock(note, Dock.Bottom); body.Children.Add(note);
+                body.Children.Add(results);
+                ContentHost.Children.Add(body);
+                FooterButton("提取", true, (s, e) => Extract());
+                FooterButton("导出 Excel", false, (s, e) => Export());
+                FooterButton("关闭", false, (s, e) => Close());
+            }
+
+            void Extract()
+            {
+                PdfTabView v = host.Active();
+                if (v == null) { note.Text = "请先打开一个 PDF"; return; }
+                List<int> pages = DataExtractCore.ParsePages(pagesBox.Text, v.Doc.PageCount);
+                if (pages.Count == 0) { note.Text = "页码无效"; return; }
+                List<string> conds = (condBox.Text ?? "").Split('\n').Select(c => c.Trim()).Where(c => c.Length > 0).ToList();
+                bool regex = regexBox.IsChecked == true, dropNum = UiPrefs.TextLayerDropNum, dedup = UiPrefs.TextLayerDedup;
+                string path = v.Doc.Path;
+                KernelTool tool = host.kernelTool;
+                note.Text = "提取中…";
+                Task.Run(() =>
+                {
+                    var found = new List<string[]>();
+                    string err = null;
+                    Dictionary<string, object> ep = tool.ExtractTextPages(path, null, pages.Min(), pages.Max());
+                    if (!KernelTool.Truthy(ep, "ok")) err = "文字层提取失败：" + KernelTool.Str(ep, "error");
+                    else
+                    {
+                        var epPages = ep.ContainsKey("pages") ? ep["pages"] as System.Collections.IEnumerable : null;
+                        foreach (object o in epPages ?? new object[0])
+                        {
+                            var pg = o as Dictionary<string, object>;
+                            int page = pg != null ? KernelTool.Int(pg, "page", 0) : 0;
+                            if (!pages.Contains(page)) continue;
+                            var ws = pg.ContainsKey("words") ? pg["words"] as System.Collections.IEnumerable : null;
+                            var words = new List<TextItem>();
+                            foreach (BookmarkCore.TextItem w in BookmarkCore.WordsToItems((ws ?? new object[0]).OfType<Dictionary<string, object>>()))
+                                words.Add(new TextItem { T = w.Text, X = w.X, Y = w.Y, W = w.W, H = w.H, Src = "text" });
+                            List<TextItem> lines = DataExtractCore.ClusterItemsToLines(words);
+                            if (dropNum) lines = DataExtractCore.DropPlainNumbers(lines);
+                            if (dedup) lines = DataExtractCore.DedupeItems(lines);
+                            List<string> texts = lines.Select(l => l.T).ToList();
+                            List<int> hit = conds.Count == 0 ? Enumerable.Range(0, texts.Count).ToList() : DataExtractCore.MatchIndexesEx(texts, conds, regex, out err);
+                            if (err != null) break;
+                            foreach (int i in hit) found.Add(new[] { page.ToString(), texts[i] });
+                        }
+                    }
+                    Dispatcher.BeginInvoke(new Action(() =>
+                    {
+                        rows.Clear(); rows.AddRange(found.OrderBy(r => int.Parse(r[0])));
+                        results.Items.Clear();
+                        foreach (string[] r in rows) results.Items.Add("第 " + r[0] + " 页  " + r[1]);
+                        note.Text = err ?? ("共 " + rows.Count + " 行（" + pages.Count + " 页）");
+                    }));
+                });
+            }
+
+            void Export()
+            {
+                if (rows.Count == 0) { note.Text = "没有可导出的结果（先提取）"; return; }
+                PdfTabView v = host.Active();
+                var dlg = new Microsoft.Win32.SaveFileDialog { Filter = "Excel 工作簿 (*.xlsx)|*.xlsx", FileName = FileNames.Safe((v != null ? Path.GetFileNameWithoutExtension(v.Doc.Path) : "数据") + "-数据提取.xlsx", "数据提取.xlsx") };
+                if (dlg.ShowDialog(this) != true) return;
+                var all = new List<string[]> { new[] { "页码", "文字" } };
+                all.AddRange(rows);
+                note.Text = XlsxSimple.Write(dlg.FileName, all, "数据提取") ? "已导出：" + dlg.FileName : "导出失败：" + XlsxSimple.LastError;
+            }
+        }
+    }
+}
