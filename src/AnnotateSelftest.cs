@@ -1108,7 +1108,7 @@ namespace TelsaTro
                     v.Session.Redo();
                     // 保存前后比对文件字节：授权拒绝（rc=-97）时原文件须未动。
                     byte[] docHashBefore = File.ReadAllBytes(cPdf);
-                    var save = v.Panel.SaveDocument();
+                    var save = w.Panel.SaveDocument();
                     byte[] docHashAfter = File.ReadAllBytes(cPdf);
                     bool blocked = save != null && !Truthy(save, "ok") && save.ContainsKey("rc") &&
                                    Convert.ToInt32(save["rc"]) == -97 &&

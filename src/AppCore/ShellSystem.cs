@@ -95,7 +95,7 @@ namespace TelsaTro.AppCore
                 "--scrollnext", "--pancheck", "--realwheel", "--oldanno", "--ocrcoord",
                 "--loadzero", "--annofast", "--stkfix", "--lazyopen",
                 "--reg-assoc", "--unreg-assoc", "--instance-probe",
-                "--pvmiss", "--cropsim", "--glmtime", "--floatdrag"
+                "--pvmiss", "--cropsim", "--glmtime", "--floatdrag", "--ctxprobe", "--mousefix", "--p0save4"
             };
             public static bool IsCliInvocation(string[] args)
             {

@@ -188,7 +188,7 @@ namespace TelsaTro.AppUi {
                         int pg; int.TryParse(e.Args[2], out pg);
                         int dpi; int.TryParse(e.Args[5], out dpi);
                         double sc; double.TryParse(e.Args[4], out sc); if (sc <= 0) sc = 1.5;
-                        Shutdown(PdfiumFlatten.RenderToBmp(e.Args[1], pg, e.Args[3], dpi, sc, Environment.GetEnvironmentVariable("TALROLOR_KERNEL_BIN"))); return;
+                        Shutdown(PdfiumFlatten.RenderToBmp(e.Args[1], pg + 1, e.Args[3], 0, sc, Environment.GetEnvironmentVariable("TALROLOR_KERNEL_BIN"))); return;
                     }
                     Shutdown(2); return;
                 }
