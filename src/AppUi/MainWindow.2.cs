@@ -399,6 +399,8 @@ namespace TelsaTro.AppUi
             Window w = new Window { Title = "试压包", Width = 780, Height = 580, Owner = this,
                 WindowStartupLocation = WindowStartupLocation.CenterOwner, Content = p };
             w.SetResourceReference(Control.BackgroundProperty, "Talrolor.WindowBg");
+            // The panel is released when the window closes, so the next open can host it again.
+            w.Closed += delegate { w.Content = null; };
             ThemeStyler.Apply(w);
             w.Show();
         }

@@ -149,6 +149,20 @@ namespace TelsaTro.AppUi
 
         public GarmetecPanel GarmetecPanel { get { return garmetecPanelF ?? (garmetecPanelF = EnsureGarmetecPanel()); } }
 
+        // 贴图面板：独立窗（同一实例，关窗即放开以便再开）
+        private void ShowTietuWindow()
+        {
+            TietuPanel p = TietuPanel;
+            if (p.Parent != null) { Window open = Window.GetWindow(p); if (open != null) open.Activate(); return; }
+            PdfTabView v = Active();
+            if (v != null) p.Attach(v);
+            Window w = new Window { Title = "贴图", Width = 400, Height = 640, Owner = this, WindowStartupLocation = WindowStartupLocation.CenterOwner, Content = p };
+            w.SetResourceReference(Control.BackgroundProperty, "Talrolor.WindowBg");
+            w.Closed += delegate { w.Content = null; };
+            ThemeStyler.Apply(w);
+            w.Show();
+        }
+
         // ---------------- 授权门 ----------------
 
         /// <summary>

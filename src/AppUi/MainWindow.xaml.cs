@@ -419,6 +419,9 @@ namespace TelsaTro.AppUi
             {
                 OpenDropdown(tietuBtn, delegate(ContextMenu cm)
                 {
+                    MenuItem pnl = new MenuItem { Header = "🧩 贴图面板" };
+                    pnl.Click += delegate { ShowTietuWindow(); };
+                    cm.Items.Add(pnl);
                     MenuItem exp = new MenuItem { Header = "📤 导出模板" };
                     // Exporting a sticker template passes two gates: "sticker" to open the menu
                     // and "export" for this item.

@@ -450,12 +450,24 @@ public sealed partial class RecogPanel : DockPanel {
     // 云端智能提取（后台渲染 → GLM 链 → 解析为模型行）
     void GlmRecognizeAsync(Action<List<string[]>> onRows, Action<string> onFail)
     {
+        GlmRecognizeRectAsync(OcrPageOf(), cropRectPt, ColCuts, res2 => {
+            // The row list is never null from here on, so onRows can rely on rows.Count.
+            var rows = res2 != null && res2.Rows != null ? res2.Rows : new List<string[]>();
+            if (res2 != null && res2.Ok) { if (onRows != null) onRows(rows); }
+            else {
+                string msg = res2 != null && res2.Hallucinated ? "幻觉防御已拦截（页墨迹过少，疑似编造表格）"
+                    : (res2 != null && !string.IsNullOrEmpty(res2.Error) ? res2.Error : "智能提取失败：云端未返回表格");
+                if (onFail != null) onFail(msg);
+            }
+        });
+    }
+
+    // 按给定页/框/列线跑云端识别链；done 在 UI 线程上收到结果（渲染失败时 Error 为原因）
+    void GlmRecognizeRectAsync(int page, double[] rect, double[] cuts, Action<GlmChainResult> done)
+    {
         // The worker clears glmBusy on the UI thread on both the failure path and the result path,
         // so every exit re-enables GlmFlow.
         glmBusy = true;
-        int page = OcrPageOf();
-        double[] rect = cropRectPt;
-        double[] cuts = ColCuts;
         double pageW = 0, pageH = 0;
         try { var pi = View.Doc.PageInfo(page); pageW = pi.W; pageH = pi.H; } catch { }
         double rotW = rect != null && rect.Length >= 4 && rect[2] > 0 ? rect[2] : Math.Max(1, pageW);
@@ -485,7 +497,7 @@ public sealed partial class RecogPanel : DockPanel {
                 }
             } catch (Exception ex) { err = "渲染异常：" + ex.Message; }
             if (b64 == null) {
-                Dispatcher.BeginInvoke(new Action(() => { glmBusy = false; RefreshGlmStatus(); if (onFail != null) onFail(err); }));
+                Dispatcher.BeginInvoke(new Action(() => { glmBusy = false; RefreshGlmStatus(); if (done != null) done(new GlmChainResult { Page = page, Error = err }); }));
                 return;
             }
             GlmChainResult res2 = null;
@@ -499,17 +511,10 @@ public sealed partial class RecogPanel : DockPanel {
                 try { TelsaTro.AppCore.PerfTiming.Mark("glm-cloud-ms " + (System.Environment.TickCount - ct0)); } catch { }
             }
             catch (Exception ex) { res2 = new GlmChainResult { Page = page, Error = "智能提取异常：" + ex.Message }; }
-            // The row list is never null from here on, so onRows can rely on rows.Count.
-            var rows = res2 != null && res2.Rows != null ? res2.Rows : new List<string[]>();
             Dispatcher.BeginInvoke(new Action(() => {
                 glmBusy = false;
                 lastGlm = res2;
-                if (res2 != null && res2.Ok) { if (onRows != null) onRows(rows); }
-                else {
-                    string msg = res2 != null && res2.Hallucinated ? "幻觉防御已拦截（页墨迹过少，疑似编造表格）"
-                        : (res2 != null && !string.IsNullOrEmpty(res2.Error) ? res2.Error : "智能提取失败：云端未返回表格");
-                    if (onFail != null) onFail(msg);
-                }
+                if (done != null) done(res2);
                 RefreshGlmStatus();
             }));
         });
