@@ -119,7 +119,7 @@ namespace TelsaTro
             using (MatOcrMockClient ocr = FixtureOcr())
             {
                 RecognitionSession sess = new RecognitionSession(ocr, petroDict);
-                PageOcrResult pr = sess.RecognizePage(png, 1);
+                PageOcrResult pr = sess.RecognizePage(png, 1, null, null);
                 Ok(pr.Ok, "mock matocr REQ 成功（后端=" + ocr.Backend + "）");
                 if (pr.Ok && pr.Table != null)
                 {
@@ -141,7 +141,7 @@ namespace TelsaTro
                     Ok(pr.Table.Kinds.SequenceEqual(new[] { "no", "desc", "size", "material", "qty" }),
                         "列类型分类=no/desc/size/material/qty");
                 }
-                PageOcrResult pr2 = sess.RecognizePage(png, 1);
+                PageOcrResult pr2 = sess.RecognizePage(png, 1, null, null);
                 Ok(pr2.CacheHit, "第二次同页识别缓存命中标志=true");
             }
             L("  R20 " + (fails == b ? "PASS" : "FAIL"));
@@ -181,7 +181,7 @@ namespace TelsaTro
                     "二次生成补回：失败页全部重跑，补回 " + rep2.Done + "/" + rep2.Total + "（失败 0）");
 
                 List<int> sub = Enumerable.Range(1, 30).ToList();
-                BatchReport rep3 = sess.BatchRun(png, sub, null, null, 4, null);
+                BatchReport rep3 = sess.BatchRun(png, sub, null, null, 4, null, System.Threading.CancellationToken.None, null);
                 Ok(rep3.Done == 30 && rep3.CacheHits == 30, "补回后重跑 1–30 页：缓存命中 30/30（标志正确）");
                 Ok(rep3.Results.All(x => x.Ok && x.CacheHit), "逐页 CacheHit 标志全部=true");
                 L("  （记录）3000 页批量墙钟=" + sw.ElapsedMilliseconds + "ms（mock 后端，含失败注入）");
@@ -201,7 +201,7 @@ namespace TelsaTro
             {
                 RecognitionSession sess = new RecognitionSession(ocr, petroDict);
                 List<PageOcrResult> results = new List<PageOcrResult>();
-                foreach (int p in new[] { 1, 2, 3 }) results.Add(sess.RecognizePage(png, p));
+                foreach (int p in new[] { 1, 2, 3 }) results.Add(sess.RecognizePage(png, p, null, null));
                 Dictionary<int, string> lines = new Dictionary<int, string> { { 1, "PL-201" }, { 2, "PL-202" }, { 3, "PL-203" } };
 
                 // 原样导出：每页 4 行（表头 + 3 数据行）。
@@ -335,7 +335,7 @@ namespace TelsaTro
             using (MatOcrMockClient ocr = FixtureOcr())
             {
                 RecognitionSession sess = new RecognitionSession(ocr, petroDict);
-                PageOcrResult pr = sess.RecognizePage(Path.Combine(MatDir, "识别fixture裁剪图.png"), 1);
+                PageOcrResult pr = sess.RecognizePage(Path.Combine(MatDir, "识别fixture裁剪图.png"), 1, null, null);
                 Ok(pr.Ok && pr.Table.Checks.Count == 3 && pr.Table.Checks.All(c => c.Length > 0),
                     "离线复核：3 行各产出复核摘要（材质缺前缀警告等，实测首行: " + Trunc(pr.Ok ? pr.Table.Checks[0] : "", 60) + "）");
             }
@@ -348,15 +348,15 @@ namespace TelsaTro
             // ---------- GLM 未连接 → 明确「断网」文本，不崩溃 ----------
             var glm = new GllmClient { Server = "http://127.0.0.1:9", Token = "", ForceProxy = true };
             Ok(!glm.IsOnline, "GLM 探测：不可达服务器 IsOnline=false（不抛不挂）");
-            var gr1 = glm.RecognizeImage("base64-test");
+            var gr1 = glm.RecognizeImage("base64-test", null);
             Ok(!T(gr1, "ok") && T(gr1, "offline") && Convert.ToString(gr1["text"]) == "断网",
                 "GLM 断网/无令牌：离线明确返回「断网」不崩溃（ok=false、offline=true、text=断网）");
-            var gr2 = glm.RecognizeImage("");
+            var gr2 = glm.RecognizeImage("", null);
             Ok(!T(gr2, "ok") && T(gr2, "offline") && Convert.ToString(gr2["text"]) == "断网",
                 "GLM 空图：离线返回「断网」不崩溃（缺少图片数据路径）");
             // https 回环拒连 → 明确「断网」。
             var glm2 = new GllmClient { Server = "https://127.0.0.1:9", Token = "tk.selftest", TimeoutMs = 4000, ForceProxy = true };
-            var gr3 = glm2.RecognizeImage("YWJj");
+            var gr3 = glm2.RecognizeImage("YWJj", null);
             Ok(!T(gr3, "ok") && T(gr3, "offline") && Convert.ToString(gr3["text"]) == "断网",
                 "GLM 真断网（拒连）→ 只返回「断网」（text=" + Convert.ToString(gr3["text"]) + "）");
             // 响应解析（不依赖网络）：tables 平铺 → rows。
@@ -393,7 +393,7 @@ namespace TelsaTro
             using (MatOcrMockClient ocr = FixtureOcr())
             {
                 BookmarkSession bs = new BookmarkSession { Fallback = new EngineBookmarkFallback(ocr) };
-                bs.ExtractVector(tool, pdf019, 8);
+                bs.ExtractVector(tool, pdf019, 8, null);
                 Ok(bs.Statuses.Count == 8, "019 提取页数=8（实测 " + bs.Statuses.Count + "）");
                 Ok(bs.Statuses.All(x => x.WordCount == 0), "019 矢量直提 0/8 页命中（与 20261017 案卷 A0-3 基线「直提命中 0/8」一致）");
                 L("  [info] 019 采用个数=" + bs.Statuses.Count(x => !string.IsNullOrEmpty(x.Label))
@@ -415,7 +415,7 @@ namespace TelsaTro
             if (File.Exists(fixPdf))
             {
                 BookmarkSession bs2 = new BookmarkSession();
-                bs2.ExtractVector(tool, fixPdf, 2);
+                bs2.ExtractVector(tool, fixPdf, 2, null);
                 Ok(bs2.Statuses.Count == 2 && bs2.Statuses.All(x => x.Source == "vector" && !x.Garble), "正向：2 页全部矢量直提命中（来源=vector、乱码未触发）");
                 Ok(bs2.Labels.ContainsKey(1) && bs2.Labels[1] == "PL-201 PIPE PLAN" && bs2.Labels.ContainsKey(2) && bs2.Labels[2] == "EQUIPMENT LAYOUT",
                     "正向：页签名提取结果=期望（第1页『" + (bs2.Labels.ContainsKey(1) ? bs2.Labels[1] : "?") + "』/ 第2页『" + (bs2.Labels.ContainsKey(2) ? bs2.Labels[2] : "?") + "』）");
@@ -529,19 +529,19 @@ namespace TelsaTro
             {
                 ocr.SetFixtureRows(new List<string[]> { new[] { "PL-201 PIPE PLAN" } });
                 BookmarkProbe pv = new BookmarkProbe(tool, ocr, (p, pg) => 842, s => probeLog.Add(s));
-                string vecMode = pv.ProbeMode(fixPdf, 1);
+                string vecMode = pv.ProbeMode(fixPdf, 1, null);
                 Ok(vecMode == "vector", "探针：矢量『PL-201 PIPE PLAN』= 视觉同文本 → vector（实测 " + vecMode + "）");
                 Ok(probeLog.Count > 0 && probeLog[0].Contains("[bm] probe tpl=1 vec=[PL-201 PIPE PLAN] vis=[PL-201 PIPE PLAN]"),
                     "探针独立 log 留痕（自带接收器，不依赖调用方局部 log）: " + Trunc(probeLog.Count > 0 ? probeLog[0] : "", 100));
 
                 MatOcrMockClient scanOcr = new MatOcrMockClient();
                 scanOcr.SetFixtureRows(new List<string[]> { new[] { "SCAN-MODE-2509" } });
-                BookmarkProbe pvScan = new BookmarkProbe(tool, scanOcr, (p, pg) => 842);
-                Ok(pvScan.ProbeMode(fixPdf, 1) == "scan", "探针：矢量与视觉不一致 → scan");
+                BookmarkProbe pvScan = new BookmarkProbe(tool, scanOcr, (p, pg) => 842, null);
+                Ok(pvScan.ProbeMode(fixPdf, 1, null) == "scan", "探针：矢量与视觉不一致 → scan");
 
                 MatOcrMockClient emptyOcr = new MatOcrMockClient();
-                BookmarkProbe pvAuto = new BookmarkProbe(tool, emptyOcr, (p, pg) => 842);
-                Ok(pvAuto.ProbeMode(fixPdf, 1) == "auto", "探针：视觉无文字 → auto（逐页旧逻辑，零回归）");
+                BookmarkProbe pvAuto = new BookmarkProbe(tool, emptyOcr, (p, pg) => 842, null);
+                Ok(pvAuto.ProbeMode(fixPdf, 1, null) == "auto", "探针：视觉无文字 → auto（逐页旧逻辑，零回归）");
             }
 
             // 兜底链 mock 真跑：auto 模式引擎兜底；有探针时判 scan 走视觉兜底。
@@ -554,7 +554,7 @@ namespace TelsaTro
                     Fallback = new EngineBookmarkFallback(FixtureOcr()),
                     VisualFallback = new VisualOcrFallback(visOcr)
                 };
-                bsv.ExtractVector(tool, pdf019, 8);
+                bsv.ExtractVector(tool, pdf019, 8, null);
                 Ok(bsv.Statuses.Count == 8 && bsv.Statuses.All(x => x.NeedsOcr && !x.Garble),
                     "兜底链：019 矢量 0 命中 → 引擎兜底（8 页 Source=engine，过 NeedsOcr）");
                 Ok(bsv.Statuses.All(x => x.NoText == "无文字"), "兜底链：auto 模式引擎正常但无文字 → 逐页提示「无文字」（2.0.4 talrolorBmNoText 口径）");
@@ -566,9 +566,9 @@ namespace TelsaTro
                 {
                     Fallback = new EngineBookmarkFallback(FixtureOcr()),
                     VisualFallback = new VisualOcrFallback(visOcr),
-                    Probe = new BookmarkProbe(tool, visOcr, (p, pg) => 842)
+                    Probe = new BookmarkProbe(tool, visOcr, (p, pg) => 842, null)
                 };
-                bsv.ExtractVector(tool, pdf019, 8);
+                bsv.ExtractVector(tool, pdf019, 8, null);
                 Ok(bsv.Statuses.Count == 8 && bsv.Statuses.All(x => x.Source == "visual" && x.NeedsOcr),
                     "兜底链：探针判 scan → 019 全页视觉兜底，8 页 Source=visual（2.0.4 真机同链路）");
                 Ok(bsv.Labels.ContainsKey(1) && bsv.Labels[1] == "2509-CC-65-002-EE42-P",
@@ -581,9 +581,9 @@ namespace TelsaTro
                 {
                     Fallback = new EngineBookmarkFallback(FixtureOcr()),
                     VisualFallback = new VisualOcrFallback(visOcr),
-                    Probe = new BookmarkProbe(tool, visOcr, (p, pg) => 842)
+                    Probe = new BookmarkProbe(tool, visOcr, (p, pg) => 842, null)
                 };
-                bsv.ExtractVector(tool, fixPdf, 2);
+                bsv.ExtractVector(tool, fixPdf, 2, null);
                 Ok(bsv.ProbeMode == "scan", "scan 模式：探针判 scan（矢量 PL-201 PIPE PLAN vs 视觉 SCAN-MODE-2509）");
                 Ok(bsv.Statuses.Count == 2 && bsv.Statuses.All(x => x.Source == "visual" && x.Label == "SCAN-MODE-2509"),
                     "scan 模式：2 页全部视觉直扫（跳过矢量/引擎，Source=visual）");
@@ -749,7 +749,7 @@ namespace TelsaTro
                     MatOcrMockClient noOcr = new MatOcrMockClient();
                     win.BookmarkPanel.Session.Fallback = new EngineBookmarkFallback(noOcr);
                     win.BookmarkPanel.Session.VisualFallback = new VisualOcrFallback(noOcr);
-                    win.BookmarkPanel.Session.Probe = new BookmarkProbe(tool, noOcr, (p, pg) => 842);
+                    win.BookmarkPanel.Session.Probe = new BookmarkProbe(tool, noOcr, (p, pg) => 842, null);
                     PageOcrResult pr = win.RecogPanel.RecognizeCurrentPage();
                     string exportDir = Path.Combine(tmpDir, "w3-smoke-out");
                     Directory.CreateDirectory(exportDir);

@@ -88,7 +88,7 @@ namespace TelsaTro.AppCore
         }
 
         public Dictionary<string, object> ExtractVector(KernelTool tool, string pdfPath, int pageCount,
-            double[] rectPt = null, Action<int, int, int> progress = null, List<int> pages = null,
+            double[] rectPt, Action<int, int, int> progress = null, List<int> pages = null,
             Func<bool> stop = null, int tplPage = 1, bool useCache = true)
         {
             LastError = null;

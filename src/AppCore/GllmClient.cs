@@ -110,7 +110,7 @@ namespace TelsaTro.AppCore
         /// 调 /api/glm/ocr —— 经服务端代理识别。
         /// 返回: { ok, offline, text, error, rows, content, tokens }
         /// </summary>
-        public Dictionary<string, object> RecognizeImage(string b64, Dictionary<string, object> dict = null)
+        public Dictionary<string, object> RecognizeImage(string b64, Dictionary<string, object> dict)
         {
             LastError = null;
             bool semHeld0 = false;

@@ -503,7 +503,7 @@ namespace TelsaTro.AppCore
         }
 
         /// <summary>识别单页（含缓存命中判定）。</summary>
-        public PageOcrResult RecognizePage(string pdfPath, int pageOneBased, double[] rectPt = null, double[] cutsPt = null)
+        public PageOcrResult RecognizePage(string pdfPath, int pageOneBased, double[] rectPt, double[] cutsPt)
         {
             string key = CacheKey(pdfPath, pageOneBased, rectPt, cutsPt);
             lock (gate)
@@ -666,7 +666,7 @@ namespace TelsaTro.AppCore
         /// 单页失败记入 Failed/FailedPages，不阻断其余。
         /// failInjector（自测专用）：(page)=&gt;bool 返回 true 时该页按失败入账（不真的调 OCR）。
         /// </summary>
-        public BatchReport BatchRun(string pdfPath, List<int> pages, double[] rectPt, double[] cutsPt, int concurrency, Action<int, int> onProgress, CancellationToken cancel = default(CancellationToken), Func<int, bool> failInjector = null)
+        public BatchReport BatchRun(string pdfPath, List<int> pages, double[] rectPt, double[] cutsPt, int concurrency, Action<int, int> onProgress, CancellationToken cancel, Func<int, bool> failInjector)
         {
             BatchReport report = new BatchReport { Total = pages.Count };
             if (pages.Count == 0) return report;

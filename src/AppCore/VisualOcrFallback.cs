@@ -41,7 +41,7 @@ namespace TelsaTro.AppCore {
         readonly Action<string> log;
         readonly IBookmarkOcrFallback visualOf;
 
-        public BookmarkProbe(KernelTool tool, IMatOcrClient ocr, Func<string, int, double> pageHOf, Action<string> log = null, IBookmarkOcrFallback visualOf = null) {
+        public BookmarkProbe(KernelTool tool, IMatOcrClient ocr, Func<string, int, double> pageHOf, Action<string> log, IBookmarkOcrFallback visualOf = null) {
             this.tool = tool; this.ocr = ocr; this.pageHOf = pageHOf; this.log = log; this.visualOf = visualOf;
         }
 
@@ -52,7 +52,7 @@ namespace TelsaTro.AppCore {
         /// </summary>
         static string NormOf(string s) { return Regex.Replace(s ?? "", @"\s+", "").ToLowerInvariant(); }
 
-        public string ProbeMode(string pdfPath, int tplPage, double[] rectPt = null) {
+        public string ProbeMode(string pdfPath, int tplPage, double[] rectPt) {
             try {
                 // Without both tools the two results cannot be compared, so the mode is left as
                 // "auto".
