@@ -122,6 +122,7 @@ namespace TelsaTro.AppCore
             try
             {
                 EnsureDllDirectory(binDir);
+                FPDF_InitLibrary();
                 IntPtr doc = FPDF_LoadDocument(src, null);
                 if (doc == IntPtr.Zero) { r.Error = "FPDF_LoadDocument 失败"; return r; }
                 Console.WriteLine("[flatten] load ok");
