@@ -150,7 +150,7 @@ namespace TelsaTro.AppCore
 
         // ---------------- measures ----------------
 
-        static double Grey(byte[] px, int i) { return (px[i + 2] * 299 + px[i + 1] * 587 + px[i] * 114) / 1000.0; }
+        internal static double Grey(byte[] px, int i) { return (px[i + 2] * 299 + px[i + 1] * 587 + px[i] * 114) / 1000.0; }
 
         /// <summary>Per row, the share of pixels (every step-th column) darker than thr.</summary>
         public static double[] RowInk(int w, int h, byte[] px, double thr, int step)
@@ -195,17 +195,25 @@ namespace TelsaTro.AppCore
         /// <summary>Columns the ruling suggests: vertical lines inked over most of the height, less one; 0 when there are fewer than three lines.</summary>
         public static int ColHint(int w, int h, byte[] px)
         {
-            if (px == null || w <= 0 || h <= 0) return 0;
-            int lines = 0; bool inLine = false;
-            for (int x = 0; x < w; x++)
+            int lines = RuledLines(w, h, px).Count;
+            return lines >= 3 ? lines - 1 : 0;
+        }
+
+        /// <summary>Centres (px) of the vertical lines inked over more than 60 % of the height.</summary>
+        public static List<double> RuledLines(int w, int h, byte[] px)
+        {
+            var lines = new List<double>();
+            if (px == null || w <= 0 || h <= 0) return lines;
+            int start = -1;
+            for (int x = 0; x <= w; x++)
             {
                 int ink = 0;
-                for (int y = 0; y < h; y++) if (Grey(px, (y * w + x) * 4) < InkGrey) ink++;
+                if (x < w) for (int y = 0; y < h; y++) if (Grey(px, (y * w + x) * 4) < InkGrey) ink++;
                 bool on = ink > h * 0.6;
-                if (on && !inLine) lines++;
-                inLine = on;
+                if (on && start < 0) start = x;
+                if (!on && start >= 0) { lines.Add((start + x - 1) / 2.0); start = -1; }
             }
-            return lines >= 3 ? lines - 1 : 0;
+            return lines;
         }
 
         /// <summary>

@@ -76,9 +76,10 @@ namespace TelsaTro.AppUi
             this.clients = clients;
             // 内核目录为 <工作区>\weld-project\bin 时，工作区即其上两级
             string bin = clients.KernelBinDir;
-            if (!string.IsNullOrEmpty(bin) && string.Equals(Path.GetFileName(bin.TrimEnd('\\', '/')), "bin", StringComparison.OrdinalIgnoreCase)
-                && string.Equals(Path.GetFileName(Path.GetDirectoryName(bin.TrimEnd('\\', '/'))), "weld-project", StringComparison.OrdinalIgnoreCase))
-                wsRoot = Path.GetDirectoryName(Path.GetDirectoryName(bin.TrimEnd('\\', '/')));
+            string binDir = (bin ?? "").TrimEnd('\\', '/'), project = binDir.Length > 0 ? Path.GetDirectoryName(binDir) : null;
+            if (string.Equals(Path.GetFileName(binDir), "bin", StringComparison.OrdinalIgnoreCase)
+                && string.Equals(Path.GetFileName(project), "weld-project", StringComparison.OrdinalIgnoreCase))
+                wsRoot = Path.GetDirectoryName(project);
             kernelTool = KernelTool.Locate(wsRoot);
             qpdfPath = PdfFileOps.LocateQpdf(wsRoot);
             ThemeState.Load();

@@ -487,7 +487,7 @@ namespace TelsaTro.AppUi
                 for (int xx = x0; xx < x1; xx++, all++)
                 {
                     int i = (yy * pw + xx) * 4;
-                    if ((px[i + 2] * 299 + px[i + 1] * 587 + px[i] * 114) / 1000 >= 245) white++;
+                    if (GlmPix.Grey(px, i) >= 245) white++;
                 }
             return all == 0 ? (double?)null : (double)white / all;
         }

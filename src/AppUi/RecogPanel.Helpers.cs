@@ -152,21 +152,7 @@ namespace TelsaTro.AppUi
             if (!UiPrefs.AutoCols || colCuts.Count > 0 || lastPreviewRect == null) return;
             int w, h; byte[] px;
             if (!GlmPix.Decode(lastPreviewB64, out w, out h, out px)) return;
-            var lines = new List<double>();
-            int start = -1;
-            for (int x = 0; x <= w; x++)
-            {
-                bool on = false;
-                if (x < w)
-                {
-                    int ink = 0;
-                    for (int y = 0; y < h; y++) { int i = (y * w + x) * 4; if ((px[i + 2] * 299 + px[i + 1] * 587 + px[i] * 114) / 1000 < 200) ink++; }
-                    on = ink > h * 0.6;
-                }
-                if (on && start < 0) start = x;
-                if (!on && start >= 0) { lines.Add((start + x - 1) / 2.0); start = -1; }
-            }
-            foreach (double lx in lines)
+            foreach (double lx in GlmPix.RuledLines(w, h, px))
                 if (lx > w * 0.02 && lx < w * 0.98) colCuts.Add(Math.Round(lx / w * lastPreviewRect[2], 2));
             if (colCuts.Count == 0) return;
             colCuts.Sort();
