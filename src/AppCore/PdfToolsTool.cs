@@ -21,7 +21,7 @@ namespace TelsaTro.AppCore {
         // 出参可能很大 → 不限 JSON 长度,不截断
         private readonly JavaScriptSerializer json = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
 
-        public KernelTool(string exePath) { this.exePath = exePath; }
+        public KernelTool(string exePath) { this.exePath = exePath; if (!Available) LastError = "未找到 pdftools.exe"; }
 
         // 定位 pdftools.exe:优先环境变量 TALROLOR_PDFTOOLS,其次 {wsRoot}/weld-project/bin/pdftools.exe
         public static KernelTool Locate(string wsRoot) {

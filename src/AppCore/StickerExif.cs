@@ -27,13 +27,17 @@ namespace TelsaTro.AppCore
             catch { return dataUrl; }
         }
 
-        /// <summary>Loads an image file, turned upright by its EXIF orientation.</summary>
+        /// <summary>Loads an image file, turned upright by its EXIF orientation; null when it is no readable image.</summary>
         public static BitmapSource LoadOrientedFile(string path)
         {
-            byte[] bytes = File.ReadAllBytes(path);
-            BitmapSource img = Upright(Decode(new MemoryStream(bytes)), Orientation(bytes));
-            if (img.CanFreeze) img.Freeze();
-            return img;
+            try
+            {
+                byte[] bytes = File.ReadAllBytes(path);
+                BitmapSource img = Upright(Decode(new MemoryStream(bytes)), Orientation(bytes));
+                if (img.CanFreeze) img.Freeze();
+                return img;
+            }
+            catch { return null; }
         }
 
         /// <summary>The EXIF orientation tag (1–8) of a JPEG, or 0 when it has none.</summary>

@@ -40,7 +40,8 @@ namespace TelsaTro.AppCore
             new ShortcutDef{ Id="delete-sel", Gesture="Backspace", Action="删除选中对象（笔记本键盘）", Source="L10035-10054" },
             new ShortcutDef{ Id="copy", Gesture="Ctrl+C", Action="复制（选中焊口=单焊口模板复制，未选中=整页复制）", Source="L10918-10927" },
             new ShortcutDef{ Id="paste", Gesture="Ctrl+V", Action="整页同位粘贴", Source="L10918-10927" },
-            new ShortcutDef{ Id="goto", Gesture="Enter（页码框）", Action="跳页", Source="L422" }
+            new ShortcutDef{ Id="goto", Gesture="Enter（页码框）", Action="跳页", Source="L422" },
+            new ShortcutDef{ Id="help", Gesture="F1", Action="快捷键清单", Source="MainWindow.ShowShortcutHelp" }
         };
 
         public static readonly ShortcutDef[] ContextMenu = new[] {

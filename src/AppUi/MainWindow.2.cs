@@ -393,6 +393,7 @@ namespace TelsaTro.AppUi
         {
             PdfTabView v = Active(); // 试压包独立窗（非侧栏页），780×580
             GarmetecPanel p = this.GarmetecPanel;
+            if (p.Parent != null) { Window open = Window.GetWindow(p); if (open != null) open.Activate(); return; }
             // The same GarmetecPanel instance is re-attached to the active view (which may be null)
             // each time and becomes the new window's content.
             p.Attach(v);
@@ -635,6 +636,7 @@ namespace TelsaTro.AppUi
             // as light.
             string now = ThemeState.Toggle();
             ThemeStyler.Apply(this);
+            ApplyThemeChrome(now == "dark");
             SyncThemeBtn();
             // A null destination means the save failed, and LastError is shown in the status bar.
             string dest = ThemeState.Save();

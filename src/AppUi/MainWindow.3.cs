@@ -159,6 +159,7 @@ namespace TelsaTro.AppUi
             Bind(CmdPaste, Key.V, ModifierKeys.Control);
             Bind(CmdShield, Key.F12, ModifierKeys.None);
             Bind(CmdUpdate, Key.U, ModifierKeys.Control);
+            Bind(CmdHelp, Key.F1, ModifierKeys.None);
             Bind(CmdShield, Key.I, ModifierKeys.Control | ModifierKeys.Shift);
             Bind(CmdShield, Key.J, ModifierKeys.Control | ModifierKeys.Shift);
             Bind(CmdShield, Key.C, ModifierKeys.Control | ModifierKeys.Shift);
@@ -195,6 +196,8 @@ namespace TelsaTro.AppUi
             Wire(CmdShield, "shield-devtools", () => { });
             // Ctrl+U 检查更新
             Wire(CmdUpdate, "update", () => ShowUpdateDialog(false));
+            // F1 快捷键清单
+            Wire(CmdHelp, "help", () => ShowShortcutHelp());
         }
 
         /// <summary>先记 CommandLog，再执行给定动作（异常忽略）</summary>

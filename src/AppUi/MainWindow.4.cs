@@ -32,6 +32,7 @@ public partial class MainWindow : Window
     static readonly RoutedUICommand CmdPaste = new RoutedUICommand("粘贴", "paste", typeof(MainWindow));
     static readonly RoutedUICommand CmdShield = new RoutedUICommand("屏蔽调试", "shield-devtools", typeof(MainWindow));
     private static readonly RoutedUICommand CmdUpdate = new RoutedUICommand("检查更新", "update", typeof(MainWindow));
+    static readonly RoutedUICommand CmdHelp = new RoutedUICommand("快捷键帮助", "help", typeof(MainWindow));
 
     /// <summary>
     /// A gesture that KeyGesture rejects is skipped, so one bad binding does not stop startup.

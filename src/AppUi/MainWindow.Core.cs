@@ -180,7 +180,7 @@ namespace TelsaTro.AppUi
             try { SaveLog.Write(new Dictionary<string, object> { { "ev", "gate-deny" }, { "feature", feature }, { "lic", deny["lic"] } }); } catch { }
             SetStatus(body);
             if (Convert.ToBoolean(deny["needLogin"])) ShowLogin("", "wx", body);
-            else { var d = AuthNoticeDialog.FromRes(deny); d.Owner = this; d.ShowDialog(); }
+            else { var d = AuthNoticeDialog.FromGate(deny); d.Owner = this; d.ShowDialog(); }
             return false;
         }
 
@@ -210,9 +210,13 @@ namespace TelsaTro.AppUi
             {
                 Dictionary<string, object> r;
                 try { r = LicenseCenter.Refresh(!silent); } catch (Exception ex) { r = new Dictionary<string, object> { { "ok", false }, { "msg", ex.Message } }; }
-                if (silent) return;
                 string text = LicenseCenter.Truthy(r, "ok") ? LicenseCenter.Str(r, "note") : LicenseCenter.Str(r, "msg");
-                Dispatcher.BeginInvoke(new Action(() => SetStatus(string.IsNullOrEmpty(text) ? "刷新失败" : text)));
+                // The chip is redrawn here on the UI thread: the refresh's own Changed event fired on this worker.
+                Dispatcher.BeginInvoke(new Action(() =>
+                {
+                    if (licChip != null) licChip.Render();
+                    if (!silent) SetStatus(string.IsNullOrEmpty(text) ? "刷新失败" : text);
+                }));
             });
         }
 

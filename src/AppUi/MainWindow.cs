@@ -147,6 +147,7 @@ namespace TelsaTro.AppUi
         void BuildRightColumn(Grid content)
         {
             listSplitter = new GridSplitter { Width = 5, HorizontalAlignment = HorizontalAlignment.Stretch, VerticalAlignment = VerticalAlignment.Stretch, Background = Brushes.Transparent, ShowsPreview = false };
+            content.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             Grid.SetColumn(listSplitter, 2); content.Children.Add(listSplitter);
             // The saved width is floored at 220 so a tiny stored value cannot hide the annotation
             // list.

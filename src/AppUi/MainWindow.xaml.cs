@@ -427,11 +427,11 @@ namespace TelsaTro.AppUi
                     // and "export" for this item.
                     exp.Click += delegate { RunGated("export", delegate { TietuPanel.ExportTemplate(); }); };
                     MenuItem imp = new MenuItem { Header = "📥 导入模板" };
-                    imp.Click += delegate { TietuPanel.ImportTemplate(); };
+                    imp.Click += delegate { ShowTietuWindow(); TietuPanel.ImportTemplate(); };
                     MenuItem img = new MenuItem { Header = "🖼 导入图片" };
-                    img.Click += delegate { TietuPanel.ImportImageFile(); };
+                    img.Click += delegate { ShowTietuWindow(); TietuPanel.ImportImageFile(); };
                     MenuItem clrS = new MenuItem { Header = "🗑️ 清空贴图" };
-                    clrS.Click += delegate { TietuPanel.ClearStickers(); };
+                    clrS.Click += delegate { ShowTietuWindow(); TietuPanel.ClearStickers(); };
                     cm.Items.Add(exp); cm.Items.Add(imp); cm.Items.Add(img); cm.Items.Add(clrS);
                 });
             });

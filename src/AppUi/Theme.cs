@@ -99,34 +99,35 @@ namespace TelsaTro.AppUi
     /// <summary>The card blocks and small buttons of the tool windows.</summary>
     public static class TalrolorCard
     {
-        /// <summary>A card: title and subtitle with an optional element at the right of the header, then the body (stretched when fill).</summary>
+        /// <summary>A card: a Grid whose row 0 is the head Border (a 3-column Grid: title, subtitle, the optional right-hand element), row 1 the body (stretched when fill).</summary>
         public static Border Make(string title, string sub, UIElement head, UIElement body, bool fill = false)
         {
             var card = new Border { BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(8), Padding = new Thickness(14, 10, 14, 12), Margin = new Thickness(0, 0, 0, 10) };
             card.SetResourceReference(Border.BackgroundProperty, "Talrolor.Surface");
             card.SetResourceReference(Border.BorderBrushProperty, "Talrolor.Ink200");
-            var dock = new DockPanel { LastChildFill = true };
-            var header = new DockPanel { Margin = new Thickness(0, 0, 0, 8) };
-            if (head != null) { DockPanel.SetDock(head, Dock.Right); header.Children.Add(head); }
-            var titles = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
-            var t = new TextBlock { Text = title ?? "", FontSize = 13, FontWeight = FontWeights.SemiBold };
+            var outer = new Grid();
+            outer.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+            outer.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
+            var headGrid = new Grid();
+            headGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+            headGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            headGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+            var t = new TextBlock { Text = title ?? "", FontSize = 13, FontWeight = FontWeights.SemiBold, VerticalAlignment = VerticalAlignment.Center };
             t.SetResourceReference(TextBlock.ForegroundProperty, "Talrolor.Ink800");
-            titles.Children.Add(t);
-            if (!string.IsNullOrEmpty(sub))
-            {
-                var s = new TextBlock { Text = sub, FontSize = 11, TextWrapping = TextWrapping.Wrap };
-                s.SetResourceReference(TextBlock.ForegroundProperty, "Talrolor.Ink500");
-                titles.Children.Add(s);
-            }
-            header.Children.Add(titles);
-            DockPanel.SetDock(header, Dock.Top);
-            dock.Children.Add(header);
+            headGrid.Children.Add(t);
+            var s = new TextBlock { Text = sub ?? "", FontSize = 11, Margin = new Thickness(8, 0, 8, 0), TextTrimming = TextTrimming.CharacterEllipsis, VerticalAlignment = VerticalAlignment.Center };
+            s.SetResourceReference(TextBlock.ForegroundProperty, "Talrolor.Ink500");
+            Grid.SetColumn(s, 1);
+            headGrid.Children.Add(s);
+            if (head != null) { Grid.SetColumn(head, 2); if (head is FrameworkElement hf) hf.VerticalAlignment = VerticalAlignment.Center; headGrid.Children.Add(head); }
+            outer.Children.Add(new Border { Child = headGrid, Margin = new Thickness(0, 0, 0, 8) });
             if (body != null)
             {
                 if (!fill && body is FrameworkElement fe) fe.VerticalAlignment = VerticalAlignment.Top;
-                dock.Children.Add(body);
+                Grid.SetRow(body, 1);
+                outer.Children.Add(body);
             }
-            card.Child = dock;
+            card.Child = outer;
             if (fill) card.VerticalAlignment = VerticalAlignment.Stretch;
             return card;
         }

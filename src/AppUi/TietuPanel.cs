@@ -222,11 +222,10 @@ namespace TelsaTro.AppUi
             // while it is being iterated.
             var list = Session.Stickers.Where(s => s != null).ToList();  // 先快照再删，避免迭代中改集合
             if (list.Count == 0) { status.Text = "没有贴图可清空"; try { PerfTiming.Mark("tietu-clear-none"); } catch { } return; }
-            // 删除前整体快照，Ctrl+Z 可一次撤回
-            Session.SnapshotBeforeMutation();
-            // The single snapshot taken beforehand lets one undo restore every sticker removed
-            // here.
+            // 删除合为一步，Ctrl+Z 可一次撤回
+            Session.BeginCompoundMutation();
             foreach (var s in list) Session.RemoveSticker(s.Id);
+            Session.EndCompoundMutation();
             view.Annos.SelectedStickerId = null;
             AfterMutation("已清空贴图 " + list.Count + " 张（Ctrl+Z 可撤销）");
             try { PerfTiming.Mark("tietu-clear-done removed=" + list.Count + " left=" + Session.Stickers.Count); } catch { }

@@ -264,15 +264,20 @@ namespace TelsaTro.Tests
                 Assert.Null(RenameCore.Plan(new List<RenameEntry> { new RenameEntry { OldName = "a.pdf", Ext = ".pdf", NewName = "x:y" } }, env.Dir, out err));
                 Assert.Contains("非法字符", err);
 
+                // As the window lists a picked folder (Loc, IsDir, Ext) and its rules name the entries (prefix + sequence).
                 File.WriteAllText(env.PathOf("a.pdf"), "%PDF-1.4");
                 File.WriteAllText(env.PathOf("b.pdf"), "%PDF-1.4");
-                var plan = RenameCore.Plan(new List<RenameEntry>
+                Directory.CreateDirectory(env.PathOf("sub"));
+                var listed = new List<RenameEntry>
                 {
-                    new RenameEntry { OldName = "a.pdf", Ext = ".pdf", NewName = "Y" },
-                    new RenameEntry { OldName = "b.pdf", Ext = ".pdf", NewName = "Y" }
-                }, env.Dir, out err);
+                    new RenameEntry { OldName = "a.pdf", Ext = ".pdf", Loc = env.Dir, NewName = "Y" },
+                    new RenameEntry { OldName = "b.pdf", Ext = ".pdf", Loc = env.Dir, NewName = "Y" },
+                    new RenameEntry { OldName = "sub", IsDir = true, Loc = env.Dir, NewName = "P_sub01" }
+                };
+                var plan = RenameCore.Plan(listed, null, out err);
                 Assert.True(KernelTool.Truthy(RenameCore.Execute(plan), "ok"));
                 Assert.True(File.Exists(env.PathOf("Y-1.pdf")) && File.Exists(env.PathOf("Y-2.pdf")));
+                Assert.True(Directory.Exists(env.PathOf("P_sub01")));
                 Assert.False(File.Exists(env.PathOf("a.pdf")));
             }
         }
