@@ -20,6 +20,14 @@ namespace TelsaTro.Tests
 
         public string PathOf(string name) { return Path.Combine(Dir, name); }
 
+        /// Points TALROLOR_PDFTOOLS at the built stand-in stubs/pdftools (the program's own lookup finds it there).
+        public TestEnv WithPdfTools()
+        {
+            var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+            while (dir != null && !Directory.Exists(Path.Combine(dir.FullName, "stubs", "pdftools"))) dir = dir.Parent;
+            return Set("TALROLOR_PDFTOOLS", Directory.GetFiles(Path.Combine(dir.FullName, "stubs", "pdftools", "bin"), "pdftools.exe", SearchOption.AllDirectories)[0]);
+        }
+
         public void Dispose()
         {
             foreach (var kv in saved) Environment.SetEnvironmentVariable(kv.Key, kv.Value);

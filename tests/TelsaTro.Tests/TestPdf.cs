@@ -8,8 +8,10 @@ namespace TelsaTro.Tests
     static class TestPdf
     {
         /// pages of w×h points; extraPageKeys is added to every page dictionary (e.g. "/Rotate 90").
-        public static string Write(string path, int pages, double w = 595, double h = 842, string extraPageKeys = "", string extraObjects = null)
+        /// texts: per page, words placed with Helvetica, each as (x y text) in PDF points.
+        public static string Write(string path, int pages, double w = 595, double h = 842, string extraPageKeys = "", string extraObjects = null, string[][] texts = null)
         {
+            if (texts != null) extraPageKeys += " /Resources << /Font << /F1 << /Type /Font /Subtype /Type1 /BaseFont /Helvetica >> >> >>";
             var objs = new List<string> { "<< /Type /Catalog /Pages 2 0 R >>" };
             var kids = new StringBuilder();
             for (int i = 0; i < pages; i++) kids.Append(3 + i * 2).Append(" 0 R ");
@@ -18,6 +20,8 @@ namespace TelsaTro.Tests
             {
                 objs.Add("<< /Type /Page /Parent 2 0 R /MediaBox [0 0 " + w + " " + h + "] /Contents " + (4 + i * 2) + " 0 R " + extraPageKeys + " >>");
                 string content = "BT /F1 12 Tf 72 720 Td (page " + (i + 1) + ") Tj ET";
+                if (texts != null && i < texts.Length)
+                    foreach (string word in texts[i]) { int sp = word.IndexOf(' ', word.IndexOf(' ') + 1); content += " BT /F1 12 Tf " + word.Substring(0, sp) + " Td (" + word.Substring(sp + 1) + ") Tj ET"; }
                 objs.Add("<< /Length " + content.Length + " >>\nstream\n" + content + "\nendstream");
             }
             if (extraObjects != null) objs.Add(extraObjects);

@@ -1,0 +1,97 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using TelsaTro.AppCore;
+using Xunit;
+
+namespace TelsaTro.Tests
+{
+    /// The PDF-tool jobs through the program's own code, with pdftools.exe answered by stubs/pdftools.
+    public class PdfToolsJobTests
+    {
+        static string WithWeld(string pdf, int pages, int weldPage)
+        {
+            var s = new AnnotationSession { PageCount = pages };
+            s.AddWeld(weldPage, 100, 100, 140, 80, null, null);
+            MarkerTail.Write(pdf, MarkerTail.BuildMeta(s, pages, "h"));
+            return pdf;
+        }
+
+        static int[] WeldPages(string pdf)
+        {
+            var meta = MarkerTail.Read(pdf);
+            return ((System.Collections.IEnumerable)meta["annotations"]).Cast<Dictionary<string, object>>().Select(a => Convert.ToInt32(a["page"])).ToArray();
+        }
+
+        [Fact]
+        public void MergeAndSplit_CarryTheWeldDataToTheirPages()
+        {
+            using (var env = new TestEnv().WithPdfTools())
+            {
+                var tool = KernelTool.Locate(null);
+                string a = WithWeld(TestPdf.Write(env.PathOf("a.pdf"), 3), 3, 2);
+                string b = WithWeld(TestPdf.Write(env.PathOf("b.pdf"), 2), 2, 1);
+                string merged = env.PathOf("out/m.pdf");
+                var m = PdfToolsCore.Merge(tool, new List<PdfMergeItem> { new PdfMergeItem { Path = a, Range = "2-3" }, new PdfMergeItem { Path = b } }, merged);
+                Assert.True(KernelTool.Truthy(m, "ok"), KernelTool.Str(m, "error"));
+                Assert.Equal(4, m["pages"]);
+                Assert.Equal(4, PdfToolsCore.PageCount(tool, merged));
+                Assert.Equal(new[] { 1, 3 }, WeldPages(merged).OrderBy(p => p));
+
+                var s = PdfToolsCore.Split(tool, a, env.PathOf("parts"), "图", null, new List<string> { "1", "2-3" });
+                Assert.True(KernelTool.Truthy(s, "ok"), KernelTool.Str(s, "error"));
+                var outs = ((List<object>)s["outputs"]).Select(Convert.ToString).ToList();
+                Assert.Equal(new[] { "图_p1.pdf", "图_p2-3.pdf" }, outs.Select(Path.GetFileName));
+                Assert.Equal(new[] { 1 }, WeldPages(outs[1]));
+                Assert.Empty(WeldPages(outs[0]));
+                Assert.Equal(2, PdfToolsCore.PageCount(tool, outs[1]));
+            }
+        }
+
+        [Fact]
+        public void Bookmarks_LabelsFromABox_WrittenAsTheOutline_KeepForeignEntries()
+        {
+            using (var env = new TestEnv().WithPdfTools())
+            {
+                env.Set("TALROLOR_UI_SETTINGS_DIR", env.PathOf("settings"));
+                var tool = KernelTool.Locate(null);
+                string pdf = TestPdf.Write(env.PathOf("bm.pdf"), 3, texts: new[]
+                {
+                    new[] { "400 60 PL-101", "72 400 NOTE" }, new[] { "400 60 PL-102" }, new[] { "400 60 PL-103" }
+                });
+                File.WriteAllText(env.PathOf("foreign.json"), "{\"items\":[{\"page\":3,\"title\":\"Foreign\"}]}");
+                Assert.True(KernelTool.Truthy(tool.OutlineSet(pdf, env.PathOf("foreign.json"), true), "ok"));
+
+                var bm = new BookmarkSession { PageHOf = (p, n) => 842 };
+                var r = bm.ExtractVector(tool, pdf, 3, new double[] { 380, 752, 90, 40 });
+                Assert.True(KernelTool.Truthy(r, "ok"), bm.LastError);
+                Assert.Equal("PL-101", bm.Labels[1]);
+                Assert.Equal("PL-103", bm.Labels[3]);
+                bm.SaveItemsJson(env.PathOf("items.json"));
+                Assert.True(KernelTool.Truthy(bm.WriteOutline(tool, pdf, env.PathOf("items.json")), "ok"));
+                var outline = BookmarkSession.ReadOutline(tool, pdf).Select(o => KernelTool.Int(o, "page", 0) + "=" + KernelTool.Str(o, "title")).ToList();
+                Assert.Equal(new[] { "1=第1页 PL-101", "2=第2页 PL-102", "3=Foreign", "3=第3页 PL-103" }, outline);
+                Assert.True(KernelTool.Truthy(bm.WriteOutline(tool, pdf, env.PathOf("items.json"), true), "ok"));
+                Assert.Equal(3, BookmarkSession.ReadOutline(tool, pdf).Count);
+            }
+        }
+
+        [Fact]
+        public void PressureTestMerge_AndTheMonitorsOwnAnnotationCount()
+        {
+            using (var env = new TestEnv().WithPdfTools())
+            {
+                var tool = KernelTool.Locate(null);
+                string src = TestPdf.Write(env.PathOf("src.pdf"), 4, extraPageKeys: "/Annots [11 0 R << /Type /Annot /Subtype /Square /Rect [50 50 60 60] /NM (other) >>]",
+                    extraObjects: "<< /Type /Annot /Subtype /Circle /Rect [10 10 30 30] /NM (TALROLOR_w1) >>");
+                var g = GarmetecCore.Merge(tool, src, new List<int> { 2, 4 }, env.PathOf("pkg.pdf"));
+                Assert.True(KernelTool.Truthy(g, "ok"), KernelTool.Str(g, "error"));
+                Assert.Equal(2, PdfToolsCore.PageCount(tool, env.PathOf("pkg.pdf")));
+
+                Assert.Equal(1, KernelTool.Int(tool.AnnotsTalrolorCount(src, new List<int> { 2 }), "talrolor", -1));
+                Assert.Equal(4, KernelTool.Int(tool.AnnotsTalrolorCount(src, null), "talrolor", -1));
+            }
+        }
+    }
+}
