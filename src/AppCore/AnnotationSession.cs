@@ -186,6 +186,19 @@ namespace TelsaTro.AppCore
             ParamDirty = false; IdentityChanged = false; autosavePagesFired = false;
             lastIds.Clear(); baselineSet = false; DeltaCount = 0;
         }
+        /// <summary>Takes over what AnnoLoader.LoadInto put into another session (a load off the UI thread), as if loaded here.</summary>
+        public void TakeLoaded(AnnotationSession from)
+        {
+            ClearUndoRedo();
+            Annos.Clear(); Annos.AddRange(from.Annos); Lines.Clear(); Lines.AddRange(from.Lines);
+            Shapes.Clear(); Shapes.AddRange(from.Shapes); Stickers.Clear(); Stickers.AddRange(from.Stickers);
+            WeldParams.Clear(); WeldParams.AddRange(from.WeldParams);
+            Settings = from.Settings; Scale = from.Scale; DefaultParamId = from.DefaultParamId;
+            IdentityChanged = from.IdentityChanged; ForceFullOnce = from.ForceFullOnce;
+            LoadAdaptNote = from.LoadAdaptNote; SelfHealNote = from.SelfHealNote;
+            dirtyAnnoIds.UnionWith(from.dirtyAnnoIds); stickerDirtyPages.UnionWith(from.stickerDirtyPages);
+            TickChange();
+        }
         /// <summary>
         /// Use this after SnapshotBeforeMutation when the edit turns out to be a no-op, so no empty
         /// undo step is left behind.

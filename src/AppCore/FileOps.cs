@@ -55,7 +55,9 @@ namespace TelsaTro.AppCore
             lock (gate)
             {
                 var all = ReadAll();
-                all[KeyOf(pdf)] = new Dictionary<string, object> { { "path", pdf }, { "backup", backup }, { "ts", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") } };
+                var fi = new FileInfo(pdf);
+                all[KeyOf(pdf)] = new Dictionary<string, object> { { "path", pdf }, { "backup", backup }, { "ts", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") },
+                    { "stamp", fi.Exists ? fi.Length + "|" + fi.LastWriteTimeUtc.Ticks : "" } };
                 try { WriteAll(all); } catch { }
             }
         }
@@ -84,11 +86,20 @@ namespace TelsaTro.AppCore
         /// <summary>The save finished: its pending record goes.</summary>
         public static void MarkDone(string pdf) { ClearPending(pdf); }
 
-        /// <summary>Puts the backup of an unfinished save back over the file and clears the record.</summary>
+        /// <summary>Puts the backup of an unfinished save back over the file and clears the record.
+        /// When the backup can't be put back but the file is as it was before the save (same length and time), the record goes too.</summary>
         public static bool RestorePending(string pdf)
         {
             string bak = FindPending(pdf);
-            if (bak == null || !RestoreFromBackup(pdf, bak)) return false;
+            if (bak == null) return false;
+            if (!RestoreFromBackup(pdf, bak))
+            {
+                object o; var fi = new FileInfo(pdf);
+                lock (gate) ReadAll().TryGetValue(KeyOf(pdf), out o);
+                var e = o as Dictionary<string, object>;
+                if (e != null && fi.Exists && Convert.ToString(e["stamp"]) == fi.Length + "|" + fi.LastWriteTimeUtc.Ticks) ClearPending(pdf);
+                return false;
+            }
             ClearPending(pdf);
             return true;
         }
@@ -160,8 +171,8 @@ namespace TelsaTro.AppCore
     /// <summary>qpdf file operations: save-as copy, rotate, compact. Results are kernel-style dictionaries.</summary>
     public static class PdfFileOps
     {
-        /// <summary>qpdf under the workspace's or the program's _tools\qpdf, in the kernel bin folder, or on PATH; null when none.</summary>
-        public static string LocateQpdf(string wsRoot)
+        /// <summary>qpdf under the workspace's or the program's _tools\qpdf, in the kernel bin folder (its qpdf\ folder), or on PATH; null when none.</summary>
+        public static string LocateQpdf(string wsRoot, string kernelBinDir = null)
         {
             var roots = new List<string>();
             if (!string.IsNullOrEmpty(wsRoot)) roots.Add(wsRoot);
@@ -174,6 +185,7 @@ namespace TelsaTro.AppCore
             }
             string kb = Environment.GetEnvironmentVariable("TALROLOR_KERNEL_BIN");
             if (!string.IsNullOrEmpty(kb)) cands.Add(Path.Combine(kb, "qpdf", "qpdf.exe"));
+            if (!string.IsNullOrEmpty(kernelBinDir)) cands.Add(Path.Combine(kernelBinDir, "qpdf", "qpdf.exe"));
             if (!string.IsNullOrEmpty(wsRoot)) cands.Add(Path.Combine(wsRoot, "weld-project", "bin", "qpdf.exe"));
             foreach (string dir in (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator))
                 if (dir.Length > 0) { cands.Add(Path.Combine(dir, "qpdf.exe")); cands.Add(Path.Combine(dir, "qpdf")); }

@@ -177,7 +177,7 @@ namespace TelsaTro.AppCore {
                     if (!xref.Offsets.TryGetValue(n, out long ofs)) continue;
                     if (!ReadObjDict(orig, ofs, out long a, out long b, out long objNum)) continue;
                     string inner = Encoding.ASCII.GetString(orig, (int)a, (int)(b - a));
-                    string add = "\n/PieceInfo << /TALROLORWeld <</Data <" + pieceHexes[i] + ">> >> >>";
+                    string add = "\n/PieceInfo << /TALROLORWeld <</Data <" + pieceHexes[i] + "> >> >>";
                     string rec = objNum + " 0 obj\n<< " + inner.TrimEnd() + add + "\n>>\nendobj\n";
                     byte[] rb = Encoding.ASCII.GetBytes(rec);
                     offsets.Add(new KeyValuePair<long, long>(n, ms.Length));

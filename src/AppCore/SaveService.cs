@@ -53,12 +53,13 @@ namespace TelsaTro.AppCore
             return DeltaPlanner.Plan(session, BaselineOf(path), path, markerBytes);
         }
 
-        public Dictionary<string, object> Save(IPdfCoreClient core, string path, AnnotationSession session, long baseLen, string tmpDir)
+        /// <summary>pageInfo: the document's page geometry (PdfDocument.PageInfo); the marker then binds each page with welds to its crop box and rotation.</summary>
+        public Dictionary<string, object> Save(IPdfCoreClient core, string path, AnnotationSession session, long baseLen, string tmpDir, Func<int, DocPage> pageInfo = null)
         {
-            lock (KernelSaveGate) return SaveLocked(core, path, session, baseLen, tmpDir);
+            lock (KernelSaveGate) return SaveLocked(core, path, session, baseLen, tmpDir, pageInfo);
         }
 
-        private Dictionary<string, object> SaveLocked(IPdfCoreClient core, string path, AnnotationSession session, long baseLen, string tmpDir)
+        private Dictionary<string, object> SaveLocked(IPdfCoreClient core, string path, AnnotationSession session, long baseLen, string tmpDir, Func<int, DocPage> pageInfo)
         {
             var sw = Stopwatch.StartNew();
             var res = new Dictionary<string, object> { { "ok", false }, { "backend", core != null ? core.Backend : "" }, { "file", path } };
@@ -91,9 +92,7 @@ namespace TelsaTro.AppCore
                     return Finish(res, sw, tmpDir, "open-fail: " + (open != null && open.ContainsKey("error") ? Convert.ToString(open["error"]) : core.LastError));
                 }
 
-                string dir = string.IsNullOrEmpty(tmpDir) ? Path.GetTempPath() : tmpDir;
-                Directory.CreateDirectory(dir);
-                payloadFile = Path.Combine(dir, "save-payload-" + Guid.NewGuid().ToString("N").Substring(0, 8) + ".json");
+                payloadFile = Path.Combine(Path.GetTempPath(), "save-payload-" + Guid.NewGuid().ToString("N").Substring(0, 8) + ".json");
                 File.WriteAllText(payloadFile, new JavaScriptSerializer { MaxJsonLength = int.MaxValue }.Serialize(plan.Request), new UTF8Encoding(false));
                 var kr = delta ? core.SaveAppend(payloadFile, path) : core.Save(payloadFile, path, "full");
                 if (kr == null || !Truthy(kr, "ok"))
@@ -112,7 +111,9 @@ namespace TelsaTro.AppCore
                 }
 
                 int deltaCount = delta ? baseline.DeltaCount + 1 : 0;
-                res["marker"] = MarkerTail.Write(path, MarkerTail.BuildMeta(session, session.PageCount, DeltaPlanner.Fingerprint(path), deltaCount));
+                var bindings = pageInfo == null ? null : session.Annos.Where(a => a != null && !a.External).Select(a => a.Page).Distinct().OrderBy(p => p)
+                    .Select(p => { var pi = pageInfo(p); return new Dictionary<string, object> { { "page", p }, { "cropBox", new object[] { pi.CbL, pi.CbB, pi.CbR, pi.CbT } }, { "rot", pi.Rot } }; }).ToList();
+                res["marker"] = MarkerTail.Write(path, MarkerTail.BuildMeta(session, session.PageCount, DeltaPlanner.Fingerprint(path), deltaCount, bindings));
                 var verify = SaveVerify.Verify(path, session);
                 res["verified"] = verify.Ok && !verify.Unavailable;
                 if (!verify.Ok) res["verifyMessage"] = verify.Message;

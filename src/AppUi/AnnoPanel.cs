@@ -36,6 +36,8 @@ namespace TelsaTro.AppUi
         public StackPanel LineHost { get; private set; }
         public StackPanel EditHost { get; private set; }
         public Action<string> StatusSink = s => { };
+        /// <summary>qpdf, for re-flattening a compat-export document after each save.</summary>
+        public string QpdfPath;
         public Func<bool> BatchPanelVisibleProvider;
         public readonly HashSet<string> BatchChecked = new HashSet<string>();
         public bool BatchMode;
@@ -336,9 +338,10 @@ namespace TelsaTro.AppUi
             WaitBackgroundSaveIdle(60000);
             IsSaving = true;
             Dictionary<string, object> r;
-            try { r = Saver.Save(coreOf(), view.Doc.Path, s, 0, Path.GetDirectoryName(view.Doc.Path)); }
+            try { r = Saver.Save(coreOf(), view.Doc.Path, s, 0, Path.GetDirectoryName(view.Doc.Path), view.Doc.PageInfo); }
             finally { IsSaving = false; }
             AfterSave(r, quiet);
+            Reflatten(r, view, s);
             return r;
         }
 
@@ -357,16 +360,28 @@ namespace TelsaTro.AppUi
             string before = s.ModelFingerprint();
             var core = coreOf();
             string path = view.Doc.Path;
+            var doc = view.Doc;
+            var v = view;
             IsSaving = true;
             StatusSink("正在保存…");
-            bgSave = Task.Run(() => Saver.Save(core, path, snap, 0, Path.GetDirectoryName(path)));
+            bgSave = Task.Run(() => Saver.Save(core, path, snap, 0, Path.GetDirectoryName(path), doc.PageInfo));
             bgSave.ContinueWith(t => Application.Current.Dispatcher.BeginInvoke(new Action(() =>
             {
                 IsSaving = false;
                 var r = t.Status == TaskStatus.RanToCompletion ? ((Task<Dictionary<string, object>>)t).Result : new Dictionary<string, object> { { "ok", false }, { "error", t.Exception != null ? t.Exception.GetBaseException().Message : "保存失败" } };
                 if (Convert.ToBoolean(r.ContainsKey("ok") ? r["ok"] : false) && s.ModelFingerprint() == before) s.OnSaveOk(Convert.ToString(r["mode"]) == "delta");
                 AfterSave(r, false);
+                Reflatten(r, v, snap);
             })));
+        }
+
+        /// <summary>A compat-export document is flattened again after a successful save, so its embedded data follows the edits.</summary>
+        void Reflatten(Dictionary<string, object> r, PdfTabView v, AnnotationSession saved)
+        {
+            if (r == null || !r.ContainsKey("ok") || !Convert.ToBoolean(r["ok"]) || v == null || !v.Doc.IsCompatExport) return;
+            CompatExport.Result cr = CompatExport.Export(v.Doc.Path, v.Doc.Path, saved, QpdfPath);
+            if (!cr.Ok) { StatusSink("已保存，但兼容版重新压平失败：" + (cr.Error ?? "?")); return; }
+            try { v.ReloadDocument(); } catch { }
         }
 
         void AfterSave(Dictionary<string, object> r, bool quiet)
@@ -375,7 +390,8 @@ namespace TelsaTro.AppUi
             if (ok) gate.Reset();
             if (Layer != null) { Layer.InvalidateAll(); }
             if (quiet) return;
-            if (ok) StatusSink(Convert.ToString(r.ContainsKey("verified") && Convert.ToBoolean(r["verified"]) ? SaveVerify.OkText : SaveVerify.UnavailableText) + "（" + r["mode"] + "，" + r["elapsedMs"] + "ms）");
+            // A read-back mismatch says what differs; "unavailable" is only for a check that couldn't run.
+            if (ok) StatusSink(Convert.ToString(r.ContainsKey("verifyMessage") ? r["verifyMessage"] : r.ContainsKey("verified") && Convert.ToBoolean(r["verified"]) ? SaveVerify.OkText : SaveVerify.UnavailableText) + "（" + r["mode"] + "，" + r["elapsedMs"] + "ms）");
             else StatusSink("保存失败：" + (r != null && r.ContainsKey("error") ? Convert.ToString(r["error"]) : "?"));
         }
 

@@ -424,7 +424,8 @@ namespace TelsaTro.AppUi {
                 };
                 AppDomain.CurrentDomain.UnhandledException += delegate(object s, UnhandledExceptionEventArgs e2) {
                     try { SaveLog.Write(new Dictionary<string, object> { { "ev", "unhandled-ex" }, { "msg", e2 != null && e2.ExceptionObject != null ? e2.ExceptionObject.GetType().Name + " " + (e2.ExceptionObject as object) : "?" } }); } catch { }
-                    try { w.EmergencySave(); } catch { }
+                    // The crash may be on a worker thread: the tabs are only reachable on the window's own thread.
+                    try { w.Dispatcher.Invoke(new Func<int>(w.EmergencySave)); } catch { }
                 };
             }
             PerfTiming.Mark("win-show-begin");

@@ -421,8 +421,20 @@ namespace TelsaTro.AppUi
                     garmetec.Click += delegate(object s2, RoutedEventArgs e2) { RunGated("garmetec", ShowGarmetecWindow); };
                     MenuItem welder = new MenuItem { Header = "焊材用量计算" };
                     welder.Click += delegate(object s2, RoutedEventArgs e2) { var w = new WeldMatWindow { Owner = this }; ThemeStyler.Apply(w); w.Show(); };
+                    MenuItem compat = new MenuItem { Header = "兼容版导出" };
+                    compat.Click += delegate(object s2, RoutedEventArgs e2) { RunGated("export", ExportCompatFlow); };
+                    MenuItem compact = new MenuItem { Header = "压缩" };
+                    compact.Click += delegate(object s2, RoutedEventArgs e2) { RunGated("pdftool", CompactFlow); };
+                    MenuItem rotate = new MenuItem { Header = "旋转另存" };
+                    foreach (int deg in new[] { 90, 180, 270 })
+                    {
+                        MenuItem one = new MenuItem { Header = deg == 270 ? "逆时针 90°" : deg == 90 ? "顺时针 90°" : "180°" };
+                        one.Click += delegate(object s2, RoutedEventArgs e2) { RunGated("pdftool", () => RotateFlow(deg)); };
+                        rotate.Items.Add(one);
+                    }
                     // 「数据提取」放在「焊材用量计算」之后，仅在 UiPrefs.TextLayer 开启时出现
                     cm.Items.Add(pdfTool); cm.Items.Add(ren); cm.Items.Add(garmetec); cm.Items.Add(welder);
+                    cm.Items.Add(compat); cm.Items.Add(compact); cm.Items.Add(rotate);
                     if (AppCore.UiPrefs.TextLayer)
                     {
                         MenuItem ext = new MenuItem { Header = "数据提取" };

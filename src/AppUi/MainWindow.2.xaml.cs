@@ -273,6 +273,23 @@ namespace TelsaTro.AppUi
             return r == MessageBoxResult.Yes ? "save" : "discard";
         }
 
+        /// <summary>关窗（含托盘「退出」）：等后台保存落定，再逐个未保存标签问是否保存（同标签 ×）；取消或保存未成则不关。</summary>
+        private void OnWindowClosing(object sender, System.ComponentModel.CancelEventArgs e)
+        {
+            if (!panel.WaitBackgroundSaveIdle(60000)) { SetStatus("正在后台保存，请稍候再关闭"); e.Cancel = true; return; }
+            foreach (TabItem t in tabs.Items.Cast<TabItem>().ToList())
+            {
+                PdfTabView v = t.Content as PdfTabView;
+                if (v == null) continue;
+                string choice = AskSaveBeforeClose(v);
+                if (choice == "cancel") { e.Cancel = true; return; }
+                if (choice != "save") continue;
+                if (tabs.SelectedItem != t) { tabs.SelectedItem = t; AttachPanel(); SyncFromActive(); }
+                Dictionary<string, object> r = panel.Layer == v.Annos ? panel.SaveDocument() : null;
+                if (r == null || !r.ContainsKey("ok") || !Convert.ToBoolean(r["ok"])) { SetStatus("「" + Path.GetFileName(v.Doc.Path) + "」保存未完成，窗口未关闭"); e.Cancel = true; return; }
+            }
+        }
+
         /// <summary>关闭一个标签：若有未保存 → 弹窗(是/否/取消)；是则先保存（失败则保留标签），否则直接关。</summary>
         private void CloseTab(TabItem tab, PdfTabView view)
         {
@@ -491,7 +508,7 @@ namespace TelsaTro.AppUi
             if (shouldPersistFirst)
             {
                 // 让贴图/标注/版本一次性写到新文件，与「保存」按钮同走 Saver。
-                var saveRes = panel.Saver.Save(clients.Core, savePath, v.Session, 0, System.IO.Path.GetDirectoryName(savePath));
+                var saveRes = panel.Saver.Save(clients.Core, savePath, v.Session, 0, System.IO.Path.GetDirectoryName(savePath), v.Doc.PageInfo);
                 if (saveRes == null || !saveRes.ContainsKey("ok") || !Convert.ToBoolean(saveRes["ok"]))
                 {
                     // 保险：另存落盘没成 = 用户认为另存成功其实没成功，别留垃圾空文件。

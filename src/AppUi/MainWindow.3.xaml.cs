@@ -141,6 +141,7 @@ namespace TelsaTro.AppUi
                 // any state.
                 if (migBusy) { SetWin("移植进行中，请稍候…"); return; }
                 if (winLoading) { SetWin("正在读取源文件焊口数据，请稍候…"); return; }
+                if (wholeBook && srcPages.Count == 0) { SetWin("源文件未检测到焊口标记，移植未执行"); host.SetStatus("源文件未检测到焊口标记，移植未执行"); return; }
                 try
                 {
                     // This check comes before migBusy is set, so a closed target never leaves the

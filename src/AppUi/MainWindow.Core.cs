@@ -81,18 +81,19 @@ namespace TelsaTro.AppUi
                 && string.Equals(Path.GetFileName(project), "weld-project", StringComparison.OrdinalIgnoreCase))
                 wsRoot = Path.GetDirectoryName(project);
             kernelTool = KernelTool.Locate(wsRoot);
-            qpdfPath = PdfFileOps.LocateQpdf(wsRoot);
+            qpdfPath = PdfFileOps.LocateQpdf(wsRoot, bin);
             ThemeState.Load();
             LicenseCenter.Init(clients.Core, bin);
             KernelHashGate.Init(bin);
             Title = "TelsaTro 焊口标注 V" + ThemeState.Version;
             Width = 1440; Height = 900; MinWidth = 960; MinHeight = 600;
             WindowStartupLocation = WindowStartupLocation.CenterScreen;
-            panel = new AnnoPanel(() => this.clients.Core) { StatusSink = SetStatus };
+            panel = new AnnoPanel(() => this.clients.Core) { StatusSink = SetStatus, QpdfPath = qpdfPath };
             Content = Root;
             status.Changed += OnStatusHint;
             BuildUi();
             BindShortcuts();
+            Closing += OnWindowClosing;
             BindDragDrop();
             BindSpacePan();
             var monitor = new DispatcherTimer { Interval = TimeSpan.FromSeconds(30) };

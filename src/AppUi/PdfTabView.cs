@@ -110,26 +110,42 @@ namespace TelsaTro.AppUi
 
         // ---------------- annotations ----------------
 
+        // Loaded off the UI thread into a session of its own; the UI thread moves it into Session (AdoptLoaded).
+        AnnotationSession loadedAnnos;
+
         void LoadAnnos()
         {
+            var fresh = new AnnotationSession { PageCount = Doc.PageCount };
             try
             {
-                AnnoLoader.LoadInto(Session, Doc.Path, Doc.PageCount, annot, kernelBinDir, Doc, true);
-                AnnosLoadNote = string.Join("；", new[] { Session.LoadAdaptNote, Session.SelfHealNote }.Where(x => !string.IsNullOrEmpty(x)));
+                AnnoLoader.LoadInto(fresh, Doc.Path, Doc.PageCount, annot, kernelBinDir, Doc, true);
+                AnnosLoadNote = string.Join("；", new[] { fresh.LoadAdaptNote, fresh.SelfHealNote }.Where(x => !string.IsNullOrEmpty(x)));
             }
             catch (Exception e) { AnnosLoadNote = "标注读取失败：" + e.Message; }
-            LazyLoadComplete = true;
+            loadedAnnos = fresh;
             Dispatcher.BeginInvoke(new Action(() =>
             {
-                Annos.ResetAnnoFastCaches();
+                if (!AdoptLoaded()) return;
                 var h = AnnosLoaded; if (h != null) h(this);
             }));
+        }
+
+        /// <summary>On the UI thread: moves the finished background load into Session, once.</summary>
+        bool AdoptLoaded()
+        {
+            var fresh = System.Threading.Interlocked.Exchange(ref loadedAnnos, null);
+            if (fresh == null) return false;
+            Session.TakeLoaded(fresh);
+            Annos.ResetAnnoFastCaches();
+            LazyLoadComplete = true;
+            return true;
         }
 
         /// <summary>Waits for the background annotation load before an edit.</summary>
         public void EnsureAnnoReady()
         {
             if (annoTask != null && !annoTask.IsCompleted) annoTask.Wait(120000);
+            if (AdoptLoaded()) { var h = AnnosLoaded; if (h != null) h(this); }
         }
 
         // ---------------- layout ----------------
@@ -225,7 +241,8 @@ namespace TelsaTro.AppUi
             if (renderedAt.TryGetValue(page, out done) && Math.Abs(done - pxPerPt) < 1e-6) return;
             renderedAt[page] = pxPerPt;
             int rot = RotOfPage(page);
-            string key = TileCache.Key(Doc.CacheStamp, Doc.DocId, page, (int)Math.Round(pxPerPt * 1000), 0, 0);
+            // Whole pages take col/row -1 so they never meet a tile (the warm-up's tile 0,0 of page 1).
+            string key = TileCache.Key(Doc.CacheStamp, Doc.DocId, page, (int)Math.Round(pxPerPt * 1000), -1, -1);
             string path = Doc.Path;
             Task.Run(() =>
             {
@@ -257,6 +274,7 @@ namespace TelsaTro.AppUi
                 pageHosts[page - 1].Source = RotatePixels(bi, rot);
             }
             catch (Exception e) { var n = Notice; if (n != null) n("页面渲染失败：" + e.Message); return; }
+            PerfTiming.MarkFirstTile(page);
             if (page == Doc.View.CurrentPage && flipWatch != null) { FlipTimes.Enqueue(flipWatch.Elapsed.TotalMilliseconds); flipWatch = null; }
             if (!previewRaised) { previewRaised = true; var h = AnnosPreviewLoaded; if (h != null) h(this); }
         }
@@ -301,6 +319,8 @@ namespace TelsaTro.AppUi
         /// <summary>Reopens the file (after it was rewritten) and renders again.</summary>
         public void ReloadDocument()
         {
+            // The kernel keeps an opened file by its path: close it, or the rebind reads the old file.
+            try { annot.CloseDoc(Doc.Path); } catch { }
             Doc.RebindTo(Doc.Path);
             renderedAt.Clear();
             Layout();

@@ -1091,6 +1091,7 @@ namespace TelsaTro.AppUi
             var snap = view.Session != null ? view.Session.CloneForSave() : null;  // 快照保存，后台保存期间继续编辑不影响在写数据
             var live = view.Session;
             var path = view.Doc.Path;
+            var doc = view.Doc;
             var tmpDir = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ".selftest-w4-gui");
             if (snap == null) { status.Text = "保存失败：模型快照失败"; return; }
             status.Text = "保存中…";
@@ -1098,7 +1099,7 @@ namespace TelsaTro.AppUi
             Task.Run(() =>
             {
                 Dictionary<string, object> r = null;
-                try { r = Saver.Save(core, path, snap, 0, tmpDir); }
+                try { r = Saver.Save(core, path, snap, 0, tmpDir, doc.PageInfo); }
                 catch (Exception ex) { r = new System.Collections.Generic.Dictionary<string, object> { { "ok", false }, { "error", ex.Message }, { "mode", "bg" }, { "backend", "?" } }; }
                 Dispatcher.BeginInvoke((Action)(() =>
                 {

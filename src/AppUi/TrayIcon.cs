@@ -19,7 +19,8 @@ namespace TelsaTro.AppUi
             var menu = new ContextMenuStrip();
             menu.Items.Add(MenuTexts[0], null, (s, e) => w.ShowFromTray());
             menu.Items.Add(MenuTexts[1], null, (s, e) => { w.ShowFromTray(); w.ShowUpdateDialog(false); });
-            menu.Items.Add(MenuTexts[2], null, (s, e) => System.Windows.Application.Current.Shutdown());
+            // 退出 closes the window, so its Closing handler asks about unsaved tabs first.
+            menu.Items.Add(MenuTexts[2], null, (s, e) => w.Close());
             icon = new NotifyIcon { Icon = image, Text = "TelsaTro", ContextMenuStrip = menu };
             icon.DoubleClick += (s, e) => w.ShowFromTray();
         }

@@ -234,12 +234,19 @@ namespace TelsaTro.Tests
             Assert.True(File.Exists(qpdf), "qpdf is installed by .ci/run");
             using (var env = new TestEnv())
             {
+                Directory.CreateDirectory(env.PathOf("bin/qpdf"));
+                File.WriteAllText(env.PathOf("bin/qpdf/qpdf.exe"), "");
+                Assert.Equal(env.PathOf("bin/qpdf/qpdf.exe"), PdfFileOps.LocateQpdf(null, env.PathOf("bin")));
                 string pdf = TestPdf.Write(env.PathOf("c.pdf"), 2);
                 var s = new AnnotationSession { PageCount = 2 };
                 s.AddWeld(1, 10, 10, 30, 30);
                 s.AddWeld(2, 10, 10, 30, 30).Spec = "DN50";
                 var r = CompatExport.Export(pdf, env.PathOf("out.pdf"), s, qpdf);
                 Assert.True(r.Ok, r.Error);
+                var check = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(qpdf, "--check \"" + r.OutPath + "\"") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
+                string said = check.StandardOutput.ReadToEnd() + check.StandardError.ReadToEnd();
+                check.WaitForExit();
+                Assert.True(check.ExitCode == 0, said);
                 var peek = CompatExport.Peek(r.OutPath, qpdf);
                 Assert.True(peek.IsCompat, peek.Error);
                 var back = new AnnotationSession { PageCount = 2 };

@@ -68,15 +68,20 @@ namespace TelsaTro.Tests
                 var svc = new SaveService();
                 var s = new AnnotationSession { PageCount = 3 };
                 s.AddWeld(1, 10, 10, 40, 40);
-                var r1 = svc.Save(core, pdf, s, 0, env.Dir);
+                var r1 = svc.Save(core, pdf, s, 0, env.Dir, p => new DocPage { W = 300, H = 400, Rot = 90, CbR = 300, CbT = 400 });
                 Assert.Equal(true, r1["ok"]);
+                var binding = Assert.Single(((System.Collections.IEnumerable)MarkerTail.Read(pdf)["pageBindings"]).Cast<Dictionary<string, object>>());
+                Assert.Equal(1, binding["page"]);
+                Assert.Equal(90, binding["rot"]);
+                Assert.Equal(new object[] { 0, 0, 300, 400 }, ((System.Collections.IEnumerable)binding["cropBox"]).Cast<object>().ToArray());
                 Assert.Equal("full", r1["mode"]);
                 Assert.Equal("no-snapshot", r1["reason"]);
                 Assert.Equal(1, MarkerTail.CountTags(pdf));
 
                 var w2 = s.AddWeld(2, 10, 10, 40, 40);
                 long before = new FileInfo(pdf).Length;
-                var r2 = svc.Save(core, pdf, s, 0, env.Dir);
+                File.WriteAllText(env.PathOf("no-folder"), "x");    // a folder the save can't write into: the payload goes to the temp folder
+                var r2 = svc.Save(core, pdf, s, 0, env.PathOf("no-folder"));
                 Assert.Equal("delta", r2["mode"]);
                 Assert.Equal("2", r2["changedPages"]);
                 Assert.True(new FileInfo(pdf).Length > before);
@@ -137,6 +142,15 @@ namespace TelsaTro.Tests
                 Assert.Equal(orig, File.ReadAllBytes(pdf));
                 Assert.Null(PowerGuard.FindPending(pdf));
                 Assert.True(PowerGuard.HasPendingChanges(s));
+
+                // A file nobody may write, root included (immutable): the save fails, the backup can't go back, the file is unchanged.
+                env.Set("TALROLOR_MOCK_AUTH_DENY", null);
+                MarkerTail.Write(pdf, MarkerTail.BuildMeta(s, 1, "h"));
+                Func<string, int> chattr = flag => { var p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("chattr", flag + " " + pdf) { UseShellExecute = false }); p.WaitForExit(); return p.ExitCode; };
+                Assert.Equal(0, chattr("+i"));
+                try { Assert.Equal(false, svc.Save(new PdfCoreMockClient(), pdf, s, 0, env.Dir)["ok"]); }
+                finally { chattr("-i"); }
+                Assert.Null(PowerGuard.FindPending(pdf));
             }
         }
 
