@@ -396,7 +396,7 @@ namespace TelsaTro.AppCore
             }
             return Settings.AnnoColor;
         }
-        private static readonly string[] Palette = { "#E60000", "#0070C0", "#00B050", "#FF8C00", "#7030A0", "#00B0F0", "#7030A0", "#C00000" };
+        public static readonly string[] Palette = { "#E60000", "#0070C0", "#00B050", "#FF8C00", "#7030A0", "#00B0F0", "#7030A0", "#C00000" };
         private static int paletteIdx = 0;
         private static int lineSeq = 0;
 

@@ -55,6 +55,9 @@ namespace TelsaTro.AppUi
         readonly TextBlock batchCount = new TextBlock { Margin = new Thickness(0, 0, 0, 6) };
         readonly TextBox bPrefix = Box(), bSuffix = Box(), bNum = Box(), bLineNo = Box(), bSpec = Box(), bMaterial = Box(), bThickness = Box(), bRemark = Box(), bSize = Box(), bLineWidth = Box(), bFont = Box(), bColor = Box();
         readonly ComboBox bStyle = Combo(new[] { "不修改" }.Concat(StyleNames).ToArray());
+        // "all" flags: the value also goes to every unselected weld of this program (BatchParams.SizeAll…); random colour per weld
+        readonly CheckBox bSizeAll = AllBox("直径"), bLineWidthAll = AllBox("线宽"), bFontAll = AllBox("字号"), bColorAll = AllBox("颜色"), bRandom = AllBox("随机颜色（每个焊口一色）");
+        static readonly Random batchRandom = new Random();
         // line card
         readonly TextBox lColor = Box("#E60000"), lWidth = Box("3"), lOpacity = Box("0.6");
         // edit card
@@ -79,6 +82,7 @@ namespace TelsaTro.AppUi
             BatchHost = Card("批量修改", batchCount,
                 Row("前缀", bPrefix), Row("后缀", bSuffix), Row("编号(单选)", bNum), Row("样式", bStyle), Row("管线号", bLineNo), Row("规格", bSpec), Row("材质", bMaterial),
                 Row("壁厚", bThickness), Row("备注", bRemark), Row("直径", bSize), Row("线宽", bLineWidth), Row("字号", bFont), Row("颜色", bColor),
+                new TextBlock { Text = "同时应用到全部焊口：", Margin = new Thickness(0, 4, 0, 0) }, bSizeAll, bLineWidthAll, bFontAll, bColorAll, bRandom,
                 ButtonsRow(Btn("应用到所选", (s, e) => ApplyBatch()), Btn("全选本页", (s, e) => SelectPage()), Btn("清空选择", (s, e) => { BatchChecked.Clear(); SyncBatchSelectionToCanvas(); RaiseChecked(); })));
             LineHost = Card("直线样式", Row("颜色", lColor), Row("线宽", lWidth), Row("不透明度", lOpacity), Btn("应用", (s, e) => ApplyLineStyle()));
             EditHost = Card("编辑标注", editTitle,
@@ -223,9 +227,14 @@ namespace TelsaTro.AppUi
             var p = new BatchParams
             {
                 Prefix = bPrefix.Text, Suffix = bSuffix.Text, NumVal = bNum.Text, LineNumber = bLineNo.Text, Spec = bSpec.Text, Material = bMaterial.Text,
-                Thickness = bThickness.Text, Remark = bRemark.Text, Size = bSize.Text, LineWidth = bLineWidth.Text, FontSizeVal = bFont.Text, ColorVal = bColor.Text,
+                Thickness = bThickness.Text, Remark = bRemark.Text, Size = bSize.Text, LineWidth = bLineWidth.Text, FontSizeVal = bFont.Text,
+                ColorVal = bRandom.IsChecked == true ? "__random__" : bColor.Text,
                 Border = bStyle.SelectedIndex > 0 ? Styles[bStyle.SelectedIndex - 1] : "",
-                IsShape = w => (w.Id ?? "").StartsWith("cpxob_", StringComparison.Ordinal)
+                IsShape = w => (w.Id ?? "").StartsWith("cpxob_", StringComparison.Ordinal),
+                SizeAll = bSizeAll.IsChecked == true, LineWidthAll = bLineWidthAll.IsChecked == true, FontSizeAll = bFontAll.IsChecked == true, ColorAll = bColorAll.IsChecked == true,
+                PickRandom = () => AnnotationSession.Palette[batchRandom.Next(AnnotationSession.Palette.Length)],
+                // The number is written only for a single weld: the count is that of the checked welds, before the core adds their id variants.
+                RawSelectedCount = BatchChecked.Count
             };
             foreach (var id in BatchChecked) p.SelectedIds.Add(id);
             var r = s.BatchEdit(p);
@@ -259,7 +268,9 @@ namespace TelsaTro.AppUi
             var a = s == null ? null : s.FindAnno(id);
             editId = a == null ? null : a.Id;
             if (a == null) { editTitle.Text = "未选中焊口"; return; }
-            var f = WeldParamLib.EffectiveFields(a, WeldParamLib.BuildParamIndex(s.WeldParams));
+            var idx = WeldParamLib.BuildParamIndex(s.WeldParams);
+            // A weld without a known group shows its own fields, which 保存修改 then writes back unchanged.
+            var f = WeldParamLib.ParamOf(a, idx) != null ? WeldParamLib.EffectiveFields(a, idx) : WeldParamLib.ParamFields(a);
             editTitle.Text = "第 " + a.Page + " 页 · " + a.UniqueCode;
             eNum.Text = a.Num; ePrefix.Text = a.Prefix; eSuffix.Text = a.Suffix;
             eLineNo.Text = f["lineNumber"]; eSpec.Text = f["spec"]; eMaterial.Text = f["material"]; eThickness.Text = f["thickness"]; eRemark.Text = f["remark"];
@@ -310,13 +321,21 @@ namespace TelsaTro.AppUi
             List<string[]> rows;
             try { rows = dlg.FileName.EndsWith(".csv", StringComparison.OrdinalIgnoreCase) ? ImportTableCore.ParseCsv(File.ReadAllBytes(dlg.FileName)) : XlsxSimple.Read(dlg.FileName); }
             catch (Exception e) { StatusSink("表格读取失败：" + e.Message); return; }
-            var r = ImportTableCore.ProcessRows(s, rows, false);
-            if (r.ContainsKey("ok") && !Convert.ToBoolean(r["ok"])) { StatusSink("导入失败：" + Convert.ToString(r["error"])); return; }
-            if (r.ContainsKey("needAsk") && Convert.ToBoolean(r["needAsk"]))
+            // The import is one undo step.
+            s.BeginCompoundMutation();
+            Dictionary<string, object> r = null;
+            try
             {
-                if (MessageBox.Show("表格里没有勾选「修改确认」的行。是否按全部 " + r["matched"] + " 行导入？", "导入表格", MessageBoxButton.OKCancel, MessageBoxImage.Question) != MessageBoxResult.OK) return;
-                r = ImportTableCore.ProcessRows(s, rows, true);
+                r = ImportTableCore.ProcessRows(s, rows, false);
+                if (r.ContainsKey("ok") && !Convert.ToBoolean(r["ok"])) { StatusSink("导入失败：" + Convert.ToString(r["error"])); return; }
+                if (r.ContainsKey("needAsk") && Convert.ToBoolean(r["needAsk"]))
+                {
+                    if (MessageBox.Show("表格里没有勾选「修改确认」的行。是否按全部 " + r["matched"] + " 行导入？", "导入表格", MessageBoxButton.OKCancel, MessageBoxImage.Question) != MessageBoxResult.OK) return;
+                    r = ImportTableCore.ProcessRows(s, rows, true);
+                }
             }
+            finally { s.EndCompoundMutation(r != null && Convert.ToInt32(r["updated"]) > 0); }
+            if (Convert.ToInt32(r["updated"]) > 0) s.NoteUserChange();
             Layer.InvalidateAll();
             StatusSink("导入完成：更新 " + r["updated"] + "，跳过 " + r["skipped"] + "，未匹配 " + r["notFound"]);
         }
@@ -410,6 +429,8 @@ namespace TelsaTro.AppUi
         }
 
         // ---------------- building blocks ----------------
+
+        static CheckBox AllBox(string text) { return new CheckBox { Content = text, Margin = new Thickness(0, 2, 0, 0) }; }
 
         static TextBox Box(string text = "") { return new TextBox { Text = text, Height = 24, VerticalContentAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 1, 0, 1) }; }
 

@@ -230,6 +230,8 @@ namespace TelsaTro.AppUi
             // "none" at index 2 gives (2+1)%3 = 0, which is "circle".
             var idx = Array.IndexOf(order, v.Session.Settings.BorderStyle ?? "circle");
             v.Session.Settings.BorderStyle = order[(idx + 1) % order.Length];
+            // The 编号设置 card shows the new style, so its next 应用设置 keeps it.
+            panel.LoadSettingsIntoPanel();
             status.Text = "边框样式：" + (v.Session.Settings.BorderStyle == "circle" ? "圆形" : v.Session.Settings.BorderStyle == "rect" ? "矩形" : "无");
         }
 

@@ -165,6 +165,20 @@ namespace TelsaTro.AppUi
             w.Show();
         }
 
+        // 导出字段面板：独立小窗（同一实例，按需创建）
+        private void ShowLedgerWindow()
+        {
+            LedgerPanel p = ledgerPanelF ?? (ledgerPanelF = EnsureLedgerPanel());
+            if (p.Parent != null) { Window open = Window.GetWindow(p); if (open != null) open.Activate(); return; }
+            PdfTabView v = Active();
+            if (v != null) p.Attach(v);
+            Window w = new Window { Title = "导出字段", Width = 360, Height = 560, Owner = this, WindowStartupLocation = WindowStartupLocation.CenterOwner, Content = new ScrollViewer { Content = p, VerticalScrollBarVisibility = ScrollBarVisibility.Auto } };
+            w.SetResourceReference(Control.BackgroundProperty, "Talrolor.WindowBg");
+            w.Closed += delegate { ((ScrollViewer)w.Content).Content = null; };
+            ThemeStyler.Apply(w);
+            w.Show();
+        }
+
         // ---------------- 授权门 ----------------
 
         /// <summary>

@@ -486,9 +486,19 @@ namespace TelsaTro.AppUi
             };
             Button importTable = Btn("导入表格");
             importTable.Click += delegate { RunGated("annot", delegate { panel.ImportTableFlow(); }); };
-            Button exportAnno = Btn("导出标注");
-            // Export of annotations is not gated here, and it is called with null.
-            exportAnno.Click += delegate { BatchExportFlow(null); };
+            Button exportAnno = Btn("导出标注 ▾");
+            // Export of annotations is not gated here, and it is called with null. The field set-up opens in its own window.
+            exportAnno.Click += delegate
+            {
+                OpenDropdown(exportAnno, delegate(ContextMenu cm)
+                {
+                    MenuItem exp = new MenuItem { Header = "📤 导出标注" };
+                    exp.Click += delegate { BatchExportFlow(null); };
+                    MenuItem fields = new MenuItem { Header = "⚙ 导出字段设置" };
+                    fields.Click += delegate { ShowLedgerWindow(); };
+                    cm.Items.Add(exp); cm.Items.Add(fields);
+                });
+            };
             foreach (UIElement p in new UIElement[] { Pill(annotateBtn, clear, renum, copyBtn, migrate, zjBtn, shapeBtn, tietuBtn), Pill(ocr, weldConvBtn0, importTable, exportAnno) })
             {
                 DockPanel.SetDock(p, Dock.Left); bar2.Children.Add(p);

@@ -25,7 +25,20 @@ namespace TelsaTro.AppUi
     /// </summary>
     public class WeldLayer : FrameworkElement
     {
-        public AnnotationSession Session;
+        AnnotationSession session;
+        /// <summary>The model drawn here. Every change of it (edits, undo/redo, resets, imports) raises Mutated once, on the UI thread.</summary>
+        public AnnotationSession Session
+        {
+            get { return session; }
+            set { if (session != null) session.ChangeTicked -= OnTicked; session = value; if (value != null) value.ChangeTicked += OnTicked; }
+        }
+        bool tickQueued;
+        void OnTicked()
+        {
+            if (tickQueued) return;
+            tickQueued = true;
+            Dispatcher.BeginInvoke(new Action(() => { tickQueued = false; RaiseMutated(); }));
+        }
         public AnnoTool Tool = AnnoTool.None;
         public double Zoom = 1.0;
         public double DpiScale = 1.0;
@@ -42,6 +55,7 @@ namespace TelsaTro.AppUi
 
         public readonly HashSet<string> Selection = new HashSet<string>();
         public string SelectedLineId;
+        public string SelectedShapeId;
         public string SelectedStickerId;
         public int FineTunePage;
         public readonly HashSet<string> FineTuneIds = new HashSet<string>();
@@ -189,7 +203,11 @@ namespace TelsaTro.AppUi
                 if (l.Id == SelectedLineId) dc.DrawLine(new Pen(Brushes.DodgerBlue, 1) { DashStyle = DashStyles.Dash }, ToLayer(l.X1, l.Y1, page), ToLayer(l.X2, l.Y2, page));
             }
             foreach (var sh in s.Shapes)
-                if (sh != null && sh.Page == page) DrawShape(dc, sh, page);
+                if (sh != null && sh.Page == page)
+                {
+                    DrawShape(dc, sh, page);
+                    if (sh.Id == SelectedShapeId) { var b = ShapeBounds(sh, 0); dc.DrawRectangle(null, new Pen(Brushes.DodgerBlue, 1) { DashStyle = DashStyles.Dash }, new Rect(ToLayer(b.Left, b.Top, page), ToLayer(b.Right, b.Bottom, page))); }
+                }
             foreach (var a in s.Annos)
                 if (a != null && a.Page == page && !a.External) DrawWeld(dc, a, page);
             var cuts = CutLineProvider != null ? CutLineProvider(page) : null;
@@ -252,6 +270,17 @@ namespace TelsaTro.AppUi
                 case "ellipse": dc.DrawEllipse(null, pen, new Point(r.X + r.Width / 2, r.Y + r.Height / 2), r.Width / 2, r.Height / 2); break;
                 case "cloud":
                     double step = Math.Max(6, 12 * Zoom);
+                    if (pts.Count > 2)
+                    {
+                        // Clicked points: scallops along each edge of the closed outline.
+                        for (int i = 0; i < pts.Count; i++)
+                        {
+                            Point p0 = pts[i], p1 = pts[(i + 1) % pts.Count];
+                            int n = Math.Max(1, (int)Math.Round((p1 - p0).Length / step));
+                            for (int k = 0; k < n; k++) dc.DrawEllipse(null, pen, p0 + (p1 - p0) * ((k + 0.5) / n), (p1 - p0).Length / n / 2, (p1 - p0).Length / n / 2);
+                        }
+                        break;
+                    }
                     for (double x = r.Left; x < r.Right; x += step) { dc.DrawEllipse(null, pen, new Point(x + step / 2, r.Top), step / 2, step / 2); dc.DrawEllipse(null, pen, new Point(x + step / 2, r.Bottom), step / 2, step / 2); }
                     for (double y = r.Top; y < r.Bottom; y += step) { dc.DrawEllipse(null, pen, new Point(r.Left, y + step / 2), step / 2, step / 2); dc.DrawEllipse(null, pen, new Point(r.Right, y + step / 2), step / 2, step / 2); }
                     break;
@@ -366,10 +395,10 @@ namespace TelsaTro.AppUi
                 case AnnoTool.Rect:
                 case AnnoTool.Ellipse:
                 case AnnoTool.Arrow:
-                case AnnoTool.Cloud:
                     if (Locked()) return;
                     BeginDrag(lp, Tool == AnnoTool.Line ? "line" : "shape", page);
                     break;
+                case AnnoTool.Cloud:
                 case AnnoTool.Polyline:
                     if (Locked()) return;
                     if (e.ClickCount >= 2 && polyPts.Count >= 2) { FinishPolyline(); return; }
@@ -377,7 +406,7 @@ namespace TelsaTro.AppUi
                     break;
                 case AnnoTool.Text:
                     if (Locked()) return;
-                    var text = TextPrompt.Ask(Window.GetWindow(this), "单行文字", "");
+                    var text = TextPrompt.Ask(Window.GetWindow(this), "文字（Shift+Enter 换行）", "", true);
                     if (!string.IsNullOrEmpty(text)) { Session.AddShape(page, "text", new List<double[]> { new[] { sp.X, sp.Y } }, text, "#E60000", 2, 1); RaiseMutated(); }
                     break;
                 default:
@@ -414,7 +443,7 @@ namespace TelsaTro.AppUi
         {
             var s = Session;
             var a = s.HitTest(page, sp.X, sp.Y, 4 / Math.Max(0.1, Zoom));
-            SelectedLineId = null; SelectedStickerId = null;
+            SelectedLineId = null; SelectedStickerId = null; SelectedShapeId = null;
             if (a != null)
             {
                 if (!add && !Selection.Contains(a.Id)) Selection.Clear();
@@ -428,9 +457,26 @@ namespace TelsaTro.AppUi
             if (st != null) { Selection.Clear(); SelectedStickerId = st.Id; BeginDrag(lp, "sticker", page); RaiseSelection(); return; }
             var ln = s.Lines.LastOrDefault(l => l != null && l.Page == page && DistToSeg(sp, new Point(l.X1, l.Y1), new Point(l.X2, l.Y2)) <= 5 / Math.Max(0.1, Zoom));
             if (ln != null) { Selection.Clear(); SelectedLineId = ln.Id; BeginDrag(lp, "moveline", page); RaiseSelection(); return; }
+            var sh = s.Shapes.LastOrDefault(x => x != null && x.Page == page && x.Points != null && x.Points.Count > 0 && ShapeBounds(x, 5 / Math.Max(0.1, Zoom)).Contains(sp));
+            if (sh != null) { Selection.Clear(); SelectedShapeId = sh.Id; BeginDrag(lp, "moveshape", page); RaiseSelection(); return; }
             if (!add) Selection.Clear();
             BeginDrag(lp, "band", page);
             RaiseSelection();
+        }
+
+        /// <summary>The bounds of a shape's points (session units), grown by pad; a text's one point gets room for its text.</summary>
+        static Rect ShapeBounds(TalrolorShape sh, double pad)
+        {
+            var pts = sh.Points.Where(p => p != null && p.Length >= 2).ToList();
+            if (pts.Count == 0) return Rect.Empty;
+            var r = new Rect(new Point(pts.Min(p => p[0]), pts.Min(p => p[1])), new Point(pts.Max(p => p[0]), pts.Max(p => p[1])));
+            if (sh.Type == "text")
+            {
+                var lines = (sh.Text ?? "").Split('\n');
+                r.Union(new Point(r.Left + 14 * Math.Max(1, lines.Max(l => l.Length)), r.Top + 19 * lines.Length));
+            }
+            r.Inflate(pad, pad);
+            return r;
         }
 
         static double DistToSeg(Point p, Point a, Point b)
@@ -494,6 +540,9 @@ namespace TelsaTro.AppUi
                 case "moveline":
                     if (moved && !Locked() && SelectedLineId != null) { s.MoveLine(SelectedLineId, dx, dy); RaiseMutated(); }
                     break;
+                case "moveshape":
+                    if (moved && !Locked() && SelectedShapeId != null) { s.MoveShape(SelectedShapeId, dx, dy); RaiseMutated(); }
+                    break;
                 case "sticker":
                     if (moved && !Locked() && SelectedStickerId != null) { s.MoveSticker(SelectedStickerId, dx / Scale, dy / Scale); NotifyStickerChanged(); }
                     break;
@@ -507,7 +556,7 @@ namespace TelsaTro.AppUi
                 case "shape":
                     if (moved)
                     {
-                        string type = Tool == AnnoTool.Rect ? "rect" : Tool == AnnoTool.Ellipse ? "ellipse" : Tool == AnnoTool.Arrow ? "arrow" : "cloud";
+                        string type = Tool == AnnoTool.Rect ? "rect" : Tool == AnnoTool.Ellipse ? "ellipse" : "arrow";
                         s.AddShape(dragPage, type, new List<double[]> { new[] { a.X, a.Y }, new[] { b.X, b.Y } }, "", "#E60000", 3, 1);
                         RaiseMutated();
                     }
@@ -534,7 +583,7 @@ namespace TelsaTro.AppUi
         {
             if (polyPts.Count >= 2 && Session != null)
             {
-                Session.AddShape(Page, "polyline", polyPts.Select(p => new[] { p.X, p.Y }).ToList(), "", "#E60000", 3, 1);
+                Session.AddShape(Page, Tool == AnnoTool.Cloud ? "cloud" : "polyline", polyPts.Select(p => new[] { p.X, p.Y }).ToList(), "", "#E60000", 3, 1);
                 RaiseMutated();
             }
             polyPts.Clear();
@@ -559,7 +608,7 @@ namespace TelsaTro.AppUi
             return any;
         }
 
-        /// <summary>Deletes the selected welds, line or sticker.</summary>
+        /// <summary>Deletes the selected welds, line, shape or sticker.</summary>
         public bool DeleteSelected()
         {
             var s = Session;
@@ -567,6 +616,7 @@ namespace TelsaTro.AppUi
             bool done = false;
             if (Selection.Count > 0) { done = s.RemoveMany(Selection.ToList()) > 0; Selection.Clear(); }
             if (SelectedLineId != null) { done |= s.RemoveLine(SelectedLineId); SelectedLineId = null; }
+            if (SelectedShapeId != null) { done |= s.RemoveShape(SelectedShapeId); SelectedShapeId = null; }
             if (SelectedStickerId != null) { if (s.RemoveSticker(SelectedStickerId)) { done = true; NotifyStickerChanged(); } SelectedStickerId = null; }
             if (done) RaiseMutated();
             RaiseSelection();
@@ -615,9 +665,19 @@ namespace TelsaTro.AppUi
     /// <summary>A one-line text prompt (text shapes).</summary>
     static class TextPrompt
     {
-        public static string Ask(Window owner, string title, string def)
+        /// <summary>multiLine: Shift+Enter starts a new line (Enter still confirms).</summary>
+        public static string Ask(Window owner, string title, string def, bool multiLine = false)
         {
             var box = new System.Windows.Controls.TextBox { Text = def ?? "", MinWidth = 260, Margin = new Thickness(0, 0, 0, 10) };
+            if (multiLine)
+                box.PreviewKeyDown += (s, e) =>
+                {
+                    if (e.Key != Key.Enter || (Keyboard.Modifiers & ModifierKeys.Shift) == 0) return;
+                    int at = box.CaretIndex;
+                    box.Text = box.Text.Insert(at, "\n");
+                    box.CaretIndex = at + 1;
+                    e.Handled = true;
+                };
             var ok = new System.Windows.Controls.Button { Content = "确定", IsDefault = true, MinWidth = 72, Margin = new Thickness(0, 0, 8, 0) };
             var cancel = new System.Windows.Controls.Button { Content = "取消", IsCancel = true, MinWidth = 72 };
             var buttons = new System.Windows.Controls.StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };

@@ -95,8 +95,15 @@ namespace TelsaTro.Tests
                 Assert.Equal("array-identity", r3["reason"]);
                 Assert.Single(((System.Collections.IEnumerable)MarkerTail.Read(pdf)["annotations"]).Cast<object>());
 
+                // As the view opens a file: loaded into a session of its own, then taken over by the view's session.
+                var loaded = new AnnotationSession { PageCount = 3 };
+                using (var annot = new PdfAnnotMockClient()) Assert.Equal(1, AnnoLoader.LoadInto(loaded, pdf, 3, annot, null, null, false));
                 var reopened = new AnnotationSession { PageCount = 3 };
-                using (var annot = new PdfAnnotMockClient()) Assert.Equal(1, AnnoLoader.LoadInto(reopened, pdf, 3, annot, null, null, false));
+                int ticks = 0;
+                reopened.ChangeTicked += () => ticks++;
+                reopened.TakeLoaded(loaded);
+                Assert.Equal(1, ticks);
+                Assert.Single(reopened.Annos);
                 var fresh = new SaveService();
                 Assert.True(fresh.RegisterBaseline(pdf, reopened));
                 Assert.False(fresh.RegisterBaseline(TestPdf.Write(env.PathOf("bare.pdf"), 1), reopened));
