@@ -19,7 +19,7 @@ namespace TelsaTro.AppCore
         /// <summary>Self-tests turn the pre-gate (no text band → no cloud call) off.</summary>
         public static bool GlmSelfTestNoGate = false;
 
-        const double InkGrey = 200, DarkGrey = 140;
+        const double InkGrey = 200;
 
         // ---------------- codec ----------------
 
@@ -166,12 +166,12 @@ namespace TelsaTro.AppCore
             return o;
         }
 
-        /// <summary>Share of dark pixels: under 2 % is a faint image.</summary>
+        /// <summary>Share of inked pixels, faint ink included (thin rules averaged on a thumbnail): under 2 % is a faint image.</summary>
         public static double FaintRatio(int w, int h, byte[] px)
         {
             if (px == null || w <= 0 || h <= 0) return 0;
             int ink = 0;
-            for (int i = 0; i + 3 < w * h * 4; i += 4) if (Grey(px, i) < DarkGrey) ink++;
+            for (int i = 0; i + 3 < w * h * 4; i += 4) if (Grey(px, i) < InkGrey) ink++;
             return (double)ink / (w * h);
         }
 

@@ -137,7 +137,7 @@ namespace TelsaTro.AppUi
             {
                 if (bookmarkPanelF == null)
                 {
-                    bookmarkPanelF = new BookmarkPanel(kernelTool, clients.Ocr);
+                    bookmarkPanelF = new BookmarkPanel(kernelTool, clients.Ocr) { Annot = clients.Annot, KernelBinDir = clients.KernelBinDir };
                     PdfTabView a = Active();
                     if (a != null) bookmarkPanelF.Attach(a);
                 }

@@ -234,7 +234,8 @@ namespace TelsaTro.AppUi
             try { PerfTiming.Mark("ocr-mode=" + ocrMode + " engine=" + engReady + " cuts=" + (ColCuts != null ? ColCuts.Length : 0)); } catch { }
             // In auto mode the engine is used only when cut lines exist. Without them, auto goes
             // to the cloud, as does any mode whose engine is not ready.
-            if (ocrMode == "engine" && engReady)
+            // 强制引擎识别 (Session.ForceEngine) sends it to the engine as choosing "engine" does.
+            if ((ocrMode == "engine" || (Session != null && Session.ForceEngine)) && engReady)
             {
                 // 显式选了本机引擎（保留旧链路）
                 RecognizeWithEngine();
@@ -554,7 +555,7 @@ namespace TelsaTro.AppUi
             string ocrModeB = UiPrefs.OcrMode;
             // Unlike single-page auto mode, a batch uses the engine only when "engine" is chosen
             // explicitly and the engine is ready. Auto and cloud both run on the cloud.
-            run.cloud = (!EngineReady) || ocrModeB != "engine";   // 只有显式选本机引擎且引擎可用才走本机
+            run.cloud = (!EngineReady) || (ocrModeB != "engine" && !run.session.ForceEngine);   // 只有显式选本机引擎（或强制引擎）且引擎可用才走本机
             run.chan = run.cloud ? "云端" : "本机引擎";
             // The arrays are sized pc+1 so they can be indexed directly by 1-based page number.
             // Slot 0 is unused.

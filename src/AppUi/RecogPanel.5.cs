@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
@@ -267,7 +268,8 @@ namespace TelsaTro.AppUi
                 // recognition clears that route.
                 if (lastWasBatch && lastBatch != null && lastBatch.Results.Count > 0)
                 {
-                    rows = RecogExport.BuildBatchAoaSameAsSingle(lastBatch.Results, labels);
+                    // The batch table on screen (edits included) is the export; rebuilt from the results only when it is gone.
+                    rows = tableModelIsBatch && tableModel != null ? tableModel : RecogExport.BuildBatchAoaSameAsSingle(lastBatch.Results, labels);
                     sheet = "批量识别"; extra = null;
                 }
                 else
@@ -283,7 +285,8 @@ namespace TelsaTro.AppUi
                     }
                     // The raw cloud rows of the last single recognition are preferred over the
                     // model rows, so single and batch export share the same raw-row layout.
-                    var glm = (lastGlm != null && lastGlm.Rows != null) ? lastGlm.Rows : (model != null ? model.Rows : new List<string[]>());
+                    var glm = (lastGlm != null && lastGlm.Rows != null) ? lastGlm.Rows
+                        : model == null ? new List<string[]>() : model.HasHeader ? new[] { model.Header }.Concat(model.Rows).ToList() : model.Rows;
                     int page = CurrentModelPage(model);
                     rows = RecogExport.BuildBatchAoaSameAsSingle(new[] { new PageOcrResult { Page = page, Ok = true, RawRows = glm } }, labels);
                     sheet = "识别表"; extra = null;

@@ -41,6 +41,7 @@ namespace TelsaTro.AppUi
                 if (!string.IsNullOrEmpty(t.Checks[i])) marks.Add(new CellMark { Row = i + hdr, Col = -1, Type = "check", Tip = t.Checks[i] });
             tableModel = model; tableModelMarks = marks; tableModelHasHeader = t.HasHeader;
             tableModelIsBatch = isBatch; tableModelPage = r.Page; tableModelRawGlm = false;
+            lastGlm = null;   // the table shown is the engine's now: export must not take the earlier cloud rows
             llmMarks.Clear(); llmOriginals.Clear();
             RenderTableModel();
         }
@@ -152,8 +153,10 @@ namespace TelsaTro.AppUi
             if (!UiPrefs.AutoCols || colCuts.Count > 0 || lastPreviewRect == null) return;
             int w, h; byte[] px;
             if (!GlmPix.Decode(lastPreviewB64, out w, out h, out px)) return;
-            foreach (double lx in GlmPix.RuledLines(w, h, px))
-                if (lx > w * 0.02 && lx < w * 0.98) colCuts.Add(Math.Round(lx / w * lastPreviewRect[2], 2));
+            // The outermost ruled lines are the table's own frame (at the crop's edges or inside it), not column cuts.
+            var lines = GlmPix.RuledLines(w, h, px).OrderBy(lx => lx).ToList();
+            foreach (double lx in lines.Skip(1).Take(lines.Count - 2))
+                colCuts.Add(Math.Round(lx / w * lastPreviewRect[2], 2));
             if (colCuts.Count == 0) return;
             colCuts.Sort();
             RefreshColLines();
@@ -235,17 +238,16 @@ namespace TelsaTro.AppUi
 
         // ── 对话框 ──
 
+        // 窗内确认遮罩（无界面探针下自动确定）
         private bool ConfirmFlow(string msg, string title)
         {
-            Window w = Window.GetWindow(this);
-            MessageBoxResult r = w != null ? MessageBox.Show(w, msg, title, MessageBoxButton.YesNo, MessageBoxImage.Question)
-                                           : MessageBox.Show(msg, title, MessageBoxButton.YesNo, MessageBoxImage.Question);
-            return r == MessageBoxResult.Yes;
+            return TalrolorModal.Confirm(Window.GetWindow(this), title + "\n\n" + msg);
         }
 
-        // 取消返回 null；isDefault = 用户保留了默认值
+        // 取消返回 null；isDefault = 用户保留了默认值（无界面探针下取默认值，如 TalrolorModal.Confirm 自动确定）
         private string PromptRangeFlow(string prompt, string def, ref bool isDefault)
         {
+            if (Environment.GetEnvironmentVariable("TALROLOR_UI_HEADLESS") == "1") { isDefault = true; return def; }
             string s = TextPrompt.Ask(Window.GetWindow(this), prompt, def);
             isDefault = s != null && s.Trim() == def;
             return s;

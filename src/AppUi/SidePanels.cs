@@ -30,6 +30,10 @@ namespace TelsaTro.AppUi
         public KernelTool Tool { get; private set; }
         /// <summary>Where the outline items file is written before pdftools reads it.</summary>
         public string ExportDir = Path.Combine(Path.GetTempPath(), "talrolor-bookmarks");
+        /// <summary>The view's page client and the kernel bin folder: the ONNX label fallback (onnx\onnx-ocr.exe) runs on them.</summary>
+        public IPdfAnnotClient Annot;
+        public string KernelBinDir;
+        OnnxOcrRealClient onnx;
         public string AttachedPath { get { return view != null ? view.Doc.Path : null; } }
         public string StatusText { get { return status.Text; } }
         public bool ExtractBusy { get { return busy; } }
@@ -71,10 +75,20 @@ namespace TelsaTro.AppUi
             foreach (var kv in BookmarkLabelStore.Load(v.Doc.Path)) Session.ModifyLabel(kv.Key, kv.Value);
             Session.PageHOf = (pdf, page) => v.Doc.PageInfo(page).H;
             Session.Fallback = ocr != null && ocr.Available ? new EngineBookmarkFallback(ocr) : null;
-            Session.VisualFallback = ocr != null && ocr.Available ? new VisualOcrFallback(ocr) : null;
+            IBookmarkOcrFallback visual = ocr != null && ocr.Available ? new VisualOcrFallback(ocr) : null;
+            if (onnx == null && !string.IsNullOrEmpty(KernelBinDir)) onnx = new OnnxOcrRealClient(KernelBinDir);
+            Session.VisualFallback = onnx != null && onnx.Available && Annot != null ? new OnnxVisualFallback(Annot, onnx, visual) : visual;
             Session.Probe = Tool != null && Tool.Available ? new BookmarkProbe(Tool, ocr, Session.PageHOf, null, Session.VisualFallback) : null;
             v.Annos.CropRectSelected += OnCrop;
             Refresh();
+            // The file's own outline (third-party bookmarks included) is read off the UI thread.
+            string path = v.Doc.Path;
+            if (Tool != null && Tool.Available)
+                Task.Run(() => BookmarkSession.ReadOutline(Tool, path)).ContinueWith(t => Dispatcher.BeginInvoke(new Action(() =>
+                {
+                    if (view != v || t.Status != TaskStatus.RanToCompletion) return;
+                    if (Session.LoadFromOutline(t.Result) > 0 || Session.HasForeignOutline) Refresh();
+                })));
         }
 
         public void Detach()
@@ -135,15 +149,20 @@ namespace TelsaTro.AppUi
             return Session.ExtractVector(Tool, path, pages, rect, null, null, null, tpl);
         }
 
-        /// <summary>Reads every page's label from the last picked area (the title block corner when none was picked).</summary>
+        /// <summary>Reads every page's label from the last picked area (the title block corner when none was picked), on a task as 框选提取 does.</summary>
         public void ExtractFlow()
         {
-            if (view == null) return;
+            if (view == null || busy) return;
             var pi = view.Doc.PageInfo(1);
             var rect = lastRect ?? new[] { pi.W * 0.5, pi.H * 0.7, pi.W * 0.49, pi.H * 0.29 };
             busy = true;
-            try { Report(Extract(view.Doc.Path, view.Doc.PageCount, rect, 1)); }
-            finally { busy = false; }
+            status.Text = "正在提取页签名…";
+            var path = view.Doc.Path; int pages = view.Doc.PageCount;
+            Task.Run(() => Extract(path, pages, rect, 1)).ContinueWith(t => Dispatcher.BeginInvoke(new Action(() =>
+            {
+                busy = false;
+                Report(t.Status == TaskStatus.RanToCompletion ? t.Result : null);
+            })));
         }
 
         void Report(Dictionary<string, object> r)
@@ -163,8 +182,13 @@ namespace TelsaTro.AppUi
                 Directory.CreateDirectory(ExportDir);
                 string items = Path.Combine(ExportDir, "items-" + Guid.NewGuid().ToString("N").Substring(0, 8) + ".json");
                 Session.SaveItemsJson(items);
-                var r = Session.WriteOutline(Tool, view.Doc.Path, items);
-                status.Text = KernelTool.Truthy(r, "ok") ? "书签已写入 PDF（" + Session.Labels.Count + " 条）" : "书签写入失败：" + (r.ContainsKey("error") ? r["error"] : "?");
+                // A third-party outline is taken over (replaced by the labels, its titles kept where unchanged) once the user agrees.
+                bool takeover = Session.HasForeignOutline && TalrolorModal.Confirm(Window.GetWindow(this), "此 PDF 带有其他软件的书签。写入时按当前页签名重建整个书签（未改动的原标题保留）？");
+                var r = Session.WriteOutline(Tool, view.Doc.Path, items, takeover);
+                bool ok = KernelTool.Truthy(r, "ok");
+                // The write changes the file (size, time), and the labels are kept by them: keep them again under the new ones.
+                if (ok) BookmarkLabelStore.Save(view.Doc.Path, Session);
+                status.Text = ok ? "书签已写入 PDF（" + Session.Labels.Count + " 条）" : "书签写入失败：" + (r.ContainsKey("error") ? r["error"] : "?");
                 try { File.Delete(items); } catch { }
             }
             catch (Exception e) { status.Text = "书签写入失败：" + e.Message; }

@@ -133,6 +133,24 @@ namespace TelsaTro.Tests
         }
 
         [Fact]
+        public void CloudOcr_InkGuard_KeepsAThinRuledTable_RefusesRowsFromABlankPage()
+        {
+            // A page rendered at 1600×2264 with a 40-row table of 2-px rules, measured on its 400-px thumbnail as the chain does.
+            int w = 1600, h = 2264;
+            var page = Enumerable.Repeat((byte)255, w * h * 4).ToArray();
+            var blank = (byte[])page.Clone();
+            for (int y = 200; y < 200 + 40 * 48; y++)
+                for (int x = 100; x < 1500; x++)
+                    if ((y - 200) % 48 < 2 || (x - 100) % 280 < 2) for (int c = 0; c < 3; c++) page[(y * w + x) * 4 + c] = 0;
+            int tw = 282, th = 400;
+            var rows = Enumerable.Range(1, 40).Select(i => new[] { i.ToString(), "法兰", "DN50" }).ToList();
+            double ink = GlmPix.FaintRatio(tw, th, GlmPix.ScalePx(w, h, page, tw, th));
+            Assert.True(ink > 0.02, ink.ToString());
+            Assert.False(GlmPix.Hallucinated(ink, rows));
+            Assert.True(GlmPix.Hallucinated(GlmPix.FaintRatio(tw, th, GlmPix.ScalePx(w, h, blank, tw, th)), rows));
+        }
+
+        [Fact]
         public void OcrFix_CorrectsLookAlikesProtectedNamesAndTerms()
         {
             var d = new Dictionary<string, object>

@@ -68,8 +68,13 @@ namespace TelsaTro.Tests
                 Assert.True(KernelTool.Truthy(r, "ok"), bm.LastError);
                 Assert.Equal("PL-101", bm.Labels[1]);
                 Assert.Equal("PL-103", bm.Labels[3]);
+                BookmarkLabelStore.Save(pdf, bm);
                 bm.SaveItemsJson(env.PathOf("items.json"));
                 Assert.True(KernelTool.Truthy(bm.WriteOutline(tool, pdf, env.PathOf("items.json")), "ok"));
+                // The write changes the file, so the panel keeps its labels again after it (they are keyed by size and time).
+                Assert.Empty(BookmarkLabelStore.Load(pdf));
+                BookmarkLabelStore.Save(pdf, bm);
+                Assert.Equal("PL-102", BookmarkLabelStore.Load(pdf)[2]);
                 var outline = BookmarkSession.ReadOutline(tool, pdf).Select(o => KernelTool.Int(o, "page", 0) + "=" + KernelTool.Str(o, "title")).ToList();
                 Assert.Equal(new[] { "1=第1页 PL-101", "2=第2页 PL-102", "3=Foreign", "3=第3页 PL-103" }, outline);
                 Assert.True(KernelTool.Truthy(bm.WriteOutline(tool, pdf, env.PathOf("items.json"), true), "ok"));
