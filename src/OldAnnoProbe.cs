@@ -9,7 +9,8 @@ namespace TelsaTro
 {
     /// <summary>
     /// 旧格式标注读取探针（--oldanno）：打开旧版本标注过的 PDF，等后台读取完成，记下读到的焊口/外来注释/
-    /// 线/贴图数与读取适配说明。结果写 oldanno.log；读取完成且读到标注为 0，否则 1。
+    /// 线/贴图数与读取适配说明。无 marker 时本程序焊口来自旧格式路径（/TALROLORData、逐页注释），单独计数。
+    /// 结果写 oldanno.log；读取完成且读到标注（文件带旧格式数据时须读到旧格式焊口）为 0，否则 1。
     /// </summary>
     public static class OldAnnoProbe
     {
@@ -38,7 +39,12 @@ namespace TelsaTro
                 log.AppendLine("OLDANNO file=" + v.Doc.Path + " pages=" + v.Doc.PageCount + " loaded=" + v.LazyLoadComplete);
                 log.AppendLine("OLDANNO welds=" + own + " external=" + ext + " lines=" + s.Lines.Count + " stickers=" + s.Stickers.Count);
                 log.AppendLine("OLDANNO note=" + (v.AnnosLoadNote ?? ""));
-                if (v.LazyLoadComplete && own + ext + s.Lines.Count + s.Stickers.Count > 0) code = 0;
+                // Without a marker the loader's legacy path is what read the program's own welds.
+                bool marker = TelsaTro.AppCore.MarkerTail.Read(v.Doc.Path) != null;
+                bool oldData = !marker && File.ReadAllText(v.Doc.Path, Encoding.GetEncoding("latin1")).Contains("/TALROLORData");
+                int legacy = marker ? 0 : own;
+                log.AppendLine("OLDANNO marker=" + marker + " oldData=" + oldData + " legacyWelds=" + legacy);
+                if (v.LazyLoadComplete && (oldData ? legacy > 0 : own + ext + s.Lines.Count + s.Stickers.Count > 0)) code = 0;
             }
             catch (Exception e) { log.AppendLine("OLDANNO 异常 " + e.Message); }
             w.Close();

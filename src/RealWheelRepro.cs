@@ -13,6 +13,7 @@ namespace TelsaTro
     /// <summary>
     /// 真实滚轮复现（--realwheel）：与 ScrollNextRepro 同题，但用 user32 mouse_event 发系统滚轮，
     /// 走完整的输入路由。连续模式下向下滚若干格：滚动位置须增加、当前页随之前进；再向上滚回首页。
+    /// 单页模式下滚到页底再向下滚：翻到下一页（PdfTabView.OnWheel 的页边翻页）。
     /// 结果写 realwheel.log，退出码 0/1。窗口须在前台、光标可移到视口上。
     /// </summary>
     public static class RealWheelRepro
@@ -54,6 +55,14 @@ namespace TelsaTro
                 for (int i = 0; i < 60 && scroll.VerticalOffset > 0; i++) { mouse_event(MOUSEEVENTF_WHEEL, 0, 0, 120, UIntPtr.Zero); GuiSmoke.PumpFor(TimeSpan.FromMilliseconds(60)); }
                 GuiSmoke.PumpFor(TimeSpan.FromMilliseconds(500));
                 A(v.Doc.View.CurrentPage == 1, "向上滚回顶部：第 " + v.Doc.View.CurrentPage + " 页");
+                v.SetMode(ViewMode.Single);
+                v.GotoPage(1, false);
+                GuiSmoke.PumpFor(TimeSpan.FromMilliseconds(800));
+                scroll.ScrollToEnd();
+                GuiSmoke.PumpFor(TimeSpan.FromMilliseconds(300));
+                // Spaced wider than the view's 250 ms flip guard.
+                for (int i = 0; i < 10 && v.Doc.View.CurrentPage == 1; i++) { mouse_event(MOUSEEVENTF_WHEEL, 0, 0, -120, UIntPtr.Zero); GuiSmoke.PumpFor(TimeSpan.FromMilliseconds(300)); }
+                A(v.Doc.View.CurrentPage == 2, "单页模式：页底向下滚 → 翻到第 " + v.Doc.View.CurrentPage + " 页");
             }
             catch (Exception e) { A(false, "异常 " + e.Message); }
             w.Close();

@@ -10,7 +10,7 @@ using TelsaTro.AppUi;
 namespace TelsaTro
 {
     /// <summary>
-    /// 保存回归（--savetest）：在样本副本上加焊口 → 保存 → 从盘上读回的焊口数一致；删一个再存 → 读回少一个。
+    /// 保存回归（--savetest）：在样本副本上加两个焊口 → 保存 → 重新打开读回比打开时多两个；删一个再存 → 读回比打开时多一个。
     /// 结果写 savetest.log（SAVETEST DONE pass=.. fail=..），退出码 0/1。
     /// </summary>
     public static class SaveTest
@@ -41,16 +41,32 @@ namespace TelsaTro
                 if (v == null) { A(false, "打开失败：" + w.LastOpenError); w.Close(); return; }
                 GuiSmoke.PumpFor(TimeSpan.FromMilliseconds(1500));
                 v.EnsureAnnoReady();
-                Func<int> own = () => v.Session.Annos.Count(a => a != null && !a.External);
-                Func<int> onDisk = () => { var m = MarkerTail.Read(copy); return m != null && m.ContainsKey("annotations") ? ((IEnumerable)m["annotations"]).Cast<object>().Count() : 0; };
+                int before = v.Session.Annos.Count(a => a != null && !a.External);
+                // Read back as a fresh open does: the file reopened and loaded into a session of its own; the program's own welds only.
+                Func<int> reopened = () =>
+                {
+                    using (var cf = new ClientFactory(null))
+                    {
+                        var doc = PdfDocument.Open(cf.Annot, copy);
+                        try
+                        {
+                            var s = new AnnotationSession { PageCount = doc.PageCount };
+                            AnnoLoader.LoadInto(s, copy, doc.PageCount, cf.Annot, cf.KernelBinDir, doc);
+                            return s.Annos.Count(a => a != null && !a.External);
+                        }
+                        finally { doc.Dispose(); }
+                    }
+                };
                 var added = v.Session.AddWeld(1, 60, 60, 120, 120);
                 v.Session.AddWeld(1, 60, 200, 120, 260);
                 var r1 = w.Panel.SaveDocument(true);
                 A(r1 != null && Equals(r1["ok"], true), "加两个焊口后保存：" + (r1 != null && r1.ContainsKey("mode") ? r1["mode"] : r1 != null && r1.ContainsKey("error") ? r1["error"] : "?"));
-                A(onDisk() == own(), "读回焊口数 = 会话焊口数（" + onDisk() + "/" + own() + "）");
+                int back1 = reopened();
+                A(back1 == before + 2, "重新打开读回 " + back1 + " 个（打开时 " + before + "，应 +2）");
                 v.Session.RemoveAnno(added.Id);
                 var r2 = w.Panel.SaveDocument(true);
-                A(r2 != null && Equals(r2["ok"], true) && onDisk() == own(), "删一个再存，读回 " + onDisk() + " 个");
+                int back2 = reopened();
+                A(r2 != null && Equals(r2["ok"], true) && back2 == before + 1, "删一个再存，重新打开读回 " + back2 + " 个（应 " + (before + 1) + "）");
             }
             catch (Exception e) { A(false, "异常 " + e.Message); }
             w.Close();

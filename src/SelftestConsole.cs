@@ -23,6 +23,9 @@ namespace TelsaTro
             if (enabled) { try { writer.WriteLine(s); } catch { enabled = false; } }
         }
 
+        /// <summary>What selftest.log will hold (the lines so far).</summary>
+        public static string Buffered { get { return buffer.ToString(); } }
+
         public static void SaveLog(string path)
         {
             try { File.WriteAllText(path, buffer.ToString(), new UTF8Encoding(false)); }

@@ -47,7 +47,8 @@ namespace TelsaTro
             {
                 string file = SaveLog.Write(new Dictionary<string, object> { { "ev", "w4-r25" } });
                 Ok(file != null && Path.GetDirectoryName(Path.GetFullPath(file)) == Path.GetFullPath(dir) && Path.GetFileName(file).StartsWith("save-"), "R25 保存日志写入日志目录的 save-日期.log");
-                Ok(file != null && File.ReadAllText(file).Contains("\"w4-r25\"") && !File.Exists(Path.Combine(dir, "selftest.log")), "R25 记录落在独立文件，selftest.log 未被写");
+                // selftest.log is written from SelftestConsole's lines: the save record must not be among them.
+                Ok(file != null && File.ReadAllText(file).Contains("\"w4-r25\"") && !SelftestConsole.Buffered.Contains("w4-r25"), "R25 记录落在独立文件，selftest.log 未被写");
             }
             finally { Environment.SetEnvironmentVariable("TALROLOR_UI_LOG_DIR", old); }
         }
