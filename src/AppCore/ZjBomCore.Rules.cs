@@ -69,12 +69,35 @@ namespace TelsaTro.AppCore
                 {
                     case "G8": case "G11": case "G12": case "G13": case "G15": ConcreteFrame(r, 1); break;
                     case "G14": ConcreteFrame(r, 2); break;
-                    case "J1": PipeShoe(r); break;
+                    case "J1": PipeShoe(r, J1Table); break;
+                    case "J2": PipeShoe(r, J2Table); break;
+                    case "J5": PipeShoe(r, J5Table); break;
                     case "K1": LimitStop(r); break;
                     case "F2": Trunnion2(r); break;
                     case "E6": foreach (var it in Lookup(E6Table, r.Tokens)) Add(r, it.Name, it.Spec, it.Mat, it.Qty, "件", it.Weight, it.Formula); break;
-                    case "A2": PipeClamp(r); break;
-                    case "A18": var a18 = Lookup(A18Table, r.Tokens).FirstOrDefault(); if (a18 != null) Section(r, "型钢", a18.Spec, a18.Kgm, Lengths(r.Tokens).Sum(), Mat(r.Tokens)); break;
+                    case "A2": PipeClamp(r, A2Table, a => a.W, a => a.Bolt); break;
+                    case "A3": PipeClamp(r, A3Table, a => a.W, a => a.Bolt); break;
+                    case "A4": PipeClamp(r, A4Table, a => a.W, a => a.Bolt); break;
+                    case "A5": PipeClamp(r, A5Table, a => a.W, a => a.Bolt); break;
+                    case "A6": PipeClamp(r, A6Table, a => a.W, a => a.Bolt); break;
+                    case "A7": PipeClamp(r, A7Table, a => a.W, a => a.Bolt); break;
+                    case "A8": PipeClamp(r, A8Table, a => a.W, a => a.Bolt); break;
+                    case "A9": PipeClamp(r, A9Table, a => a.W, a => a.Bolt); break;
+                    case "A10": PipeClamp(r, A10Table, a => a.W, a => a.Bolt); break;
+                    case "A20": PipeClamp(r, A20Table, a => a.W, a => a.Bolt); break;
+                    case "A21": PipeClamp(r, A21Table, a => a.W, a => a.Bolt); break;
+                    case "A1U": UBolt(r); break;
+                    case "E1": case "E2": Stop(r); break;
+                    case "R1":
+                        // R1 strut code-L: the table's pipe section {plate thickness, spec, kg/m} over L (the code is no length).
+                        int ri = r.Tokens.FindIndex(t => R1Table.ContainsKey(t));
+                        if (ri >= 0) Section(r, "拉撑杆", Convert.ToString(R1Table[r.Tokens[ri]][1]), (double)R1Table[r.Tokens[ri]][2], Lengths(Without(r.Tokens, ri)).Sum(), Mat(r.Tokens));
+                        break;
+                    case "A18":
+                        // The section code (A1…, C1…) is no material code.
+                        int ai = r.Tokens.FindIndex(t => A18Table.ContainsKey(t));
+                        if (ai >= 0) Section(r, "型钢", A18Table[r.Tokens[ai]].Spec, A18Table[r.Tokens[ai]].Kgm, Lengths(r.Tokens).Sum(), Mat(Without(r.Tokens, ai)));
+                        break;
                     default:
                         var byPiece = PieceTable(r.Family);
                         if (byPiece != null) { int d = Ints(r.Tokens).FirstOrDefault(); double w; if (byPiece.TryGetValue(d, out w)) Add(r, ZjNames.FamilyName(r.Family) ?? r.Family, "Φ" + d, Mat(r.Tokens), 1, "件", w, "查表 " + r.Family + "(" + d + ")=" + w + "kg"); }
@@ -99,23 +122,40 @@ namespace TelsaTro.AppCore
             if (len <= 0) return;
             string mat = Mat(r.Tokens);
             Section(r, "型钢", g.Spec, g.Kgm, len, mat);
-            int b = BaseplateTable[0].B;
-            Plate(r, "锚板", b, b, anchor.T, plates, MatByCodeS1(MatCode(r.Tokens), "Q235B"));
+            // The anchor table gives the plate's thickness only: its size comes from the drawing, so it carries no weight here.
+            Add(r, "锚板", "δ" + anchor.T, MatByCodeS1(MatCode(r.Tokens), "Q235B"), plates, "块", 0, "板厚查锚板表 " + r.Tokens[gi] + "：δ" + anchor.T + "（尺寸按图）");
             Add(r, "膨胀螺栓", anchor.Anchor + "x" + anchor.AnchorL, "", perPlate * plates, "套", anchor.AnchorKg * perPlate * plates,
                 perPlate * plates + "x" + anchor.AnchorKg.ToString(CultureInfo.InvariantCulture) + "=" + R2(anchor.AnchorKg * perPlate * plates) + "kg");
         }
 
-        /// <summary>J1 welded pipe shoe DN-H-L[-material]: base plate L×bcln×pl, web L×H×pw, two ribs H×bclg×pht where the table has them.</summary>
-        static void PipeShoe(ZjBomResult r)
+        /// <summary>J1 welded pipe shoe (and J2/J5 on the same {pl, pw, pht, bcln[, bclg]} layout) DN-H-L[-material]: base plate L×bcln×pl, web L×H×pw, two ribs H×bclg×pht where the table has them.</summary>
+        static void PipeShoe(ZjBomResult r, Dictionary<int, double[]> table)
         {
             var n = Ints(r.Tokens).ToList();
             double[] row;
-            if (n.Count < 3 || !J1Table.TryGetValue(n[0], out row)) return;
+            if (n.Count < 3 || !table.TryGetValue(n[0], out row)) return;
             int h = n[1], l = n[2];
             string mat = MatByCodeS1(MatCode(r.Tokens), "Q235B");
             Plate(r, "底板", l, row[3], row[0], 1, mat);
             Plate(r, "腹板", l, h, row[1], 1, mat);
-            if (row[2] > 0 && row[4] > 0) Plate(r, "筋板", h, row[4], row[2], 2, mat);
+            if (row.Length > 4 && row[2] > 0 && row[4] > 0) Plate(r, "筋板", h, row[4], row[2], 2, mat);
+        }
+
+        /// <summary>E1/E2 stop code[-L]: a plate where the table gives one, else its section over L (E1) or over its height H (E2); E1's liner plate.</summary>
+        static void Stop(ZjBomResult r)
+        {
+            string code = r.Tokens.FirstOrDefault(t => (r.Family == "E1" ? E1Table.ContainsKey(t) : E2Table.ContainsKey(t)));
+            if (code == null) return;
+            string mat = Mat(r.Tokens), pmat = MatByCodeS1(MatCode(r.Tokens), "Q235B");
+            string plate = r.Family == "E1" ? E1Table[code].Plate : E2Table[code].Plate;
+            string spec = r.Family == "E1" ? E1Table[code].Spec : E2Table[code].Spec;
+            double kgm = r.Family == "E1" ? E1Table[code].Kgm : E2Table[code].Kgm;
+            double len = r.Family == "E1" ? Lengths(r.Tokens).Sum() : E2Table[code].H;
+            var p = Dims(plate);
+            if (p != null) Plate(r, "挡板", p[0], p[1], p[2], 1, pmat);
+            else if (len > 0) Section(r, "型钢", spec, kgm, len, mat);
+            var liner = r.Family == "E1" ? Dims(E1Table[code].Liner) : null;
+            if (liner != null) Plate(r, "衬板", liner[0], liner[1], liner[2], 1, pmat);
         }
 
         /// <summary>K1 limit stop g-DN: two stops of the table's section and length, each on its plate where the table gives one.</summary>
@@ -144,14 +184,25 @@ namespace TelsaTro.AppCore
             }
         }
 
-        /// <summary>A2 two-bolt pipe clamp DN: the clamp by the table's piece weight, two bolts with nuts.</summary>
-        static void PipeClamp(ZjBomResult r)
+        /// <summary>Two-bolt pipe clamps (A2–A10, A20, A21) DN: the clamp by its table's piece weight, two bolts with nuts.</summary>
+        static void PipeClamp<T>(ZjBomResult r, Dictionary<int, T> table, Func<T, double> weight, Func<T, string> bolt)
         {
-            A2Row a;
-            if (!A2Table.TryGetValue(Ints(r.Tokens).FirstOrDefault(), out a)) return;
-            Add(r, "管夹", "DN" + a.DN, Mat(r.Tokens), 1, "件", a.W, "查表 A2(DN" + a.DN + ")=" + a.W + "kg");
-            Add(r, "螺栓", a.Bolt.Replace('×', 'x'), "", 2, "套", 0, "");
-            Add(r, "螺母", a.Bolt.Split('×')[0], "", 2, "个", 0, "");
+            int dn = Ints(r.Tokens).FirstOrDefault();
+            T a;
+            if (!table.TryGetValue(dn, out a)) return;
+            Add(r, "管夹", "DN" + dn, Mat(r.Tokens), 1, "件", weight(a), "查表 " + r.Family + "(DN" + dn + ")=" + weight(a) + "kg");
+            Add(r, "螺栓", bolt(a).Replace('×', 'x'), "", 2, "套", 0, "");
+            Add(r, "螺母", bolt(a).Split('×')[0], "", 2, "个", 0, "");
+        }
+
+        /// <summary>A1U U-bolt DN: the U-bolt by the table's weight, with its two nuts.</summary>
+        static void UBolt(ZjBomResult r)
+        {
+            int dn = Ints(r.Tokens).FirstOrDefault();
+            A1uRow a;
+            if (!A1UTable.TryGetValue(dn, out a)) return;
+            Add(r, "U形螺栓", a.Bolt + " DN" + dn, Mat(r.Tokens), 1, "件", a.W, "查表 A1U(DN" + dn + ")=" + a.W + "kg");
+            Add(r, "螺母", a.Bolt, "", 2, "个", 0, "");
         }
 
         /// <summary>Built-up members keyed family|code (SubI and SubN tables, D2/D5/D7/D12/D13/D15): the code, then lengths for sections A, B, C in turn.</summary>
@@ -168,7 +219,7 @@ namespace TelsaTro.AppCore
             var lens = Lengths(r.Tokens.Skip(ci + 1)).ToList();
             if (lens.Count == 0) return;
             var secs = new[] { new { S = s.A, K = s.Ak }, new { S = s.B, K = s.Bk }, new { S = s.C, K = s.Ck } }.Where(x => !string.IsNullOrEmpty(x.S)).ToList();
-            string mat = Mat(r.Tokens);
+            string mat = Mat(Without(r.Tokens, ci));   // the code (D10's A1…, C1…) is no material code
             for (int i = 0; i < secs.Count; i++)
             {
                 double len = i < lens.Count ? lens[i] : 0;
@@ -223,6 +274,7 @@ namespace TelsaTro.AppCore
             return tokens.FirstOrDefault(t => t == "L" || t == "C1" || t == "C2" || t == "A1" || t == "A2" || t == "S" || t == "S1") ?? "";
         }
         static string Mat(List<string> tokens) { return MatByCode6(MatCode(tokens)); }
+        static List<string> Without(List<string> tokens, int i) { return tokens.Where((t, k) => k != i).ToList(); }
 
         static double[] Dims(string spec)
         {

@@ -116,7 +116,7 @@ namespace TelsaTro.AppUi
                 if (IsHeadless || !string.IsNullOrEmpty(env))
                 {
                     outPath = !string.IsNullOrEmpty(env) ? env : Environment.GetEnvironmentVariable("TALROLOR_ZJ_TPL_OUT");
-                    if (string.IsNullOrEmpty(outPath)) { Say("", 5000); return; }
+                    if (string.IsNullOrEmpty(outPath)) { Say("未指定模板保存位置", 5000); return; }
                 }
                 else
                 {
@@ -135,7 +135,7 @@ namespace TelsaTro.AppUi
                     new[] { "1", "PL-030B-UB1A02-H", "SP030b0001", "F2-700-350-C1-856-A", "1" }
                 };
                 if (XlsxSimple.Write(outPath, rows, "支架清单"))
-                    Say("", 6000);
+                    Say("已导出空白填报模板（5列：序号/管线号/支架代号/支架型号/数量）", 6000);
                 else
                     Say("模板生成失败：" + (string.IsNullOrEmpty(XlsxSimple.LastError) ? "xlsx 写入失败" : XlsxSimple.LastError), 5000);
             }
@@ -155,7 +155,7 @@ namespace TelsaTro.AppUi
                 if (IsHeadless || !string.IsNullOrEmpty(env))
                 {
                     path = !string.IsNullOrEmpty(env) ? env : Environment.GetEnvironmentVariable("TALROLOR_ZJ_IMPORT_SRC");
-                    if (string.IsNullOrEmpty(path)) { Say("", 7000); return; }
+                    if (string.IsNullOrEmpty(path)) { Say("导入失败：未指定清单文件", 7000); return; }
                 }
                 else
                 {
@@ -167,19 +167,19 @@ namespace TelsaTro.AppUi
                     if (ofd.ShowDialog(Owner) != true) return;
                     path = ofd.FileName;
                 }
-                if (!File.Exists(path)) { Say("", 7000); return; }
-                if (!path.EndsWith(".xlsx", StringComparison.OrdinalIgnoreCase)) { Say("", 7000); return; }
+                if (!File.Exists(path)) { Say("导入失败：文件不存在", 7000); return; }
+                if (!path.EndsWith(".xlsx", StringComparison.OrdinalIgnoreCase)) { Say("导入失败：只支持 .xlsx（请另存为 xlsx 后再导入）", 7000); return; }
 
                 List<string[]> all;
                 try { all = XlsxSimple.Read(path); }
                 catch (Exception re) { Say("导入失败：Excel 读取异常（" + re.Message + "）", 7000); return; }
-                if (all == null || all.Count == 0) { Say("", 7000); return; }
-                if (!HasSheet(path, "支架清单")) { Say("", 7000); return; }
+                if (all == null || all.Count == 0) { Say("导入失败：表格是空的", 7000); return; }
+                if (!HasSheet(path, "支架清单")) { Say("导入失败：找不到「支架清单」工作表（请用导出的模板填写）", 7000); return; }
 
                 string[] header = (all[0] ?? new string[0])
                     .Select(h => Regex.Replace(h ?? "", @"\s+", "")).ToArray();
                 if (string.Join("", header).IndexOf("型号", StringComparison.Ordinal) < 0)
-                { Say("", 7000); return; }
+                { Say("导入失败：表头缺「支架型号」列", 7000); return; }
 
                 var rows = new List<ImpRow>();
                 var anoms = new List<KeyValuePair<int, string>>();
@@ -212,7 +212,7 @@ namespace TelsaTro.AppUi
                         Bad = bad
                     });
                 }
-                if (rows.Count == 0) { Say("", 7000); return; }
+                if (rows.Count == 0) { Say("导入失败：清单里没有填写支架型号的行", 7000); return; }
 
                 if (anoms.Count > 0 || dupes.Count > 0)
                 {
@@ -385,7 +385,7 @@ namespace TelsaTro.AppUi
                 if (IsHeadless || !string.IsNullOrEmpty(resultEnv))
                 {
                     outPath = !string.IsNullOrEmpty(resultEnv) ? resultEnv : Environment.GetEnvironmentVariable("TALROLOR_ZJ_RESULT_OUT");
-                    if (string.IsNullOrEmpty(outPath)) { Say("", 7000); return; }
+                    if (string.IsNullOrEmpty(outPath)) { Say("未指定结果保存位置", 7000); return; }
                 }
                 else
                 {

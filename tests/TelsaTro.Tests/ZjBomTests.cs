@@ -24,7 +24,9 @@ namespace TelsaTro.Tests
             var bolts = g13.Rows.First(r => r[1] == "M16x140");
             Assert.Equal(4, D(bolts[3]));
             Assert.Equal(4 * 0.19, D(bolts[7]), 3);
-            Assert.Equal(Math.Round(2.389 * 15.12 + 200 * 200 * 16 * 7.85e-6 + 0.76, 2), g13.UnitWeight, 2);
+            // The anchor plate: thickness from the section's anchor table (C: 16), its size from the drawing, so no weight.
+            Assert.Contains(g13.Rows, r => r[0] == "锚板" && r[1] == "δ16");
+            Assert.Equal(Math.Round(2.389 * 15.12 + 0.76, 2), g13.UnitWeight, 2);
 
             var two = ZjCalcCore.CalcOne("G13-4-C-1880-509", 2);
             Assert.Equal(g13.UnitWeight, two.UnitWeight);
@@ -44,6 +46,24 @@ namespace TelsaTro.Tests
             Assert.Equal("角钢", ZjCompClass.TypeOf("型钢", "Z100x10", "m"));
             Assert.Equal("钢板", ZjCompClass.TypeOf("锚板", "200x200x16", "块"));
             Assert.Equal("锚栓", ZjCompClass.TypeOf("膨胀螺栓", "M16x140", "套"));
+        }
+
+        [Fact]
+        public void ComponentsFor_ClampShoeAndStopFamilies_FromTheirTables_SectionCodesAreNoMaterial()
+        {
+            Func<string, string, double> w = (model, spec) => D(ZjCalcCore.CalcOne(model, 1).Rows.First(r => r[1] == spec)[7]);
+            Assert.Equal(3.01, w("A21-100", "DN100"), 2);
+            Assert.Equal(2.1, w("A20-50", "DN50"), 2);
+            Assert.Equal(0.41, w("A1U-100", "M12 DN100"), 2);
+            Assert.Equal(300 * 120 * 10 * 7.85e-6, w("J2-200-100-300", "300x120x10"), 2);
+            Assert.Equal(400 * 150 * 10 * 7.85e-6, w("J5-300-150-400", "400x150x10"), 2);
+            Assert.Equal(0.5 * 10, w("E1-C-500", "[10"), 2);
+            Assert.Equal(100 * 80 * 2 * 7.85e-6, w("E1-C-500", "100x80x2"), 3);
+            Assert.Equal(0.075 * 14.5, w("E2-C", "[14a"), 3);
+            Assert.Equal(1.2 * 5.23, w("R1-80-1200", "57x4"), 2);
+            Assert.Equal("Q235B", ZjBomCore.ComponentsFor("A18-A1-1000").Components.Single().Mat);
+            Assert.Equal("Q235B", ZjBomCore.ComponentsFor("A18-C2-1000").Components.Single().Mat);
+            Assert.Equal("Q345E", ZjBomCore.ComponentsFor("A18-C2-1000-L").Components.Single().Mat);
         }
 
         [Fact]
