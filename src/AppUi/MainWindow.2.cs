@@ -435,6 +435,10 @@ namespace TelsaTro.AppUi
                     // 「数据提取」放在「焊材用量计算」之后，仅在 UiPrefs.TextLayer 开启时出现
                     cm.Items.Add(pdfTool); cm.Items.Add(ren); cm.Items.Add(garmetec); cm.Items.Add(welder);
                     cm.Items.Add(compat); cm.Items.Add(compact); cm.Items.Add(rotate);
+                    // 文字层开关：打开后「数据提取」出现
+                    MenuItem textLayer = new MenuItem { Header = "文字层", IsCheckable = true, IsChecked = AppCore.UiPrefs.TextLayer };
+                    textLayer.Click += delegate(object s2, RoutedEventArgs e2) { AppCore.UiPrefs.SetTextLayer(textLayer.IsChecked); SetStatus(textLayer.IsChecked ? "文字层已开启：⋯更多 → 数据提取" : "文字层已关闭"); };
+                    cm.Items.Add(textLayer);
                     if (AppCore.UiPrefs.TextLayer)
                     {
                         MenuItem ext = new MenuItem { Header = "数据提取" };

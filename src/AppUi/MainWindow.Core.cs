@@ -244,27 +244,43 @@ namespace TelsaTro.AppUi
 
         // ---------------- 数据提取（文字层） ----------------
 
-        /// <summary>按页码范围取当前文件的文字层，聚成行后按条件筛选，可导出 Excel。</summary>
+        /// <summary>按页码范围取当前文件框选区域的文字层（缓存 → 矢量文字 → 识别），列出区域，聚成行后按条件筛选，可导出 Excel。</summary>
         public class DataExtractWindow : TalrolorToolWindow
         {
             readonly MainWindow host;
             readonly TextBox pagesBox = new TextBox { Text = "全部", Margin = new Thickness(0, 0, 0, 6) };
             readonly TextBox condBox = new TextBox { AcceptsReturn = true, Height = 60, VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Margin = new Thickness(0, 0, 0, 6) };
             readonly CheckBox regexBox = new CheckBox { Content = "条件按正则匹配（每行一条，须同时满足）", Margin = new Thickness(0, 0, 0, 6) };
+            readonly TextBlock boxNote = new TextBlock { Text = "未框选区域", Margin = new Thickness(8, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center };
+            readonly ListBox regionList = new ListBox { FontSize = 12, Height = 110, Margin = new Thickness(0, 0, 0, 6) };
             readonly ListBox results = new ListBox { FontSize = 12 };
             readonly TextBlock note = new TextBlock { FontSize = 11.5, Margin = new Thickness(0, 6, 0, 0), TextWrapping = TextWrapping.Wrap };
             readonly List<string[]> rows = new List<string[]>();
+            double[] boxPt;
+            PdfTabView boxView;
 
-            public DataExtractWindow(MainWindow host) : base("🔎", "数据提取", "从 PDF 文字层按页提取文字行（条件留空 = 全部行）", 720, 600)
+            public DataExtractWindow(MainWindow host) : base("🔎", "数据提取", "框选区域后按页提取文字层（条件留空 = 全部行）", 720, 680)
             {
                 this.host = host;
                 var body = new DockPanel { Margin = new Thickness(16, 8, 16, 8) };
                 var top = new StackPanel();
-                top.Children.Add(new TextBlock { Text = "页码（全部 或 1,3-5）" });
+                var boxRow = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 6) };
+                var pick = TalrolorCard.SmallButton("框选区域", true);
+                pick.Click += (s, e) => PickBox();
+                boxRow.Children.Add(pick); boxRow.Children.Add(boxNote);
+                top.Children.Add(boxRow);
+                top.Children.Add(new TextBlock { Text = "页码（全部 或 1,3-5）：框选区域按同一位置用于每页" });
                 top.Children.Add(pagesBox);
                 top.Children.Add(new TextBlock { Text = "筛选条件（每行一条，包含即可）" });
                 top.Children.Add(condBox);
                 top.Children.Add(regexBox);
+                var regHead = new DockPanel { Margin = new Thickness(0, 2, 0, 2) };
+                var del = TalrolorCard.SmallButton("删除所选区域", false);
+                del.Click += (s, e) => RemoveRegion();
+                DockPanel.SetDock(del, Dock.Right); regHead.Children.Add(del);
+                regHead.Children.Add(new TextBlock { Text = "本文件已存的文字层区域", VerticalAlignment = VerticalAlignment.Center });
+                top.Children.Add(regHead);
+                top.Children.Add(regionList);
                 DockPanel.SetDock(top, Dock.Top); body.Children.Add(top);
                 DockPanel.SetDock(note, Dock.Bottom); body.Children.Add(note);
                 body.Children.Add(results);
@@ -272,52 +288,99 @@ namespace TelsaTro.AppUi
                 FooterButton("提取", true, (s, e) => Extract());
                 FooterButton("导出 Excel", false, (s, e) => Export());
                 FooterButton("关闭", false, (s, e) => Close());
+                Closed += (s, e) => { if (boxView != null) boxView.Annos.CropRectSelected -= OnCrop; };
+                ShowRegions();
+            }
+
+            /// <summary>The view's crop frames the region (as the OCR card and 书签 take theirs).</summary>
+            void PickBox()
+            {
+                PdfTabView v = host.Active();
+                if (v == null) { note.Text = "请先打开一个 PDF"; return; }
+                if (boxView != null) boxView.Annos.CropRectSelected -= OnCrop;
+                boxView = v;
+                v.EnsureAnnoReady();
+                v.Annos.CutLineArmed = false;
+                v.Annos.CropArmed = true;
+                v.Annos.CropRectSelected += OnCrop;
+                note.Text = "请在图纸上框选要提取文字的区域";
+            }
+
+            void OnCrop(double x0, double y0, double x1, double y1, double lw, double lh)
+            {
+                boxView.Annos.CropRectSelected -= OnCrop;
+                double k = boxView.Session.Scale > 0 ? boxView.Session.Scale : 1.6;
+                boxPt = new[] { Math.Round(Math.Min(x0, x1) / k, 2), Math.Round(Math.Min(y0, y1) / k, 2), Math.Round(Math.Abs(x1 - x0) / k, 2), Math.Round(Math.Abs(y1 - y0) / k, 2) };
+                boxNote.Text = "区域 " + string.Join(", ", boxPt) + "（pt）";
+                note.Text = "已框选区域，点「提取」";
+            }
+
+            void ShowRegions()
+            {
+                regionList.Items.Clear();
+                PdfTabView v = host.Active();
+                if (v == null) return;
+                foreach (TextRegion r in DataExtractCore.Load(v.Doc.Path))
+                    regionList.Items.Add(new ListBoxItem { Content = "第 " + r.Page + " 页  [" + string.Join(", ", r.Rect ?? new double[0]) + "]  " + r.Items.Count + " 行", Tag = r });
+            }
+
+            void RemoveRegion()
+            {
+                PdfTabView v = host.Active();
+                var it = regionList.SelectedItem as ListBoxItem;
+                if (v == null || it == null) return;
+                note.Text = DataExtractCore.Remove(v.Doc.Path, (TextRegion)it.Tag) ? "已删除该区域的文字层" : "未删除";
+                ShowRegions();
             }
 
             void Extract()
             {
                 PdfTabView v = host.Active();
                 if (v == null) { note.Text = "请先打开一个 PDF"; return; }
+                if (boxPt == null || boxPt[2] <= 0 || boxPt[3] <= 0) { note.Text = "请先「框选区域」"; return; }
                 List<int> pages = DataExtractCore.ParsePages(pagesBox.Text, v.Doc.PageCount);
                 if (pages.Count == 0) { note.Text = "页码无效"; return; }
                 List<string> conds = (condBox.Text ?? "").Split('\n').Select(c => c.Trim()).Where(c => c.Length > 0).ToList();
-                bool regex = regexBox.IsChecked == true, dropNum = UiPrefs.TextLayerDropNum, dedup = UiPrefs.TextLayerDedup;
+                bool regex = regexBox.IsChecked == true;
                 string path = v.Doc.Path;
+                var box = (double[])boxPt.Clone();
+                var heights = pages.ToDictionary(p => p, p => v.Doc.PageInfo(p).H);
+                double k = v.Session.Scale > 0 ? v.Session.Scale : 1.6;
+                var masks = v.Session.Annos.Where(a => a != null && !a.External).Select(a => new[] { a.Page, (a.BubbleX - a.Size / 2) / k, (a.BubbleY - a.Size / 2) / k, a.Size / k, a.Size / k }).ToList();
                 KernelTool tool = host.kernelTool;
+                var clients = host.clients;
+                bool? gate = null;
+                // The recognition route passes the OCR card's gate (asked once, on the window's thread).
+                Func<int, double[], List<TextItem>> recognize = (p, r) =>
+                {
+                    if (gate == null) gate = (bool)Dispatcher.Invoke(new Func<bool>(() => host.PassGate("ocr")));
+                    if (gate != true) return null;
+                    var pm = masks.Where(m => m[0] == p).Select(m => new[] { m[1], m[2], m[3], m[4] }).ToList();
+                    return TextLayerRun.Recognize(clients.Annot, clients.Ocr, new GllmClient(), path, p, r, pm);
+                };
                 note.Text = "提取中…";
                 Task.Run(() =>
                 {
                     var found = new List<string[]>();
                     string err = null;
-                    Dictionary<string, object> ep = tool.ExtractTextPages(path, null, pages.Min(), pages.Max());
-                    if (!KernelTool.Truthy(ep, "ok")) err = "文字层提取失败：" + KernelTool.Str(ep, "error");
-                    else
+                    var from = new Dictionary<string, int>();
+                    foreach (int page in pages)
                     {
-                        var epPages = ep.ContainsKey("pages") ? ep["pages"] as System.Collections.IEnumerable : null;
-                        foreach (object o in epPages ?? new object[0])
-                        {
-                            var pg = o as Dictionary<string, object>;
-                            int page = pg != null ? KernelTool.Int(pg, "page", 0) : 0;
-                            if (!pages.Contains(page)) continue;
-                            var ws = pg.ContainsKey("words") ? pg["words"] as System.Collections.IEnumerable : null;
-                            var words = new List<TextItem>();
-                            foreach (BookmarkCore.TextItem w in BookmarkCore.WordsToItems((ws ?? new object[0]).OfType<Dictionary<string, object>>()))
-                                words.Add(new TextItem { T = w.Text, X = w.X, Y = w.Y, W = w.W, H = w.H, Src = "text" });
-                            List<TextItem> lines = DataExtractCore.ClusterItemsToLines(words);
-                            if (dropNum) lines = DataExtractCore.DropPlainNumbers(lines);
-                            if (dedup) lines = DataExtractCore.DedupeItems(lines);
-                            List<string> texts = lines.Select(l => l.T).ToList();
-                            List<int> hit = conds.Count == 0 ? Enumerable.Range(0, texts.Count).ToList() : DataExtractCore.MatchIndexesEx(texts, conds, regex, out err);
-                            if (err != null) break;
-                            foreach (int i in hit) found.Add(new[] { page.ToString(), texts[i] });
-                        }
+                        string how;
+                        TextRegion region = TextLayerRun.Region(tool, path, page, heights[page], box, recognize, out how);
+                        from[how] = (from.ContainsKey(how) ? from[how] : 0) + 1;
+                        List<string> texts = region.Items.Select(l => l.T).ToList();
+                        List<int> hit = conds.Count == 0 ? Enumerable.Range(0, texts.Count).ToList() : DataExtractCore.MatchIndexesEx(texts, conds, regex, out err);
+                        if (err != null) break;
+                        foreach (int i in hit) found.Add(new[] { page.ToString(), texts[i] });
                     }
                     Dispatcher.BeginInvoke(new Action(() =>
                     {
-                        rows.Clear(); rows.AddRange(found.OrderBy(r => int.Parse(r[0])));
+                        rows.Clear(); rows.AddRange(found);
                         results.Items.Clear();
                         foreach (string[] r in rows) results.Items.Add("第 " + r[0] + " 页  " + r[1]);
-                        note.Text = err ?? ("共 " + rows.Count + " 行（" + pages.Count + " 页）");
+                        note.Text = err ?? ("共 " + rows.Count + " 行（" + pages.Count + " 页：" + string.Join("，", from.Select(f => f.Key + " " + f.Value)) + "）");
+                        ShowRegions();
                     }));
                 });
             }

@@ -83,6 +83,34 @@ namespace TelsaTro.Tests
         }
 
         [Fact]
+        public void DataExtract_BoxToTopDownLines_Conditions_CachedRegionReused()
+        {
+            using (var env = new TestEnv().WithPdfTools())
+            {
+                env.Set("TALROLOR_UI_SETTINGS_DIR", env.PathOf("settings"));
+                var tool = KernelTool.Locate(null);
+                string pdf = TestPdf.Write(env.PathOf("dx.pdf"), 2, texts: new[]
+                {
+                    new[] { "100 700 LINE-A 316L", "100 680 LINE-B 20#", "400 100 OUTSIDE" }, new[] { "100 700 LINE-C 316L" }
+                });
+                var box = new double[] { 90, 130, 200, 50 };   // top-left points: y 130..180 from the top = PDF y 662..712
+                string how;
+                var r1 = TextLayerRun.Region(tool, pdf, 1, 842, box, null, out how);
+                Assert.Equal("文字层", how);
+                Assert.Equal(new[] { "LINE-A 316L", "LINE-B 20#" }, r1.Items.Select(i => i.T));
+                string err;
+                Assert.Equal(new List<int> { 0 }, DataExtractCore.MatchIndexesEx(r1.Items.Select(i => i.T).ToList(), new List<string> { "316L" }, false, out err));
+                var again = TextLayerRun.Region(tool, pdf, 1, 842, box, (p, r) => { throw new InvalidOperationException("no recognition for a cached box"); }, out how);
+                Assert.Equal("缓存", how);
+                Assert.Equal(2, again.Items.Count);
+                Assert.Single(DataExtractCore.Load(pdf));
+                var empty = TextLayerRun.Region(tool, pdf, 2, 842, new double[] { 300, 300, 50, 50 }, (p, r) => new List<TextItem> { new TextItem { T = "识别行", X = 300, Y = 300, W = 20, H = 8 } }, out how);
+                Assert.Equal("识别", how);
+                Assert.Equal("识别行", empty.Items.Single().T);
+            }
+        }
+
+        [Fact]
         public void PressureTestMerge_AndTheMonitorsOwnAnnotationCount()
         {
             using (var env = new TestEnv().WithPdfTools())

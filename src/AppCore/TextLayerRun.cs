@@ -1,0 +1,78 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using TelsaTro.TalrolorClients;
+
+namespace TelsaTro.AppCore
+{
+    /// <summary>
+    /// 数据提取 for one page and box, over DataExtractCore: the cached region first; else the vector
+    /// words of the box; where the box holds none, the recognition route; then the tidy-up, the
+    /// reading order and the region saved. Boxes are PDF points with a top-left origin {x, y, w, h}.
+    /// </summary>
+    public static class TextLayerRun
+    {
+        /// <summary>The region's text lines; note says where they came from (缓存 / 文字层 / 识别).</summary>
+        public static TextRegion Region(KernelTool tool, string pdf, int page, double pageH, double[] rectPt,
+            Func<int, double[], List<TextItem>> recognize, out string note)
+        {
+            string why;
+            TextRegion hit = DataExtractCore.FindCached(pdf, page, rectPt, out why);
+            if (hit != null) { note = "缓存"; return hit; }
+            List<TextItem> items = VectorLines(tool, pdf, page, pageH, rectPt);
+            note = "文字层";
+            if (items.Count == 0 && recognize != null) { items = recognize(page, rectPt) ?? new List<TextItem>(); note = "识别"; }
+            items = DataExtractCore.DedupeItems(items);
+            if (UiPrefs.TextLayerDropNum) items = DataExtractCore.DropPlainNumbers(items);
+            var region = new TextRegion { Page = page, Rect = rectPt, Ts = DateTime.Now.Ticks, Items = DataExtractCore.ReadingOrder(items).Select(i => items[i]).ToList() };
+            if (region.Items.Count > 0) DataExtractCore.Save(pdf, region);
+            return region;
+        }
+
+        /// <summary>The box's vector words as lines. The words come bottom-left; they are turned top-down (page height − y − h) before clustering.</summary>
+        public static List<TextItem> VectorLines(KernelTool tool, string pdf, int page, double pageH, double[] rectPt)
+        {
+            var words = new List<TextItem>();
+            if (tool == null || !tool.Available) return words;
+            var ep = tool.ExtractTextPages(pdf, new[] { rectPt[0], pageH - rectPt[1] - rectPt[3], rectPt[0] + rectPt[2], pageH - rectPt[1] }, page, page);
+            var pages = KernelTool.Truthy(ep, "ok") && ep.ContainsKey("pages") ? ep["pages"] as System.Collections.IEnumerable : null;
+            foreach (Dictionary<string, object> pg in (pages ?? new object[0]).OfType<Dictionary<string, object>>())
+            {
+                if (KernelTool.Int(pg, "page", 0) != page) continue;
+                var ws = pg.ContainsKey("words") ? pg["words"] as System.Collections.IEnumerable : null;
+                foreach (BookmarkCore.TextItem w in BookmarkCore.WordsToItems((ws ?? new object[0]).OfType<Dictionary<string, object>>()))
+                    words.Add(new TextItem { T = w.Text, X = w.X, Y = pageH - w.Y - w.H, W = w.W, H = w.H, Src = "text" });
+            }
+            int dropped;
+            words = DataExtractCore.DropBlobWords(DataExtractCore.MergeFragmentWords(DataExtractCore.DedupeWordsByPosition(words)), out dropped);
+            return DataExtractCore.TidyVectorLines(DataExtractCore.ClusterItemsToLines(words));
+        }
+
+        /// <summary>
+        /// The recognition route for a box without vector text: the page rendered by the view's client, cropped with the
+        /// masks whited out, binarized when the setting asks; the cloud's text (GllmClient) takes its boxes from the
+        /// engine's ITM items over the box's tiles; angles estimated from the crop.
+        /// </summary>
+        public static List<TextItem> Recognize(IPdfAnnotClient annot, IMatOcrClient ocr, GllmClient cloud, string pdf, int page, double[] rectPt, List<double[]> masks)
+        {
+            const double scale = 2.0;
+            var r = annot.RenderPage(pdf, page, scale, 90);
+            string url = r != null && r.ContainsKey("dataUrl") ? Convert.ToString(r["dataUrl"]) : null;
+            if (string.IsNullOrEmpty(url)) return new List<TextItem>();
+            string err;
+            string crop = DataExtractCore.CropAndMask(url, rectPt, scale, UiPrefs.TextLayerMaskAnnot ? masks : null, out err);
+            if (crop == null) return new List<TextItem>();
+            if (UiPrefs.TextLayerBinarize) crop = DataExtractCore.Binarize(crop, 180, out err) ?? crop;
+            var itm = new List<TextItem>();
+            if (ocr != null && ocr.Available)
+                foreach (var tile in DataExtractCore.SplitItmTiles(rectPt, 1600))
+                    itm.AddRange(DataExtractCore.ParseItmItems(ocr.Request("items", new Dictionary<string, object> {
+                        { "pdfPath", pdf }, { "page", page - 1 }, { "rx", tile.Rx }, { "ry", tile.Ry }, { "rw", tile.Rw }, { "rh", tile.Rh } }), tile.Rect));
+            var res = cloud != null ? cloud.RecognizeImage(crop.Substring(crop.IndexOf(',') + 1), new Dictionary<string, object> { { "rect", rectPt } }) : null;
+            var glm = res != null && KernelTool.Truthy(res, "ok") ? DataExtractCore.ParseMdItems(Convert.ToString(res["content"])) : new List<TextItem>();
+            var items = glm.Count > 0 ? DataExtractCore.AlignGlmToItm(glm, itm) : itm;
+            DataExtractCore.EstimateAngles(crop, items, rectPt, scale);
+            return items;
+        }
+    }
+}
