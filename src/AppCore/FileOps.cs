@@ -55,9 +55,7 @@ namespace TelsaTro.AppCore
             lock (gate)
             {
                 var all = ReadAll();
-                var fi = new FileInfo(pdf);
-                all[KeyOf(pdf)] = new Dictionary<string, object> { { "path", pdf }, { "backup", backup }, { "ts", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") },
-                    { "stamp", fi.Exists ? fi.Length + "|" + fi.LastWriteTimeUtc.Ticks : "" } };
+                all[KeyOf(pdf)] = new Dictionary<string, object> { { "path", pdf }, { "backup", backup }, { "ts", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") }, { "stamp", StampOf(pdf) } };
                 try { WriteAll(all); } catch { }
             }
         }
@@ -94,14 +92,22 @@ namespace TelsaTro.AppCore
             if (bak == null) return false;
             if (!RestoreFromBackup(pdf, bak))
             {
-                object o; var fi = new FileInfo(pdf);
+                object o;
                 lock (gate) ReadAll().TryGetValue(KeyOf(pdf), out o);
                 var e = o as Dictionary<string, object>;
-                if (e != null && fi.Exists && Convert.ToString(e["stamp"]) == fi.Length + "|" + fi.LastWriteTimeUtc.Ticks) ClearPending(pdf);
+                string now = StampOf(pdf);
+                if (e != null && now.Length > 0 && Convert.ToString(e["stamp"]) == now) ClearPending(pdf);
                 return false;
             }
             ClearPending(pdf);
             return true;
+        }
+
+        /// <summary>The file's length|write time, "" when it isn't there.</summary>
+        private static string StampOf(string pdf)
+        {
+            var fi = new FileInfo(pdf);
+            return fi.Exists ? fi.Length + "|" + fi.LastWriteTimeUtc.Ticks : "";
         }
 
         /// <summary>The newest save-journal backup of this file, or null.</summary>

@@ -391,19 +391,10 @@ namespace TelsaTro.AppUi
         // 试压包：独立窗口，内容区为 GarmetecPanel
         private void ShowGarmetecWindow()
         {
-            PdfTabView v = Active(); // 试压包独立窗（非侧栏页），780×580
+            // 试压包独立窗（非侧栏页），780×580. The same GarmetecPanel instance is re-attached to the
+            // active view (which may be null) each time and becomes the new window's content.
             GarmetecPanel p = this.GarmetecPanel;
-            if (p.Parent != null) { Window open = Window.GetWindow(p); if (open != null) open.Activate(); return; }
-            // The same GarmetecPanel instance is re-attached to the active view (which may be null)
-            // each time and becomes the new window's content.
-            p.Attach(v);
-            Window w = new Window { Title = "试压包", Width = 780, Height = 580, Owner = this,
-                WindowStartupLocation = WindowStartupLocation.CenterOwner, Content = p };
-            w.SetResourceReference(Control.BackgroundProperty, "Talrolor.WindowBg");
-            // The panel is released when the window closes, so the next open can host it again.
-            w.Closed += delegate { w.Content = null; };
-            ThemeStyler.Apply(w);
-            w.Show();
+            ShowPanelWindow(p, "试压包", 780, 580, () => p.Attach(Active()));
         }
 
         // ---------- more menu（首条「PDF合并拆分」，之后批量重命名/试压包/焊材计算）----------

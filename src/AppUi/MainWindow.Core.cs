@@ -155,26 +155,24 @@ namespace TelsaTro.AppUi
         private void ShowTietuWindow()
         {
             TietuPanel p = TietuPanel;
-            if (p.Parent != null) { Window open = Window.GetWindow(p); if (open != null) open.Activate(); return; }
-            PdfTabView v = Active();
-            if (v != null) p.Attach(v);
-            Window w = new Window { Title = "贴图", Width = 400, Height = 640, Owner = this, WindowStartupLocation = WindowStartupLocation.CenterOwner, Content = p };
-            w.SetResourceReference(Control.BackgroundProperty, "Talrolor.WindowBg");
-            w.Closed += delegate { w.Content = null; };
-            ThemeStyler.Apply(w);
-            w.Show();
+            ShowPanelWindow(p, "贴图", 400, 640, () => { PdfTabView v = Active(); if (v != null) p.Attach(v); });
         }
 
         // 导出字段面板：独立小窗（同一实例，按需创建）
         private void ShowLedgerWindow()
         {
             LedgerPanel p = ledgerPanelF ?? (ledgerPanelF = EnsureLedgerPanel());
+            ShowPanelWindow(p, "导出字段", 360, 560, () => { PdfTabView v = Active(); if (v != null) p.Attach(v); });
+        }
+
+        /// <summary>A panel in a window of its own: the one instance, activated when already open, attached on opening and released on close so it opens again.</summary>
+        private void ShowPanelWindow(FrameworkElement p, string title, double width, double height, Action attach)
+        {
             if (p.Parent != null) { Window open = Window.GetWindow(p); if (open != null) open.Activate(); return; }
-            PdfTabView v = Active();
-            if (v != null) p.Attach(v);
-            Window w = new Window { Title = "导出字段", Width = 360, Height = 560, Owner = this, WindowStartupLocation = WindowStartupLocation.CenterOwner, Content = new ScrollViewer { Content = p, VerticalScrollBarVisibility = ScrollBarVisibility.Auto } };
+            attach();
+            Window w = new Window { Title = title, Width = width, Height = height, Owner = this, WindowStartupLocation = WindowStartupLocation.CenterOwner, Content = p };
             w.SetResourceReference(Control.BackgroundProperty, "Talrolor.WindowBg");
-            w.Closed += delegate { ((ScrollViewer)w.Content).Content = null; };
+            w.Closed += delegate { w.Content = null; };
             ThemeStyler.Apply(w);
             w.Show();
         }
@@ -344,7 +342,7 @@ namespace TelsaTro.AppUi
                 bool regex = regexBox.IsChecked == true;
                 string path = v.Doc.Path;
                 var box = (double[])boxPt.Clone();
-                var heights = pages.ToDictionary(p => p, p => v.Doc.PageInfo(p).H);
+                PdfDocument doc = v.Doc;
                 double k = v.Session.Scale > 0 ? v.Session.Scale : 1.6;
                 var masks = v.Session.Annos.Where(a => a != null && !a.External).Select(a => new[] { a.Page, (a.BubbleX - a.Size / 2) / k, (a.BubbleY - a.Size / 2) / k, a.Size / k, a.Size / k }).ToList();
                 KernelTool tool = host.kernelTool;
@@ -367,7 +365,7 @@ namespace TelsaTro.AppUi
                     foreach (int page in pages)
                     {
                         string how;
-                        TextRegion region = TextLayerRun.Region(tool, path, page, heights[page], box, recognize, out how);
+                        TextRegion region = TextLayerRun.Region(tool, path, page, doc.PageInfo(page).H, box, recognize, out how);
                         from[how] = (from.ContainsKey(how) ? from[how] : 0) + 1;
                         List<string> texts = region.Items.Select(l => l.T).ToList();
                         List<int> hit = conds.Count == 0 ? Enumerable.Range(0, texts.Count).ToList() : DataExtractCore.MatchIndexesEx(texts, conds, regex, out err);

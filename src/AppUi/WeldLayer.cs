@@ -33,11 +33,14 @@ namespace TelsaTro.AppUi
             set { if (session != null) session.ChangeTicked -= OnTicked; session = value; if (value != null) value.ChangeTicked += OnTicked; }
         }
         bool tickQueued;
+        int raisedSeq;
         void OnTicked()
         {
             if (tickQueued) return;
             tickQueued = true;
-            Dispatcher.BeginInvoke(new Action(() => { tickQueued = false; RaiseMutated(); }));
+            int seq = raisedSeq;
+            // An edit of the layer's own raises Mutated right away: the queued raise is then not repeated.
+            Dispatcher.BeginInvoke(new Action(() => { tickQueued = false; if (raisedSeq == seq) RaiseMutated(); }));
         }
         public AnnoTool Tool = AnnoTool.None;
         public double Zoom = 1.0;
@@ -347,7 +350,7 @@ namespace TelsaTro.AppUi
 
         // ---------------- tools ----------------
 
-        void RaiseMutated() { InvalidateVisual(); var h = Mutated; if (h != null) h(); }
+        void RaiseMutated() { raisedSeq++; InvalidateVisual(); var h = Mutated; if (h != null) h(); }
         void RaiseSelection() { InvalidateVisual(); var h = SelectionChanged; if (h != null) h(); }
 
         bool Locked()
