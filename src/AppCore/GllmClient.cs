@@ -266,7 +266,7 @@ namespace TelsaTro.AppCore
 
         /// <summary>解析直连 layout_parsing 的原始响应：
         /// layout_details[].content 中的 &lt;table&gt;/&lt;tr&gt;/&lt;td&gt; HTML 片段转为行，
-        /// 另取 md_results.markdown 与 usage.total_tokens。</summary>
+        /// 另取 md_results.markdown 与 usage.total_tokens；原始响应放在 raw（文字层按 layout_details 取框）。</summary>
         public static Dictionary<string, object> ParseDirect(string rawJson)
         {
             var rows = new List<string[]>();
@@ -324,7 +324,7 @@ namespace TelsaTro.AppCore
             catch { }
             return new Dictionary<string, object> {
                 { "ok", true }, { "online", true }, { "text", "" },
-                { "rows", rows }, { "content", md }, { "tokens", total }, { "note", "direct" }
+                { "rows", rows }, { "content", md }, { "tokens", total }, { "note", "direct" }, { "raw", rawJson ?? "" }
             };
         }
 
@@ -368,7 +368,7 @@ namespace TelsaTro.AppCore
             return false;
         }
 
-        /// <summary>解析 ocr_server 响应体：tables / md_results.markdown / usage.total_tokens</summary>
+        /// <summary>解析 ocr_server 响应体：tables / md_results.markdown / usage.total_tokens；原始响应体放在 raw</summary>
         public static Dictionary<string, object> ParseResponse(Dictionary<string, object> j)
         {
             var rows = new List<string[]>();
@@ -431,7 +431,8 @@ namespace TelsaTro.AppCore
                 { "rows", rows },
                 { "content", md },
                 { "tokens", total },
-                { "note", "" }
+                { "note", "" },
+                { "raw", j != null && j.ContainsKey("raw") ? j["raw"] : "" }
             };
         }
     }

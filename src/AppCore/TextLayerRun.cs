@@ -50,8 +50,8 @@ namespace TelsaTro.AppCore
 
         /// <summary>
         /// The recognition route for a box without vector text: the page rendered by the view's client, cropped with the
-        /// masks whited out, binarized when the setting asks; the cloud's text (GllmClient) takes its boxes from the
-        /// engine's ITM items over the box's tiles; angles estimated from the crop.
+        /// masks whited out, its contrast stretched and binarized when the settings ask; a crop whose text runs at a main
+        /// slant is turned level before it is read (<see cref="Read"/>); word angles are estimated from the crop.
         /// </summary>
         public static List<TextItem> Recognize(IPdfAnnotClient annot, IMatOcrClient ocr, GllmClient cloud, string pdf, int page, double[] rectPt, List<double[]> masks)
         {
@@ -62,16 +62,50 @@ namespace TelsaTro.AppCore
             string err;
             string crop = DataExtractCore.CropAndMask(url, rectPt, scale, UiPrefs.TextLayerMaskAnnot ? masks : null, out err);
             if (crop == null) return new List<TextItem>();
+            int w, h; byte[] px;
+            if (UiPrefs.TextLayerEnhance && GlmPix.Decode(crop, out w, out h, out px)) { GlmPix.Stretch(px, 250); crop = GlmPix.Encode(w, h, px, 90) ?? crop; }
             if (UiPrefs.TextLayerBinarize) crop = DataExtractCore.Binarize(crop, 180, out err) ?? crop;
+            var angles = DataExtractCore.DetectMainAngles(crop, 1);
+            double a = angles.Count > 0 ? angles[0] : 0;
+            int nw = 0, nh = 0;
+            string level = a != 0 ? DataExtractCore.RotateImage(crop, -a, out nw, out nh, out err) : null;
+            var items = Read(ocr, cloud, pdf, page, rectPt, level ?? crop, level != null ? a : 0, nw, nh, scale);
+            DataExtractCore.EstimateAngles(crop, items, rectPt, scale);
+            return items;
+        }
+
+        /// <summary>
+        /// The lines of a box from its image (base64, scale px per pt; turned level by slant degrees into sentW×sentH when
+        /// slant isn't 0): boxes from the engine's ITM items over the box's tiles, text from the cloud's layout answer
+        /// (ParseLayoutItems; its markdown when it has no layout), which keeps its own box, turned back onto the page,
+        /// where the engine has none.
+        /// </summary>
+        public static List<TextItem> Read(IMatOcrClient ocr, GllmClient cloud, string pdf, int page, double[] rectPt, string send, double slant, int sentW, int sentH, double scale)
+        {
             var itm = new List<TextItem>();
             if (ocr != null && ocr.Available)
                 foreach (var tile in DataExtractCore.SplitItmTiles(rectPt, 1600))
                     itm.AddRange(DataExtractCore.ParseItmItems(ocr.Request("items", new Dictionary<string, object> {
                         { "pdfPath", pdf }, { "page", page - 1 }, { "rx", tile.Rx }, { "ry", tile.Ry }, { "rw", tile.Rw }, { "rh", tile.Rh } }), tile.Rect));
-            var res = cloud != null ? cloud.RecognizeImage(crop.Substring(crop.IndexOf(',') + 1), new Dictionary<string, object> { { "rect", rectPt } }) : null;
-            var glm = res != null && KernelTool.Truthy(res, "ok") ? DataExtractCore.ParseMdItems(Convert.ToString(res["content"])) : new List<TextItem>();
-            var items = glm.Count > 0 ? DataExtractCore.AlignGlmToItm(glm, itm) : itm;
-            DataExtractCore.EstimateAngles(crop, items, rectPt, scale);
+            var res = cloud != null ? cloud.RecognizeImage(send.Substring(send.IndexOf(',') + 1), new Dictionary<string, object> { { "rect", rectPt } }) : null;
+            var glm = new List<TextItem>();
+            if (res != null && KernelTool.Truthy(res, "ok"))
+            {
+                glm = DataExtractCore.ParseLayoutItems(res.ContainsKey("raw") ? Convert.ToString(res["raw"]) : "", slant == 0 ? rectPt : new double[] { 0, 0, sentW, sentH });
+                double rad = slant * Math.PI / 180, cos = Math.Cos(rad), sin = Math.Sin(rad);
+                foreach (var t in glm.Where(t => slant != 0 && t.W > 0))
+                {
+                    // Centre in the level image → turned back by the slant about the crop's centre → page points.
+                    double dx = t.X + t.W / 2 - sentW / 2.0, dy = t.Y + t.H / 2 - sentH / 2.0;
+                    t.W /= scale; t.H /= scale;
+                    t.X = rectPt[0] + rectPt[2] / 2 + (dx * cos - dy * sin) / scale - t.W / 2;
+                    t.Y = rectPt[1] + rectPt[3] / 2 + (dx * sin + dy * cos) / scale - t.H / 2;
+                }
+                if (glm.Count == 0) glm = DataExtractCore.ParseMdItems(Convert.ToString(res["content"]));
+            }
+            var items = glm.Count == 0 ? itm : itm.Count == 0 ? glm : DataExtractCore.AlignGlmToItm(glm, itm);
+            for (int i = 0; items != glm && i < items.Count && i < glm.Count; i++)
+                if (items[i].W <= 0 && glm[i].W > 0) { items[i].X = glm[i].X; items[i].Y = glm[i].Y; items[i].W = glm[i].W; items[i].H = glm[i].H; }
             return items;
         }
     }

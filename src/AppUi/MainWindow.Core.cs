@@ -257,7 +257,7 @@ namespace TelsaTro.AppUi
             double[] boxPt;
             PdfTabView boxView;
 
-            public DataExtractWindow(MainWindow host) : base("🔎", "数据提取", "框选区域后按页提取文字层（条件留空 = 全部行）", 720, 680)
+            public DataExtractWindow(MainWindow host) : base("🔎", "数据提取", "框选区域后按页提取文字层，按条件筛选行（条件留空不提取）", 720, 680)
             {
                 this.host = host;
                 var body = new DockPanel { Margin = new Thickness(16, 8, 16, 8) };
@@ -368,7 +368,7 @@ namespace TelsaTro.AppUi
                         TextRegion region = TextLayerRun.Region(tool, path, page, doc.PageInfo(page).H, box, recognize, out how);
                         from[how] = (from.ContainsKey(how) ? from[how] : 0) + 1;
                         List<string> texts = region.Items.Select(l => l.T).ToList();
-                        List<int> hit = conds.Count == 0 ? Enumerable.Range(0, texts.Count).ToList() : DataExtractCore.MatchIndexesEx(texts, conds, regex, out err);
+                        List<int> hit = DataExtractCore.MatchIndexesEx(texts, conds, regex, out err);
                         if (err != null) break;
                         foreach (int i in hit) found.Add(new[] { page.ToString(), texts[i] });
                     }

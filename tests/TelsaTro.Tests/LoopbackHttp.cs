@@ -8,7 +8,7 @@ using System.Threading;
 
 namespace TelsaTro.Tests
 {
-    /// A tiny HTTP server on 127.0.0.1 (a free port) that answers each GET path through a handler.
+    /// A tiny HTTP server on 127.0.0.1 (a free port) that answers each request's path through a handler (a request body is read and dropped).
     sealed class LoopbackHttp : IDisposable
     {
         readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
@@ -44,7 +44,10 @@ namespace TelsaTro.Tests
                     int n = head.Count;
                     if (n >= 4 && head[n - 4] == 13 && head[n - 3] == 10 && head[n - 2] == 13 && head[n - 1] == 10) break;
                 }
-                var m = Regex.Match(Encoding.ASCII.GetString(head.ToArray()), @"^\S+\s+(\S+)");
+                string text = Encoding.ASCII.GetString(head.ToArray());
+                var len = Regex.Match(text, @"Content-Length:\s*(\d+)", RegexOptions.IgnoreCase);
+                for (int left = len.Success ? int.Parse(len.Groups[1].Value) : 0; left > 0 && s.ReadByte() != -1; left--) { }
+                var m = Regex.Match(text, @"^\S+\s+(\S+)");
                 byte[] body = handler(m.Success ? m.Groups[1].Value : "/");
                 byte[] h = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: " + body.Length + "\r\nConnection: close\r\n\r\n");
                 s.Write(h, 0, h.Length);

@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text;
 using TelsaTro.AppCore;
+using TelsaTro.TalrolorClients;
 using Xunit;
 
 namespace TelsaTro.Tests
@@ -107,6 +109,41 @@ namespace TelsaTro.Tests
                 var empty = TextLayerRun.Region(tool, pdf, 2, 842, new double[] { 300, 300, 50, 50 }, (p, r) => new List<TextItem> { new TextItem { T = "识别行", X = 300, Y = 300, W = 20, H = 8 } }, out how);
                 Assert.Equal("识别", how);
                 Assert.Equal("识别行", empty.Items.Single().T);
+            }
+        }
+
+        [Fact]
+        public void DataExtract_RecognitionRoute_LayoutTextAndBoxes_MarkdownWithoutLayout()
+        {
+            using (var env = new TestEnv().WithPdfTools())
+            {
+                env.Set("TALROLOR_UI_SETTINGS_DIR", env.PathOf("settings"));
+                var tool = KernelTool.Locate(null);
+                string pdf = TestPdf.Write(env.PathOf("scan.pdf"), 1);
+                string layout = "{\"ok\":true,\"md_results\":{\"markdown\":\"md only\"},\"layout_details\":[["
+                    + "{\"content\":\"DN80 <b>316L</b>\",\"bbox_2d\":[0.1,0.6,0.5,0.9]},"
+                    + "{\"content\":\"<table><tr><td>1</td></tr></table>\",\"bbox_2d\":[0,0,1,1]},"
+                    + "{\"content\":\"LINE-A\",\"bbox_2d\":[0.1,0.1,0.5,0.3]}]]}";
+                int calls = 0;
+                using (var svr = new LoopbackHttp(p => Encoding.UTF8.GetBytes(p != "/api/glm/ocr" ? "{}"
+                    : calls++ != 1 ? layout : "{\"ok\":true,\"md_results\":{\"markdown\":\"# 标题\\nLINE-B 20#\"}}")))
+                {
+                    var cloud = new GllmClient { Server = svr.Url, Token = "tk", TimeoutMs = 10000 };
+                    // The image only travels to the loopback server; Mono has no WPF imaging to crop or turn it.
+                    string crop = Convert.ToBase64String(new byte[64]);
+                    Func<int, double[], List<TextItem>> recognize = (p, rect) => TextLayerRun.Read(new MatOcrMockClient(), cloud, pdf, p, rect, crop, 0, 0, 0, 2);
+                    string how;
+                    var r = TextLayerRun.Region(tool, pdf, 1, 842, new double[] { 100, 200, 200, 100 }, recognize, out how);
+                    Assert.Equal("识别", how);
+                    Assert.Equal(new[] { "LINE-A", "DN80 316L" }, r.Items.Select(i => i.T));
+                    Assert.Equal(new[] { 120.0, 210, 80, 20 }, new[] { r.Items[0].X, r.Items[0].Y, r.Items[0].W, r.Items[0].H }.Select(v => Math.Round(v, 6)));
+                    var md = TextLayerRun.Region(tool, pdf, 1, 842, new double[] { 100, 400, 200, 100 }, recognize, out how);
+                    Assert.Equal("LINE-B 20#", md.Items.Single().T);
+                    Assert.Equal(2, DataExtractCore.Load(pdf).Count);
+                    // Sent turned level by 90° (400×200 px → 200×400): the level image's top-left is the crop's top-right.
+                    var a = TextLayerRun.Read(null, cloud, pdf, 1, new double[] { 100, 200, 200, 100 }, crop, 90, 200, 400, 2).Single(i => i.T == "LINE-A");
+                    Assert.Equal(new[] { 260.0, 230, 40, 40 }, new[] { a.X + a.W / 2, a.Y + a.H / 2, a.W, a.H }.Select(v => Math.Round(v, 6)));
+                }
             }
         }
 
