@@ -300,13 +300,16 @@ namespace TelsaTro.AppUi
                 v.EnsureAnnoReady();
                 v.Annos.CutLineArmed = false;
                 v.Annos.CropArmed = true;
+                v.Annos.CropOwner = this;
                 v.Annos.CropRectSelected += OnCrop;
                 note.Text = "请在图纸上框选要提取文字的区域";
             }
 
             void OnCrop(double x0, double y0, double x1, double y1, double lw, double lh)
             {
+                if (boxView.Annos.CropOwner != this) return;
                 boxView.Annos.CropRectSelected -= OnCrop;
+                boxView.Annos.CropOwner = null;
                 double k = boxView.Session.Scale > 0 ? boxView.Session.Scale : 1.6;
                 boxPt = new[] { Math.Round(Math.Min(x0, x1) / k, 2), Math.Round(Math.Min(y0, y1) / k, 2), Math.Round(Math.Abs(x1 - x0) / k, 2), Math.Round(Math.Abs(y1 - y0) / k, 2) };
                 boxNote.Text = "区域 " + string.Join(", ", boxPt) + "（pt）";

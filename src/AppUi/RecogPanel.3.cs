@@ -199,15 +199,12 @@ public sealed partial class RecogPanel : DockPanel {
 
     void ArmCrop() { ArmCropFlow(); }
 
-    // 本卡片布下的框选才归本卡片（书签拾取等别处的框选不接）
-    bool cropArmedHere;
-
     // 进入框选：主画布上拖框
     public void ArmCropFlow() {
         if (View == null) { status.Text = "未打开文件"; return; }
         try { View.EnsureAnnoReady(); } catch { }
         View.Annos.CropArmed = true;
-        cropArmedHere = true;
+        View.Annos.CropOwner = this; // 本卡片布下的框选才归本卡片（书签拾取等别处的框选不接）
         View.Annos.CutLineArmed = false;
         View.SetTool(AnnoTool.Select);
         try { TelsaTro.AppCore.PerfTiming.Mark("ocr-arm"); } catch { }
@@ -230,9 +227,8 @@ public sealed partial class RecogPanel : DockPanel {
     public void ApplyCropRect(double x0, double y0, double x1, double y1)
     {
         double onW = 1, onH = 1;
-        try { if (View != null && View.Annos != null) { onW = View.Annos.ActualWidth; onH = View.Annos.ActualHeight; } }
+        try { if (View != null && View.Annos != null) { onW = View.Annos.ActualWidth; onH = View.Annos.ActualHeight; View.Annos.CropOwner = this; } }
         catch { }
-        cropArmedHere = true;
         OnCropRect(x0, y0, x1, y1, onW, onH);
     }
 

@@ -281,8 +281,7 @@ namespace TelsaTro.AppUi
 
         private void OnCropRect(double x0, double y0, double x1, double y1, double lw, double lh)
         {
-            if (!cropArmedHere) return;
-            cropArmedHere = false;
+            if (View != null && View.Annos != null) { if (View.Annos.CropOwner != this) return; View.Annos.CropOwner = null; }
             // 连续模式下 annos 是「当前视口那一页」的图元画布（带页偏移），归一化要除以**那一页**的尺寸，
             // 否则 y 必错位（用户报的「框选 y 不同/截图只截到一半」）。单页/模型（WPF）路线：PostRequested
             // 那条链路没触发，用 lw==0→整页+lw/lh≤0→m=1 保底兜住（视为内容区=整页）。

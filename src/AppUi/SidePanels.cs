@@ -121,15 +121,13 @@ namespace TelsaTro.AppUi
             view.EnsureAnnoReady();
             view.Annos.CutLineArmed = false;
             view.Annos.CropArmed = true;
-            pickArmed = true;
+            view.Annos.CropOwner = this;
             status.Text = "请在图纸上框选页签名（图号）所在区域";
         }
-        bool pickArmed;
-
         void OnCrop(double x0, double y0, double x1, double y1, double lw, double lh)
         {
-            if (!pickArmed || view == null) return;
-            pickArmed = false;
+            if (view == null || view.Annos.CropOwner != this) return;
+            view.Annos.CropOwner = null;
             double k = view.Session.Scale > 0 ? view.Session.Scale : 1.6;
             lastRect = new[] { Math.Min(x0, x1) / k, Math.Min(y0, y1) / k, Math.Abs(x1 - x0) / k, Math.Abs(y1 - y0) / k };
             int tpl = view.Annos.Page > 0 ? view.Annos.Page : view.Doc.View.CurrentPage;

@@ -64,6 +64,8 @@ namespace TelsaTro.AppUi
         public readonly HashSet<string> FineTuneIds = new HashSet<string>();
 
         public bool CropArmed;
+        /// <summary>Who armed the crop last: only that listener takes the box (cleared when the crop is cancelled).</summary>
+        public object CropOwner;
         public bool CutLineArmed;
         public Func<int, double[]> CutLineProvider;
         public Action<string> CloneHint;
@@ -604,7 +606,7 @@ namespace TelsaTro.AppUi
         public bool CancelTransient()
         {
             bool any = pendingLeader.HasValue || dragStart.HasValue || polyPts.Count > 0 || CropArmed || CutLineArmed || (cloneTemplates != null && cloneTemplates.Count > 0) || FineTuneIds.Count > 0;
-            pendingLeader = null; polyPts.Clear(); CropArmed = false; CutLineArmed = false; cloneTemplates = null;
+            pendingLeader = null; polyPts.Clear(); CropArmed = false; CropOwner = null; CutLineArmed = false; cloneTemplates = null;
             if (dragStart.HasValue) { dragStart = null; dragKind = null; ReleaseMouseCapture(); }
             EndFineTune();
             InvalidateVisual();
