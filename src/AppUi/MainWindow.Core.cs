@@ -310,8 +310,7 @@ namespace TelsaTro.AppUi
                 if (boxView.Annos.CropOwner != this) return;
                 boxView.Annos.CropRectSelected -= OnCrop;
                 boxView.Annos.CropOwner = null;
-                double k = boxView.Session.Scale > 0 ? boxView.Session.Scale : 1.6;
-                boxPt = new[] { Math.Round(Math.Min(x0, x1) / k, 2), Math.Round(Math.Min(y0, y1) / k, 2), Math.Round(Math.Abs(x1 - x0) / k, 2), Math.Round(Math.Abs(y1 - y0) / k, 2) };
+                boxPt = boxView.Annos.CropRectPt(x0, y0, x1, y1).Select(c => Math.Round(c, 2)).ToArray();
                 boxNote.Text = "区域 " + string.Join(", ", boxPt) + "（pt）";
                 note.Text = "已框选区域，点「提取」";
             }
@@ -346,7 +345,7 @@ namespace TelsaTro.AppUi
                 string path = v.Doc.Path;
                 var box = (double[])boxPt.Clone();
                 PdfDocument doc = v.Doc;
-                double k = v.Session.Scale > 0 ? v.Session.Scale : 1.6;
+                double k = v.Annos.Scale;
                 var masks = v.Session.Annos.Where(a => a != null && !a.External).Select(a => new[] { a.Page, (a.BubbleX - a.Size / 2) / k, (a.BubbleY - a.Size / 2) / k, a.Size / k, a.Size / k }).ToList();
                 KernelTool tool = host.kernelTool;
                 var clients = host.clients;

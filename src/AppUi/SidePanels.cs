@@ -128,8 +128,7 @@ namespace TelsaTro.AppUi
         {
             if (view == null || view.Annos.CropOwner != this) return;
             view.Annos.CropOwner = null;
-            double k = view.Session.Scale > 0 ? view.Session.Scale : 1.6;
-            lastRect = new[] { Math.Min(x0, x1) / k, Math.Min(y0, y1) / k, Math.Abs(x1 - x0) / k, Math.Abs(y1 - y0) / k };
+            lastRect = view.Annos.CropRectPt(x0, y0, x1, y1);
             int tpl = view.Annos.Page > 0 ? view.Annos.Page : view.Doc.View.CurrentPage;
             busy = true;
             status.Text = "正在提取页签名…";

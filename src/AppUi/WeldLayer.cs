@@ -104,7 +104,14 @@ namespace TelsaTro.AppUi
             FocusVisualStyle = null;
         }
 
-        double Scale { get { return Session != null && Session.Scale > 0 ? Session.Scale : 1.6; } }
+        /// <summary>Session units per page point.</summary>
+        public double Scale { get { return Session != null && Session.Scale > 0 ? Session.Scale : 1.6; } }
+
+        /// <summary>A crop box (CropRectSelected's corners, session units) as {x, y, w, h} in page points, top-left origin.</summary>
+        public double[] CropRectPt(double x0, double y0, double x1, double y1)
+        {
+            return new[] { Math.Min(x0, x1) / Scale, Math.Min(y0, y1) / Scale, Math.Abs(x1 - x0) / Scale, Math.Abs(y1 - y0) / Scale };
+        }
 
         /// <summary>True while a page carries a view rotation: its annotations can't be edited.</summary>
         public bool RotLocked { get { return ViewRotOf(Page) % 360 != 0; } }
