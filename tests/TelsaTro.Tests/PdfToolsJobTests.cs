@@ -26,6 +26,17 @@ namespace TelsaTro.Tests
             return ((System.Collections.IEnumerable)meta["annotations"]).Cast<Dictionary<string, object>>().Select(a => Convert.ToInt32(a["page"])).ToArray();
         }
 
+        /// "parent/child" for each second-level outline entry, read with PdfPig.
+        static string[] ChildTitles(string pdf)
+        {
+            using (var doc = UglyToad.PdfPig.PdfDocument.Open(pdf))
+            {
+                UglyToad.PdfPig.Outline.Bookmarks marks;
+                if (!doc.TryGetBookmarks(out marks)) return new string[0];
+                return marks.Roots.SelectMany(r => r.Children.Select(c => r.Title + "/" + c.Title)).ToArray();
+            }
+        }
+
         [Fact]
         public void MergeAndSplit_CarryTheWeldDataToTheirPages()
         {
@@ -52,35 +63,46 @@ namespace TelsaTro.Tests
         }
 
         [Fact]
-        public void Bookmarks_LabelsFromABox_WrittenAsTheOutline_KeepForeignEntries()
+        public void Bookmarks_LabelsFromABox_WrittenAsTheOutline_KeepForeignEntriesAndWeldData()
         {
             using (var env = new TestEnv().WithPdfTools())
             {
                 env.Set("TALROLOR_UI_SETTINGS_DIR", env.PathOf("settings"));
                 var tool = KernelTool.Locate(null);
-                string pdf = TestPdf.Write(env.PathOf("bm.pdf"), 3, texts: new[]
+                // A third-party outline: "Index" (page 4) with its child "Piping" (page 2).
+                string pdf = WithWeld(TestPdf.Write(env.PathOf("bm.pdf"), 4, texts: new[]
                 {
                     new[] { "400 60 PL-101", "72 400 NOTE" }, new[] { "400 60 PL-102" }, new[] { "400 60 PL-103" }
-                });
-                File.WriteAllText(env.PathOf("foreign.json"), "{\"items\":[{\"page\":3,\"title\":\"Foreign\"}]}");
-                Assert.True(KernelTool.Truthy(tool.OutlineSet(pdf, env.PathOf("foreign.json"), true), "ok"));
+                }, catalogKeys: "/Outlines 11 0 R", extraObjects: new[]
+                {
+                    "<< /Type /Outlines /First 12 0 R /Last 12 0 R /Count 2 >>",
+                    "<< /Title (Index) /Parent 11 0 R /Dest [9 0 R /Fit] /First 13 0 R /Last 13 0 R /Count 1 >>",
+                    "<< /Title (Piping) /Parent 12 0 R /Dest [5 0 R /Fit] >>"
+                }), 4, 2);
 
                 var bm = new BookmarkSession { PageHOf = (p, n) => 842 };
+                bm.LoadFromOutline(BookmarkSession.ReadOutline(tool, pdf));
+                Assert.True(bm.HasForeignOutline);
                 var r = bm.ExtractVector(tool, pdf, 3, new double[] { 380, 752, 90, 40 });
                 Assert.True(KernelTool.Truthy(r, "ok"), bm.LastError);
                 Assert.Equal("PL-101", bm.Labels[1]);
                 Assert.Equal("PL-103", bm.Labels[3]);
                 BookmarkLabelStore.Save(pdf, bm);
                 bm.SaveItemsJson(env.PathOf("items.json"));
+                // Declining the takeover: the third-party entries stay once, the child with them, and the welds stay.
                 Assert.True(KernelTool.Truthy(bm.WriteOutline(tool, pdf, env.PathOf("items.json")), "ok"));
                 // The write changes the file, so the panel keeps its labels again after it (they are keyed by size and time).
                 Assert.Empty(BookmarkLabelStore.Load(pdf));
                 BookmarkLabelStore.Save(pdf, bm);
                 Assert.Equal("PL-102", BookmarkLabelStore.Load(pdf)[2]);
                 var outline = BookmarkSession.ReadOutline(tool, pdf).Select(o => KernelTool.Int(o, "page", 0) + "=" + KernelTool.Str(o, "title")).ToList();
-                Assert.Equal(new[] { "1=第1页 PL-101", "2=第2页 PL-102", "3=Foreign", "3=第3页 PL-103" }, outline);
+                Assert.Equal(new[] { "1=第1页 PL-101", "2=第2页 PL-102", "3=第3页 PL-103", "4=Index" }, outline);
+                Assert.Equal(new[] { "Index/Piping" }, ChildTitles(pdf));
+                using (var annot = new PdfAnnotMockClient()) Assert.Equal(1, AnnoLoader.LoadInto(new AnnotationSession(), pdf, 4, annot, null, null, false));
+
                 Assert.True(KernelTool.Truthy(bm.WriteOutline(tool, pdf, env.PathOf("items.json"), true), "ok"));
-                Assert.Equal(3, BookmarkSession.ReadOutline(tool, pdf).Count);
+                Assert.Equal(4, BookmarkSession.ReadOutline(tool, pdf).Count);
+                Assert.Empty(ChildTitles(pdf));
             }
         }
 
@@ -154,7 +176,7 @@ namespace TelsaTro.Tests
             {
                 var tool = KernelTool.Locate(null);
                 string src = TestPdf.Write(env.PathOf("src.pdf"), 4, extraPageKeys: "/Annots [11 0 R << /Type /Annot /Subtype /Square /Rect [50 50 60 60] /NM (other) >>]",
-                    extraObjects: "<< /Type /Annot /Subtype /Circle /Rect [10 10 30 30] /NM (TALROLOR_w1) >>");
+                    extraObjects: new[] { "<< /Type /Annot /Subtype /Circle /Rect [10 10 30 30] /NM (TALROLOR_w1) >>" });
                 var g = GarmetecCore.Merge(tool, src, new List<int> { 2, 4 }, env.PathOf("pkg.pdf"));
                 Assert.True(KernelTool.Truthy(g, "ok"), KernelTool.Str(g, "error"));
                 Assert.Equal(2, PdfToolsCore.PageCount(tool, env.PathOf("pkg.pdf")));

@@ -9,10 +9,11 @@ namespace TelsaTro.Tests
     {
         /// pages of w×h points; extraPageKeys is added to every page dictionary (e.g. "/Rotate 90").
         /// texts: per page, words placed with Helvetica, each as (x y text) in PDF points.
-        public static string Write(string path, int pages, double w = 595, double h = 842, string extraPageKeys = "", string extraObjects = null, string[][] texts = null)
+        /// extraObjects are numbered from 3 + 2 × pages; catalogKeys is added to the catalog (e.g. "/Outlines 9 0 R").
+        public static string Write(string path, int pages, double w = 595, double h = 842, string extraPageKeys = "", string[] extraObjects = null, string[][] texts = null, string catalogKeys = "")
         {
             if (texts != null) extraPageKeys += " /Resources << /Font << /F1 << /Type /Font /Subtype /Type1 /BaseFont /Helvetica >> >> >>";
-            var objs = new List<string> { "<< /Type /Catalog /Pages 2 0 R >>" };
+            var objs = new List<string> { "<< /Type /Catalog /Pages 2 0 R " + catalogKeys + " >>" };
             var kids = new StringBuilder();
             for (int i = 0; i < pages; i++) kids.Append(3 + i * 2).Append(" 0 R ");
             objs.Add("<< /Type /Pages /Kids [" + kids + "] /Count " + pages + " >>");
@@ -24,7 +25,7 @@ namespace TelsaTro.Tests
                     foreach (string word in texts[i]) { int sp = word.IndexOf(' ', word.IndexOf(' ') + 1); content += " BT /F1 12 Tf " + word.Substring(0, sp) + " Td (" + word.Substring(sp + 1) + ") Tj ET"; }
                 objs.Add("<< /Length " + content.Length + " >>\nstream\n" + content + "\nendstream");
             }
-            if (extraObjects != null) objs.Add(extraObjects);
+            if (extraObjects != null) objs.AddRange(extraObjects);
             var sb = new StringBuilder("%PDF-1.4\n");
             var offsets = new List<int>();
             for (int i = 0; i < objs.Count; i++)
