@@ -215,7 +215,7 @@ namespace TelsaTro.AppCore {
                 string tmpPdf = dst + ".tmp-" + Guid.NewGuid().ToString("N").Substring(0, 8);
                 // A single qpdf pass both flattens every annotation into page content and adds the
                 // attachment.
-                string qargs = "\"" + src + "\" \"" + tmpPdf + "\" --flatten-annotations=all --add-attachment \"" + tmpData + "\" --key=" + AttachName + " --";
+                string qargs = "\"" + src + "\" \"" + tmpPdf + "\" --flatten-annotations=all --add-attachment \"" + tmpData + "\" --key=" + AttachName + " --replace --";
                 string qerr; RunQpdf(qpdfPath, qargs, out qerr);
                 try { File.Delete(tmpData); } catch { }
                 if (!File.Exists(tmpPdf)) { r.Error = "qpdf 压平失败" + (string.IsNullOrEmpty(qerr) ? "" : ": " + qerr); return r; }

@@ -160,6 +160,29 @@ namespace TelsaTro.AppCore {
             return pages;
         }
 
+        /// <summary>The dictionary text without the key's entry when its value is a direct dictionary
+        /// (as EmbedPieceInfo writes it; qpdf may rewrite the data as a literal string).</summary>
+        static string WithoutDictEntry(string inner, string key) {
+            int at = inner.IndexOf(key, StringComparison.Ordinal);
+            if (at < 0) return inner;
+            int k = at + key.Length;
+            while (k < inner.Length && char.IsWhiteSpace(inner[k])) k++;
+            if (k + 1 >= inner.Length || inner[k] != '<' || inner[k + 1] != '<') return inner;
+            int depth = 0;
+            while (k < inner.Length) {
+                char c = inner[k];
+                if (c == '<' && k + 1 < inner.Length && inner[k + 1] == '<') { depth++; k += 2; }
+                else if (c == '>' && k + 1 < inner.Length && inner[k + 1] == '>') { k += 2; if (--depth == 0) return inner.Remove(at, k - at); }
+                else if (c == '<') { while (k < inner.Length && inner[k] != '>') k++; k++; }
+                else if (c == '(') {
+                    int pd = 1; k++;
+                    while (k < inner.Length && pd > 0) { if (inner[k] == '\\') { k += 2; continue; } if (inner[k] == '(') pd++; else if (inner[k] == ')') pd--; k++; }
+                }
+                else k++;
+            }
+            return inner;
+        }
+
         /// <summary>在 classic xref 的 PDF 末尾追加增量更新，把 pieceHexes（与页面一一对应）作为各页
         /// /PieceInfo 的私有条目 /TALROLORWeld 写入。返回是否成功。失败不影响调用方（保留原文件）。</summary>
         public static bool EmbedPieceInfo(string path, List<string> pieceHexes, out string error) {
@@ -177,6 +200,8 @@ namespace TelsaTro.AppCore {
                     if (!xref.Offsets.TryGetValue(n, out long ofs)) continue;
                     if (!ReadObjDict(orig, ofs, out long a, out long b, out long objNum)) continue;
                     string inner = Encoding.ASCII.GetString(orig, (int)a, (int)(b - a));
+                    // A page that already holds a /PieceInfo (an earlier export) gets the new one in its place.
+                    inner = WithoutDictEntry(inner, "/PieceInfo");
                     string add = "\n/PieceInfo << /TALROLORWeld <</Data <" + pieceHexes[i] + "> >> >>";
                     string rec = objNum + " 0 obj\n<< " + inner.TrimEnd() + add + "\n>>\nendobj\n";
                     byte[] rb = Encoding.ASCII.GetBytes(rec);

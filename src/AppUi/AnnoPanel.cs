@@ -395,7 +395,7 @@ namespace TelsaTro.AppUi
         }
 
         /// <summary>A compat-export document is flattened again after a successful save, so its embedded data follows the edits.</summary>
-        void Reflatten(Dictionary<string, object> r, PdfTabView v, AnnotationSession saved)
+        public void Reflatten(Dictionary<string, object> r, PdfTabView v, AnnotationSession saved)
         {
             if (r == null || !r.ContainsKey("ok") || !Convert.ToBoolean(r["ok"]) || v == null || !v.Doc.IsCompatExport) return;
             CompatExport.Result cr = CompatExport.Export(v.Doc.Path, v.Doc.Path, saved, QpdfPath);

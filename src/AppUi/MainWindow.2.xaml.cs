@@ -505,10 +505,11 @@ namespace TelsaTro.AppUi
                     "另存", MessageBoxButton.OK, MessageBoxImage.Error);
                 return;
             }
+            Dictionary<string, object> saveRes = null;
             if (shouldPersistFirst)
             {
                 // 让贴图/标注/版本一次性写到新文件，与「保存」按钮同走 Saver。
-                var saveRes = panel.Saver.Save(clients.Core, savePath, v.Session, 0, System.IO.Path.GetDirectoryName(savePath), v.Doc.PageInfo);
+                saveRes = panel.Saver.Save(clients.Core, savePath, v.Session, 0, System.IO.Path.GetDirectoryName(savePath), v.Doc.PageInfo);
                 if (saveRes == null || !saveRes.ContainsKey("ok") || !Convert.ToBoolean(saveRes["ok"]))
                 {
                     // 保险：另存落盘没成 = 用户认为另存成功其实没成功，别留垃圾空文件。
@@ -531,6 +532,8 @@ namespace TelsaTro.AppUi
             }
             // 新路径重新登记所有权基线。
             try { panel.Saver.RegisterBaseline(savePath, v.Session); } catch { }
+            // A compat document written with the edits is flattened again, as a save is (its embedded data follows the edits).
+            panel.Reflatten(saveRes, v, v.Session);
             UpdateActiveTabTitle(Path.GetFileName(savePath));
             UpdatePathBar();
             RebuildTabBar();

@@ -26,6 +26,7 @@ namespace TelsaTro.AppUi
             tp.SaveBusyExit = () => panel.IsSaving = false;
             // Passing true requests the quiet form of the main panel's save.
             tp.SaveNowQuiet = () => panel.SaveDocument(true);
+            tp.AfterSaved = panel.Reflatten;
             PdfTabView v = Active();
             // Attach binds the view that is active at creation and is skipped when no file is
             // open. The provider below is re-evaluated on every call, so it follows later tab

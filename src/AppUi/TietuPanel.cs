@@ -29,6 +29,8 @@ namespace TelsaTro.AppUi
         public Action SaveBusyEnter;
         public Action SaveBusyExit;
         public Action SaveNowQuiet;
+        /// <summary>Runs after a save with its result, the view and the saved session (the main panel's re-flatten of a compat document).</summary>
+        public Action<Dictionary<string, object>, PdfTabView, AnnotationSession> AfterSaved;
         /// <summary>
         /// 取"当前文档"的 view（多文档守卫）：非 null 时面板入口先切到它返回的 view，
         /// 避免批量贴图/导入模板把贴图贴到错文档。
@@ -1092,6 +1094,7 @@ namespace TelsaTro.AppUi
             var live = view.Session;
             var path = view.Doc.Path;
             var doc = view.Doc;
+            var savedView = view;
             var tmpDir = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ".selftest-w4-gui");
             if (snap == null) { status.Text = "保存失败：模型快照失败"; return; }
             status.Text = "保存中…";
@@ -1116,6 +1119,7 @@ namespace TelsaTro.AppUi
                         status.Text = "保存成功（模式 " + r["mode"] + "，后端 " + r["backend"] + "，耗时 " + r["elapsedMs"] + "ms）";
                         try { view.Annos.NotifyStickerChanged(); } catch { }
                         try { view.Annos.InvalidateAll(); } catch { }
+                        if (AfterSaved != null) AfterSaved(r, savedView, snap);
                     }
                     else
                     {

@@ -243,15 +243,24 @@ namespace TelsaTro.Tests
                 s.AddWeld(2, 10, 10, 30, 30).Spec = "DN50";
                 var r = CompatExport.Export(pdf, env.PathOf("out.pdf"), s, qpdf);
                 Assert.True(r.Ok, r.Error);
-                var check = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(qpdf, "--check \"" + r.OutPath + "\"") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
-                string said = check.StandardOutput.ReadToEnd() + check.StandardError.ReadToEnd();
-                check.WaitForExit();
-                Assert.True(check.ExitCode == 0, said);
                 var peek = CompatExport.Peek(r.OutPath, qpdf);
                 Assert.True(peek.IsCompat, peek.Error);
                 var back = new AnnotationSession { PageCount = 2 };
                 Assert.Equal(2, CompatExport.RestoreInto(back, peek.Json));
                 Assert.Equal(2, back.Annos.Count);
+
+                // Reopened, one weld deleted, saved (the weld data appended, as a save leaves it), and flattened again onto the same file (AnnoPanel.Reflatten).
+                Assert.True(back.RemoveAnno(back.Annos.Single(w => w.Page == 1).Id));
+                Assert.True(MarkerTail.Write(r.OutPath, MarkerTail.BuildMeta(back, 2, "h")) > 0);
+                var again = CompatExport.Export(r.OutPath, r.OutPath, back, qpdf);
+                Assert.True(again.Ok, again.Error);
+                var check = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(qpdf, "--check \"" + r.OutPath + "\"") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
+                string said = check.StandardOutput.ReadToEnd() + check.StandardError.ReadToEnd();
+                check.WaitForExit();
+                Assert.True(check.ExitCode == 0, said);
+                var reopened = new AnnotationSession { PageCount = 2 };
+                Assert.Equal(1, CompatExport.RestoreInto(reopened, CompatExport.Peek(r.OutPath, qpdf).Json));
+                Assert.Equal(2, reopened.Annos.Single().Page);
                 Assert.False(CompatExport.Peek(pdf, qpdf).IsCompat);
                 Assert.Equal(-1, CompatExport.RestoreInto(back, "{}"));
             }
