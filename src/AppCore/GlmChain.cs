@@ -365,7 +365,7 @@ namespace TelsaTro.AppCore {
             return o.Where(r => r != null && r.Any(c => !string.IsNullOrEmpty(c))).ToList();
         }
 
-        static double[] RectAbs(double[] rectPt) {
+        internal static double[] RectAbs(double[] rectPt) {
             if (rectPt == null || rectPt.Length < 4) return null;
             // Converts x, y, width and height into absolute x0, y0, x1, y1 for the hint.
             return new double[] { rectPt[0], rectPt[1], rectPt[0] + rectPt[2], rectPt[1] + rectPt[3] };

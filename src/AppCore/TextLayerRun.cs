@@ -22,9 +22,12 @@ namespace TelsaTro.AppCore
             List<TextItem> items = VectorLines(tool, pdf, page, pageH, rectPt);
             note = "文字层";
             if (items.Count == 0 && recognize != null) { items = recognize(page, rectPt) ?? new List<TextItem>(); note = "识别"; }
-            items = DataExtractCore.DedupeItems(items);
+            // Same-text labels in several places are real; they are merged only when the setting asks.
+            if (UiPrefs.TextLayerDedup) items = DataExtractCore.DedupeItems(items);
             if (UiPrefs.TextLayerDropNum) items = DataExtractCore.DropPlainNumbers(items);
-            var region = new TextRegion { Page = page, Rect = rectPt, Ts = DateTime.Now.Ticks, Items = DataExtractCore.ReadingOrder(items).Select(i => items[i]).ToList() };
+            // Lines without boxes (a markdown answer) keep the answer's own order.
+            IEnumerable<int> order = items.Any(i => i.W > 0) ? DataExtractCore.ReadingOrder(items) : Enumerable.Range(0, items.Count);
+            var region = new TextRegion { Page = page, Rect = rectPt, Ts = DateTime.Now.Ticks, Items = order.Select(i => items[i]).ToList() };
             if (region.Items.Count > 0) DataExtractCore.Save(pdf, region);
             return region;
         }
@@ -68,7 +71,8 @@ namespace TelsaTro.AppCore
             var angles = DataExtractCore.DetectMainAngles(crop, 1);
             double a = angles.Count > 0 ? angles[0] : 0;
             int nw = 0, nh = 0;
-            string level = a != 0 ? DataExtractCore.RotateImage(crop, -a, out nw, out nh, out err) : null;
+            // RotateImage takes a data URL; the crop and the enhanced crop are bare base64.
+            string level = a != 0 ? DataExtractCore.RotateImage(crop.StartsWith("data:", StringComparison.Ordinal) ? crop : "data:image/jpeg;base64," + crop, -a, out nw, out nh, out err) : null;
             var items = Read(ocr, cloud, pdf, page, rectPt, level ?? crop, level != null ? a : 0, nw, nh, scale);
             DataExtractCore.EstimateAngles(crop, items, rectPt, scale);
             return items;
@@ -87,7 +91,7 @@ namespace TelsaTro.AppCore
                 foreach (var tile in DataExtractCore.SplitItmTiles(rectPt, 1600))
                     itm.AddRange(DataExtractCore.ParseItmItems(ocr.Request("items", new Dictionary<string, object> {
                         { "pdfPath", pdf }, { "page", page - 1 }, { "rx", tile.Rx }, { "ry", tile.Ry }, { "rw", tile.Rw }, { "rh", tile.Rh } }), tile.Rect));
-            var res = cloud != null ? cloud.RecognizeImage(send.Substring(send.IndexOf(',') + 1), new Dictionary<string, object> { { "rect", rectPt } }) : null;
+            var res = cloud != null ? cloud.RecognizeImage(send.Substring(send.IndexOf(',') + 1), new Dictionary<string, object> { { "rect", GlmChain.RectAbs(rectPt) } }) : null;
             var glm = new List<TextItem>();
             if (res != null && KernelTool.Truthy(res, "ok"))
             {

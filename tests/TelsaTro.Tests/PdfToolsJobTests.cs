@@ -115,7 +115,7 @@ namespace TelsaTro.Tests
                 var tool = KernelTool.Locate(null);
                 string pdf = TestPdf.Write(env.PathOf("dx.pdf"), 2, texts: new[]
                 {
-                    new[] { "100 700 LINE-A 316L", "100 680 LINE-B 20#", "400 100 OUTSIDE" }, new[] { "100 700 LINE-C 316L" }
+                    new[] { "100 700 LINE-A 316L", "100 680 LINE-B 20#", "400 100 OUTSIDE" }, new[] { "100 700 LINE-C 316L", "100 670 LINE-C 316L" }
                 });
                 var box = new double[] { 90, 130, 200, 50 };   // top-left points: y 130..180 from the top = PDF y 662..712
                 string how;
@@ -131,6 +131,12 @@ namespace TelsaTro.Tests
                 var empty = TextLayerRun.Region(tool, pdf, 2, 842, new double[] { 300, 300, 50, 50 }, (p, r) => new List<TextItem> { new TextItem { T = "识别行", X = 300, Y = 300, W = 20, H = 8 } }, out how);
                 Assert.Equal("识别", how);
                 Assert.Equal("识别行", empty.Items.Single().T);
+                // Two labels of the same text are two rows; they are merged only when the dedupe setting is on.
+                Assert.Equal(new[] { "LINE-C 316L", "LINE-C 316L" }, TextLayerRun.Region(tool, pdf, 2, 842, box, null, out how).Items.Select(i => i.T));
+                var prefs = new SettingsStore(env.PathOf("settings"));
+                prefs.Set(UiPrefs.KTextLayerDedup, "1");
+                prefs.Save();
+                Assert.Equal("LINE-C 316L", TextLayerRun.Region(tool, pdf, 2, 842, box, null, out how).Items.Single().T);
             }
         }
 
@@ -146,9 +152,12 @@ namespace TelsaTro.Tests
                     + "{\"content\":\"DN80 <b>316L</b>\",\"bbox_2d\":[0.1,0.6,0.5,0.9]},"
                     + "{\"content\":\"<table><tr><td>1</td></tr></table>\",\"bbox_2d\":[0,0,1,1]},"
                     + "{\"content\":\"LINE-A\",\"bbox_2d\":[0.1,0.1,0.5,0.3]}]]}";
+                var lines = Enumerable.Range(1, 20).Select(i => "PL-" + i.ToString("00")).ToArray();
+                var answers = new Dictionary<int, string> { { 1, "{\"ok\":true,\"md_results\":{\"markdown\":\"# 标题\\nLINE-B 20#\"}}" },
+                    { 3, "{\"ok\":true,\"md_results\":{\"markdown\":\"" + string.Join("\\n", lines) + "\"}}" } };
                 int calls = 0;
-                using (var svr = new LoopbackHttp(p => Encoding.UTF8.GetBytes(p != "/api/glm/ocr" ? "{}"
-                    : calls++ != 1 ? layout : "{\"ok\":true,\"md_results\":{\"markdown\":\"# 标题\\nLINE-B 20#\"}}")))
+                string answer;
+                using (var svr = new LoopbackHttp(p => Encoding.UTF8.GetBytes(p != "/api/glm/ocr" ? "{}" : answers.TryGetValue(calls++, out answer) ? answer : layout)))
                 {
                     var cloud = new GllmClient { Server = svr.Url, Token = "tk", TimeoutMs = 10000 };
                     // The image only travels to the loopback server; Mono has no WPF imaging to crop or turn it.
@@ -165,6 +174,8 @@ namespace TelsaTro.Tests
                     // Sent turned level by 90° (400×200 px → 200×400): the level image's top-left is the crop's top-right.
                     var a = TextLayerRun.Read(null, cloud, pdf, 1, new double[] { 100, 200, 200, 100 }, crop, 90, 200, 400, 2).Single(i => i.T == "LINE-A");
                     Assert.Equal(new[] { 260.0, 230, 40, 40 }, new[] { a.X + a.W / 2, a.Y + a.H / 2, a.W, a.H }.Select(v => Math.Round(v, 6)));
+                    // Markdown lines carry no box: they keep the answer's order.
+                    Assert.Equal(lines, TextLayerRun.Region(tool, pdf, 1, 842, new double[] { 100, 600, 200, 100 }, recognize, out how).Items.Select(i => i.T));
                 }
             }
         }
