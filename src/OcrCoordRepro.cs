@@ -181,6 +181,7 @@ namespace TelsaTro
                 double px0 = ptRect[0] * scale / dpr, py0 = ptRect[1] * scale / dpr, px1 = ptRect[2] * scale / dpr, py1 = ptRect[3] * scale / dpr;
                 double s0 = Convert.ToDouble(Inv(v.Annos, "ToDisplay", px0)), s1 = Convert.ToDouble(Inv(v.Annos, "ToDisplay", py0));
                 double s2 = Convert.ToDouble(Inv(v.Annos, "ToDisplay", px1)), s3 = Convert.ToDouble(Inv(v.Annos, "ToDisplay", py1));
+                rp.ArmCropFlow();   // the crop answers only the panel that armed it, as T6 arms it
                 if (pinnedPage > 0) v.Annos.SimulateCrop(s0, s1, s2, s3, pinnedPage); else v.Annos.SimulateCrop(px0, py0, px1, py1, 0);
                 GuiSmoke.PumpFor(TimeSpan.FromMilliseconds(700));
 

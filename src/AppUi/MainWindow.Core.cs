@@ -122,7 +122,16 @@ namespace TelsaTro.AppUi
                     {
                         Ocr = clients.Ocr, Annot = clients.Annot, WsRoot = wsRoot,
                         Dict = OcrDict.Load(wsRoot, out dictPath, out dictSha),
-                        BookmarkLabelsOf = () => { var v = Active(); return v != null ? BookmarkLabelStore.Load(v.Doc.Path) : new Dictionary<int, string>(); },
+                        BookmarkLabelsOf = () =>
+                        {
+                            var v = Active();
+                            if (v == null) return new Dictionary<int, string>();
+                            // The 书签 panel on the same file holds the labels as they are now; the store loses them once a save changes the file.
+                            var bp = bookmarkPanelF;
+                            if (bp != null && bp.AttachedPath == v.Doc.Path)
+                                lock (bp.Session.Sync) return bp.Session.Labels.Where(kv => !string.IsNullOrEmpty(kv.Value)).ToDictionary(kv => kv.Key, kv => kv.Value);
+                            return BookmarkLabelStore.Load(v.Doc.Path);
+                        },
                     };
                     PdfTabView a = Active();
                     if (a != null) recogPanelF.Attach(a);

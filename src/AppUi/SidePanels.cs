@@ -146,12 +146,12 @@ namespace TelsaTro.AppUi
             return Session.ExtractVector(Tool, path, pages, rect, null, null, null, tpl);
         }
 
-        /// <summary>Reads every page's label from the last picked area (the title block corner when none was picked), on a task as 框选提取 does.</summary>
+        /// <summary>Reads every page's label from the last picked area, on a task as 框选提取 does; without a picked area it asks for one.</summary>
         public void ExtractFlow()
         {
             if (view == null || busy) return;
-            var pi = view.Doc.PageInfo(1);
-            var rect = lastRect ?? new[] { pi.W * 0.5, pi.H * 0.7, pi.W * 0.49, pi.H * 0.29 };
+            if (lastRect == null) { status.Text = "请先点【框选提取】框选页签名所在区域"; return; }
+            var rect = lastRect;
             busy = true;
             status.Text = "正在提取页签名…";
             var path = view.Doc.Path; int pages = view.Doc.PageCount;
