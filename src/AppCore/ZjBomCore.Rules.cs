@@ -86,7 +86,15 @@ namespace TelsaTro.AppCore
                     case "A10": PipeClamp(r, A10Table, a => a.W, a => a.Bolt); break;
                     case "A20": PipeClamp(r, A20Table, a => a.W, a => a.Bolt); break;
                     case "A21": PipeClamp(r, A21Table, a => a.W, a => a.Bolt); break;
-                    case "A1U": UBolt(r); break;
+                    case "A1": case "A1U": UBolt(r); break;
+                    case "G2": AnchorPlate(r, AnchorGTable, "膨胀螺栓"); break;
+                    case "G3": AnchorPlate(r, AnchorG3Table, "化学螺栓"); break;
+                    case "Y1":
+                        // Y1 pad DN: one pad of the row's {L, W, t} with the row's weight.
+                        int yd = Ints(r.Tokens).FirstOrDefault();
+                        double[] y;
+                        if (Y1Table.TryGetValue(yd, out y)) Add(r, "垫板", y[0] + "x" + y[1] + "x" + y[2], Mat(r.Tokens), 1, "件", y[3], "查表 Y1(" + yd + ")=" + y[3] + "kg");
+                        break;
                     case "E1": case "E2": Stop(r); break;
                     case "R1":
                         // R1 strut code-L: the table's pipe section {plate thickness, spec, kg/m} over L (the code is no length).
@@ -115,16 +123,28 @@ namespace TelsaTro.AppCore
             int gi = r.Tokens.FindIndex(t => SubGTable.ContainsKey(t));
             if (gi < 0) return;
             var g = SubGTable[r.Tokens[gi]];
-            var anchor = AnchorGTable[r.Tokens[gi]];
-            int perPlate = Ints(r.Tokens.Take(gi)).FirstOrDefault();
-            if (perPlate <= 0) perPlate = 4;
             double len = Lengths(r.Tokens.Skip(gi + 1)).Sum();
             if (len <= 0) return;
-            string mat = Mat(r.Tokens);
-            Section(r, "型钢", g.Spec, g.Kgm, len, mat);
+            Section(r, "型钢", g.Spec, g.Kgm, len, Mat(r.Tokens));
+            Anchors(r, gi, AnchorGTable, plates, "膨胀螺栓");
+        }
+
+        /// <summary>G2/G3 concrete anchor plates [anchors]-letter: one plate and its anchors from the family's anchor table.</summary>
+        static void AnchorPlate(ZjBomResult r, Dictionary<string, AnchorG> table, string bolt)
+        {
+            int li = r.Tokens.FindIndex(t => table.ContainsKey(t));
+            if (li >= 0) Anchors(r, li, table, 1, bolt);
+        }
+
+        /// <summary>The anchor plates of the letter at tokens[li] and their anchors: the number before the letter per plate, else 4.</summary>
+        static void Anchors(ZjBomResult r, int li, Dictionary<string, AnchorG> table, int plates, string bolt)
+        {
+            var anchor = table[r.Tokens[li]];
+            int perPlate = Ints(r.Tokens.Take(li)).FirstOrDefault();
+            if (perPlate <= 0) perPlate = 4;
             // The anchor table gives the plate's thickness only: its size comes from the drawing, so it carries no weight here.
-            Add(r, "锚板", "δ" + anchor.T, MatByCodeS1(MatCode(r.Tokens), "Q235B"), plates, "块", 0, "板厚查锚板表 " + r.Tokens[gi] + "：δ" + anchor.T + "（尺寸按图）");
-            Add(r, "膨胀螺栓", anchor.Anchor + "x" + anchor.AnchorL, "", perPlate * plates, "套", anchor.AnchorKg * perPlate * plates,
+            Add(r, "锚板", "δ" + anchor.T, MatByCodeS1(MatCode(r.Tokens), "Q235B"), plates, "块", 0, "板厚查锚板表 " + r.Tokens[li] + "：δ" + anchor.T + "（尺寸按图）");
+            Add(r, bolt, anchor.Anchor + "x" + anchor.AnchorL, "", perPlate * plates, "套", anchor.AnchorKg * perPlate * plates,
                 perPlate * plates + "x" + anchor.AnchorKg.ToString(CultureInfo.InvariantCulture) + "=" + R2(anchor.AnchorKg * perPlate * plates) + "kg");
         }
 
@@ -141,7 +161,7 @@ namespace TelsaTro.AppCore
             if (row.Length > 4 && row[2] > 0 && row[4] > 0) Plate(r, "筋板", h, row[4], row[2], 2, mat);
         }
 
-        /// <summary>E1/E2 stop code[-L]: a plate where the table gives one, else its section over L (E1) or over its height H (E2); E1's liner plate.</summary>
+        /// <summary>E1/E2 stop code[-L]: a plate where the table gives one, else its section over L (E1) or over its height H (E2, two stops); E1's liner plate. E1 without a plate or a length gives nothing.</summary>
         static void Stop(ZjBomResult r)
         {
             string code = r.Tokens.FirstOrDefault(t => (r.Family == "E1" ? E1Table.ContainsKey(t) : E2Table.ContainsKey(t)));
@@ -152,8 +172,10 @@ namespace TelsaTro.AppCore
             double kgm = r.Family == "E1" ? E1Table[code].Kgm : E2Table[code].Kgm;
             double len = r.Family == "E1" ? Lengths(r.Tokens).Sum() : E2Table[code].H;
             var p = Dims(plate);
-            if (p != null) Plate(r, "挡板", p[0], p[1], p[2], 1, pmat);
-            else if (len > 0) Section(r, "型钢", spec, kgm, len, mat);
+            int n = r.Family == "E2" ? 2 : 1;
+            if (p == null && len <= 0) return;
+            if (p != null) Plate(r, "挡板", p[0], p[1], p[2], n, pmat);
+            else Section(r, "型钢", spec, kgm, n * len, mat);
             var liner = r.Family == "E1" ? Dims(E1Table[code].Liner) : null;
             if (liner != null) Plate(r, "衬板", liner[0], liner[1], liner[2], 1, pmat);
         }
@@ -184,18 +206,20 @@ namespace TelsaTro.AppCore
             }
         }
 
-        /// <summary>Two-bolt pipe clamps (A2–A10, A20, A21) DN: the clamp by its table's piece weight, two bolts with nuts.</summary>
+        /// <summary>Pipe clamps (A2–A10, A20, A21) DN: the clamp by its table's piece weight, with the bolts and nuts its name counts (3螺栓管夹, 4螺栓管夹; else 2).</summary>
         static void PipeClamp<T>(ZjBomResult r, Dictionary<int, T> table, Func<T, double> weight, Func<T, string> bolt)
         {
             int dn = Ints(r.Tokens).FirstOrDefault();
             T a;
             if (!table.TryGetValue(dn, out a)) return;
             Add(r, "管夹", "DN" + dn, Mat(r.Tokens), 1, "件", weight(a), "查表 " + r.Family + "(DN" + dn + ")=" + weight(a) + "kg");
-            Add(r, "螺栓", bolt(a).Replace('×', 'x'), "", 2, "套", 0, "");
-            Add(r, "螺母", bolt(a).Split('×')[0], "", 2, "个", 0, "");
+            var named = System.Text.RegularExpressions.Regex.Match(ZjNames.FamilyName(r.Family) ?? "", @"(\d)螺栓");
+            int bolts = named.Success ? int.Parse(named.Groups[1].Value, CultureInfo.InvariantCulture) : 2;
+            Add(r, "螺栓", bolt(a).Replace('×', 'x'), "", bolts, "套", 0, "");
+            Add(r, "螺母", bolt(a).Split('×')[0], "", bolts, "个", 0, "");
         }
 
-        /// <summary>A1U U-bolt DN: the U-bolt by the table's weight, with its two nuts.</summary>
+        /// <summary>A1 (A1U) U-bolt DN: the U-bolt by the table's weight, with its two nuts.</summary>
         static void UBolt(ZjBomResult r)
         {
             int dn = Ints(r.Tokens).FirstOrDefault();

@@ -54,12 +54,27 @@ namespace TelsaTro.Tests
             Func<string, string, double> w = (model, spec) => D(ZjCalcCore.CalcOne(model, 1).Rows.First(r => r[1] == spec)[7]);
             Assert.Equal(3.01, w("A21-100", "DN100"), 2);
             Assert.Equal(2.1, w("A20-50", "DN50"), 2);
-            Assert.Equal(0.41, w("A1U-100", "M12 DN100"), 2);
+            // The panel refuses a family without a name (ZjPanel.ParseModelRaw): A1 is the U-bolt family there.
+            Assert.True(ZjNames.Supported(ZjBomCore.ParseModel("A1-100").Family));
+            Assert.Equal(0.41, w("A1-100", "M12 DN100"), 2);
+            // A7 标准型3螺栓管夹 DN50: the table's 2.1 kg and three M16×50 bolts with nuts.
+            var a7 = ZjBomCore.ComponentsFor("A7-50").Components;
+            Assert.Equal(2.1, a7.Single(c => c.Name == "管夹").FixedTotal.Value, 3);
+            Assert.Equal(3, a7.Single(c => c.Name == "螺栓" && c.Spec == "M16x50").Qty);
+            Assert.Equal(3, a7.Single(c => c.Name == "螺母").Qty);
+            // G3 (化学螺栓) with 6 anchors on letter B: AnchorG3 B is δ12 and M12×160 at 0.12 kg.
+            var g3 = ZjBomCore.ComponentsFor("G3-6-B").Components;
+            Assert.Equal("δ12", g3.Single(c => c.Name == "锚板").Spec);
+            var chem = g3.Single(c => c.Name == "化学螺栓");
+            Assert.Equal("M12x160", chem.Spec);
+            Assert.Equal(6, chem.Qty);
+            Assert.Equal(0.72, chem.FixedTotal.Value, 3);
             Assert.Equal(300 * 120 * 10 * 7.85e-6, w("J2-200-100-300", "300x120x10"), 2);
             Assert.Equal(400 * 150 * 10 * 7.85e-6, w("J5-300-150-400", "400x150x10"), 2);
             Assert.Equal(0.5 * 10, w("E1-C-500", "[10"), 2);
             Assert.Equal(100 * 80 * 2 * 7.85e-6, w("E1-C-500", "100x80x2"), 3);
-            Assert.Equal(0.075 * 14.5, w("E2-C", "[14a"), 3);
+            Assert.Equal(2 * 0.075 * 14.5, w("E2-C", "[14a"), 3);   // two stops, as E6 counts them (2x75/1000x14.5)
+            Assert.Empty(ZjBomCore.ComponentsFor("E1-C").Components);
             Assert.Equal(1.2 * 5.23, w("R1-80-1200", "57x4"), 2);
             Assert.Equal("Q235B", ZjBomCore.ComponentsFor("A18-A1-1000").Components.Single().Mat);
             Assert.Equal("Q235B", ZjBomCore.ComponentsFor("A18-C2-1000").Components.Single().Mat);
