@@ -469,11 +469,36 @@ namespace TelsaTro.AppUi
             if (st != null) { Selection.Clear(); SelectedStickerId = st.Id; BeginDrag(lp, "sticker", page); RaiseSelection(); return; }
             var ln = s.Lines.LastOrDefault(l => l != null && l.Page == page && DistToSeg(sp, new Point(l.X1, l.Y1), new Point(l.X2, l.Y2)) <= 5 / Math.Max(0.1, Zoom));
             if (ln != null) { Selection.Clear(); SelectedLineId = ln.Id; BeginDrag(lp, "moveline", page); RaiseSelection(); return; }
-            var sh = s.Shapes.LastOrDefault(x => x != null && x.Page == page && x.Points != null && x.Points.Count > 0 && ShapeBounds(x, 5 / Math.Max(0.1, Zoom)).Contains(sp));
+            // Shapes read from older PDFs (shf- ids) are not saved, so they are not picked up to be moved or deleted.
+            var sh = s.Shapes.LastOrDefault(x => x != null && x.Page == page && x.Points != null && x.Points.Count > 0 && !(x.Id ?? "").StartsWith("shf-", StringComparison.Ordinal) && HitShape(x, sp, 5 / Math.Max(0.1, Zoom)));
             if (sh != null) { Selection.Clear(); SelectedShapeId = sh.Id; BeginDrag(lp, "moveshape", page); RaiseSelection(); return; }
             if (!add) Selection.Clear();
             BeginDrag(lp, "band", page);
             RaiseSelection();
+        }
+
+        /// <summary>Whether sp (session units) is within tol of the shape's outline: a text by its box, a rectangle, ellipse or
+        /// two-point cloud by its border (a cloud's scallops with room for their radius), a clicked cloud by its closed outline,
+        /// a polyline or arrow by its segments.</summary>
+        static bool HitShape(TalrolorShape sh, Point sp, double tol)
+        {
+            if (sh.Type == "text") return ShapeBounds(sh, tol).Contains(sp);
+            var pts = sh.Points.Where(p => p != null && p.Length >= 2).Select(p => new Point(p[0], p[1])).ToList();
+            if (pts.Count == 0) return false;
+            var r = new Rect(pts[0], pts[pts.Count - 1]);
+            if (sh.Type == "ellipse")
+            {
+                double rx = Math.Max(r.Width / 2, 1e-6), ry = Math.Max(r.Height / 2, 1e-6);
+                double dx = (sp.X - r.X - rx) / rx, dy = (sp.Y - r.Y - ry) / ry;
+                return Math.Abs(Math.Sqrt(dx * dx + dy * dy) - 1) * Math.Min(rx, ry) <= tol;
+            }
+            bool closed = sh.Type == "rect" || sh.Type == "cloud";
+            if (sh.Type == "rect" || (sh.Type == "cloud" && pts.Count <= 2)) pts = new List<Point> { r.TopLeft, r.TopRight, r.BottomRight, r.BottomLeft };
+            if (sh.Type == "cloud") tol += 6;
+            if (pts.Count == 1) return (sp - pts[0]).Length <= tol;
+            for (int i = 1; i < pts.Count + (closed ? 1 : 0); i++)
+                if (DistToSeg(sp, pts[i - 1], pts[i % pts.Count]) <= tol) return true;
+            return false;
         }
 
         /// <summary>The bounds of a shape's points (session units), grown by pad; a text's one point gets room for its text.</summary>
