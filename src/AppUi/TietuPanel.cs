@@ -29,7 +29,7 @@ namespace TelsaTro.AppUi
         public Action SaveBusyEnter;
         public Action SaveBusyExit;
         public Action SaveNowQuiet;
-        /// <summary>Runs after a save with its result, the view and the saved session (the main panel's re-flatten of a compat document).</summary>
+        /// <summary>Runs after a successful save with its result, the view and the saved session (the main panel's re-flatten of a compat document).</summary>
         public Action<Dictionary<string, object>, PdfTabView, AnnotationSession> AfterSaved;
         /// <summary>
         /// 取"当前文档"的 view（多文档守卫）：非 null 时面板入口先切到它返回的 view，
