@@ -100,6 +100,24 @@ namespace TelsaTro.AppCore {
             } catch { return null; }
         }
 
+        /// <summary>The index of the "&gt;&gt;" that closes the dictionary opened by the "&lt;&lt;" at k (strings skipped), or -1.</summary>
+        static long DictEnd(byte[] buf, long k) {
+            long depth = 0;
+            while (k < buf.Length) {
+                if (buf[k] == '<') {
+                    if (k + 1 < buf.Length && buf[k + 1] == '<') { depth++; k += 2; }
+                    else { k++; while (k < buf.Length && buf[k] != '>') k++; k++; }
+                } else if (buf[k] == '>') {
+                    if (k + 1 < buf.Length && buf[k + 1] == '>') { depth--; if (depth == 0) return k; k += 2; continue; }
+                    k++;
+                } else if (buf[k] == '(') {
+                    int pd = 1; k++;
+                    while (k < buf.Length && pd > 0) { if (buf[k] == '\\') { k += 2; continue; } if (buf[k] == '(') pd++; else if (buf[k] == ')') pd--; k++; }
+                } else k++;
+            }
+            return -1;
+        }
+
         // 读取一个间接对象的字典体：返回 (innerStart, innerEndEx, objNum)
         static bool ReadObjDict(byte[] buf, long offset, out long innerStart, out long innerEndEx, out long objNum) {
             innerStart = innerEndEx = -1; objNum = -1;
@@ -113,20 +131,7 @@ namespace TelsaTro.AppCore {
                 // 字典必须以 "<<" 开始（间接对象的 value 可能是流，这里不处理）
                 if (k + 1 >= buf.Length || buf[k] != '<' || buf[k + 1] != '<') return false;
                 innerStart = k + 2;
-                long depth = 0, endDict = -1;
-                while (k < buf.Length) {
-                    if (buf[k] == '<') {
-                        if (k + 1 < buf.Length && buf[k + 1] == '<') { depth++; k += 2; }
-                        else { k++; while (k < buf.Length && buf[k] != '>') k++; k++; }
-                    } else if (buf[k] == '>') {
-                        if (k + 1 < buf.Length && buf[k + 1] == '>') { depth--; if (depth == 0) { endDict = k; break; } k += 2; continue; }
-                        k++;
-                    } else if (buf[k] == '(') {
-                        int pd = 1; k++;
-                        while (k < buf.Length && pd > 0) { if (buf[k] == '\\') { k += 2; continue; } if (buf[k] == '(') pd++; else if (buf[k] == ')') pd--; k++; }
-                        continue;
-                    } else k++;
-                }
+                long endDict = DictEnd(buf, k);
                 if (endDict <= innerStart) return false;
                 innerEndEx = endDict;
                 return true;
@@ -160,27 +165,16 @@ namespace TelsaTro.AppCore {
             return pages;
         }
 
-        /// <summary>The dictionary text without the key's entry when its value is a direct dictionary
+        /// <summary>The dictionary body buf[a, b) as text, without the key's entry when its value is a direct dictionary
         /// (as EmbedPieceInfo writes it; qpdf may rewrite the data as a literal string).</summary>
-        static string WithoutDictEntry(string inner, string key) {
+        static string WithoutDictEntry(byte[] buf, long a, long b, string key) {
+            string inner = Encoding.ASCII.GetString(buf, (int)a, (int)(b - a));
             int at = inner.IndexOf(key, StringComparison.Ordinal);
             if (at < 0) return inner;
-            int k = at + key.Length;
-            while (k < inner.Length && char.IsWhiteSpace(inner[k])) k++;
-            if (k + 1 >= inner.Length || inner[k] != '<' || inner[k + 1] != '<') return inner;
-            int depth = 0;
-            while (k < inner.Length) {
-                char c = inner[k];
-                if (c == '<' && k + 1 < inner.Length && inner[k + 1] == '<') { depth++; k += 2; }
-                else if (c == '>' && k + 1 < inner.Length && inner[k + 1] == '>') { k += 2; if (--depth == 0) return inner.Remove(at, k - at); }
-                else if (c == '<') { while (k < inner.Length && inner[k] != '>') k++; k++; }
-                else if (c == '(') {
-                    int pd = 1; k++;
-                    while (k < inner.Length && pd > 0) { if (inner[k] == '\\') { k += 2; continue; } if (inner[k] == '(') pd++; else if (inner[k] == ')') pd--; k++; }
-                }
-                else k++;
-            }
-            return inner;
+            long k = a + at + key.Length;
+            SkipWs(buf, ref k);
+            long end = k + 1 < b && buf[k] == '<' && buf[k + 1] == '<' ? DictEnd(buf, k) : -1;
+            return end < 0 || end + 2 > b ? inner : inner.Remove(at, (int)(end + 2 - a) - at);
         }
 
         /// <summary>在 classic xref 的 PDF 末尾追加增量更新，把 pieceHexes（与页面一一对应）作为各页
@@ -199,9 +193,8 @@ namespace TelsaTro.AppCore {
                     long n = pages[i];
                     if (!xref.Offsets.TryGetValue(n, out long ofs)) continue;
                     if (!ReadObjDict(orig, ofs, out long a, out long b, out long objNum)) continue;
-                    string inner = Encoding.ASCII.GetString(orig, (int)a, (int)(b - a));
                     // A page that already holds a /PieceInfo (an earlier export) gets the new one in its place.
-                    inner = WithoutDictEntry(inner, "/PieceInfo");
+                    string inner = WithoutDictEntry(orig, a, b, "/PieceInfo");
                     string add = "\n/PieceInfo << /TALROLORWeld <</Data <" + pieceHexes[i] + "> >> >>";
                     string rec = objNum + " 0 obj\n<< " + inner.TrimEnd() + add + "\n>>\nendobj\n";
                     byte[] rb = Encoding.ASCII.GetBytes(rec);
