@@ -220,9 +220,9 @@ namespace TelsaTro.AppUi
         {
             if (batchBusy) { status.Text = "批量识别进行中…（完成后再点【↻ 二次生成表格】）"; return; }
             // Regenerate needs a finished batch with at least one result; it rebuilds the table
-            // from lastBatch (with the labels as they are now) and runs the export.
+            // from lastBatch (with the labels as they are now), takes the batch route again and runs the export.
             if (View == null || Session == null || lastBatch == null || lastBatch.Results.Count == 0) { status.Text = "没有可二次生成的结果（先跑一次批量识别）"; return; }
-            Dispatcher.BeginInvoke(new Action(() => { try { SetBatchModel(lastBatch); ExportFlow(); } catch { } }));
+            Dispatcher.BeginInvoke(new Action(() => { try { SetBatchModel(lastBatch); lastWasBatch = true; ExportFlow(); } catch { } }));
         }
 
         // 复制识别结果为 TSV（可直接粘贴到 Excel）

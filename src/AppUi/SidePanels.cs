@@ -146,20 +146,13 @@ namespace TelsaTro.AppUi
             return Session.ExtractVector(Tool, path, pages, rect, null, null, null, tpl);
         }
 
-        /// <summary>Reads every page's label from the last picked area, on a task as 框选提取 does; without a picked area it asks for one.</summary>
+        /// <summary>Reads every page's label in place, from the last picked area or, before any pick, from the whole page; it has finished when it returns.</summary>
         public void ExtractFlow()
         {
             if (view == null || busy) return;
-            if (lastRect == null) { status.Text = "请先点【框选提取】框选页签名所在区域"; return; }
-            var rect = lastRect;
-            busy = true;
-            status.Text = "正在提取页签名…";
-            var path = view.Doc.Path; int pages = view.Doc.PageCount;
-            Task.Run(() => Extract(path, pages, rect, 1)).ContinueWith(t => Dispatcher.BeginInvoke(new Action(() =>
-            {
-                busy = false;
-                Report(t.Status == TaskStatus.RanToCompletion ? t.Result : null);
-            })));
+            Dictionary<string, object> r = null;
+            try { r = Extract(view.Doc.Path, view.Doc.PageCount, lastRect, 1); } catch (Exception e) { Session.LastError = e.Message; }
+            Report(r);
         }
 
         void Report(Dictionary<string, object> r)

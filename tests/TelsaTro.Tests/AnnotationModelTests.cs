@@ -254,10 +254,7 @@ namespace TelsaTro.Tests
                 Assert.True(MarkerTail.Write(r.OutPath, MarkerTail.BuildMeta(back, 2, "h")) > 0);
                 var again = CompatExport.Export(r.OutPath, r.OutPath, back, qpdf);
                 Assert.True(again.Ok, again.Error);
-                var check = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(qpdf, "--check \"" + r.OutPath + "\"") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
-                string said = check.StandardOutput.ReadToEnd() + check.StandardError.ReadToEnd();
-                check.WaitForExit();
-                Assert.True(check.ExitCode == 0, said);
+                Assert.Null(TestPdf.QpdfCheck(r.OutPath));
                 var reopened = new AnnotationSession { PageCount = 2 };
                 Assert.Equal(1, CompatExport.RestoreInto(reopened, CompatExport.Peek(r.OutPath, qpdf).Json));
                 Assert.Equal(2, reopened.Annos.Single().Page);

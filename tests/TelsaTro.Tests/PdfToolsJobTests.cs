@@ -69,14 +69,14 @@ namespace TelsaTro.Tests
             {
                 env.Set("TALROLOR_UI_SETTINGS_DIR", env.PathOf("settings"));
                 var tool = KernelTool.Locate(null);
-                // A third-party outline: "Index" (page 4) with its child "Piping" (page 2).
+                // A third-party outline: "Index " (page 4, its title read back trimmed) with its child "Piping" (page 2).
                 string pdf = WithWeld(TestPdf.Write(env.PathOf("bm.pdf"), 4, texts: new[]
                 {
                     new[] { "400 60 PL-101", "72 400 NOTE" }, new[] { "400 60 PL-102" }, new[] { "400 60 PL-103" }
                 }, catalogKeys: "/Outlines 11 0 R", extraObjects: new[]
                 {
                     "<< /Type /Outlines /First 12 0 R /Last 12 0 R /Count 2 >>",
-                    "<< /Title (Index) /Parent 11 0 R /Dest [9 0 R /Fit] /First 13 0 R /Last 13 0 R /Count 1 >>",
+                    "<< /Title (Index ) /Parent 11 0 R /Dest [9 0 R /Fit] /First 13 0 R /Last 13 0 R /Count 1 >>",
                     "<< /Title (Piping) /Parent 12 0 R /Dest [5 0 R /Fit] >>"
                 }), 4, 2);
 
@@ -87,6 +87,11 @@ namespace TelsaTro.Tests
                 Assert.True(KernelTool.Truthy(r, "ok"), bm.LastError);
                 Assert.Equal("PL-101", bm.Labels[1]);
                 Assert.Equal("PL-103", bm.Labels[3]);
+                // 全部提取 before any pick reads whole pages: a status for every page.
+                var whole = new BookmarkSession { PageHOf = (p, n) => 842 };
+                Assert.True(KernelTool.Truthy(whole.ExtractVector(tool, pdf, 3, null), "ok"), whole.LastError);
+                Assert.Equal(new[] { 1, 2, 3 }, whole.Statuses.Select(st => st.Page));
+                Assert.Equal("PL-102 page 2", whole.Labels[2]);
                 BookmarkLabelStore.Save(pdf, bm);
                 bm.SaveItemsJson(env.PathOf("items.json"));
                 // Declining the takeover: the third-party entries stay once, the child with them, and the welds stay.
@@ -96,13 +101,19 @@ namespace TelsaTro.Tests
                 BookmarkLabelStore.Save(pdf, bm);
                 Assert.Equal("PL-102", BookmarkLabelStore.Load(pdf)[2]);
                 var outline = BookmarkSession.ReadOutline(tool, pdf).Select(o => KernelTool.Int(o, "page", 0) + "=" + KernelTool.Str(o, "title")).ToList();
-                Assert.Equal(new[] { "1=第1页 PL-101", "2=第2页 PL-102", "3=第3页 PL-103", "4=Index" }, outline);
-                Assert.Equal(new[] { "Index/Piping" }, ChildTitles(pdf));
+                Assert.Equal(new[] { "1=第1页 PL-101", "2=第2页 PL-102", "3=第3页 PL-103", "4=Index " }, outline);
+                Assert.Equal(new[] { "Index /Piping" }, ChildTitles(pdf));
                 using (var annot = new PdfAnnotMockClient()) Assert.Equal(1, AnnoLoader.LoadInto(new AnnotationSession(), pdf, 4, annot, null, null, false));
 
                 Assert.True(KernelTool.Truthy(bm.WriteOutline(tool, pdf, env.PathOf("items.json"), true), "ok"));
                 Assert.Equal(4, BookmarkSession.ReadOutline(tool, pdf).Count);
                 Assert.Empty(ChildTitles(pdf));
+                // Every label deleted and written again: the file is left without an outline, and whole.
+                bm.RemoveLabels(new[] { 1, 2, 3, 4 });
+                bm.SaveItemsJson(env.PathOf("items.json"));
+                Assert.True(KernelTool.Truthy(bm.WriteOutline(tool, pdf, env.PathOf("items.json"), true), "ok"));
+                Assert.Empty(BookmarkSession.ReadOutline(tool, pdf));
+                Assert.Null(TestPdf.QpdfCheck(pdf));
             }
         }
 

@@ -40,5 +40,14 @@ namespace TelsaTro.Tests
             File.WriteAllBytes(path, Encoding.ASCII.GetBytes(sb.ToString()));
             return path;
         }
+
+        /// Runs `qpdf --check` on the file: null when it is clean, otherwise what qpdf said.
+        public static string QpdfCheck(string path)
+        {
+            var check = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("/usr/bin/qpdf", "--check \"" + path + "\"") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
+            string said = check.StandardOutput.ReadToEnd() + check.StandardError.ReadToEnd();
+            check.WaitForExit();
+            return check.ExitCode == 0 ? null : said;
+        }
     }
 }
