@@ -390,8 +390,8 @@ namespace TelsaTro.AppCore
                 double lineTol = Math.Min(ah, bh) * 0.5; // 同行容差 = 半行高
                 if (Math.Abs(ay - by) > lineTol) return ay.CompareTo(by); // 行上下
                 int x = items[a].X.CompareTo(items[b].X);
-                // On the same line, items sort by X and then by Y as a tiebreak.
-                return x != 0 ? x : ay.CompareTo(by);
+                // On the same line, items sort by X, then by Y, then by their index (List.Sort is not stable).
+                return x != 0 ? x : ay != by ? ay.CompareTo(by) : a.CompareTo(b);
             });
             return idx;
         }
@@ -897,7 +897,7 @@ namespace TelsaTro.AppCore
         // 倾角检测：直方图投影方差角度检测 + 词框倾角估计 + 图像旋转
         // ==================================================================
 
-        /// <summary>找裁图的主文本倾角候选：投影方差法，返回按方差从高到低、相互差 ≥12° 的角度列表（最多 maxAngles 个，度）</summary>
+        /// <summary>找裁图的主文本倾角候选：投影方差法，返回按方差从高到低、相互差 ≥12° 且方差高于 0° 的角度列表（最多 maxAngles 个，度；水平裁图为空）</summary>
         public static List<double> DetectMainAngles(string cropDataUrl, int maxAngles)
         {
             var result = new List<double>();
@@ -939,11 +939,12 @@ namespace TelsaTro.AppCore
                 if (lxs.Count < 200) return result; // 墨点太少不可靠
                 // 每角度算投影方差：前景点投影到角度 θ 的法向 u，2px 分桶统计直方图方差
                 var cand = new List<KeyValuePair<double, double>>(); // variance, angle
+                double level = 0; // 0° 的方差：候选须高于它才算倾斜
                 for (double a = -60.0; a <= 60.0001; a += 3.0)
                 {
-                    // Skipping |a| < 8 means only angles from ±9° to ±60° in 3° steps are tried,
-                    // so near-horizontal text yields no candidate here.
-                    if (Math.Abs(a) < 8) continue; // 噪音区，跳过
+                    // Angles from ±9° to ±60° in 3° steps are the candidates; 0° is scored only as
+                    // the level a candidate has to beat, and the others below 8° are skipped.
+                    if (Math.Abs(a) < 8 && a != 0) continue; // 噪音区，跳过
                     double rad = a * Math.PI / 180.0;
                     double cos = Math.Cos(rad), sin = Math.Sin(rad);
                     long su = 0, su2 = 0, n = 0;
@@ -971,6 +972,7 @@ namespace TelsaTro.AppCore
                     // along the normal at this angle. For example, counts 10, 0, 10, 0 give mean 5
                     // and variance 100/2 - 25 = 25, while 5, 5, 5, 5 give 0.
                     double variance = su2 / (double)n - mean * mean;
+                    if (a == 0) { level = variance; continue; }
                     cand.Add(new KeyValuePair<double, double>(variance, a));
                 }
                 if (cand.Count == 0) return result;
@@ -984,6 +986,7 @@ namespace TelsaTro.AppCore
                     if (cand[0].Key < med * 1.5) return result; // 整体对比太低
                     foreach (var cd in cand)
                     {
+                        if (cd.Key <= level) break; // 不比水平更整齐：不算倾斜
                         bool dup = false;
                         foreach (double existing in result)
                         {

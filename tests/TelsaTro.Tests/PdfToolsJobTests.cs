@@ -166,6 +166,7 @@ namespace TelsaTro.Tests
                 var lines = Enumerable.Range(1, 20).Select(i => "PL-" + i.ToString("00")).ToArray();
                 var answers = new Dictionary<int, string> { { 1, "{\"ok\":true,\"md_results\":{\"markdown\":\"# 标题\\nLINE-B 20#\"}}" },
                     { 3, "{\"ok\":true,\"md_results\":{\"markdown\":\"" + string.Join("\\n", lines) + "\"}}" } };
+                answers[4] = answers[3];
                 int calls = 0;
                 string answer;
                 using (var svr = new LoopbackHttp(p => Encoding.UTF8.GetBytes(p != "/api/glm/ocr" ? "{}" : answers.TryGetValue(calls++, out answer) ? answer : layout)))
@@ -187,6 +188,15 @@ namespace TelsaTro.Tests
                     Assert.Equal(new[] { 260.0, 230, 40, 40 }, new[] { a.X + a.W / 2, a.Y + a.H / 2, a.W, a.H }.Select(v => Math.Round(v, 6)));
                     // Markdown lines carry no box: they keep the answer's order.
                     Assert.Equal(lines, TextLayerRun.Region(tool, pdf, 1, 842, new double[] { 100, 600, 200, 100 }, recognize, out how).Items.Select(i => i.T));
+                    // The engine boxed two of them: those follow by their place, the others keep the answer's order.
+                    var two = TextLayerRun.Region(tool, pdf, 1, 842, new double[] { 300, 600, 200, 100 }, (p, rect) =>
+                    {
+                        var read = recognize(p, rect);
+                        read[1].Y = 650; read[18].Y = 610;
+                        foreach (var t in new[] { read[1], read[18] }) { t.X = 310; t.W = 50; t.H = 10; }
+                        return read;
+                    }, out how);
+                    Assert.Equal(lines.Where((t, i) => i != 1 && i != 18).Concat(new[] { "PL-19", "PL-02" }), two.Items.Select(i => i.T));
                 }
             }
         }
