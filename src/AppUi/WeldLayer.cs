@@ -486,13 +486,10 @@ namespace TelsaTro.AppUi
             var pts = sh.Points.Where(p => p != null && p.Length >= 2).Select(p => new Point(p[0], p[1])).ToList();
             if (pts.Count == 0) return false;
             var r = new Rect(pts[0], pts[pts.Count - 1]);
+            // An ellipse is measured as a closed polygon through 64 points of it, so a thin one is hit only near its ends.
             if (sh.Type == "ellipse")
-            {
-                double rx = Math.Max(r.Width / 2, 1e-6), ry = Math.Max(r.Height / 2, 1e-6);
-                double dx = (sp.X - r.X - rx) / rx, dy = (sp.Y - r.Y - ry) / ry;
-                return Math.Abs(Math.Sqrt(dx * dx + dy * dy) - 1) * Math.Min(rx, ry) <= tol;
-            }
-            bool closed = sh.Type == "rect" || sh.Type == "cloud";
+                pts = Enumerable.Range(0, 64).Select(i => new Point(r.X + r.Width / 2 * (1 + Math.Cos(i * Math.PI / 32)), r.Y + r.Height / 2 * (1 + Math.Sin(i * Math.PI / 32)))).ToList();
+            bool closed = sh.Type == "rect" || sh.Type == "cloud" || sh.Type == "ellipse";
             if (sh.Type == "rect" || (sh.Type == "cloud" && pts.Count <= 2)) pts = new List<Point> { r.TopLeft, r.TopRight, r.BottomRight, r.BottomLeft };
             if (sh.Type == "cloud") tol += 6;
             if (pts.Count == 1) return (sp - pts[0]).Length <= tol;
