@@ -73,9 +73,9 @@ namespace TelsaTro
                 // compared.
                 if (!File.Exists(pdf) || new FileInfo(pdf).Length != new FileInfo(src).Length)
                 {
-                    // If copying fails, the probe falls back to the source file, so the later save
-                    // writes into the source itself.
-                    try { File.Copy(src, pdf, true); } catch (Exception e0) { L("COPY-FAIL " + e0.Message); pdf = src; }
+                    // If copying fails, the probe stops, so the later save never writes into the
+                    // source itself.
+                    try { File.Copy(src, pdf, true); } catch (Exception e0) { L("COPY-FAIL " + e0.Message); throw; }
                 }
                 L("SRC=" + src + " size=" + new FileInfo(src).Length);
                 L("WORK=" + pdf + " (copy=" + (pdf != src) + ")");
