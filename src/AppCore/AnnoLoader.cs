@@ -672,7 +672,9 @@ namespace TelsaTro.AppCore
                         int got = 0;
                         while (got < chunk) { int rd = fs.Read(buf, carry + got, chunk - got); if (rd <= 0) break; got += rd; }
                         int total = carry + got;
-                        if (total <= 0) break;
+                        // No new bytes (the file shrank while it was read): the carried tail was
+                        // scanned already, and pos would never move.
+                        if (got <= 0) break;
                         string text = latin.GetString(buf, 0, total);
                         foreach (string nd in needles) if (text.IndexOf(nd, StringComparison.Ordinal) >= 0) return true;
                         if (!objStmOrEncrypted)
@@ -839,7 +841,8 @@ namespace TelsaTro.AppCore
                 using (Process p = Process.Start(psi))
                 {
                     // Standard output is read fully before waiting for exit, so the child cannot
-                    // block on a full pipe. Standard error is redirected but never read.
+                    // block on a full pipe. Standard error is drained in the background and discarded.
+                    p.BeginErrorReadLine();
                     string output = p.StandardOutput.ReadToEnd();
                     // A run that takes more than 120 s is killed and treated as giving no rows.
                     if (!p.WaitForExit(120000)) { try { p.Kill(); } catch { } return null; }
@@ -892,6 +895,7 @@ namespace TelsaTro.AppCore
                 psi.StandardOutputEncoding = Encoding.UTF8;
                 using (Process p = Process.Start(psi))
                 {
+                    p.BeginErrorReadLine();
                     string output = p.StandardOutput.ReadToEnd();
                     if (!p.WaitForExit(120000)) { try { p.Kill(); } catch { } return 0; }
                     if (p.ExitCode != 0) return 0;
