@@ -222,7 +222,9 @@ namespace TelsaTro.AppCore
                 // Round-tripping through JSON gives a deep copy, so writing to disk can run on it
                 // while editing goes on. Only the listed members are copied; Shapes, the undo
                 // stacks, dirty sets and the baseline are not in the copy.
-                return sz.Deserialize<AnnotationSession>(sz.Serialize(part));
+                var copy = sz.Deserialize<AnnotationSession>(sz.Serialize(part));
+                copy.ParamDirty = ParamDirty;
+                return copy;
             }
             catch { return null; }
         }
@@ -738,8 +740,10 @@ namespace TelsaTro.AppCore
         {
             SnapshotBeforeMutation();
             // Sticker ids come from a per-instance counter that is not rebuilt from loaded
-            // stickers, so a loaded session can reuse an existing "STK" id.
-            var s = new Sticker { Id = "STK" + (++stickerSeq), Page = page, X = Math.Round(x, 2), Y = Math.Round(y, 2), W = Math.Round(w, 2), H = Math.Round(h, 2), Img = img };
+            // stickers; ids already present in Stickers are skipped.
+            string sid;
+            do { sid = "STK" + (++stickerSeq); } while (Stickers.Any(x => x != null && x.Id == sid));
+            var s = new Sticker { Id = sid, Page = page, X = Math.Round(x, 2), Y = Math.Round(y, 2), W = Math.Round(w, 2), H = Math.Round(h, 2), Img = img };
             Stickers.Add(s);
             // A sticker added without an image does not mark its page.
             if (s.Img != null) stickerDirtyPages.Add(page);
