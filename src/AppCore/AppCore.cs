@@ -473,12 +473,12 @@ namespace TelsaTro.AppCore
                 if (!SameBucketOnePage(c, e)) changedPages.Add(p);
             }
 
-            // 未写盘删除：随 delta 下发删除语句（kind 统一为 0）
+            // 未写盘删除：随 delta 下发删除语句（保留原 kind）
             var removed = s.RemovedSinceSave();
             var removedList = new List<Dictionary<string, object>>();
             foreach (var m0 in removed)
             {
-                removedList.Add(new Dictionary<string, object> { { "page", m0["page"] }, { "id", m0["id"] }, { "kind", 0 } });
+                removedList.Add(new Dictionary<string, object> { { "page", m0["page"] }, { "id", m0["id"] }, { "kind", m0["kind"] } });
             }
             // 贴图页：会话记录的贴图变更页 ∪ 相对基线快照的 diff 页
             var stickerPages = new HashSet<int>(s.StickerChangedPages());
