@@ -144,9 +144,10 @@ namespace TelsaTro.AppCore {
                     && System.Text.RegularExpressions.Regex.IsMatch(line, "[A-Za-z]")
                     && System.Text.RegularExpressions.Regex.IsMatch(line, "[0-9]")
                     && line.Length >= 4) {
-                    return line;
+                    if (best.Length == 0) best = line;
                 }
             }
+            if (best.Length > 0) return best;
             if (rows.Count == 0) return "";
             // With no row qualifying, the middle row is used.
             string lab = JoinCells(rows[rows.Count / 2]);
