@@ -394,8 +394,8 @@ namespace TelsaTro.AppCore
             }
             res["got"] = got; res["noText"] = noText; res["fail"] = fail; res["pages"] = done;
             // Nothing is cached when no page ran, for example when stopped before the first page.
-            // A partial stopped run is cached, however.
-            if (useMemCache && cacheKey != null && done > 0)
+            // A partial stopped run is not cached either.
+            if (useMemCache && cacheKey != null && done > 0 && !res.ContainsKey("stopped"))
             {
                 try
                 {

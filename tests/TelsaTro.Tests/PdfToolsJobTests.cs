@@ -87,6 +87,9 @@ namespace TelsaTro.Tests
                 Assert.True(KernelTool.Truthy(r, "ok"), bm.LastError);
                 Assert.Equal("PL-101", bm.Labels[1]);
                 Assert.Equal("PL-103", bm.Labels[3]);
+                // A run stopped after one page is not cached, so the next reads every page.
+                int asked = 0;
+                new BookmarkSession { PageHOf = (p, n) => 842 }.ExtractVector(tool, pdf, 3, null, stop: () => asked++ > 0);
                 // 全部提取 before any pick reads whole pages: a status for every page.
                 var whole = new BookmarkSession { PageHOf = (p, n) => 842 };
                 Assert.True(KernelTool.Truthy(whole.ExtractVector(tool, pdf, 3, null), "ok"), whole.LastError);
