@@ -235,8 +235,8 @@ namespace TelsaTro.AppCore
             if (!(bool)r["ok"]) { o["reason"] = "ratio:" + (r["error"] != null ? r["error"].ToString() : ""); return o; }
             double kx = (double)r["kx"], ky = (double)r["ky"];
 
-            // This path skips external items but does not skip shapes, unlike the migration path.
-            var srcAnnos = session.Annos.Where(a => a != null && !a.External && a.Page == srcPage).ToList();
+            // This path skips external items and shapes; shapes are never copied as welds.
+            var srcAnnos = session.Annos.Where(a => a != null && !a.External && !IsShape(a) && a.Page == srcPage).ToList();
             if (srcAnnos.Count == 0) { o["reason"] = "src-page-empty"; return o; }
 
             session.SnapshotBeforeMutation();
