@@ -184,11 +184,11 @@ namespace TelsaTro.AppCore {
                 string qargs = "\"" + pdfPath + "\" \"" + tmpPdf + "\" "
                              + "--add-attachment \"" + tmpData + "\" --key=" + AttachName + " --";
                 string qerr;
-                // The outcome is judged by whether tmpPdf exists, not by RunQpdf's return value.
-                RunQpdf(qpdfPath, qargs, out qerr);
-                // 不以 qpdf 返回值判断成败，以输出文件是否存在为准
+                // The outcome requires a non-null RunQpdf result and an existing tmpPdf.
+                string qres = RunQpdf(qpdfPath, qargs, out qerr);
+                // qpdf 返回失败或输出文件不存在均视为失败
                 try { File.Delete(tmpData); } catch { }
-                if (!File.Exists(tmpPdf)) { r.Error = "qpdf 附件写入失败" + (string.IsNullOrEmpty(qerr) ? "" : ": " + qerr); return r; }
+                if (qres == null || !File.Exists(tmpPdf)) { try { File.Delete(tmpPdf); } catch { } r.Error = "qpdf 附件写入失败" + (string.IsNullOrEmpty(qerr) ? "" : ": " + qerr); return r; }
                 // 备份原样本
                 string bak = pdfPath + ".pre-attach.bak";
                 // If the backup move fails, the flow continues. The next Move then fails because
@@ -216,9 +216,11 @@ namespace TelsaTro.AppCore {
                 // A single qpdf pass both flattens every annotation into page content and adds the
                 // attachment.
                 string qargs = "\"" + src + "\" \"" + tmpPdf + "\" --flatten-annotations=all --add-attachment \"" + tmpData + "\" --key=" + AttachName + " --replace --";
-                string qerr; RunQpdf(qpdfPath, qargs, out qerr);
+                // A failed qpdf run (null) counts as failed even when it left a partial tmpPdf,
+                // which must not replace dst (the source itself when saving in place).
+                string qerr; string qres = RunQpdf(qpdfPath, qargs, out qerr);
                 try { File.Delete(tmpData); } catch { }
-                if (!File.Exists(tmpPdf)) { r.Error = "qpdf 压平失败" + (string.IsNullOrEmpty(qerr) ? "" : ": " + qerr); return r; }
+                if (qres == null || !File.Exists(tmpPdf)) { try { File.Delete(tmpPdf); } catch { } r.Error = "qpdf 压平失败" + (string.IsNullOrEmpty(qerr) ? "" : ": " + qerr); return r; }
 
                 // 2) 按页写冗余 PieceInfo 到最终输出（失败不影响附件路径）
                 try { File.Delete(dst); } catch { }
