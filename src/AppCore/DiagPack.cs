@@ -173,9 +173,11 @@ namespace TelsaTro.AppCore {
                                 using (var p = System.Diagnostics.Process.Start(psi)) {
                                     if (p == null) esb.AppendLine("licstatus=启动失败");
                                     else {
-                                        // Stdout is read to the end before waiting. Stderr is
-                                        // redirected but never read, so a child that writes a lot
-                                        // to stderr can block until the 10 s timeout kills it.
+                                        // Stderr is drained in the background and discarded, so a
+                                        // child that writes a lot to stderr cannot block on it.
+                                        // Stdout is read to the end before waiting.
+                                        p.ErrorDataReceived += (sender, ev) => { };
+                                        try { p.BeginErrorReadLine(); } catch { }
                                         string outTxt = null; try { outTxt = p.StandardOutput.ReadToEnd(); } catch { }
                                         // ReadToEnd returns only when the child closes stdout, so
                                         // the timeout mainly covers a child that closes stdout and
