@@ -38,7 +38,7 @@ namespace TelsaTro.AppCore
         /// three parts and is dropped.
         /// </summary>
         private static readonly Regex RangeRe = new Regex("[-~—]");
-        private static readonly Regex IntRe = new Regex(@"^\d+$");
+        private static readonly Regex IntRe = new Regex(@"^[0-9]+$");
 
         /// <summary>
         /// 页码解析：数字 / "1,3,5-8" / "10-13,20" / "11、12、13、15-16、21-23"；
