@@ -643,7 +643,7 @@ namespace TelsaTro.AppCore {
                         var r1 = RowsAny(rb1);
                         if (r1.Count > 0) perBand.Add(r1);
                     }
-                    if (perBand.Count > 1) { rows = GlmPix.ConcatBands(perBand[0], perBand[1]); merged = true; Lg("长表切段 rows=" + rows.Count); }
+                    if (perBand.Count > 1) { rows = GlmPix.MergeBlockRows(perBand); merged = true; Lg("长表切段 rows=" + rows.Count); }
                 }
             }
             string sendB64b = null;
@@ -675,7 +675,7 @@ namespace TelsaTro.AppCore {
             }
             // 首轮空手或疑似截断 → 同图重试一次，择优
             bool alignBad = rows == null || rows.Any(r => r != null && r.Any(c => LooksTruncatedCell(c)));
-            if (!RawMode && alignBad && Best2On()) {
+            if (!RawMode && alignBad && Best2On() && sendB64b != null) {
                 Lg(rows == null ? "首轮空手 → 同图重试一次（BEST2 老版择优口径）" : "疑似截断 → 同图重试一次（BEST2 择优口径）");
                 var data2 = Extract(sendB64b, absR, ref httpCalls, ref tokens, res, expectCols);
                 var rows2 = RowsAny(data2);
