@@ -276,7 +276,7 @@ namespace TelsaTro.AppCore
                             // rather than -1.
                             res.Ok = true; res.Path = outPath; res.Rows = read.Count > 0 ? read.Count - 1 : 0;
                             // A successful cloud fill clears the notice so the caller shows none.
-                            res.Notice = "";
+                            res.Notice = ""; res.Code = "";
                         }
                         catch (Exception we) { res.Error = "云端文件落盘失败：" + we.Message; }
                         // A write failure here returns without the header-only fallback.
