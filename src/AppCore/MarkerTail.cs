@@ -94,6 +94,7 @@ namespace TelsaTro.AppCore
                             count++;
                             idx = f + Tag.Length;
                         }
+                        if (filled <= 0) break;
                         pos += filled;
                     }
                 }
