@@ -161,7 +161,7 @@ namespace TelsaTro.AppCore
                     }
                 }
                 if (map[c] >= 0) continue;
-                if (W == wg) { map[c] = c; used.Add(c); }
+                if (W == wg && !used.Contains(c)) { map[c] = c; used.Add(c); }
             }
 
             List<int> dataGi = new List<int>();
