@@ -162,8 +162,8 @@ namespace TelsaTro.AppCore {
                 }
                 // Row y values are relative to the ROI. This maps the user's original rectangle,
                 // before it was padded, into that space.
-                double yTop = (rectPt[1] - rp[1]) * D300;
-                double stripH = rectPt[3] * D300;
+                double yTop = (rectPt[1] - rp[1]) * D300 * ratio;
+                double stripH = rectPt[3] * D300 * ratio;
                 var rows = ClusterRows(ocr.ContainsKey("items") ? ocr["items"] as System.Collections.IEnumerable : null);
                 if (rows.Count == 0) { LastNoText = "无文字"; return ""; }
                 // Keeps only rows that sit inside the original rectangle, with 4 px of tolerance,
