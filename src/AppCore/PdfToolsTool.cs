@@ -120,7 +120,7 @@ namespace TelsaTro.AppCore {
             if (d == null || !d.ContainsKey(k) || d[k] == null) return def;
             // The value is parsed invariant-culture, so a "1.5" string reads the same on any
             // system locale.
-            double v; return double.TryParse(Convert.ToString(d[k]), NumberStyles.Float, CultureInfo.InvariantCulture, out v) ? v : def;
+            double v; return double.TryParse(Convert.ToString(d[k], CultureInfo.InvariantCulture), NumberStyles.Float, CultureInfo.InvariantCulture, out v) ? v : def;
         }
         public static int Int(System.Collections.Generic.Dictionary<string,object> d, string k, int def) {
             if (d == null || !d.ContainsKey(k) || d[k] == null) return def;
@@ -198,9 +198,11 @@ namespace TelsaTro.AppCore {
         private const string MutexName = "Global\\talrolor-pdftools-gate-v1";
         public static IDisposable Enter(int waitMs) {
             var m = new System.Threading.Mutex(false, MutexName);
-            // The wait is at least 1 s. An abandoned mutex (its owner died) throws here and ends
-            // in the failure path instead of being taken over.
-            try { if (m.WaitOne(Math.Max(1000, waitMs))) return new Holder(m); } catch { }
+            // The wait is at least 1 s. An abandoned mutex (its owner died) throws here but is
+            // then owned by this thread, so it is taken over.
+            try { if (m.WaitOne(Math.Max(1000, waitMs))) return new Holder(m); }
+            catch (System.Threading.AbandonedMutexException) { return new Holder(m); }
+            catch { }
             try { m.Close(); } catch { }
             return null;
         }
@@ -546,7 +548,7 @@ namespace TelsaTro.AppCore {
 
         private static double Num(System.Collections.Generic.Dictionary<string,object> d, string k) {
             if (d==null || !d.ContainsKey(k) || d[k]==null) return 0;
-            double v; return double.TryParse(Convert.ToString(d[k]), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out v) ? v : 0;
+            double v; return double.TryParse(Convert.ToString(d[k], System.Globalization.CultureInfo.InvariantCulture), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out v) ? v : 0;
         }
 
         public static bool AcceptCover(double cover, bool thinRoi) {
