@@ -284,13 +284,12 @@ namespace TelsaTro.AppCore
                     if (i == hi) continue;
                     if (LooksLikeHeaderRow(row)) continue;
                     int filled = 0; for (int j = 0; j < row.Length; j++) if ((row[j] ?? "").Trim().Length > 0) filled++;
-                    // A row with at most one filled cell becomes a note row holding only row[0],
-                    // placed in the 描述 column. If that single value sits in a later column, the
-                    // note is blank.
+                    // A row with at most one filled cell becomes a note row holding that cell,
+                    // placed in the 描述 column, whichever column the value came from.
                     if (filled <= 1)
                     {
                         // Status is left empty because raw rows have no Checks aligned with them.
-                        aoa.Add(new[] { r.Page.ToString(), label, "", row.Length > 0 ? (row[0] ?? "") : "", "", "", "", "" });
+                        aoa.Add(new[] { r.Page.ToString(), label, "", row.FirstOrDefault(x => (x ?? "").Trim().Length > 0) ?? "", "", "", "", "" });
                         continue;
                     }
                     var outRow = new[] { "", "", "", "", "" };

@@ -117,6 +117,8 @@ namespace TelsaTro.Tests
                 var aoa = RecogExport.BuildSingleAoa(t, 1, "PL-1");
                 Assert.Equal(true, RecogExport.ExportXlsx(env.PathOf("o.xlsx"), aoa, "识别")["ok"]);
                 Assert.Equal(aoa.Count, XlsxSimple.Read(env.PathOf("o.xlsx")).Count);
+                var noteRow = new PageOcrResult { Page = 2, Ok = true, RawRows = new List<string[]> { new[] { "", "", "注：材质见图纸" } } };
+                Assert.Equal("注：材质见图纸", RecogExport.BuildBatchAoa(new[] { noteRow }, null, true, null)[1][3]);
 
                 var slow = new RecognitionSession(new SlowOcr(), new Dictionary<string, object>());
                 var cts = new CancellationTokenSource();
