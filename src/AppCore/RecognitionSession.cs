@@ -177,9 +177,9 @@ namespace TelsaTro.AppCore
                         int ch = (i == n - 1) ? (rh - (n - 1) * chunkH) : chunkH;
                         List<string[]> part = null;
                         // Each chunk gets one retry after a 250 ms pause. If that also fails, the
-                        // chunk is dropped and the other chunks still count.
+                        // whole request fails.
                         try { part = RequestOne(pdfPath, pageOneBased, rx, cy, rw, ch, cuts); }
-                        catch { Thread.Sleep(250); try { part = RequestOne(pdfPath, pageOneBased, rx, cy, rw, ch, cuts); } catch { part = null; } }
+                        catch { Thread.Sleep(250); part = RequestOne(pdfPath, pageOneBased, rx, cy, rw, ch, cuts); }
                         if (part == null) continue;
                         anyOk = true;
                         // Only the first chunk decides the header. If its first row looks like a
@@ -196,8 +196,7 @@ namespace TelsaTro.AppCore
                             }
                         }
                     }
-                    // Throws only when every chunk failed. A partial success returns the rows that
-                    // were read.
+                    // Throws when no chunk succeeded.
                     if (!anyOk) throw new InvalidOperationException("识别分块全部失败" + (LastError != null ? "：" + LastError : ""));
                     return merged;
                 }
@@ -581,7 +580,7 @@ namespace TelsaTro.AppCore
                             // A reversed range is accepted. For example, "6-4" gives 4, 5, 6.
                             // Pages outside 1..total are dropped.
                             int lo0 = Math.Min(a, b), hi0 = Math.Max(a, b);
-                            for (int i = lo0; i <= hi0; i++) if (i >= 1 && i <= total) set.Add(i);
+                            for (long i = Math.Max(lo0, 1); i <= Math.Min(hi0, total); i++) set.Add((int)i);
                         }
                     }
                 }
