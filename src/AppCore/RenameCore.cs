@@ -156,7 +156,10 @@ namespace TelsaTro.AppCore
                         }
                         // Moves are never overwrites. An existing target skips that pair and
                         // records a failure for it.
-                        bool destExists = File.Exists(p.New) || Directory.Exists(p.New);
+                        // A change in letter case alone points at the source itself on a
+                        // case-insensitive file system, so it is not treated as an existing target.
+                        bool caseOnly = string.Equals(p.Old, p.New, StringComparison.OrdinalIgnoreCase);
+                        bool destExists = !caseOnly && (File.Exists(p.New) || Directory.Exists(p.New));
                         if (destExists)
                         {
                             results.Add(new Dictionary<string, object> { { "ok", false }, { "old", p.Old }, { "new", p.New }, { "error", "目标已存在" } });
@@ -164,7 +167,14 @@ namespace TelsaTro.AppCore
                         }
                         // Each pair runs on its own, and earlier successes are not rolled back
                         // when a later one fails.
-                        if (srcIsDir) Directory.Move(p.Old, p.New); else File.Move(p.Old, p.New);
+                        if (srcIsDir && caseOnly)
+                        {
+                            // Folders renamed by case only go through a temporary name first.
+                            string tmp = p.Old + "." + Guid.NewGuid().ToString("N");
+                            Directory.Move(p.Old, tmp);
+                            Directory.Move(tmp, p.New);
+                        }
+                        else if (srcIsDir) Directory.Move(p.Old, p.New); else File.Move(p.Old, p.New);
                         results.Add(new Dictionary<string, object> { { "ok", true }, { "old", p.Old }, { "new", p.New } });
                     }
                     catch (Exception ex)
