@@ -76,10 +76,8 @@ namespace TelsaTro.AppCore {
                         if (items != null && items.Length > 0) {
                             // 把大纲数组包成 {"items":[...]} 写到临时文件，交给 --set
                             string itjson = work + ".outline-items.json";
-                            // The items JSON is everything from the first '[' in the output on.
-                            // This relies on the outline array being the first bracket in the
-                            // output.
-                            File.WriteAllText(itjson, "{\"items\":" + od.Substring(od.IndexOf("[", StringComparison.Ordinal)) + "}", Encoding.UTF8);
+                            // The items JSON is the parsed outline array, serialized again.
+                            File.WriteAllText(itjson, "{\"items\":" + ser.Serialize(items) + "}", Encoding.UTF8);
                             string so;
                             bool osOk = Run(pdftools, "outline --set \"" + work + "\" --items \"" + itjson + "\"", 120000, out so);
                             // If outline restore fails, the work file is dropped and the original
