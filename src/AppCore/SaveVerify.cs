@@ -154,14 +154,15 @@ namespace TelsaTro.AppCore
                     // files, which are the oldest only within one source file name.
                     Array.Sort(files, StringComparer.OrdinalIgnoreCase);
                     var keep = new System.Collections.Generic.HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                    keep.Add(backup);
                     try
                     {
                         string pendingFile = Path.Combine(dir, "pending-journal.json");
                         if (File.Exists(pendingFile))
                         {
                             var ser = new System.Web.Script.Serialization.JavaScriptSerializer();
-                            // An unreadable pending file leaves the keep set empty, and the
-                            // pruning still runs.
+                            // An unreadable pending file leaves only the new backup in the keep
+                            // set, and the pruning still runs.
                             var o = (System.Collections.Generic.Dictionary<string, object>)ser.DeserializeObject(File.ReadAllText(pendingFile));
                             if (o != null)
                                 foreach (var kv in o)
@@ -171,7 +172,7 @@ namespace TelsaTro.AppCore
                     }
                     catch { }
 
-                    // Deletes all files except the last 10, but skips any referenced by pending.
+                    // Deletes all files except the last 10, but skips the new backup and any referenced by pending.
                     // For example, with 13 files and one of the first 3 kept, 12 remain.
                     for (int i = 0; i < files.Length - 10; i++)
                     {

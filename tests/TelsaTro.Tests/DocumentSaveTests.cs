@@ -169,6 +169,9 @@ namespace TelsaTro.Tests
                 env.Set("TALROLOR_UI_SETTINGS_DIR", env.Dir);
                 string pdf = env.PathOf("pg.pdf");
                 File.WriteAllText(pdf, "ORIGINAL");
+                // Ten backups of files whose names sort after this one: the new backup is kept all the same.
+                Directory.CreateDirectory(SaveJournal.Dir());
+                for (int i = 0; i < 10; i++) File.WriteAllText(Path.Combine(SaveJournal.Dir(), "zz-" + i + ".pdf"), "x");
                 string bak = SaveJournal.Backup(pdf);
                 PowerGuard.WritePending(pdf, bak);
                 Assert.Equal(bak, PowerGuard.FindPending(pdf));
