@@ -42,8 +42,8 @@ namespace TelsaTro.AppCore {
             if (o.KeepAll || headArr.Count == 0 || rowsArr.Count == 0) {
                 return new TietuSlimResult {
                     Head = headArr.ToList(),
-                    Rows = rowsArr.Select(r => r.ToList()).ToList(),
-                    WidthRows = src.Select(r => r.ToList()).ToList()
+                    Rows = rowsArr.Select(r => r == null ? null : r.ToList()).ToList(),
+                    WidthRows = src.Select(r => r == null ? null : r.ToList()).ToList()
                 };
             }
 
