@@ -114,7 +114,7 @@ namespace TelsaTro.AppCore
             if (std.IndexOf("国") >= 0 || std.IndexOf("GB", StringComparison.OrdinalIgnoreCase) >= 0)
             {
                 double mm;
-                if (!double.TryParse(Regex.Replace(r.WallText ?? "", @"[^\d.\-]", ""), NumberStyles.Float, CultureInfo.InvariantCulture, out mm)) throw new Exception("壁厚必须填大于 0 的毫米数");
+                if (!double.TryParse(Regex.Replace(r.WallText ?? "", @"[^\d.\-]", ""), NumberStyles.Float, CultureInfo.InvariantCulture, out mm) || mm <= 0) throw new Exception("壁厚必须填大于 0 的毫米数");
                 how = "国标 " + mm + "mm"; return mm;
             }
             if (std.IndexOf("美") >= 0 || std.IndexOf("SCH", StringComparison.OrdinalIgnoreCase) >= 0)
@@ -159,7 +159,7 @@ namespace TelsaTro.AppCore
         static double GrooveWidth(string g, double delta, GrooveSpec gp)
         {
             if (g == "I") return delta + 4.0;
-            if (g == "X") return 0.0;
+            if (g == "X") return gp.B + (delta - gp.P) * TanDeg(gp.A / 2.0);
             return gp.B + 2.0 * (delta - gp.P) * TanDeg(gp.A / 2.0);
         }
         /// <summary>

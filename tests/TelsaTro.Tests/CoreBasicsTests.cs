@@ -85,6 +85,9 @@ namespace TelsaTro.Tests
             Assert.Equal(0, r.E32);
             Assert.True(Math.Abs(r.E40 + r.W20 / 1.05 - r.W0 / 0.56 * 0.8) < 0.5);
             Assert.False(WeldMatCore.CalcOne(new WeldMatRow { Series = "A系列", Od = "219.1", WallStd = "美标", WallText = "Sch20", Material = "铸铁", Process = "SMAW" }).Ok);
+            // An X groove without a width takes one bevel's: 3 + (30 − 2)·tan 30° ≈ 19.166 mm.
+            Func<string, double> xW0 = c => WeldMatCore.CalcOne(new WeldMatRow { Series = "A系列", Od = "219.1", WallStd = "国标", WallText = "30", Material = "碳钢", Process = "SMAW", Groove = "X", C = c }).W0;
+            Assert.Equal(xW0("19.166"), xW0(""), 2);
             Assert.False(WeldMatCore.CalcOne(new WeldMatRow { Series = "B系列", Od = "219", WallStd = "美标", WallText = "Sch20", Material = "碳钢", Process = "SMAW" }).Ok);
 
             var data = WeldMatCore.DataSheet();
