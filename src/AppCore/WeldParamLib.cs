@@ -79,10 +79,11 @@ public static class WeldParamLib
         var keyToId = new Dictionary<string, string>();
         var used = new HashSet<string>();
         int counter = 0;
+        foreach (var e0 in annos ?? new List<AppAnno>()) if (e0 != null && !string.IsNullOrEmpty(e0.ParamId)) used.Add(e0.ParamId);
         Func<string> nextNewId = delegate {
             string id;
-            // Ids restart from WP0001 on each call and are unique only within this extraction;
-            // they are not checked against any existing library.
+            // Ids restart from WP0001 on each call and skip the ids the annotations already
+            // carry; they are not checked against any existing library.
             do { counter++; id = "WP" + counter.ToString().PadLeft(4, '0'); } while (used.Contains(id));
             used.Add(id);
             return id;
@@ -208,11 +209,16 @@ public static class ImportTableCore
         // Normalises CRLF and lone CR to LF so all three line-ending styles split the same way;
         // blank or whitespace-only lines are dropped.
         text = text.Replace("\r\n", "\n").Replace('\r', '\n');
+        string pending = null;
         foreach (var line in text.Split(new[] { '\n' }))
         {
-            if (line.Trim().Length == 0) continue;
-            rows.Add(ParseCsvLine(line));
+            string cur = pending == null ? line : pending + "\n" + line;
+            if (cur.Count(ch => ch == '"') % 2 == 1) { pending = cur; continue; }
+            pending = null;
+            if (cur.Trim().Length == 0) continue;
+            rows.Add(ParseCsvLine(cur));
         }
+        if (pending != null && pending.Trim().Length > 0) rows.Add(ParseCsvLine(pending));
         return rows;
     }
 

@@ -93,11 +93,15 @@ namespace TelsaTro.Tests
             Assert.Equal(new[] { "WP0001", "WP0002", "WP0001", null }, lifted.Select(a => a.ParamId));
             Assert.Equal("WP0001", WeldParamLib.MatchByLineNumber(groups, " P-303 ").Id);
             Assert.Null(WeldParamLib.MatchByLineNumber(groups, "P-999"));
+            WeldParamLib.ExtractLift(new List<AppAnno> { new AppAnno { Id = "5", ParamId = "WP0001" }, new AppAnno { Id = "6", LineNumber = "P-505" } }, out lifted, out groups);
+            Assert.Equal("WP0002", Assert.Single(groups).Id);
 
-            var csv = Encoding.GetEncoding(936).GetBytes("唯一码,编号,规格,备注,修改确认\nHK0001,\"A5,带逗号\",DN80,换管,是\n");
+            var csv = Encoding.GetEncoding(936).GetBytes("唯一码,编号,规格,备注,修改确认\nHK0001,\"A5,带逗号\",DN80,换管,是\nHK0002,7,DN50,\"两行\r\n备注\",是\n");
             var parsed = ImportTableCore.ParseCsv(csv);
             Assert.Equal("唯一码", parsed[0][0]);
             Assert.Equal("A5,带逗号", parsed[1][1]);
+            Assert.Equal(3, parsed.Count);
+            Assert.Equal("两行\n备注", parsed[2][3]);
 
             var sess = new AnnotationSession { PageCount = 2 };
             sess.Annos.Add(new AppAnno { Id = "W1", UniqueCode = "HK0001", Page = 1, Num = "1", Size = 32 });
