@@ -467,8 +467,13 @@ namespace TelsaTro.AppUi {
                     r = LicenseLink.HttpJson("https://open.bigmodel.cn", "/api/paas/v4/chat/completions", "POST", payload, 120000, new Dictionary<string, string> { { "Authorization", "Bearer " + key } });
                 } catch (Exception ex) { r = new Dictionary<string, object> { { "error", ex.Message } }; }
                 List<CellMark> parsed = LlmParseCorrections(r);
+                // A reply without a body failed before the server answered; one with a body failed
+                // when the server answered with another status than 200.
+                string err = r == null || !r.ContainsKey("raw") ? Convert.ToString(r != null && r.ContainsKey("error") ? r["error"] : "无应答")
+                    : (Convert.ToInt32(r["httpStatus"]) != 200 ? "HTTP " + r["httpStatus"] : null);
                 Dispatcher.BeginInvoke(new Action(delegate {
                     llmBusy = false; if (llmBtn != null) llmBtn.IsEnabled = true;
+                    if (err != null) { status.Text = "智能复核失败：" + err; return; }
                     // Each review replaces the previous marks and originals, so a revert after a
                     // new review only restores cells from that review.
                     llmMarks.Clear(); llmOriginals.Clear();
