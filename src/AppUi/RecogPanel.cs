@@ -322,14 +322,15 @@ namespace TelsaTro.AppUi
                     catch { pxW = qx1; pxH = qy1; }
                     double cgx = pxW / 2.0, cgy = pxH / 2.0;
                     // Undoes the display rotation about the page centre (cgx, cgy) so the box is
-                    // stored in the file's own axes. For 90, a display offset (rx, ry) maps back
+                    // stored in the file's own axes, whose centre is (cgy, cgx) for 90/270. For 90,
+                    // a display offset (rx, ry) maps back
                     // to (ry, -rx); 270 is the reverse; any other nonzero rotation is handled as
                     // 180, mirroring through the centre. Example: 180 on a 600×400 display maps
                     // (100,50) to (500,350).
                     Func<double, double, double[]> inv = (px, py) => {
                         double rx = px - cgx, ry = py - cgy;
-                        if (rotP == 90) return new double[] { cgx + ry, cgy - rx };
-                        if (rotP == 270) return new double[] { cgx - ry, cgy + rx };
+                        if (rotP == 90) return new double[] { cgy + ry, cgx - rx };
+                        if (rotP == 270) return new double[] { cgy - ry, cgx + rx };
                         return new double[] { 2 * cgx - px, 2 * cgy - py };
                     };
                     // Rotation can swap which corner is top-left, so both mapped corners are
