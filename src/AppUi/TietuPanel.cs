@@ -41,6 +41,7 @@ namespace TelsaTro.AppUi
         /// 批量贴图互斥：防止重入的导入与正在进行的批量交错。
         /// </summary>
         private bool batchRunning;
+        private bool batchAsync;
 
         public AnnotationSession Session { get { return view != null ? view.Session : null; } }
 
@@ -293,10 +294,9 @@ namespace TelsaTro.AppUi
             try { BatchPasteByPagesInner(aoa, headless); }
             finally
             {
-                // On the async path this flag is cleared as soon as the task is scheduled, not
-                // when it ends. The guard therefore only blocks reentry during the synchronous
-                // part of the call.
-                batchRunning = false;
+                // On the async path this flag stays set until the background batch ends, where
+                // FinishBatch or the exception handler clears it.
+                if (!batchAsync) batchRunning = false;
             }
         }
 
@@ -329,8 +329,9 @@ namespace TelsaTro.AppUi
             var pageList = groups.Keys.OrderBy(p => p).ToList();
             int removed = 0;
             // Re-importing a template replaces rather than stacks: every existing sticker on a
-            // page named in the template is removed before placement. These removals are not
-            // preceded by SnapshotBeforeMutation, unlike ClearStickers.
+            // page named in the template is removed before placement. These removals are
+            // preceded by SnapshotBeforeMutation, as in ClearStickers.
+            if (view.Session.Stickers.Any(z => z != null && pageList.Contains(z.Page))) view.Session.SnapshotBeforeMutation();
             foreach (var pg0 in pageList) removed += view.Session.Stickers.RemoveAll(z => z != null && z.Page == pg0);
             if (removed > 0) { try { SaveLog.Write(new System.Collections.Generic.Dictionary<string, object> { { "ev", "tietu-replace" }, { "removed", removed } }, null); } catch { } }
             var opts = new TietuOptions { PageCol = pageCol };
@@ -365,6 +366,7 @@ namespace TelsaTro.AppUi
             // switching tabs mid-batch cannot move later pages into a different document even
             // though the field may change.
             var svc = view;  // 捕获稳定引用，批量执行中切换标签不串文档
+            batchAsync = true;
             Task.Run(() =>
             {
                 try
@@ -424,6 +426,8 @@ namespace TelsaTro.AppUi
                     {
                         if (prog != null) { try { prog.Close(); } catch { } }
                         AutoSaveGate.Resume();  // 异常路径也要恢复自动存档
+                        batchAsync = false;
+                        batchRunning = false;
                         status.Text = "批量贴图失败：" + ex.Message;
                     }));
                 }
@@ -484,6 +488,8 @@ namespace TelsaTro.AppUi
                 // suppression set before the batch is always lifted exactly once, even when the
                 // summary step throws.
                 AutoSaveGate.Resume();
+                batchAsync = false;
+                batchRunning = false;
             }
         }
 
@@ -820,9 +826,9 @@ namespace TelsaTro.AppUi
                 double need150 = Math.Ceiling(totalW * targetDpi / 96.0);
                 double reqPx = Math.Ceiling(totalW * 2.0);
                 double targetPx = Math.Min(TIETU_PNG_CAP, Math.Max(need150, reqPx));
-                // The factor is clamped to 1..6. For wide tables the cap can make this drop to 1,
-                // and the clamps on pxW/pxH then crop rather than rescale the drawing.
-                double factor = Math.Max(1, Math.Min(6.0, targetPx / Math.Max(1.0, totalW)));
+                // The factor is clamped to 1..6, then lowered further so that neither side of the
+                // drawing exceeds the 4096 cap.
+                double factor = Math.Min(Math.Max(1, Math.Min(6.0, targetPx / Math.Max(1.0, totalW))), TIETU_PNG_CAP / Math.Max(1.0, Math.Max(totalW, finalH)));
                 int pxW = (int)Math.Ceiling(totalW * factor);
                 int pxH = (int)Math.Ceiling(finalH * factor);
                 if (pxW > TIETU_PNG_CAP) pxW = (int)TIETU_PNG_CAP;
