@@ -31,7 +31,7 @@ namespace TelsaTro
                 Environment.SetEnvironmentVariable("TALROLOR_UI_HEADLESS", "1");
                 w.OpenDocument(Path.GetFullPath(pdfPath));
                 PdfTabView view = w.ActiveView;
-                if (view == null) { L("CROPSIM FAIL：打开失败"); code = 1; w.Close(); return; }
+                if (view == null) { L("CROPSIM FAIL：打开失败"); code = 1; goto Done; }
                 L("CROPSIM 打开=" + view.Doc.Path + " pages=" + view.Doc.PageCount);
                 // 等渲染稳定（Annos 画布已有尺寸）
                 for (int i = 0; i < 40 && view.Annos.ActualWidth < 100; i++)
@@ -111,6 +111,7 @@ namespace TelsaTro
                 if (!ok) code = 1;
             }
             catch (Exception ex) { L("CROPSIM FAIL：异常 " + ex.Message); code = 1; }
+        Done:
             try { File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "cropsim.log"), log.ToString() + "EXIT code=" + code + "\n", new UTF8Encoding(false)); } catch { }
             try { w.Close(); } catch { }
             Application.Current.Shutdown(code);
