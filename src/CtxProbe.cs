@@ -28,7 +28,7 @@ namespace TelsaTro
                 Environment.SetEnvironmentVariable("TALROLOR_UI_HEADLESS", "1");
                 w.OpenDocument(Path.GetFullPath(pdfPath));
                 PdfTabView view = w.ActiveView;
-                if (view == null) { L("CTXPROBE FAIL：无活动视口（打开失败）LastOpenError=" + w.LastOpenError); code = 1; w.Close(); return; }
+                if (view == null) { L("CTXPROBE FAIL：无活动视口（打开失败）LastOpenError=" + w.LastOpenError); code = 1; w.Close(); goto Done; }
                 L("CTXPROBE 打开=" + view.Doc.Path + " pages=" + view.Doc.PageCount);
 
                 TabItem tab = null;
@@ -40,12 +40,12 @@ namespace TelsaTro
                     if (tc != null && tc.Items.Count > 0) tab = tc.Items[0] as TabItem;
                 }
                 catch { }
-                if (tab == null) { L("CTXPROBE FAIL：找不到标签"); code = 1; w.Close(); return; }
+                if (tab == null) { L("CTXPROBE FAIL：找不到标签"); code = 1; w.Close(); goto Done; }
 
                 // ① 菜单必须弹开
                 bool opened = w.ShowTabMenu(tab);
                 L("CTXPROBE 菜单弹开=" + opened);
-                if (!opened) { L("CTXPROBE FAIL：菜单未弹开"); code = 1; w.Close(); return; }
+                if (!opened) { L("CTXPROBE FAIL：菜单未弹开"); code = 1; w.Close(); goto Done; }
                 // The menu object is read back from the tab's Tag, which the code relies on
                 // ShowTabMenu having set.
                 var ctx = tab.Tag as ContextMenu;
@@ -55,7 +55,7 @@ namespace TelsaTro
                     ? System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.OfType<MenuItem>(ctx.Items),
                         m => (m.Header as string) == "打开文件所在位置")
                     : null;
-                if (folderItem == null) { L("CTXPROBE FAIL：菜单项缺失"); code = 1; w.Close(); return; }
+                if (folderItem == null) { L("CTXPROBE FAIL：菜单项缺失"); code = 1; w.Close(); goto Done; }
                 // The menu is closed before the click is raised. The click is then a plain routed
                 // Click event and does not depend on the popup still being open.
                 ctx.IsOpen = false;   // 先关菜单再点击
@@ -68,8 +68,9 @@ namespace TelsaTro
                 else L("CTXPROBE PASS：菜单弹出 + 菜单项点击有效");
             }
             catch (Exception ex) { L("CTXPROBE FAIL：异常 " + ex.Message); code = 1; }
-            // Unlike the other early exits, this runs after every path out of the try block. A
-            // failed write is ignored so the shutdown code still goes out.
+            // This runs after every path out of the try block. A failed write is ignored so the
+            // shutdown code still goes out.
+        Done:
             try { File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ctxprobe.log"), log.ToString() + "EXIT code=" + code + "\n", new UTF8Encoding(false)); } catch { }
             try { w.Close(); } catch { }
             Application.Current.Shutdown(code);
