@@ -31,16 +31,16 @@ public static class FloatDragProbe {
     try {
       Environment.SetEnvironmentVariable("TALROLOR_UI_HEADLESS","1");
       w.OpenDocument(Path.GetFullPath(pdfPath));
-      var v=w.ActiveView; if(v==null){L("FLOATDRAG FAIL：打开失败");code=1;w.Close();return;}
+      var v=w.ActiveView; if(v==null){L("FLOATDRAG FAIL：打开失败");code=1;w.Close();Application.Current.Shutdown(code);return;}
       // Waits up to 40 × 200 ms = 8 s for the annotation layer to be laid out wider than 100,
       // pumping Background priority so layout can run between sleeps.
       for(int i=0;i<40&&v.Annos.ActualWidth<100;i++){Dispatcher.CurrentDispatcher.Invoke(()=>{},DispatcherPriority.Background); System.Threading.Thread.Sleep(200);}
       Rp=w.RecogPanel; Rp.Attach(v);
       var ctm=w.GetType().GetMethod("ToggleOcrFloat",BindingFlags.NonPublic|BindingFlags.Instance);
-      if(ctm==null){L("FLOATDRAG FAIL：未找到 ToggleOcrFloat");code=1;w.Close();return;}
+      if(ctm==null){L("FLOATDRAG FAIL：未找到 ToggleOcrFloat");code=1;w.Close();Application.Current.Shutdown(code);return;}
       ctm.Invoke(w,null); GuiSmoke.PumpFor(TimeSpan.FromMilliseconds(600));
       Float=F(w,"recogFloat") as Border; Head=F(w,"recogHead") as Border;
-      if(Float==null||Head==null){L("FLOATDRAG FAIL：未取到 recogFloat/recogHead");code=1;w.Close();return;}
+      if(Float==null||Head==null){L("FLOATDRAG FAIL：未取到 recogFloat/recogHead");code=1;w.Close();Application.Current.Shutdown(code);return;}
       L("FLOATDRAG 面板已开 size="+Math.Round(Float.ActualWidth)+"x"+Math.Round(Float.ActualHeight)
         +" head="+Math.Round(Head.ActualWidth)+"x"+Math.Round(Head.ActualHeight)
         +" margin="+Float.Margin.Left+","+Float.Margin.Top);
