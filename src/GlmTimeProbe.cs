@@ -37,7 +37,7 @@ namespace TelsaTro
                 var v = w.ActiveView;
                 // Without an active view nothing below can get page geometry or a recognition
                 // panel, so the run stops here with code 1.
-                if (v == null) { L("GLMTIME FAIL：打开失败"); code = 1; w.Close(); return; }
+                if (v == null) { L("GLMTIME FAIL：打开失败"); code = 1; goto writeLog; }
                 // 打开的视图首密封是 450px 无效态：等 Annos 布局出有效宽度再取坐标（GuiSmoke.OpenFixture 同款）
                 for (int wGuard = 0; wGuard < 40 && v.Annos.ActualWidth < 100; wGuard++)
                 { Dispatcher.CurrentDispatcher.Invoke(new Action(() => { }), DispatcherPriority.Background); Thread.Sleep(200); }
@@ -338,7 +338,7 @@ namespace TelsaTro
                 // Values are fractions of page width and height, not percentages. Example: 0.5 on
                 // a 800 pt page gives 400.0 pt.
                 string[] rp = rectStr.Split(',');
-                if (rp.Length < 4) { L("GLMTIME FAIL：rect 格式应为 rx,ry,rw,rh"); code = 1; w.Close(); return; }
+                if (rp.Length < 4) { L("GLMTIME FAIL：rect 格式应为 rx,ry,rw,rh"); code = 1; goto writeLog; }
                 double rx = double.Parse(rp[0]), ry = double.Parse(rp[1]), rw = double.Parse(rp[2]), rh = double.Parse(rp[3]);
                 // Page numbers below 1 are raised to 1. A page beyond the count is passed straight
                 // to PageInfo.
@@ -373,12 +373,12 @@ namespace TelsaTro
                 // and excludes the pumping loop.
                 Action<TelsaTro.AppCore.GlmChainResult> doneCb = r => { swChain.Stop(); res = r; doneFlag = true; };
                 MethodInfo m = p.GetType().GetMethod("GlmRecognizeRectAsync", NP);
-                if (m == null) { L("GLMTIME FAIL：未找到 GlmRecognizeRectAsync"); code = 1; w.Close(); return; }
+                if (m == null) { L("GLMTIME FAIL：未找到 GlmRecognizeRectAsync"); code = 1; goto writeLog; }
                 m.Invoke(p, new object[] { page, rectPt, cutsPt, doneCb });
                 // 异步主线程投递（同 RunCompat 泵法）
                 var sw = Stopwatch.StartNew();
                 while (!doneFlag && sw.ElapsedMilliseconds < 150000) GuiSmoke.PumpFor(TimeSpan.FromMilliseconds(50));
-                if (!doneFlag) { L("GLMTIME FAIL：识别超时 150s"); code = 1; w.Close(); return; }
+                if (!doneFlag) { L("GLMTIME FAIL：识别超时 150s"); code = 1; goto writeLog; }
 
                 L("GLMTIME chainMs=" + swChain.ElapsedMilliseconds + " httpStatus=" + p.GlmChain.Client.LastHttpStatus + " route=" + (direct ? "direct" : "proxy"));
                 if (res == null) { L("GLMTIME FAIL：无结果"); code = 1; }
@@ -409,6 +409,7 @@ namespace TelsaTro
             catch (Exception ex) { L("GLMTIME FAIL：异常 " + ex.Message); code = 1; }
 
             // 落日志（chain-dump 目录：记 PASS·FAIL）
+            writeLog:
             try
             {
                 string dir = GlmChain.DumpDirOf();
