@@ -88,7 +88,11 @@ namespace TelsaTro.TalrolorClients
             catch { }
             // Once stdout ends, every caller still waiting is woken with null instead of sitting
             // until its timeout.
-            lock (pending) { foreach (var kv in pending) kv.Value.TrySetResult(null); pending.Clear(); }
+            lock (gate)
+            {
+                if (!ReferenceEquals(proc, owner)) return;
+                lock (pending) { foreach (var kv in pending) kv.Value.TrySetResult(null); pending.Clear(); }
+            }
         }
 
         private void StartIfNeeded()
@@ -111,6 +115,7 @@ namespace TelsaTro.TalrolorClients
                     StandardOutputEncoding = Encoding.UTF8
                 };
                 Process local = Process.Start(psi);
+                local.BeginErrorReadLine();
                 // Assigned inside the gate lock; the reader is bound to this instance so it never
                 // fails requests that belong to a later process.
                 proc = local;
