@@ -65,6 +65,7 @@ namespace TelsaTro.TalrolorClients
         {
             if (!proc.Running)
             {
+                lock (gate) { pathIds.Clear(); infoCache.Clear(); }
                 try { Start(); }
                 catch (Exception ex) { proc.SetLastError(ex.Message); return null; }
             }
