@@ -87,13 +87,13 @@ public static class PdfToolsCore {
         if (rs.Count == 0) rs.Add("");
         foreach (var one in rs) {
           if (string.IsNullOrEmpty(one)) continue;
-          var m = Regex.Match(one.Trim(), @"^(\d+)\s*-\s*(\d+)$");
+          var m = Regex.Match(one.Trim(), @"^([0-9]+)\s*-\s*([0-9]+)$");
           if (m.Success) {
             int from = int.Parse(m.Groups[1].Value), to = int.Parse(m.Groups[2].Value);
             // Ranges are checked here so a bad entry such as "5-3" or "0-2" is reported before the
             // tool is started.
             if (from < 1 || to < from) { r["error"] = "页码范围有误：" + one + "（起始页不能大于结束页）"; return r; }
-          } else if (!Regex.IsMatch(one.Trim(), @"^\d+$")) { r["error"] = "页码范围有误：" + one + "（格式应为 1-3 或 5）"; return r; }
+          } else if (!Regex.IsMatch(one.Trim(), @"^[0-9]+$")) { r["error"] = "页码范围有误：" + one + "（格式应为 1-3 或 5）"; return r; }
         }
         spec["ranges"] = rs;
       }
