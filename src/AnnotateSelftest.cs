@@ -990,6 +990,7 @@ namespace TelsaTro
                 };
                 using (var p = System.Diagnostics.Process.Start(psi))
                 {
+                    p.BeginErrorReadLine();
                     string o = p.StandardOutput.ReadToEnd();
                     if (!p.WaitForExit(120000)) { try { p.Kill(); } catch { } Ok(false, "TorvoFen.Tests.exe 超时"); return; }
                     bool pass = o.Contains("ALL PASS") && o.Contains("261");
@@ -1185,6 +1186,7 @@ namespace TelsaTro
                 psi.EnvironmentVariables["PYTHONIOENCODING"] = "utf-8";
                 using (var p = System.Diagnostics.Process.Start(psi))
                 {
+                    p.BeginErrorReadLine();
                     string o = p.StandardOutput.ReadToEnd();
                     if (!p.WaitForExit(60000)) { try { p.Kill(); } catch { } return "<timeout>"; }
                     if (p.ExitCode != 0) return "<exit " + p.ExitCode + ">";

@@ -236,6 +236,7 @@ namespace TelsaTro {
                     RedirectStandardOutput = true, RedirectStandardError = true, StandardOutputEncoding = Encoding.UTF8
                 };
                 using (var p = Process.Start(psi)) {
+                    p.BeginErrorReadLine();
                     string outText = p.StandardOutput.ReadToEnd();
                     if (!p.WaitForExit(120000)) { try { p.Kill(); } catch { } return null; }
                     return (Dictionary<string, object>)json.DeserializeObject(outText.Trim());
@@ -291,6 +292,7 @@ namespace TelsaTro {
                 };
                 using (var p = Process.Start(psi)) {
                     if (p == null) return "spawn-null";
+                    p.BeginErrorReadLine();
                     p.StandardInput.WriteLine("{\"req\":1,\"cmd\":\"ping\"}");
                     p.StandardInput.Flush();
                     var ta = Task.Run(() => p.StandardOutput.ReadLine());

@@ -660,6 +660,7 @@ namespace TelsaTro
                 };
                 using (Process p = Process.Start(psi))
                 {
+                    p.BeginErrorReadLine();
                     string output = p.StandardOutput.ReadToEnd();
                     if (!p.WaitForExit(120000)) { try { p.Kill(); } catch { } Ok(false, "TorvoFen.Tests.exe 超时未退出"); return; }
                     bool allPass = output.Contains("ALL PASS") && output.Contains("261");
@@ -803,6 +804,7 @@ namespace TelsaTro
                 psi.EnvironmentVariables["TALROLOR_GUISMOKE_DIR"] = VerifyDir;
                 using (Process p = Process.Start(psi))
                 {
+                    p.BeginOutputReadLine(); p.BeginErrorReadLine();
                     if (!p.WaitForExit(180000))
                     {
                         try { p.Kill(); } catch { }
@@ -887,6 +889,7 @@ namespace TelsaTro
                 psi.EnvironmentVariables["PYTHONIOENCODING"] = "utf-8";
                 using (Process p = Process.Start(psi))
                 {
+                    p.BeginErrorReadLine();
                     string output = p.StandardOutput.ReadToEnd();
                     if (!p.WaitForExit(60000)) { try { p.Kill(); } catch { } return "<timeout>"; }
                     if (p.ExitCode != 0) return "<exit " + p.ExitCode + ">";

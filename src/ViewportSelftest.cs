@@ -305,6 +305,7 @@ namespace TelsaTro {
                     WorkingDirectory = Path.GetDirectoryName(exe)
                 };
                 using (Process p = Process.Start(psi)) {
+                    p.BeginErrorReadLine();
                     string o = p.StandardOutput.ReadToEnd();
                     if (!p.WaitForExit(120000)) { try { p.Kill(); } catch { } Ok(false, "TorvoFen.Tests.exe 超时"); return; }
                     bool pass = o.Contains("ALL PASS") && o.Contains("261");
@@ -373,6 +374,7 @@ namespace TelsaTro {
                     StandardOutputEncoding = System.Text.Encoding.UTF8
                 };
                 using (Process p = Process.Start(psi)) {
+                    p.BeginErrorReadLine();
                     string o = p.StandardOutput.ReadToEnd();
                     if (!p.WaitForExit(120000)) { try { p.Kill(); } catch { } res["error"] = "pdftools 超时"; return res; }
                     res["exit"] = p.ExitCode;

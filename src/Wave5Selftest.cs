@@ -282,6 +282,7 @@ namespace TelsaTro
                 string stdout = ""; int code = -1;
                 using (Process p = Process.Start(psi))
                 {
+                    p.BeginErrorReadLine();
                     stdout = p.StandardOutput.ReadToEnd();
                     p.WaitForExit(60000);
                     code = p.ExitCode;
@@ -623,6 +624,7 @@ namespace TelsaTro
                 ProcessStartInfo psi = new ProcessStartInfo(exe) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true, StandardOutputEncoding = Encoding.UTF8, WorkingDirectory = Path.GetDirectoryName(exe) };
                 using (Process p = Process.Start(psi))
                 {
+                    p.BeginErrorReadLine();
                     string stdout = p.StandardOutput.ReadToEnd();
                     if (!p.WaitForExit(120000)) { try { p.Kill(); } catch {} Ok(false, "TorvoFen.Tests 120s 超时"); return; }
                     bool good = stdout.Contains("ALL PASS") && stdout.Contains("261");
@@ -741,6 +743,7 @@ namespace TelsaTro
                     string themeOut = ""; int themeCode = -1;
                     using (Process p = Process.Start(psi))
                     {
+                        p.BeginErrorReadLine();
                         themeOut = p.StandardOutput.ReadToEnd();
                         p.WaitForExit(60000);
                         themeCode = p.ExitCode;
@@ -821,6 +824,7 @@ namespace TelsaTro
                 try { File.Delete(Path.Combine(VerifyDir, "settings", "ui-settings.json")); } catch {}
                 using (Process p = Process.Start(psi))
                 {
+                    p.BeginOutputReadLine(); p.BeginErrorReadLine();
                     if (!p.WaitForExit(240000)) { try { p.Kill(); } catch {} Ok(false, "--guismoke 子进程 240s 超时被杀"); L("  真 GUI --guismoke FAIL"); return; }
                     string log = Path.Combine(Path.GetDirectoryName(exe), "guismoke.log");
                     string txt = File.Exists(log) ? File.ReadAllText(log, Encoding.UTF8) : "";

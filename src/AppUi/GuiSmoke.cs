@@ -345,6 +345,7 @@ namespace TelsaTro.AppUi
                                 psi.EnvironmentVariables["TALROLOR_UI_SETTINGS_DIR"] = d1dir;
                                 using (var p = System.Diagnostics.Process.Start(psi))
                                 {
+                                    p.BeginErrorReadLine();
                                     d1swap = p.StandardOutput.ReadToEnd();
                                     // Output is read to the end before WaitForExit, so a child
                                     // filling the redirected pipe cannot block. If the child has
