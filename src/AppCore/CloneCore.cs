@@ -97,11 +97,11 @@ namespace TelsaTro.AppCore
             var seen = new HashSet<int>();
             foreach (string t in tokens)
             {
-                var mRange = Regex.Match(t, @"^(\d+)-(\d+)$");
+                var mRange = Regex.Match(t, @"^([0-9]+)-([0-9]+)$");
                 // "n-" is an open range that runs up to max, e.g. "7-" with max 9 gives 7, 8 and
                 // 9.
-                var mOpen = Regex.Match(t, @"^(\d+)-$");
-                var mOne = Regex.Match(t, @"^(\d+)$");
+                var mOpen = Regex.Match(t, @"^([0-9]+)-$");
+                var mOne = Regex.Match(t, @"^([0-9]+)$");
                 int from, to;
                 // Digit runs too long for an int make int.Parse throw instead of returning an
                 // error entry.

@@ -304,7 +304,7 @@ namespace TelsaTro.AppCore {
             foreach (string t in segs) {
                 // Numbers are limited to 6 digits, so int.Parse cannot overflow and a range
                 // expands to at most about a million pages.
-                var m = System.Text.RegularExpressions.Regex.Match(t, @"^(\d{1,6})\s*[-~～]\s*(\d{1,6})$");
+                var m = System.Text.RegularExpressions.Regex.Match(t, @"^([0-9]{1,6})\s*[-~～]\s*([0-9]{1,6})$");
                 if (m.Success) {
                     int x = int.Parse(m.Groups[1].Value), y = int.Parse(m.Groups[2].Value);
                     // Reversed ranges are accepted: "5-3" gives 3,4,5.
@@ -312,7 +312,7 @@ namespace TelsaTro.AppCore {
                     for (int i=x;i<=y;i++) add(i);
                     continue;
                 }
-                m = System.Text.RegularExpressions.Regex.Match(t, @"^\d{1,6}$");
+                m = System.Text.RegularExpressions.Regex.Match(t, @"^[0-9]{1,6}$");
                 if (m.Success) { add(int.Parse(m.Value)); continue; }
 
                 // One segment that cannot be parsed fails the whole input, rather than skipping

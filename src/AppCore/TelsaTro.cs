@@ -227,7 +227,7 @@ public static class PdfToolsCore {
     // Parts may be separated by ASCII or full-width commas, semicolons or spaces. "1-3，5" gives
     // [1,2,3,5].
     foreach (var part in r.Split(new[] { ',', '，', ';', ' ' }, StringSplitOptions.RemoveEmptyEntries)) {
-      var m = Regex.Match(part.Trim(), @"^(\d+)\s*-\s*(\d+)$");
+      var m = Regex.Match(part.Trim(), @"^([0-9]+)\s*-\s*([0-9]+)$");
       if (m.Success) {
         int a = int.Parse(m.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture),
             b = int.Parse(m.Groups[2].Value, System.Globalization.CultureInfo.InvariantCulture);
