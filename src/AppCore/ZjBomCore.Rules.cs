@@ -6,7 +6,7 @@ using System.Linq;
 namespace TelsaTro.AppCore
 {
     /// <summary>
-    /// Row types of the HG/T 21629 tables in ZjBomCore.2.cs, and the rules that turn a support
+    /// Row types of the HG/T 21629 tables in ZjBomCore.Tables.cs, and the rules that turn a support
     /// model code (family, then dash-separated parameters, e.g. G13-4-C-1880-509) into its bill of
     /// materials. Each component carries its usage for one support (metres of a section, pieces,
     /// sets) and, where the tables give it, the weight of that usage. A family the tables don't
