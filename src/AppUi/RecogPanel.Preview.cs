@@ -31,9 +31,9 @@ public sealed partial class RecogPanel : DockPanel {
     /// </summary>
     public static double GripResizeW(double w0, double dw, double hostW) { return Math.Max(300, Math.Min(w0 + dw, Math.Max(300, hostW - 8))); }
     /// <summary>
-    /// Keeps the right edge fixed while the left grip is dragged, with the right edge capped at
-    /// hostW - 8. The width is only applied when it stays at or above 300; below that the old left
-    /// is returned unchanged. Example: left0=100, w0=400, dw=50, hostW=520 gives nw=450 and
+    /// The left edge for a drag of the bottom-right grip: it stays put unless the widened panel's
+    /// right edge would pass hostW - 8, in which case the panel moves left by the excess. Below a
+    /// width of 300 the old left is returned unchanged. Example: left0=100, w0=400, dw=50, hostW=520 gives nw=450 and
     /// right=min(550, 512)=512, so the new left is 62.
     /// </summary>
     public static double GripResizeLeft(double left0, double w0, double dw, double hostW) { double nw = w0 + dw; if (nw < 300) return left0; double right = Math.Min(left0 + w0 + dw, hostW - 8); return Math.Max(0, right - nw); }
