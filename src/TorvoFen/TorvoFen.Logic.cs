@@ -141,8 +141,9 @@ namespace TorvoFen
             WeldSettings s = o.Settings;
             Weld t = o.Template;
             var w = new Weld();
-            // The generated id combines UTC ticks with a random fraction. The "R" format keeps the
-            // full double precision in the text.
+            // The generated id is UTC ticks plus a random fraction, written as a double in "R"
+            // format. At tick magnitude a double steps by 128, so the fraction is lost and ids made
+            // within about 13 µs match; AnnotationSession.AddWeld suffixes an id already taken.
             w.Id = o.Id != null ? o.Id : (DateTime.UtcNow.Ticks + new Random().NextDouble()).ToString("R");
             w.UniqueCode = o.UniqueCode != null ? o.UniqueCode : GenerateUniqueCode(o.Annotations);
             w.Page = o.Page;
