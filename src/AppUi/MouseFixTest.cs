@@ -59,14 +59,14 @@ namespace TelsaTro.AppUi
                     + " zoom=" + v.Doc.View.Zoom);
                 if (v.Doc.Backend != "real") { Console.WriteLine("MOUSEFIX SKIP：非真内核（本回归要求真内核）"); System.Windows.Application.Current.Shutdown(0); return; }
                 // BeginInvoke queues the test behind the dispatcher work that OpenDocument
-                // started, so Run returns first. Shutdown always runs after Run2, even when it
+                // started, so Run returns first. Shutdown always runs after RunOnOpenedDocument, even when it
                 // throws, so the process exit code reflects failures.
                 w.Dispatcher.BeginInvoke(new Action(() =>
                 {
                     // Ok writes to Run's locals code, pass and fail through its closure, and the
-                    // refs alias those same locals. So the counts Run2 prints and the code passed
-                    // to Shutdown include every assertion made inside Run2.
-                    try { Run2(w, v, pdfPath, Ok, ref code, ref pass, ref fail, logPath); }
+                    // refs alias those same locals. So the counts RunOnOpenedDocument prints and the code passed
+                    // to Shutdown include every assertion made inside RunOnOpenedDocument.
+                    try { RunOnOpenedDocument(w, v, pdfPath, Ok, ref code, ref pass, ref fail, logPath); }
                     catch (Exception ex) { Console.WriteLine("MOUSEFIX EX：" + ex.Message + " @" + ex.StackTrace); code = 1; }
                     System.Windows.Application.Current.Shutdown(code);
                 }));
@@ -78,7 +78,7 @@ namespace TelsaTro.AppUi
             }
         }
 
-        private static void Run2(MainWindow w, PdfTabView v, string pdfPath, Action<bool, string> Ok,
+        private static void RunOnOpenedDocument(MainWindow w, PdfTabView v, string pdfPath, Action<bool, string> Ok,
             ref int code, ref int pass, ref int fail, string logPath)
         {
             var scroll = (ScrollViewer)F(v, "scroll").GetValue(v);
