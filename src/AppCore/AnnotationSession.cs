@@ -742,7 +742,7 @@ namespace TelsaTro.AppCore
             // Sticker ids come from a per-instance counter that is not rebuilt from loaded
             // stickers; ids already present in Stickers are skipped.
             string sid;
-            do { sid = "STK" + (++stickerSeq); } while (Stickers.Any(x => x != null && x.Id == sid));
+            do { sid = "STK" + (++stickerSeq); } while (Stickers.Any(st => st != null && st.Id == sid));
             var s = new Sticker { Id = sid, Page = page, X = Math.Round(x, 2), Y = Math.Round(y, 2), W = Math.Round(w, 2), H = Math.Round(h, 2), Img = img };
             Stickers.Add(s);
             // A sticker added without an image does not mark its page.
