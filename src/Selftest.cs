@@ -82,7 +82,7 @@ namespace TelsaTro
                 SelftestConsole.SaveLog(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "selftest.log"));
                 return fails == 0 ? 0 : 1;
             }
-            // TALROLOR_ONLY_LICENSE=1 → 仅授权码 DPAPI 加密测试（提交 22。verify 侧 — 签名/到期/三端试用）。
+            // TALROLOR_ONLY_LICENSE=1 → 仅授权码 DPAPI 加密测试（verify 侧 — 签名/到期/三端试用）。
             if (Environment.GetEnvironmentVariable("TALROLOR_ONLY_LICENSE") == "1")
             {
                 LicenseCheck();
@@ -91,7 +91,7 @@ namespace TelsaTro
                 SelftestConsole.SaveLog(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "selftest.log"));
                 return fails == 0 ? 0 : 1;
             }
-            // TALROLOR_ONLY_MULTIFILE=1 → 仅多图檐口归属 向后兼容+一致性 自检（提交 17）。
+            // TALROLOR_ONLY_MULTIFILE=1 → 仅多图檐口归属 向后兼容+一致性 自检。
             if (Environment.GetEnvironmentVariable("TALROLOR_ONLY_MULTIFILE") == "1")
             {
                 MultiFileCheck();
@@ -100,7 +100,7 @@ namespace TelsaTro
                 SelftestConsole.SaveLog(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "selftest.log"));
                 return fails == 0 ? 0 : 1;
             }
-            // TALROLOR_ONLY_SHELLB=1 → 仅 外壳净化 向后兼容自检（提交 19）。
+            // TALROLOR_ONLY_SHELLB=1 → 仅 外壳净化 向后兼容自检。
             if (Environment.GetEnvironmentVariable("TALROLOR_ONLY_SHELLB") == "1")
             {
                 ShellRetireBCheck();
@@ -109,7 +109,7 @@ namespace TelsaTro
                 SelftestConsole.SaveLog(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "selftest.log"));
                 return fails == 0 ? 0 : 1;
             }
-            // TALROLOR_ONLY_SHIYAREPORT=1 → 仅 源 PDF 食雅工作报告 向后兼容自检（提交 20）。
+            // TALROLOR_ONLY_SHIYAREPORT=1 → 仅 源 PDF 食雅工作报告 向后兼容自检。
             if (Environment.GetEnvironmentVariable("TALROLOR_ONLY_SHIYAREPORT") == "1")
             {
                 GarmetecReportCheck();
@@ -118,7 +118,7 @@ namespace TelsaTro
                 SelftestConsole.SaveLog(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "selftest.log"));
                 return fails == 0 ? 0 : 1;
             }
-            // TALROLOR_ONLY_CACHECLEAN=1 → 仅 清除缓存 自检（提交 18）。
+            // TALROLOR_ONLY_CACHECLEAN=1 → 仅 清除缓存 自检。
             if (Environment.GetEnvironmentVariable("TALROLOR_ONLY_CACHECLEAN") == "1")
             {
                 CacheCleanCheck();
@@ -127,7 +127,7 @@ namespace TelsaTro
                 SelftestConsole.SaveLog(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "selftest.log"));
                 return fails == 0 ? 0 : 1;
             }
-            // TALROLOR_ONLY_GLMCHAIN=1 → 仅 GLM 链路 自检（提交 23；纯规则层，不联网）。
+            // TALROLOR_ONLY_GLMCHAIN=1 → 仅 GLM 链路 自检（纯规则层，不联网）。
             if (Environment.GetEnvironmentVariable("TALROLOR_ONLY_GLMCHAIN") == "1")
             {
                 GlmChainCheck();
@@ -136,7 +136,7 @@ namespace TelsaTro
                 SelftestConsole.SaveLog(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "selftest.log"));
                 return fails == 0 ? 0 : 1;
             }
-            // TALROLOR_ONLY_OFFLINEMSG=1 → 仅 离线识别 无声失败 修复自检（提交 24）。
+            // TALROLOR_ONLY_OFFLINEMSG=1 → 仅 离线识别 无声失败 修复自检。
             if (Environment.GetEnvironmentVariable("TALROLOR_ONLY_OFFLINEMSG") == "1")
             {
                 OfflineMsgCheck();
@@ -145,7 +145,7 @@ namespace TelsaTro
                 SelftestConsole.SaveLog(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "selftest.log"));
                 return fails == 0 ? 0 : 1;
             }
-            // TALROLOR_ONLY_DUPIDX=1 → 仅 批注列表 重复 № 原地提示 自检（提交 25）。
+            // TALROLOR_ONLY_DUPIDX=1 → 仅 批注列表 重复 № 原地提示 自检。
             if (Environment.GetEnvironmentVariable("TALROLOR_ONLY_DUPIDX") == "1")
             {
                 DupIdxCheck();
@@ -154,7 +154,7 @@ namespace TelsaTro
                 SelftestConsole.SaveLog(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "selftest.log"));
                 return fails == 0 ? 0 : 1;
             }
-            // TALROLOR_ONLY_AUTOSAVE=1 → 仅 自动保存 增量+强制立即(关窗/退出/换文档) 自检（提交 26）。
+            // TALROLOR_ONLY_AUTOSAVE=1 → 仅 自动保存 增量+强制立即(关窗/退出/换文档) 自检。
             if (Environment.GetEnvironmentVariable("TALROLOR_ONLY_AUTOSAVE") == "1")
             {
                 AutoSaveCheck();
@@ -163,7 +163,7 @@ namespace TelsaTro
                 SelftestConsole.SaveLog(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "selftest.log"));
                 return fails == 0 ? 0 : 1;
             }
-            // TALROLOR_ONLY_DELTAALWAYS=1 → 仅 自动保存增量+每次强制 自检（问题2；提交 26）。
+            // TALROLOR_ONLY_DELTAALWAYS=1 → 仅 自动保存增量+每次强制 自检。
             if (Environment.GetEnvironmentVariable("TALROLOR_ONLY_DELTAALWAYS") == "1")
             {
                 DeltaAlwaysCheck();
@@ -480,7 +480,7 @@ namespace TelsaTro
             if (!ok) fails++;
         }
 
-        // 提交 22：授权码 DPAPI 加密 verify 测试（TALROLOR_ONLY_LICENSE=1）。
+        // 授权码 DPAPI 加密 verify 测试（TALROLOR_ONLY_LICENSE=1）。
         static void LicenseCheck()
         {
             string dir = null;
@@ -497,7 +497,7 @@ namespace TelsaTro
             if (!ok) fails++;
         }
 
-        // 提交 17（一并，低风险）：多图檐口归属 向后兼容+一致性（TALROLOR_ONLY_MULTIFILE=1）。
+        // 多图檐口归属 向后兼容+一致性（TALROLOR_ONLY_MULTIFILE=1）。
         static void MultiFileCheck()
         {
             string dir = null;
@@ -514,7 +514,7 @@ namespace TelsaTro
             if (!ok) fails++;
         }
 
-        // 提交 19：过账后目录外壳归档(Shell) 向后兼容（TALROLOR_ONLY_SHELLB=1；旧 Retire 路径兼容）。
+        // 过账后目录外壳归档(Shell) 向后兼容（TALROLOR_ONLY_SHELLB=1；旧 Retire 路径兼容）。
         static void ShellRetireBCheck()
         {
             string dir = null;
@@ -530,7 +530,7 @@ namespace TelsaTro
             if (!ok) fails++;
         }
 
-        // 提交 20：源 PDF 同级食雅工作报告 落档 向后兼容（TALROLOR_ONLY_SHIYAREPORT=1）。
+        // 源 PDF 同级食雅工作报告 落档 向后兼容（TALROLOR_ONLY_SHIYAREPORT=1）。
         static void GarmetecReportCheck()
         {
             string dir = null;
@@ -546,7 +546,7 @@ namespace TelsaTro
             if (!ok) fails++;
         }
 
-        // 提交 18：GLM 残留代码清除 → 一键清除缓存按钮 + 清除路径 规则层(TALROLOR_ONLY_CACHECLEAN=1)。
+        // GLM 残留代码清除 → 一键清除缓存按钮 + 清除路径 规则层(TALROLOR_ONLY_CACHECLEAN=1)。
         static void CacheCleanCheck()
         {
             string dir = null;
@@ -563,7 +563,7 @@ namespace TelsaTro
             if (!ok) fails++;
         }
 
-        // 提交 23：GLM 链路 Anthropic+失败判定 规则层（TALROLOR_ONLY_GLMCHAIN=1；不联网）。
+        // GLM 链路 Anthropic+失败判定 规则层（TALROLOR_ONLY_GLMCHAIN=1；不联网）。
         static void GlmChainCheck()
         {
             string dir = null;
@@ -615,7 +615,7 @@ namespace TelsaTro
             if (!ok) fails++;
         }
 
-        // 提交 24：离线识别 无声失败 修复（离线 zxing 识别链路规则自检 + 盲扫共源守卫；
+        // 离线识别 无声失败 修复（离线 zxing 识别链路规则自检 + 盲扫共源守卫；
         // TALROLOR_ONLY_OFFLINEMSG=1；规则层不依赖 Python）。
         static void OfflineMsgCheck()
         {
@@ -623,7 +623,7 @@ namespace TelsaTro
             if (!ok) fails++;
         }
 
-        // 提交 25：批注列表 重复 № 原地提示（AnnotationDupIdx 规则 + 渲染分支共源守卫；
+        // 批注列表 重复 № 原地提示（AnnotationDupIdx 规则 + 渲染分支共源守卫；
         // TALROLOR_ONLY_DUPIDX=1）。
         static void DupIdxCheck()
         {
@@ -641,7 +641,7 @@ namespace TelsaTro
             if (!ok) fails++;
         }
 
-        // 提交 26：自动保存修空写 + 切文档自动保存 + 退出强制立即（规则层 共源守卫；TALROLOR_ONLY_AUTOSAVE=1）。
+        // 自动保存修空写 + 切文档自动保存 + 退出强制立即（规则层 共源守卫；TALROLOR_ONLY_AUTOSAVE=1）。
         static void AutoSaveCheck()
         {
             string dir = null;
@@ -658,7 +658,7 @@ namespace TelsaTro
             if (!ok) fails++;
         }
 
-        // 提交 26 / 问题2：自动保存增量本体 + 每次强制立即 规则层（TALROLOR_ONLY_DELTAALWAYS=1）。
+        // 自动保存增量本体 + 每次强制立即 规则层（TALROLOR_ONLY_DELTAALWAYS=1）。
         static void DeltaAlwaysCheck()
         {
             string dir = null;
