@@ -28,7 +28,7 @@ namespace TelsaTro
                 Environment.SetEnvironmentVariable("TALROLOR_UI_HEADLESS", "1");
                 w.OpenDocument(Path.GetFullPath(pdfPath));
                 PdfTabView view = w.ActiveView;
-                if (view == null) { L("CTXPROBE FAIL：无活动视口（打开失败）LastOpenError=" + w.LastOpenError); code = 1; w.Close(); goto Done; }
+                if (view == null) { L("CTXPROBE FAIL：无活动视口（打开失败）LastOpenError=" + w.LastOpenError); code = 1; goto Done; }
                 L("CTXPROBE 打开=" + view.Doc.Path + " pages=" + view.Doc.PageCount);
 
                 TabItem tab = null;
@@ -40,12 +40,12 @@ namespace TelsaTro
                     if (tc != null && tc.Items.Count > 0) tab = tc.Items[0] as TabItem;
                 }
                 catch { }
-                if (tab == null) { L("CTXPROBE FAIL：找不到标签"); code = 1; w.Close(); goto Done; }
+                if (tab == null) { L("CTXPROBE FAIL：找不到标签"); code = 1; goto Done; }
 
                 // ① 菜单必须弹开
                 bool opened = w.ShowTabMenu(tab);
                 L("CTXPROBE 菜单弹开=" + opened);
-                if (!opened) { L("CTXPROBE FAIL：菜单未弹开"); code = 1; w.Close(); goto Done; }
+                if (!opened) { L("CTXPROBE FAIL：菜单未弹开"); code = 1; goto Done; }
                 // The menu object is read back from the tab's Tag, which the code relies on
                 // ShowTabMenu having set.
                 var ctx = tab.Tag as ContextMenu;
@@ -55,7 +55,7 @@ namespace TelsaTro
                     ? System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.OfType<MenuItem>(ctx.Items),
                         m => (m.Header as string) == "打开文件所在位置")
                     : null;
-                if (folderItem == null) { L("CTXPROBE FAIL：菜单项缺失"); code = 1; w.Close(); goto Done; }
+                if (folderItem == null) { L("CTXPROBE FAIL：菜单项缺失"); code = 1; goto Done; }
                 // The menu is closed before the click is raised. The click is then a plain routed
                 // Click event and does not depend on the popup still being open.
                 ctx.IsOpen = false;   // 先关菜单再点击
