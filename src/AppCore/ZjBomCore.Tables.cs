@@ -174,7 +174,7 @@ namespace TelsaTro.AppCore
         public static readonly Dictionary<string, E6Item> E6Table = new Dictionary<string, E6Item>
         {
             { "A", new E6Item{ Name="构件A",Spec="50x50x10",   Mat="Q235B",Qty=2d,Weight=0.39, Formula="2x50x50x10x7.85=0.39kg"  } },
-            { "B", new E6Item{ Name="构件A",Spec="H100x100x6x8",Mat="Q235B",Qty=2d,Weight=0.84, Formula="2x50/1000x16.9=0.84kg"      } },
+            { "B", new E6Item{ Name="构件A",Spec="H100x100x6x8",Mat="Q235B",Qty=2d,Weight=1.69, Formula="2x50/1000x16.9=1.69kg"      } },
             { "C", new E6Item{ Name="构件A",Spec="[14a",       Mat="Q235B",Qty=2d,Weight=2.17, Formula="2x75/1000x14.5=2.17kg"       } },
             { "D", new E6Item{ Name="构件A",Spec="H150x150x7x10",Mat="Q235B",Qty=2d,Weight=6.22,Formula="2x100/1000x31.1=6.22kg"       } }
         };

@@ -74,6 +74,7 @@ namespace TelsaTro.Tests
             Assert.Equal(0.5 * 10, w("E1-C-500", "[10"), 2);
             Assert.Equal(100 * 80 * 2 * 7.85e-6, w("E1-C-500", "100x80x2"), 3);
             Assert.Equal(2 * 0.075 * 14.5, w("E2-C", "[14a"), 3);   // two stops, as E6 counts them (2x75/1000x14.5)
+            Assert.Equal(2 * 0.05 * 16.9, w("E6-B", "H100x100x6x8"), 2);
             Assert.Empty(ZjBomCore.ComponentsFor("E1-C").Components);
             Assert.Equal(1.2 * 5.23, w("R1-80-1200", "57x4"), 2);
             Assert.Equal("Q235B", ZjBomCore.ComponentsFor("A18-A1-1000").Components.Single().Mat);
