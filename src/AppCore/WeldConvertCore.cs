@@ -41,8 +41,8 @@ namespace TelsaTro.AppCore
         /// <summary>
         /// Builds an index from object key (num*1000+gen) to the offset of the "N G obj" header.
         /// The header must stand alone on its line, with only digits and spaces before " obj". The
-        /// first occurrence of a key wins, so later incremental-update copies are not indexed and
-        /// ObjOf's fallback also finds the first one.
+        /// last occurrence of a key wins, so an object redefined by an incremental update is read
+        /// from its newest copy.
         /// </summary>
         private static void BuildObjIndex(string B)
         {
@@ -68,7 +68,7 @@ namespace TelsaTro.AppCore
                         // Example: object 12 gen 0 gives key 12000, and gen 1 gives 12001.
                         // Generations of 1000 or more would collide with the next object number.
                         long key = num * 1000L + gen;
-                        if (!idx.ContainsKey(key)) idx[key] = ds;
+                        idx[key] = ds;
                     }
                 }
                 // The search advances past " obj" so the same header is never matched twice.
@@ -1085,9 +1085,9 @@ namespace TelsaTro.AppCore
                     bool inside = (tRect[0] + tRect[2]) / 2 >= cRect[0] - 2 && (tRect[0] + tRect[2]) / 2 <= cRect[2] + 2
                         && (tRect[1] + tRect[3]) / 2 >= cRect[1] - 2 && (tRect[1] + tRect[3]) / 2 <= cRect[3] + 2;
                     if (!isNum(key)) continue;
-                    // A text whose contents equal the circle's contents also pairs, even when it
-                    // is not inside.
-                    if (string.Equals(tKey, cKey) || inside) { label = key; break; }
+                    // A text whose contents equal the circle's non-empty contents also pairs,
+                    // even when it is not inside.
+                    if ((cKey.Length > 0 && string.Equals(tKey, cKey)) || inside) { label = key; break; }
                 }
                 if (label.Length == 0) continue;
                 double[] leaderLo = null; double best = double.MaxValue;
@@ -1097,9 +1097,9 @@ namespace TelsaTro.AppCore
                     double[] lr = (double[])l["rect"];
                     double lcx = (lr[0] + lr[2]) / 2, lcy = (lr[1] + lr[3]) / 2;
                     double dd = (lcx - cx) * (lcx - cx) + (lcy - cy) * (lcy - cy);
-                    // A line with the same contents as the circle wins outright. Otherwise the
-                    // nearest line by centre distance is chosen.
-                    if (string.Equals(lKey, cKey)) { leaderLo = lr; best = -1; break; }
+                    // A line with the same non-empty contents as the circle wins outright.
+                    // Otherwise the nearest line by centre distance is chosen.
+                    if (cKey.Length > 0 && string.Equals(lKey, cKey)) { leaderLo = lr; best = -1; break; }
                     if (best > 0 && dd < best) { best = dd; leaderLo = lr; }
                 }
                 // A nearest line more than 200 units away (squared distance 40000) is not used as

@@ -263,6 +263,24 @@ namespace TelsaTro.Tests
                 Assert.Equal(true, res["ok"]);
                 Assert.True(Convert.ToInt32(res["carriedAnnos"]) >= 1);
                 Assert.NotNull(MarkerTail.Read(outPdf));
+
+                // An incremental update gives the page a loose circle, its number and a far line, none with contents:
+                // the newest copy of the page is scanned, and the far line is no leader.
+                var upd = new StringBuilder("%PDF-1.4\n");
+                upd.Append("1 0 obj\n<< /Type /Catalog /Pages 2 0 R >>\nendobj\n");
+                upd.Append("2 0 obj\n<< /Type /Pages /Kids [3 0 R] /Count 1 >>\nendobj\n");
+                upd.Append("3 0 obj\n<< /Type /Page /Parent 2 0 R /MediaBox [0 0 600 400] >>\nendobj\n");
+                upd.Append("trailer\n<< /Root 1 0 R /Size 4 >>\n");
+                upd.Append("3 0 obj\n<< /Type /Page /Parent 2 0 R /MediaBox [0 0 600 400] /Annots [4 0 R 5 0 R 6 0 R] >>\nendobj\n");
+                upd.Append("4 0 obj\n<< /Type /Annot /Subtype /Circle /Rect [100 100 120 120] >>\nendobj\n");
+                upd.Append("5 0 obj\n<< /Type /Annot /Subtype /FreeText /Rect [105 105 115 115] /Contents (12) >>\nendobj\n");
+                upd.Append("6 0 obj\n<< /Type /Annot /Subtype /Line /Rect [500 300 560 390] >>\nendobj\n");
+                upd.Append("trailer\n<< /Root 1 0 R /Size 7 >>\n");
+                string updPdf = env.PathOf("upd.pdf");
+                File.WriteAllText(updPdf, upd.ToString(), Encoding.GetEncoding("latin1"));
+                var trio = Assert.Single((List<Dictionary<string, object>>)WeldConvertCore.Scan(updPdf, null)["welds"]);
+                Assert.Equal("12", Convert.ToString(trio["num"]));
+                Assert.Equal(false, trio["hasLeader"]);
             }
         }
 
