@@ -36,19 +36,23 @@ namespace TelsaTro.AppCore {
             public Dictionary<long, long> Offsets = new Dictionary<long, long>(); // objNum -> offset
         }
 
-        // ---- 解析 classic xref 表与 trailer ----
+        // ---- 解析 classic xref 表与 trailer（沿 /Prev 读到最早一节；同号对象以较新一节为准）----
         static Xref ParseXref(byte[] buf) {
             try {
-                long sx = FindAscii(buf, "startxref", Math.Max(0, buf.Length - 4096));
+                // The last startxref in the tail names the newest xref section.
+                long sx = -1;
+                for (long f = FindAscii(buf, "startxref", Math.Max(0, buf.Length - 4096)); f >= 0; f = FindAscii(buf, "startxref", f + 9)) sx = f;
                 if (sx < 0) return null;
                 long k = sx + 9;
                 long xofs = ParseNum(buf, ref k);
-                if (xofs <= 0 || xofs >= buf.Length) return null;
-                long p = xofs;
+                var xr = new Xref { StartXref = xofs };
+                int sections = 0;
+            section:
+                if (xofs <= 0 || xofs >= buf.Length || ++sections > 1000) return null;
+                long p = xofs, prev = 0;
                 SkipWs(buf, ref p);
                 if (p + 4 > buf.Length || Encoding.ASCII.GetString(buf, (int)p, 4) != "xref") return null;
                 p += 4;
-                var xr = new Xref { StartXref = xofs };
                 int guardSub = 0;
                 while (true) {
                     if (++guardSub > 200000) return null;
@@ -80,8 +84,9 @@ namespace TelsaTro.AppCore {
                         p++; long ns = p;
                         while (p < buf.Length && buf[p] != ' ' && buf[p] != 13 && buf[p] != 10 && buf[p] != '>' && buf[p] != '/') p++;
                         string key = Encoding.ASCII.GetString(buf, (int)ns, (int)(p - ns));
-                        if (key == "Size") { SkipWs(buf, ref p); xr.Size = ParseNum(buf, ref p); }
-                        else if (key == "Root") { SkipWs(buf, ref p); xr.RootNum = ParseNum(buf, ref p); xr.RootGen = ParseNum(buf, ref p); }
+                        if (key == "Size") { SkipWs(buf, ref p); long size = ParseNum(buf, ref p); if (xr.Size == 0) xr.Size = size; }
+                        else if (key == "Prev") { SkipWs(buf, ref p); prev = ParseNum(buf, ref p); }
+                        else if (key == "Root") { SkipWs(buf, ref p); long root = ParseNum(buf, ref p), gen = ParseNum(buf, ref p); if (xr.RootNum == 0) { xr.RootNum = root; xr.RootGen = gen; } }
                         else {
                             // 非我们关心的值（如 /Type /XRef 或间接引用）：跳过该值，绝不向前跳以免死循环
                             SkipWs(buf, ref p);
@@ -95,6 +100,7 @@ namespace TelsaTro.AppCore {
                         }
                     } else p++;
                 }
+                if (prev > 0) { xofs = prev; goto section; }
                 if (xr.RootNum == 0 || xr.Size == 0) return null;
                 return xr;
             } catch { return null; }
@@ -138,28 +144,30 @@ namespace TelsaTro.AppCore {
             } catch { return false; }
         }
 
-        // 沿 /Root → /Pages 的 /Kids 树收集页面对象编号
+        // 沿 /Root → /Pages 的 /Kids 树收集页面对象编号（深度优先，按文档页序）
         static List<long> PageObjNums(byte[] buf, Xref x) {
             List<long> pages = new List<long>();
             HashSet<long> seen = new HashSet<long>();
-            var q = new Queue<long>();
+            var q = new List<long>();
             try {
                 if (!x.Offsets.TryGetValue(x.RootNum, out long rootOfs)) return pages;
                 if (!ReadObjDict(buf, rootOfs, out long a, out long b, out _)) return pages;
                 string rootInner = Encoding.ASCII.GetString(buf, (int)a, (int)(b - a));
                 var m = Regex.Match(rootInner, @"/Pages\s+(\d+)\s+\d+\s+R");
                 if (!m.Success) return pages;
-                q.Enqueue(long.Parse(m.Groups[1].Value));
+                q.Add(long.Parse(m.Groups[1].Value));
                 while (q.Count > 0) {
-                    long n = q.Dequeue();
+                    long n = q[0]; q.RemoveAt(0);
                     if (!seen.Add(n)) continue;
                     if (!x.Offsets.TryGetValue(n, out long ofs)) continue;
                     if (!ReadObjDict(buf, ofs, out long s, out long e, out _)) continue;
                     string inner = Encoding.ASCII.GetString(buf, (int)s, (int)(e - s));
                     if (Regex.IsMatch(inner, @"/Type\s*/Page\b")) { pages.Add(n); continue; }
-                    // /Kids 中的每个引用都入队（递归树；页面判定靠 /Type /Page，避免漏掉深层页）
+                    // /Kids 中的引用按原顺序排到队首（递归树；页面判定靠 /Type /Page，避免漏掉深层页）
+                    var kids = new List<long>();
                     foreach (Match km in Regex.Matches(inner, @"/Kids\s*\[([^\]]*)\]"))
-                        foreach (Match mk in Regex.Matches(km.Groups[1].Value, @"(\d+)\s+\d+\s+R")) q.Enqueue(long.Parse(mk.Groups[1].Value));
+                        foreach (Match mk in Regex.Matches(km.Groups[1].Value, @"(\d+)\s+\d+\s+R")) kids.Add(long.Parse(mk.Groups[1].Value));
+                    q.InsertRange(0, kids);
                 }
             } catch { }
             return pages;
@@ -246,7 +254,8 @@ namespace TelsaTro.AppCore {
         /// <summary>诊断：解析 xref 与页面对象，用于定位解析问题。</summary>
         public static int DebugXref(string path) {
             byte[] orig = File.ReadAllBytes(path);
-            long sx = FindAscii(orig, "startxref", Math.Max(0, orig.Length - 4096));
+            long sx = -1;
+            for (long f = FindAscii(orig, "startxref", Math.Max(0, orig.Length - 4096)); f >= 0; f = FindAscii(orig, "startxref", f + 9)) sx = f;
             Console.WriteLine("len=" + orig.Length + " startxref@=" + sx);
             if (sx < 0) return 1;
             long k = sx + 9; long xofs = ParseNum(orig, ref k);

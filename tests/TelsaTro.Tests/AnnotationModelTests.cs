@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using TelsaTro.AppCore;
 using TorvoFen;
 using Xunit;
@@ -264,7 +265,24 @@ namespace TelsaTro.Tests
                 Assert.Equal(2, reopened.Annos.Single().Page);
                 Assert.False(CompatExport.Peek(pdf, qpdf).IsCompat);
                 Assert.Equal(-1, CompatExport.RestoreInto(back, "{}"));
+
+                // Pages at two depths of the page tree each get their own page's data; embedding again over that update replaces it.
+                var mixed = CompatExport.Export(TestPdf.Write(env.PathOf("m.pdf"), 3, nested: 2), env.PathOf("m-out.pdf"), new AnnotationSession { PageCount = 3 }, qpdf);
+                Assert.True(mixed.Ok && mixed.Error == null, mixed.Error);
+                Assert.Equal(new[] { "\"page\":1", "\"page\":2", "\"page\":3" }, PieceData(mixed.OutPath).Select(j => Regex.Match(j, "\"page\":\\d").Value));
+                string err;
+                Assert.True(PdfIncremental.EmbedPieceInfo(mixed.OutPath, new List<string> { "61", "62", "63" }, out err), err);
+                Assert.Equal(new[] { "a", "b", "c" }, PieceData(mixed.OutPath));
+                Assert.Null(TestPdf.QpdfCheck(mixed.OutPath));
             }
+        }
+
+        /// Each page's /PieceInfo weld data, in page order, read with PdfPig.
+        static IEnumerable<string> PieceData(string pdf)
+        {
+            using (var doc = UglyToad.PdfPig.PdfDocument.Open(pdf, new UglyToad.PdfPig.ParsingOptions { SkipMissingFonts = true }))
+                return doc.GetPages().Select(p => ((UglyToad.PdfPig.Tokens.DictionaryToken)((UglyToad.PdfPig.Tokens.DictionaryToken)p.Dictionary.Data["PieceInfo"]).Data["TALROLORWeld"]).Data["Data"])
+                    .Select(t => Encoding.UTF8.GetString(((UglyToad.PdfPig.Tokens.HexToken)t).Bytes.ToArray())).ToList();
         }
     }
 }
