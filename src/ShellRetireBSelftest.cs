@@ -175,9 +175,9 @@ namespace TelsaTro
                 bool owp = false;
                 try
                 {
-                    using (Microsoft.Win32.RegistryKey k = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Classes\.pdf"))
+                    using (Microsoft.Win32.RegistryKey k = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Classes\.pdf\OpenWithProgids"))
                     {
-                        string[] progs = k == null ? null : k.GetValue("OpenWithProgids") as string[];
+                        string[] progs = k == null ? null : k.GetValueNames();
                         if (progs != null) foreach (string p in progs) if (p == "TelsaTro.Pdf") owp = true;
                     }
                 }

@@ -30,11 +30,11 @@ namespace TelsaTro.AppCore {
             public string Name;     // value name; "" = default value
             public string Value;    // string value (REG_SZ)
             /// <summary>
-            /// A non-null Multi makes ApplyPlan merge this ProgId into the multi-string value
-            /// instead of overwriting it. An empty array means remove it; a non-empty array means
-            /// add it. Only the array's length is used, never its contents.
+            /// A non-null Multi makes ApplyPlan add this ProgId to, or remove it from, the subkey
+            /// Key\Name, whose value names are the ProgIds. An empty array means remove it; a
+            /// non-empty array means add it. Only the array's length is used, never its contents.
             /// </summary>
-            public string[] Multi;  // for REG_MULTI_SZ (OpenWithProgids)；null=非multi
+            public string[] Multi;  // for the OpenWithProgids subkey；null=普通值
             /// <summary>
             /// DeleteTree wins over Multi and Value; the entry's Name and Value are ignored.
             /// </summary>
@@ -58,7 +58,7 @@ namespace TelsaTro.AppCore {
             return plan;
         }
 
-        /// <summary>[注销计划]删自己的 ProgId 整树；.pdf\OpenWithProgids 是 REG_MULTI_SZ，只剔掉本项、保留其它项，剔空后删除该值。</summary>
+        /// <summary>[注销计划]删自己的 ProgId 整树；.pdf\OpenWithProgids 子键的值名即 ProgId，只删本项、保留其它项，删空后删除该子键。</summary>
         public static List<PlanEntry> BuildUnregisterPlan() {
             List<PlanEntry> plan = new List<PlanEntry>();
             plan.Add(new PlanEntry { Key = ProgId, DeleteTree = true });
@@ -74,7 +74,7 @@ namespace TelsaTro.AppCore {
         /// </summary>
         public static string LastError = ""; // 非空=本次未成功（异常信息）
 
-        /// <summary>执行 registry 写计划；Multi(MultiString)=剔/加本 ProgId 而非覆写。
+        /// <summary>执行 registry 写计划；Multi=在 OpenWithProgids 子键里加/删本 ProgId 值而非覆写。
         /// 每项的异常写入 LastError，继续下一项。</summary>
         public static void ApplyPlan(List<PlanEntry> plan) {
             // The steps run in order, and a failing step does not stop later ones. Only the last
@@ -89,32 +89,18 @@ namespace TelsaTro.AppCore {
                         continue;
                     }
                     if (e.Multi != null) {
-                        using (RegistryKey kk = Registry.CurrentUser.CreateSubKey("Software\\Classes\\" + e.Key)) {
-                            if (e.Multi.Length == 0) {
-                                // A missing value, or one that is not REG_MULTI_SZ, is treated as
-                                // empty. In the add path, a non-multi value is then overwritten by
-                                // a one-item list.
-                                string[] cur = (kk.GetValue(e.Name) as string[]) ?? new string[0];
-                                List<string> keep = new List<string>();
-                                // The comparison ignores case, so "telsatro.pdf" written by hand is
-                                // also removed.
-                                foreach (string k in cur) if (!string.Equals(k, ProgId, StringComparison.OrdinalIgnoreCase)) keep.Add(k);
-                                // Deleting the value rather than writing an empty multi-string
-                                // leaves no empty OpenWithProgids entry behind.
-                                if (keep.Count == 0) kk.DeleteValue(e.Name, false); // 无它项→删空值，而非留「」
-                                else kk.SetValue(e.Name, keep.ToArray(), RegistryValueKind.MultiString);
-                            } else {
-                                string[] cur = (kk.GetValue(e.Name) as string[]) ?? new string[0];
-                                bool has = false;
-                                foreach (string k in cur) if (string.Equals(k, ProgId, StringComparison.OrdinalIgnoreCase)) { has = true; break; }
-                                // If the ProgId is already present, the write is skipped. That
-                                // makes repeated Ensure() calls idempotent and never duplicates
-                                // the entry.
-                                if (has) continue;
-                                string[] ns = new string[cur.Length + 1]; Array.Copy(cur, ns, cur.Length); ns[cur.Length] = ProgId;
-                                kk.SetValue(e.Name, ns, RegistryValueKind.MultiString);
-                            }
+                        // OpenWithProgids is a subkey: each value name is a ProgId, with empty data.
+                        // Value names ignore case, so "telsatro.pdf" written by hand is also
+                        // removed, and a repeated Ensure() rewrites the same value.
+                        string sub = "Software\\Classes\\" + e.Key + "\\" + e.Name;
+                        bool empty;
+                        using (RegistryKey kk = Registry.CurrentUser.CreateSubKey(sub)) {
+                            if (e.Multi.Length == 0) kk.DeleteValue(ProgId, false);
+                            else kk.SetValue(ProgId, "", RegistryValueKind.String);
+                            empty = kk.ValueCount == 0 && kk.SubKeyCount == 0;
                         }
+                        // Deleting the emptied subkey leaves no empty OpenWithProgids behind.
+                        if (empty) Registry.CurrentUser.DeleteSubKey(sub, false); // 无它项→删空子键
                         continue;
                     }
                     using (RegistryKey kk = Registry.CurrentUser.CreateSubKey("Software\\Classes\\" + e.Key)) { kk.SetValue(e.Name, e.Value); }

@@ -329,6 +329,11 @@ namespace TelsaTro.Tests
                 var plan = FileAssoc.BuildPlan();
                 Assert.Contains(plan, e => e.Key == ".pdf" && e.Multi != null && e.Multi.Contains(FileAssoc.ProgId));
                 Assert.Contains(plan, e => e.Key.EndsWith("shell\\open\\command") && e.Value.Contains("\"%1\""));
+                // Ensure lists the program under the .pdf\OpenWithProgids key, whose value names are the ProgIds; Unregister takes it out.
+                Assert.NotEqual("", FileAssoc.Ensure());
+                using (var k = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Classes\.pdf\OpenWithProgids")) Assert.Contains(FileAssoc.ProgId, k.GetValueNames());
+                FileAssoc.Unregister();
+                Assert.False(FileAssoc.IsRegistered());
                 Assert.False(ShellSystem.SingleInstance.IsCliInvocation(new string[0]));
                 Assert.True(ShellSystem.SingleInstance.IsCliInvocation(new[] { "x.pdf", "--guismoke" }));
                 string a = env.PathOf("甲.pdf"), b = env.PathOf("乙.pdf");
