@@ -145,7 +145,7 @@ namespace TelsaTro
             Ok(MainWindow.ShareCodeFrom("MOCK-DEVNUM-0000") == "um0000", "机器码 MOCK-DEVNUM-0000 → um0000");
             Ok(MainWindow.ShareCodeFrom("ABC-123!xyZ") == "123xyz", "机器码 ABC-123!xyZ → 123xyz（小写化+去符号+后6位）");
             string empty = MainWindow.ShareCodeFrom("");
-            Ok(empty.Length == 7 && empty.StartsWith("TALROLOR"), "无机器码 → TALROLOR+4 位随机（" + empty + "）");
+            Ok(empty.Length == 12 && empty.StartsWith("TALROLOR"), "无机器码 → TALROLOR+4 位随机（" + empty + "）");
         }
 
         // ---------------- [10] 工具类 ----------------
