@@ -41,6 +41,12 @@ namespace TelsaTro.AppUi
 
             // 冒烟由 Closed→Shutdown(code) 收口，关窗前不自动退出。
             Application.Current.ShutdownMode = ShutdownMode.OnExplicitShutdown;
+            // The Closed handler is the only place that calls Shutdown(code), because ShutdownMode
+            // is OnExplicitShutdown. Every path that calls w.Close(), including the early FAIL
+            // returns at the open and recognition steps and the setup catch when OpenDocument
+            // throws, relies on it to write the final log with the "EXIT code=" line and end the
+            // process. So it is registered before anything can close the window.
+            w.Closed += (s, e2) => { try { System.IO.File.WriteAllText(logPath, log.ToString() + "EXIT code=" + code + "\n", new System.Text.UTF8Encoding(false)); } catch { } Application.Current.Shutdown(code); };
             try
             {
                 w.OpenDocument(System.IO.Path.GetFullPath(pdfPath));
@@ -442,13 +448,6 @@ namespace TelsaTro.AppUi
                 }), null);
             }
             catch (Exception e) { L("GUI-SMOKE SETUP EXCEPTION：" + e.Message); code = 1; try { System.IO.File.WriteAllText(logPath, log.ToString(), new System.Text.UTF8Encoding(false)); } catch { } w.Close(); }
-            // The Closed handler is the only place that calls Shutdown(code), because ShutdownMode
-            // is OnExplicitShutdown. Every path that calls w.Close(), including the early FAIL
-            // returns at the open and recognition steps, relies on it to write the final log with
-            // the "EXIT code=" line and end the process. It is registered after BeginInvoke is
-            // queued. The queued callback only runs once the dispatcher pumps, so it sees this
-            // handler in place.
-            w.Closed += (s, e2) => { try { System.IO.File.WriteAllText(logPath, log.ToString() + "EXIT code=" + code + "\n", new System.Text.UTF8Encoding(false)); } catch { } Application.Current.Shutdown(code); };
         }
     }
 }
