@@ -465,7 +465,7 @@ namespace TelsaTro.AppUi
 
         private void ClearNewNames()
         {
-            foreach (var e in entries) e.NewName = "";
+            foreach (var e in entries) { e.NewName = ""; e.TargetFull = ""; }
             RebuildList();
             status.Text = "已清空全部新名称";
         }
