@@ -288,7 +288,7 @@ namespace TelsaTro
                 if (Directory.Exists(dir)) Directory.Delete(dir, true);
                 Directory.CreateDirectory(dir);
             }
-            catch { dir = Path.GetTempPath(); }
+            catch { dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), ".selftest-" + Guid.NewGuid().ToString("N"))).FullName; }
             bool ok = ProtocolSelftest.Run(Line, dir);
             try { if (dir != null && Directory.Exists(dir)) Directory.Delete(dir, true); } catch { }
             if (!ok) fails++;
@@ -304,7 +304,7 @@ namespace TelsaTro
                 if (Directory.Exists(dir)) Directory.Delete(dir, true);
                 Directory.CreateDirectory(dir);
             }
-            catch { dir = Path.GetTempPath(); }
+            catch { dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), ".selftest-" + Guid.NewGuid().ToString("N"))).FullName; }
             string ws = ViewportSelftest.FindWorkspaceRoot(AppDomain.CurrentDomain.BaseDirectory);
             bool ok = ViewportSelftest.Run(Line, dir, ws);
             try { if (dir != null && Directory.Exists(dir)) Directory.Delete(dir, true); } catch { }
@@ -321,7 +321,7 @@ namespace TelsaTro
                 if (Directory.Exists(dir)) Directory.Delete(dir, true);
                 Directory.CreateDirectory(dir);
             }
-            catch { dir = Path.GetTempPath(); }
+            catch { dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), ".selftest-" + Guid.NewGuid().ToString("N"))).FullName; }
             string ws = ViewportSelftest.FindWorkspaceRoot(AppDomain.CurrentDomain.BaseDirectory);
             bool ok = AnnotateSelftest.Run(Line, dir, ws);
             try { if (dir != null && Directory.Exists(dir)) Directory.Delete(dir, true); } catch { }
@@ -338,7 +338,7 @@ namespace TelsaTro
                 if (Directory.Exists(dir)) Directory.Delete(dir, true);
                 Directory.CreateDirectory(dir);
             }
-            catch { dir = Path.GetTempPath(); }
+            catch { dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), ".selftest-" + Guid.NewGuid().ToString("N"))).FullName; }
             string ws = ViewportSelftest.FindWorkspaceRoot(AppDomain.CurrentDomain.BaseDirectory);
             bool ok = RecogBookmarkSelftest.Run(Line, dir, ws);
             try { if (dir != null && Directory.Exists(dir)) Directory.Delete(dir, true); } catch { }
@@ -355,7 +355,7 @@ namespace TelsaTro
                 if (Directory.Exists(dir)) Directory.Delete(dir, true);
                 Directory.CreateDirectory(dir);
             }
-            catch { dir = Path.GetTempPath(); }
+            catch { dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), ".selftest-" + Guid.NewGuid().ToString("N"))).FullName; }
             string ws = ViewportSelftest.FindWorkspaceRoot(AppDomain.CurrentDomain.BaseDirectory);
             bool ok = Wave4Selftest.RunR26Only(Line, dir, ws);
             try { if (dir != null && Directory.Exists(dir)) Directory.Delete(dir, true); } catch { }
@@ -372,7 +372,7 @@ namespace TelsaTro
                 if (Directory.Exists(dir)) Directory.Delete(dir, true);
                 Directory.CreateDirectory(dir);
             }
-            catch { dir = Path.GetTempPath(); }
+            catch { dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), ".selftest-" + Guid.NewGuid().ToString("N"))).FullName; }
             string ws = ViewportSelftest.FindWorkspaceRoot(AppDomain.CurrentDomain.BaseDirectory);
             bool ok = Wave4Selftest.Run(Line, dir, ws);
             try { if (dir != null && Directory.Exists(dir)) Directory.Delete(dir, true); } catch { }
@@ -388,7 +388,7 @@ namespace TelsaTro
                 if (Directory.Exists(dir)) Directory.Delete(dir, true);
                 Directory.CreateDirectory(dir);
             }
-            catch { dir = Path.GetTempPath(); }
+            catch { dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), ".selftest-" + Guid.NewGuid().ToString("N"))).FullName; }
             string ws = ViewportSelftest.FindWorkspaceRoot(AppDomain.CurrentDomain.BaseDirectory);
             bool ok = Wave5Selftest.Run(Line, dir, ws);
             try { if (dir != null && Directory.Exists(dir)) Directory.Delete(dir, true); } catch { }
@@ -405,7 +405,7 @@ namespace TelsaTro
                 if (Directory.Exists(dir)) Directory.Delete(dir, true);
                 Directory.CreateDirectory(dir);
             }
-            catch { dir = Path.GetTempPath(); }
+            catch { dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), ".selftest-" + Guid.NewGuid().ToString("N"))).FullName; }
             string ws = ViewportSelftest.FindWorkspaceRoot(AppDomain.CurrentDomain.BaseDirectory);
             bool ok = R38R39Selftest.Run(Line, dir, ws);
             try { if (dir != null && Directory.Exists(dir)) Directory.Delete(dir, true); } catch { }
@@ -422,7 +422,7 @@ namespace TelsaTro
                 if (Directory.Exists(dir)) Directory.Delete(dir, true);
                 Directory.CreateDirectory(dir);
             }
-            catch { dir = Path.GetTempPath(); }
+            catch { dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), ".selftest-" + Guid.NewGuid().ToString("N"))).FullName; }
             string ws = ViewportSelftest.FindWorkspaceRoot(AppDomain.CurrentDomain.BaseDirectory);
             bool ok = F3aSelftest.Run(Line, dir, ws);
             try { if (dir != null && Directory.Exists(dir)) Directory.Delete(dir, true); } catch { }
@@ -439,7 +439,7 @@ namespace TelsaTro
                 if (Directory.Exists(dir)) Directory.Delete(dir, true);
                 Directory.CreateDirectory(dir);
             }
-            catch { dir = Path.GetTempPath(); }
+            catch { dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), ".selftest-" + Guid.NewGuid().ToString("N"))).FullName; }
             string ws = ViewportSelftest.FindWorkspaceRoot(AppDomain.CurrentDomain.BaseDirectory);
             bool ok = AlignSelftest.Run(Line, dir, ws);
             try { if (dir != null && Directory.Exists(dir)) Directory.Delete(dir, true); } catch { }
@@ -456,7 +456,7 @@ namespace TelsaTro
                 if (Directory.Exists(dir)) Directory.Delete(dir, true);
                 Directory.CreateDirectory(dir);
             }
-            catch { dir = Path.GetTempPath(); }
+            catch { dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), ".selftest-" + Guid.NewGuid().ToString("N"))).FullName; }
             string ws = ViewportSelftest.FindWorkspaceRoot(AppDomain.CurrentDomain.BaseDirectory);
             bool ok = AlignBSelftest.Run(Line, dir, ws);
             try { if (dir != null && Directory.Exists(dir)) Directory.Delete(dir, true); } catch { }
@@ -473,7 +473,7 @@ namespace TelsaTro
                 if (Directory.Exists(dir)) Directory.Delete(dir, true);
                 Directory.CreateDirectory(dir);
             }
-            catch { dir = Path.GetTempPath(); }
+            catch { dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), ".selftest-" + Guid.NewGuid().ToString("N"))).FullName; }
             string ws = ViewportSelftest.FindWorkspaceRoot(AppDomain.CurrentDomain.BaseDirectory);
             bool ok = AlignCSelftest.Run(Line, dir, ws);
             try { if (dir != null && Directory.Exists(dir)) Directory.Delete(dir, true); } catch { }
@@ -490,7 +490,7 @@ namespace TelsaTro
                 if (Directory.Exists(dir)) Directory.Delete(dir, true);
                 Directory.CreateDirectory(dir);
             }
-            catch { dir = Path.GetTempPath(); }
+            catch { dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), ".selftest-" + Guid.NewGuid().ToString("N"))).FullName; }
             string ws = ViewportSelftest.FindWorkspaceRoot(AppDomain.CurrentDomain.BaseDirectory);
             bool ok = LicenseSelftest.Run(Line, dir, ws);
             try { if (dir != null && Directory.Exists(dir)) Directory.Delete(dir, true); } catch { }
@@ -507,7 +507,7 @@ namespace TelsaTro
                 if (Directory.Exists(dir)) Directory.Delete(dir, true);
                 Directory.CreateDirectory(dir);
             }
-            catch { dir = Path.GetTempPath(); }
+            catch { dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), ".selftest-" + Guid.NewGuid().ToString("N"))).FullName; }
             string ws = ViewportSelftest.FindWorkspaceRoot(AppDomain.CurrentDomain.BaseDirectory);
             bool ok = MultiFileSelftest.Run(Line, dir, ws);
             try { if (dir != null && Directory.Exists(dir)) Directory.Delete(dir, true); } catch { }
@@ -524,7 +524,7 @@ namespace TelsaTro
                 if (Directory.Exists(dir)) Directory.Delete(dir, true);
                 Directory.CreateDirectory(dir);
             }
-            catch { dir = Path.GetTempPath(); }
+            catch { dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), ".selftest-" + Guid.NewGuid().ToString("N"))).FullName; }
             bool ok = ShellRetireBSelftest.Run(Line, dir);
             try { if (dir != null && Directory.Exists(dir)) Directory.Delete(dir, true); } catch { }
             if (!ok) fails++;
@@ -540,7 +540,7 @@ namespace TelsaTro
                 if (Directory.Exists(dir)) Directory.Delete(dir, true);
                 Directory.CreateDirectory(dir);
             }
-            catch { dir = Path.GetTempPath(); }
+            catch { dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), ".selftest-" + Guid.NewGuid().ToString("N"))).FullName; }
             bool ok = GarmetecReportSelftest.Run(Line, dir);
             try { if (dir != null && Directory.Exists(dir)) Directory.Delete(dir, true); } catch { }
             if (!ok) fails++;
@@ -556,7 +556,7 @@ namespace TelsaTro
                 if (Directory.Exists(dir)) Directory.Delete(dir, true);
                 Directory.CreateDirectory(dir);
             }
-            catch { dir = Path.GetTempPath(); }
+            catch { dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), ".selftest-" + Guid.NewGuid().ToString("N"))).FullName; }
             string ws = ViewportSelftest.FindWorkspaceRoot(AppDomain.CurrentDomain.BaseDirectory);
             bool ok = CacheCleanSelftest.Run(Line, dir, ws);
             try { if (dir != null && Directory.Exists(dir)) Directory.Delete(dir, true); } catch { }
@@ -573,7 +573,7 @@ namespace TelsaTro
                 if (Directory.Exists(dir)) Directory.Delete(dir, true);
                 Directory.CreateDirectory(dir);
             }
-            catch { dir = Path.GetTempPath(); }
+            catch { dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), ".selftest-" + Guid.NewGuid().ToString("N"))).FullName; }
             string ws = ViewportSelftest.FindWorkspaceRoot(AppDomain.CurrentDomain.BaseDirectory);
             bool ok = GlmChainSelftest.Run(Line, dir, ws);
             if (Environment.GetEnvironmentVariable("TALROLOR_GLM_REAL") != "1")
@@ -591,7 +591,7 @@ namespace TelsaTro
                 if (Directory.Exists(dir)) Directory.Delete(dir, true);
                 Directory.CreateDirectory(dir);
             }
-            catch { dir = Path.GetTempPath(); }
+            catch { dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), ".selftest-" + Guid.NewGuid().ToString("N"))).FullName; }
             string ws = ViewportSelftest.FindWorkspaceRoot(AppDomain.CurrentDomain.BaseDirectory);
             bool ok = MatextractSelftest.Run(Line, dir, ws);
             try { if (dir != null && Directory.Exists(dir)) Directory.Delete(dir, true); } catch { }
@@ -608,7 +608,7 @@ namespace TelsaTro
                 if (Directory.Exists(dir)) Directory.Delete(dir, true);
                 Directory.CreateDirectory(dir);
             }
-            catch { dir = Path.GetTempPath(); }
+            catch { dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), ".selftest-" + Guid.NewGuid().ToString("N"))).FullName; }
             string ws = ViewportSelftest.FindWorkspaceRoot(AppDomain.CurrentDomain.BaseDirectory);
             bool ok = DataExtractSelftest.Run(Line, dir, ws);
             try { if (dir != null && Directory.Exists(dir)) Directory.Delete(dir, true); } catch { }
@@ -634,7 +634,7 @@ namespace TelsaTro
                 if (Directory.Exists(dir)) Directory.Delete(dir, true);
                 Directory.CreateDirectory(dir);
             }
-            catch { dir = Path.GetTempPath(); }
+            catch { dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), ".selftest-" + Guid.NewGuid().ToString("N"))).FullName; }
             string ws = ViewportSelftest.FindWorkspaceRoot(AppDomain.CurrentDomain.BaseDirectory);
             bool ok = AppUi.AnnoListDupSelfTest.Run(Line, dir, ws);
             try { if (dir != null && Directory.Exists(dir)) Directory.Delete(dir, true); } catch { }
@@ -651,7 +651,7 @@ namespace TelsaTro
                 if (Directory.Exists(dir)) Directory.Delete(dir, true);
                 Directory.CreateDirectory(dir);
             }
-            catch { dir = Path.GetTempPath(); }
+            catch { dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), ".selftest-" + Guid.NewGuid().ToString("N"))).FullName; }
             string ws = ViewportSelftest.FindWorkspaceRoot(AppDomain.CurrentDomain.BaseDirectory);
             bool ok = AutoSaveSelftest.Run(Line, dir, ws);
             try { if (dir != null && Directory.Exists(dir)) Directory.Delete(dir, true); } catch { }
@@ -668,7 +668,7 @@ namespace TelsaTro
                 if (Directory.Exists(dir)) Directory.Delete(dir, true);
                 Directory.CreateDirectory(dir);
             }
-            catch { dir = Path.GetTempPath(); }
+            catch { dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), ".selftest-" + Guid.NewGuid().ToString("N"))).FullName; }
             string ws = ViewportSelftest.FindWorkspaceRoot(AppDomain.CurrentDomain.BaseDirectory);
             bool ok = DeltaAlwaysSelftest.Run(Line, dir, ws);
             try { if (dir != null && Directory.Exists(dir)) Directory.Delete(dir, true); } catch { }
