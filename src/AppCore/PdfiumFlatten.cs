@@ -67,10 +67,10 @@ namespace TelsaTro.AppCore
         static extern IntPtr FPDFTextObj_GetFont(IntPtr pageObj);
 
         [DllImport(Dll, CallingConvention = CallingConvention.Cdecl)]
-        static extern uint FPDFFont_GetFontData(IntPtr font, byte[] buffer, uint buflen, out uint out_buflen);
+        static extern uint FPDFFont_GetFontData(IntPtr font, byte[] buffer, UIntPtr buflen, out UIntPtr out_buflen);
 
         [DllImport(Dll, CallingConvention = CallingConvention.Cdecl)]
-        static extern ulong FPDFFont_GetBaseFontName(IntPtr font, StringBuilder buf, ulong len);
+        static extern UIntPtr FPDFFont_GetBaseFontName(IntPtr font, StringBuilder buf, UIntPtr len);
 
         [DllImport(Dll, CallingConvention = CallingConvention.Cdecl)]
         static extern int FPDFFont_GetIsEmbedded(IntPtr font);
@@ -162,7 +162,8 @@ namespace TelsaTro.AppCore
                     int saved = FPDF_SaveAsCopy(doc, ref fw, 0);
                     GC.KeepAlive(proc);
                     if (0 == saved) { r.Error = "FPDF_SaveAsCopy 失败"; return r; }
-                    Directory.CreateDirectory(Path.GetDirectoryName(dst));
+                    string outDir = Path.GetDirectoryName(dst);
+                    if (!string.IsNullOrEmpty(outDir)) Directory.CreateDirectory(outDir);
                     File.WriteAllBytes(dst, outMs.ToArray());
                     r.OutPath = dst;
                     r.Ok = true;
@@ -286,10 +287,10 @@ namespace TelsaTro.AppCore
                                 IntPtr f = FPDFTextObj_GetFont(obj);
                                 if (f != IntPtr.Zero)
                                 {
-                                    uint dl;
-                                    uint rc = FPDFFont_GetFontData(f, null, 0, out dl);
+                                    UIntPtr dl;
+                                    uint rc = FPDFFont_GetFontData(f, null, UIntPtr.Zero, out dl);
                                     StringBuilder nm2 = new StringBuilder(128);
-                                    ulong bName = FPDFFont_GetBaseFontName(f, nm2, 128);
+                                    UIntPtr bName = FPDFFont_GetBaseFontName(f, nm2, (UIntPtr)128);
                                     int emb = FPDFFont_GetIsEmbedded(f);
                                     fdata = " fontData=" + rc + " base=" + (nm2.Length > 0 ? nm2.ToString() : "?") + " embedded=" + emb;
                                     // 顺便打印设备坐标
