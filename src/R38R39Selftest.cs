@@ -263,7 +263,7 @@ namespace TelsaTro {
             return v is bool ? (bool)v : Convert.ToInt32(v) != 0;
         }
 
-        /// <summary>[R38-real-retry] worker 通道打开副本；失败则重建客户端重试（共 3 次）。</summary>
+        /// <summary>[R38-real-retry] worker 通道打开副本；失败则释放客户端，下次请求由它重启 helper 重试（共 3 次），调用方继续用同一客户端。</summary>
         static Dictionary<string, object> RealOpenWithRetry(PdfAnnotRealClient annot, string path, string kernelBin, out string diag) {
             diag = "";
             PdfAnnotRealClient ac = annot;
@@ -272,7 +272,7 @@ namespace TelsaTro {
                 catch (Exception ex) {
                     diag = ex.Message;
                     try { ac.Dispose(); } catch { }
-                    if (attempt < 2) { Thread.Sleep(1000); ac = new PdfAnnotRealClient(kernelBin); }
+                    if (attempt < 2) Thread.Sleep(1000);
                 }
             }
             return null;
