@@ -384,7 +384,11 @@ namespace TelsaTro.AppUi
                         // Pages run in chunks of TietuParallelism tasks. Each chunk is awaited
                         // before the next starts, so at most that many pages are searched at once.
                         // Example: 7 pages with parallelism 3 run as chunks of 3, 3 and 1.
-                        var tasks = chunk.Select(pg => Task.Run(() => TryBatchPage(svc, pg, groups[pg], head, opts, occLock))).ToArray();
+                        // The workers check overlaps against a copy of the captured document's
+                        // bubbles and stickers, taken on the UI thread, so edits made meanwhile
+                        // cannot change the lists under them.
+                        var snap = Dispatcher.Invoke(() => new AnnotationSession { Scale = svc.Session.Scale, Annos = svc.Session.Annos.ToList(), Stickers = svc.Session.Stickers.ToList() });
+                        var tasks = chunk.Select(pg => Task.Run(() => TryBatchPage(svc, snap, pg, groups[pg], head, opts, occLock))).ToArray();
                         Task.WaitAll(tasks);
                         int chunkMade = 0;
                         var chunkNow = chunk;
@@ -446,7 +450,7 @@ namespace TelsaTro.AppUi
             while (SaveBusy != null && SaveBusy() && (DateTime.Now - t0).TotalSeconds < 120) { Thread.Sleep(1000); }
             foreach (var pg in pageList)
             {
-                var res = TryBatchPage(view, pg, groups[pg], head, opts, occLock);
+                var res = TryBatchPage(view, view.Session, pg, groups[pg], head, opts, occLock);
                 if (res == null) { skipPages.Add(pg); }
                 else
                 {
@@ -494,7 +498,7 @@ namespace TelsaTro.AppUi
         }
 
         /// <summary>批量中单页表格贴图：分块 + 缩放 + 白底落点搜索，逐级降级；失败返回 null</summary>
-        private TietuTier TryBatchPage(PdfTabView v, int page, List<string[]> groupRows, List<string> head, TietuOptions opts, object occLock)
+        private TietuTier TryBatchPage(PdfTabView v, AnnotationSession s, int page, List<string[]> groupRows, List<string> head, TietuOptions opts, object occLock)
         {
             try
             {
@@ -555,14 +559,14 @@ namespace TelsaTro.AppUi
                             if (wc > pw || hc > ph) continue;
                             var hit = TietuPlaceCore.SearchInOcc(localOcc, wc, hc, allowPress ? 0.02 : 0);
                             if (hit == null) continue;
-                            if (hit.CleanX >= 0 && TrySpot(page, hit.CleanX, hit.CleanY, wc, hc, pw, ph))
+                            if (hit.CleanX >= 0 && TrySpot(s, page, hit.CleanX, hit.CleanY, wc, hc, pw, ph))
                             {
                                 found = hit.CleanX; fy = hit.CleanY; fpw = wc; fph = hc; fk = k2; break;
                             }
                             // A pressed, partly covered spot is remembered but the loop keeps
                             // shrinking, so a later clean hit at a smaller scale overrides it.
                             // Otherwise the smallest pressed hit found is the one kept.
-                            if (allowPress && hit.BestX >= 0 && TrySpot(page, hit.BestX, hit.BestY, wc, hc, pw, ph))
+                            if (allowPress && hit.BestX >= 0 && TrySpot(s, page, hit.BestX, hit.BestY, wc, hc, pw, ph))
                             {
                                 found = hit.BestX; fy = hit.BestY; fpw = wc; fph = hc; fk = k2; pressed = true;
                             }
@@ -908,14 +912,14 @@ namespace TelsaTro.AppUi
             return RenderTablePng(head, rows, colW, out wPx, out hPx);
         }
 
-        private bool TrySpot(int page, double x, double y, double w, double h, double pw, double ph)
+        private bool TrySpot(AnnotationSession s, int page, double x, double y, double w, double h, double pw, double ph)
         {
-            // This checks page bounds and overlap with bubbles and stickers only. The
-            // white-background check comes from the occupancy search that produced the
+            // This checks page bounds and overlap with the given session's bubbles and stickers
+            // only. The white-background check comes from the occupancy search that produced the
             // coordinates.
             if (x < 0 || y < 0 || x + w > pw || y + h > ph) return false;
-            if (HitsWeld(Session, page, x, y, w, h)) return false;
-            if (HitsSticker(Session, page, x, y, w, h)) return false;
+            if (HitsWeld(s, page, x, y, w, h)) return false;
+            if (HitsSticker(s, page, x, y, w, h)) return false;
             return true;
         }
 
@@ -985,11 +989,11 @@ namespace TelsaTro.AppUi
                                 if (wc > pw || hc > ph) continue;
                                 var hit = TietuPlaceCore.SearchInOcc(localOcc, wc, hc, allowPress ? 0.02 : 0);
                                 if (hit == null) continue;
-                                if (hit.CleanX >= 0 && TrySpot(page, hit.CleanX, hit.CleanY, wc, hc, pw, ph))
+                                if (hit.CleanX >= 0 && TrySpot(Session, page, hit.CleanX, hit.CleanY, wc, hc, pw, ph))
                                 {
                                     found = hit.CleanX; fy = hit.CleanY; fpw = wc; fph = hc; fk = k2; break;
                                 }
-                                if (allowPress && hit.BestX >= 0 && TrySpot(page, hit.BestX, hit.BestY, wc, hc, pw, ph))
+                                if (allowPress && hit.BestX >= 0 && TrySpot(Session, page, hit.BestX, hit.BestY, wc, hc, pw, ph))
                                 {
                                     found = hit.BestX; fy = hit.BestY; fpw = wc; fph = hc; fk = k2; pressed = true;
                                 }
