@@ -47,7 +47,7 @@ namespace TelsaTro
                 if (Directory.Exists(tmpDir)) Directory.Delete(tmpDir, true);
                 Directory.CreateDirectory(tmpDir);
             }
-            catch { tmpDir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), ".selftest-offlinemsg-" + Guid.NewGuid().ToString("N"))).FullName; }
+            catch { tmpDir = Selftest.FreshTempDir(); }
             L("  [18] 断网提示统一简洁（OFFLINE-MSG-300：真断网只显示「断网」；服务端错误保留针对性提示）");
 
             CopyCenterCheck();

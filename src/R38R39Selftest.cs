@@ -266,12 +266,11 @@ namespace TelsaTro {
         /// <summary>[R38-real-retry] worker 通道打开副本；失败则释放客户端，下次请求由它重启 helper 重试（共 3 次），调用方继续用同一客户端。</summary>
         static Dictionary<string, object> RealOpenWithRetry(PdfAnnotRealClient annot, string path, string kernelBin, out string diag) {
             diag = "";
-            PdfAnnotRealClient ac = annot;
             for (int attempt = 0; attempt < 3; attempt++) {
-                try { return ac.Open(path); }
+                try { return annot.Open(path); }
                 catch (Exception ex) {
                     diag = ex.Message;
-                    try { ac.Dispose(); } catch { }
+                    try { annot.Dispose(); } catch { }
                     if (attempt < 2) Thread.Sleep(1000);
                 }
             }

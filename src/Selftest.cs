@@ -23,6 +23,10 @@ namespace TelsaTro
 
         static void Line(string s) { SelftestConsole.Line(s); }
 
+        /// <summary>A new, empty folder under temp: the scratch folder when the one beside the
+        /// program can't be made, so a check's cleanup deletes only what it was given.</summary>
+        internal static string FreshTempDir() { return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), ".selftest-" + Guid.NewGuid().ToString("N"))).FullName; }
+
         public static int Run()
         {
             SelftestConsole.Init();
@@ -288,7 +292,7 @@ namespace TelsaTro
                 if (Directory.Exists(dir)) Directory.Delete(dir, true);
                 Directory.CreateDirectory(dir);
             }
-            catch { dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), ".selftest-" + Guid.NewGuid().ToString("N"))).FullName; }
+            catch { dir = FreshTempDir(); }
             bool ok = ProtocolSelftest.Run(Line, dir);
             try { if (dir != null && Directory.Exists(dir)) Directory.Delete(dir, true); } catch { }
             if (!ok) fails++;
@@ -304,7 +308,7 @@ namespace TelsaTro
                 if (Directory.Exists(dir)) Directory.Delete(dir, true);
                 Directory.CreateDirectory(dir);
             }
-            catch { dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), ".selftest-" + Guid.NewGuid().ToString("N"))).FullName; }
+            catch { dir = FreshTempDir(); }
             string ws = ViewportSelftest.FindWorkspaceRoot(AppDomain.CurrentDomain.BaseDirectory);
             bool ok = ViewportSelftest.Run(Line, dir, ws);
             try { if (dir != null && Directory.Exists(dir)) Directory.Delete(dir, true); } catch { }
@@ -321,7 +325,7 @@ namespace TelsaTro
                 if (Directory.Exists(dir)) Directory.Delete(dir, true);
                 Directory.CreateDirectory(dir);
             }
-            catch { dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), ".selftest-" + Guid.NewGuid().ToString("N"))).FullName; }
+            catch { dir = FreshTempDir(); }
             string ws = ViewportSelftest.FindWorkspaceRoot(AppDomain.CurrentDomain.BaseDirectory);
             bool ok = AnnotateSelftest.Run(Line, dir, ws);
             try { if (dir != null && Directory.Exists(dir)) Directory.Delete(dir, true); } catch { }
@@ -338,7 +342,7 @@ namespace TelsaTro
                 if (Directory.Exists(dir)) Directory.Delete(dir, true);
                 Directory.CreateDirectory(dir);
             }
-            catch { dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), ".selftest-" + Guid.NewGuid().ToString("N"))).FullName; }
+            catch { dir = FreshTempDir(); }
             string ws = ViewportSelftest.FindWorkspaceRoot(AppDomain.CurrentDomain.BaseDirectory);
             bool ok = RecogBookmarkSelftest.Run(Line, dir, ws);
             try { if (dir != null && Directory.Exists(dir)) Directory.Delete(dir, true); } catch { }
@@ -355,7 +359,7 @@ namespace TelsaTro
                 if (Directory.Exists(dir)) Directory.Delete(dir, true);
                 Directory.CreateDirectory(dir);
             }
-            catch { dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), ".selftest-" + Guid.NewGuid().ToString("N"))).FullName; }
+            catch { dir = FreshTempDir(); }
             string ws = ViewportSelftest.FindWorkspaceRoot(AppDomain.CurrentDomain.BaseDirectory);
             bool ok = Wave4Selftest.RunR26Only(Line, dir, ws);
             try { if (dir != null && Directory.Exists(dir)) Directory.Delete(dir, true); } catch { }
@@ -372,7 +376,7 @@ namespace TelsaTro
                 if (Directory.Exists(dir)) Directory.Delete(dir, true);
                 Directory.CreateDirectory(dir);
             }
-            catch { dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), ".selftest-" + Guid.NewGuid().ToString("N"))).FullName; }
+            catch { dir = FreshTempDir(); }
             string ws = ViewportSelftest.FindWorkspaceRoot(AppDomain.CurrentDomain.BaseDirectory);
             bool ok = Wave4Selftest.Run(Line, dir, ws);
             try { if (dir != null && Directory.Exists(dir)) Directory.Delete(dir, true); } catch { }
@@ -388,7 +392,7 @@ namespace TelsaTro
                 if (Directory.Exists(dir)) Directory.Delete(dir, true);
                 Directory.CreateDirectory(dir);
             }
-            catch { dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), ".selftest-" + Guid.NewGuid().ToString("N"))).FullName; }
+            catch { dir = FreshTempDir(); }
             string ws = ViewportSelftest.FindWorkspaceRoot(AppDomain.CurrentDomain.BaseDirectory);
             bool ok = Wave5Selftest.Run(Line, dir, ws);
             try { if (dir != null && Directory.Exists(dir)) Directory.Delete(dir, true); } catch { }
@@ -405,7 +409,7 @@ namespace TelsaTro
                 if (Directory.Exists(dir)) Directory.Delete(dir, true);
                 Directory.CreateDirectory(dir);
             }
-            catch { dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), ".selftest-" + Guid.NewGuid().ToString("N"))).FullName; }
+            catch { dir = FreshTempDir(); }
             string ws = ViewportSelftest.FindWorkspaceRoot(AppDomain.CurrentDomain.BaseDirectory);
             bool ok = R38R39Selftest.Run(Line, dir, ws);
             try { if (dir != null && Directory.Exists(dir)) Directory.Delete(dir, true); } catch { }
@@ -422,7 +426,7 @@ namespace TelsaTro
                 if (Directory.Exists(dir)) Directory.Delete(dir, true);
                 Directory.CreateDirectory(dir);
             }
-            catch { dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), ".selftest-" + Guid.NewGuid().ToString("N"))).FullName; }
+            catch { dir = FreshTempDir(); }
             string ws = ViewportSelftest.FindWorkspaceRoot(AppDomain.CurrentDomain.BaseDirectory);
             bool ok = F3aSelftest.Run(Line, dir, ws);
             try { if (dir != null && Directory.Exists(dir)) Directory.Delete(dir, true); } catch { }
@@ -439,7 +443,7 @@ namespace TelsaTro
                 if (Directory.Exists(dir)) Directory.Delete(dir, true);
                 Directory.CreateDirectory(dir);
             }
-            catch { dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), ".selftest-" + Guid.NewGuid().ToString("N"))).FullName; }
+            catch { dir = FreshTempDir(); }
             string ws = ViewportSelftest.FindWorkspaceRoot(AppDomain.CurrentDomain.BaseDirectory);
             bool ok = AlignSelftest.Run(Line, dir, ws);
             try { if (dir != null && Directory.Exists(dir)) Directory.Delete(dir, true); } catch { }
@@ -456,7 +460,7 @@ namespace TelsaTro
                 if (Directory.Exists(dir)) Directory.Delete(dir, true);
                 Directory.CreateDirectory(dir);
             }
-            catch { dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), ".selftest-" + Guid.NewGuid().ToString("N"))).FullName; }
+            catch { dir = FreshTempDir(); }
             string ws = ViewportSelftest.FindWorkspaceRoot(AppDomain.CurrentDomain.BaseDirectory);
             bool ok = AlignBSelftest.Run(Line, dir, ws);
             try { if (dir != null && Directory.Exists(dir)) Directory.Delete(dir, true); } catch { }
@@ -473,7 +477,7 @@ namespace TelsaTro
                 if (Directory.Exists(dir)) Directory.Delete(dir, true);
                 Directory.CreateDirectory(dir);
             }
-            catch { dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), ".selftest-" + Guid.NewGuid().ToString("N"))).FullName; }
+            catch { dir = FreshTempDir(); }
             string ws = ViewportSelftest.FindWorkspaceRoot(AppDomain.CurrentDomain.BaseDirectory);
             bool ok = AlignCSelftest.Run(Line, dir, ws);
             try { if (dir != null && Directory.Exists(dir)) Directory.Delete(dir, true); } catch { }
@@ -490,7 +494,7 @@ namespace TelsaTro
                 if (Directory.Exists(dir)) Directory.Delete(dir, true);
                 Directory.CreateDirectory(dir);
             }
-            catch { dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), ".selftest-" + Guid.NewGuid().ToString("N"))).FullName; }
+            catch { dir = FreshTempDir(); }
             string ws = ViewportSelftest.FindWorkspaceRoot(AppDomain.CurrentDomain.BaseDirectory);
             bool ok = LicenseSelftest.Run(Line, dir, ws);
             try { if (dir != null && Directory.Exists(dir)) Directory.Delete(dir, true); } catch { }
@@ -507,7 +511,7 @@ namespace TelsaTro
                 if (Directory.Exists(dir)) Directory.Delete(dir, true);
                 Directory.CreateDirectory(dir);
             }
-            catch { dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), ".selftest-" + Guid.NewGuid().ToString("N"))).FullName; }
+            catch { dir = FreshTempDir(); }
             string ws = ViewportSelftest.FindWorkspaceRoot(AppDomain.CurrentDomain.BaseDirectory);
             bool ok = MultiFileSelftest.Run(Line, dir, ws);
             try { if (dir != null && Directory.Exists(dir)) Directory.Delete(dir, true); } catch { }
@@ -524,7 +528,7 @@ namespace TelsaTro
                 if (Directory.Exists(dir)) Directory.Delete(dir, true);
                 Directory.CreateDirectory(dir);
             }
-            catch { dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), ".selftest-" + Guid.NewGuid().ToString("N"))).FullName; }
+            catch { dir = FreshTempDir(); }
             bool ok = ShellRetireBSelftest.Run(Line, dir);
             try { if (dir != null && Directory.Exists(dir)) Directory.Delete(dir, true); } catch { }
             if (!ok) fails++;
@@ -540,7 +544,7 @@ namespace TelsaTro
                 if (Directory.Exists(dir)) Directory.Delete(dir, true);
                 Directory.CreateDirectory(dir);
             }
-            catch { dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), ".selftest-" + Guid.NewGuid().ToString("N"))).FullName; }
+            catch { dir = FreshTempDir(); }
             bool ok = GarmetecReportSelftest.Run(Line, dir);
             try { if (dir != null && Directory.Exists(dir)) Directory.Delete(dir, true); } catch { }
             if (!ok) fails++;
@@ -556,7 +560,7 @@ namespace TelsaTro
                 if (Directory.Exists(dir)) Directory.Delete(dir, true);
                 Directory.CreateDirectory(dir);
             }
-            catch { dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), ".selftest-" + Guid.NewGuid().ToString("N"))).FullName; }
+            catch { dir = FreshTempDir(); }
             string ws = ViewportSelftest.FindWorkspaceRoot(AppDomain.CurrentDomain.BaseDirectory);
             bool ok = CacheCleanSelftest.Run(Line, dir, ws);
             try { if (dir != null && Directory.Exists(dir)) Directory.Delete(dir, true); } catch { }
@@ -573,7 +577,7 @@ namespace TelsaTro
                 if (Directory.Exists(dir)) Directory.Delete(dir, true);
                 Directory.CreateDirectory(dir);
             }
-            catch { dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), ".selftest-" + Guid.NewGuid().ToString("N"))).FullName; }
+            catch { dir = FreshTempDir(); }
             string ws = ViewportSelftest.FindWorkspaceRoot(AppDomain.CurrentDomain.BaseDirectory);
             bool ok = GlmChainSelftest.Run(Line, dir, ws);
             if (Environment.GetEnvironmentVariable("TALROLOR_GLM_REAL") != "1")
@@ -591,7 +595,7 @@ namespace TelsaTro
                 if (Directory.Exists(dir)) Directory.Delete(dir, true);
                 Directory.CreateDirectory(dir);
             }
-            catch { dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), ".selftest-" + Guid.NewGuid().ToString("N"))).FullName; }
+            catch { dir = FreshTempDir(); }
             string ws = ViewportSelftest.FindWorkspaceRoot(AppDomain.CurrentDomain.BaseDirectory);
             bool ok = MatextractSelftest.Run(Line, dir, ws);
             try { if (dir != null && Directory.Exists(dir)) Directory.Delete(dir, true); } catch { }
@@ -608,7 +612,7 @@ namespace TelsaTro
                 if (Directory.Exists(dir)) Directory.Delete(dir, true);
                 Directory.CreateDirectory(dir);
             }
-            catch { dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), ".selftest-" + Guid.NewGuid().ToString("N"))).FullName; }
+            catch { dir = FreshTempDir(); }
             string ws = ViewportSelftest.FindWorkspaceRoot(AppDomain.CurrentDomain.BaseDirectory);
             bool ok = DataExtractSelftest.Run(Line, dir, ws);
             try { if (dir != null && Directory.Exists(dir)) Directory.Delete(dir, true); } catch { }
@@ -634,7 +638,7 @@ namespace TelsaTro
                 if (Directory.Exists(dir)) Directory.Delete(dir, true);
                 Directory.CreateDirectory(dir);
             }
-            catch { dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), ".selftest-" + Guid.NewGuid().ToString("N"))).FullName; }
+            catch { dir = FreshTempDir(); }
             string ws = ViewportSelftest.FindWorkspaceRoot(AppDomain.CurrentDomain.BaseDirectory);
             bool ok = AppUi.AnnoListDupSelfTest.Run(Line, dir, ws);
             try { if (dir != null && Directory.Exists(dir)) Directory.Delete(dir, true); } catch { }
@@ -651,7 +655,7 @@ namespace TelsaTro
                 if (Directory.Exists(dir)) Directory.Delete(dir, true);
                 Directory.CreateDirectory(dir);
             }
-            catch { dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), ".selftest-" + Guid.NewGuid().ToString("N"))).FullName; }
+            catch { dir = FreshTempDir(); }
             string ws = ViewportSelftest.FindWorkspaceRoot(AppDomain.CurrentDomain.BaseDirectory);
             bool ok = AutoSaveSelftest.Run(Line, dir, ws);
             try { if (dir != null && Directory.Exists(dir)) Directory.Delete(dir, true); } catch { }
@@ -668,7 +672,7 @@ namespace TelsaTro
                 if (Directory.Exists(dir)) Directory.Delete(dir, true);
                 Directory.CreateDirectory(dir);
             }
-            catch { dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), ".selftest-" + Guid.NewGuid().ToString("N"))).FullName; }
+            catch { dir = FreshTempDir(); }
             string ws = ViewportSelftest.FindWorkspaceRoot(AppDomain.CurrentDomain.BaseDirectory);
             bool ok = DeltaAlwaysSelftest.Run(Line, dir, ws);
             try { if (dir != null && Directory.Exists(dir)) Directory.Delete(dir, true); } catch { }
